@@ -1,0 +1,8 @@
+namespace EliteG19s.GPS;
+
+/// <summary>
+/// Carries no data; raising the event is the whole signal.
+/// </summary>
+public class RaceStartedEventArgs : EventArgs
+{
+}

@@ -1,0 +1,6 @@
+namespace EliteG19s.Menus
+{
+    public partial class CommonMenu
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using DrawingPath = System.IO.Path;
+using EliteG19s.Options;
+using EliteG19s.QuickList;
+using System.IO;
+using System.Text.Json;
+using SystemPath = System.IO.Path;
+using EdgeTTS;
+
+namespace EliteG19s.OpenXR;
+
+/// <summary>
+/// Supplies the current opacity for overlay content.
+/// </summary>
+internal interface IOverlayContentOpacityProvider
+{
+    float ContentOpacity { get; }
+}

@@ -1,0 +1,24 @@
+using System.Threading.Tasks;
+using EliteG19s.Service;
+using Newtonsoft.Json.Linq;
+
+namespace EliteG19s.RemoteCommands.Handlers
+{
+    /// <summary>
+    /// Adjust CMDR voice volume by delta.
+    /// </summary>
+    public class ChangeCMDRVolumeCommandHandler : RemoteCommandHandler
+    {
+        public override string CommandName => "ChangeCMDRVolume";
+        public override string ExamplePayload => "{\"delta\": 10}";
+
+        public override Task<object> HandleCommandAsync(RemoteControl remoteControl, JObject parameters)
+        {
+            // A missing delta reads as 0, so the change call is still made. The sign sets
+            // direction, e.g. -10 lowers.
+            int delta = PropAsInt(parameters, "delta", 0);
+            remoteControl.ChangeCMDRVolume(delta);
+            return Task.FromResult<object>(true);
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System.Runtime.InteropServices;
+
+namespace EliteMotionTelemetry.MemoryAccess;
+
+/// <summary>
+/// P/Invoke declarations for cross-process memory reading.
+/// </summary>
+internal static class NativeMethods
+{
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern IntPtr OpenProcess(uint dwDesiredAccess, bool bInheritHandle, int dwProcessId);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern bool CloseHandle(IntPtr hObject);
+
+    /// <summary>
+    /// lpNumberOfBytesRead reports the bytes actually copied. The reader treats anything short of
+    /// nSize as a failed read.
+    /// </summary>
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern bool ReadProcessMemory(IntPtr hProcess, IntPtr lpBaseAddress, [Out] byte[] lpBuffer,
+        int nSize, out int lpNumberOfBytesRead);
+}

@@ -1,0 +1,46 @@
+using NAudio.Dsp;
+using NAudio.Wave;
+using System;
+
+namespace SpaceTrafficControl.AudioFilters
+{
+    public class BassShakerFilter : ISampleProvider
+    {
+        /// <summary>
+        /// These filters are static, so every instance shares them and their state. They use the
+        /// first instance's sample rate even when later sources run at another rate.
+        /// </summary>
+        private static BiQuadFilter? lowpass, lowpass2, highpass;
+        private readonly ISampleProvider sourceProvider;
+
+        public BassShakerFilter(ISampleProvider sourceProvider)
+        {
+            // Создаём фильтры (если ещё не созданы)
+            if (lowpass == null)
+            {
+                lowpass = BiQuadFilter.LowPassFilter(sourceProvider.WaveFormat.SampleRate, 80, 1.2f);
+                lowpass2 = BiQuadFilter.LowPassFilter(sourceProvider.WaveFormat.SampleRate, 80, 1.2f);
+                highpass = BiQuadFilter.HighPassFilter(sourceProvider.WaveFormat.SampleRate, 20, 0.7f);
+            }
+            this.sourceProvider = sourceProvider;
+        }
+
+        public WaveFormat WaveFormat => sourceProvider.WaveFormat;
+
+        public int Read(Span<float> buffer)
+        {
+            int samplesRead = sourceProvider.Read(buffer);
+            for (int i = 0; i < samplesRead; i++)
+            {
+                float sample = buffer[i];
+                // The 20 Hz high-pass runs first, then two 80 Hz low-passes in series for a
+                // steeper cutoff.
+                sample = highpass!.Transform(sample);
+                sample = lowpass!.Transform(sample);
+                sample = lowpass2!.Transform(sample);
+                buffer[i] = sample;
+            }
+            return samplesRead;
+        }
+    }
+}
