@@ -335,7 +335,7 @@ namespace meHttpServer
                 try
                 {
                     serverThread?.Join(5000);
-                    listener?.Dispose();
+                    listener?.Stop();
                     listener = null;
                     serverThread = null;
                 }
