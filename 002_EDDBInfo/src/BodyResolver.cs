@@ -9,6 +9,9 @@ using EDDBInfo.Models.Spansh;
 using EliteJournalReader;
 using EliteJournalReader.Events;
 using static EliteJournalReader.Events.ScanEvent;
+using Body = EDDBInfo.Models.Spansh.Body;
+using Ring = EDDBInfo.Models.Spansh.Ring;
+using StarSystem = EDDBInfo.Models.Spansh.StarSystem;
 
 namespace EDDBInfo
 {

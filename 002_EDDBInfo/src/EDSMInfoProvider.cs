@@ -30,6 +30,13 @@ namespace EDDBInfo
             @"(?:retry[\s_-]*after|retry[\s_-]*in|cooldown(?:[\s_-]*(?:period|seconds?))?|wait(?:[\s_-]*for)?|try[\s_-]*again[\s_-]*in)[\s""':=]*(?<value>\d+(?:\.\d+)?)[\s""']*(?<unit>milliseconds?|millis?|ms|seconds?|secs?|s|minutes?|mins?|m)?",
             RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
+        public const string DEFAULT_BASE_ADDRESS = "https://www.edsm.net";
+        /// <summary>
+        /// Where the service lives; ELITEG19S_EDSM_URL points it at another host (a local
+        /// stand-in), otherwise the real address. The URLs below are rebased onto it.
+        /// </summary>
+        public static string BaseAddress { get; set; } = Environment.GetEnvironmentVariable("ELITEG19S_EDSM_URL") is { Length: > 0 } url ? url.TrimEnd('/') : DEFAULT_BASE_ADDRESS;
+
         public const string SYSTEM_URL = "https://www.edsm.net/api-v1/system?showId=1&showCoordinates=1&showInformation=1&systemName={0}";
         public const string SYSTEM_ID_URL = "https://www.edsm.net/api-v1/system?showId=1&systemName={0}";
         public const string SYSTEM_ID64_URL = "https://www.edsm.net/api-v1/system?showId=1&showCoordinates=1&showInformation=1&systemId64={0}";
@@ -43,6 +50,7 @@ namespace EDDBInfo
         public const string SHIPYARD_URL = "https://www.edsm.net/api-system-v1/stations/shipyard?marketId={0}";
 
         private const int DEFAULT_TIMEOUT = 6000;
+        private const int MAX_RATE_LIMIT_ATTEMPTS = 5;
         private const string reservedCharacters = "!*'();:@&=+$,/?%#[]- ";
         /// <summary>
         /// One static semaphore serializes the public lookups across all instances. The methods
@@ -575,8 +583,11 @@ namespace EDDBInfo
             // Arguments are formatted with the invariant culture so that coordinates such as 12.5
             // always keep a dot decimal separator in the URL.
             url = string.Format(CultureInfo.InvariantCulture, url, args);
+            if (url.StartsWith(DEFAULT_BASE_ADDRESS, StringComparison.Ordinal))
+                url = BaseAddress + url.Substring(DEFAULT_BASE_ADDRESS.Length);
             Trace.TraceInformation($@"Executing EDSM API query: {url}");
 
+            var rateLimitAttempts = 0;
             while (true)
             {
                 // Waits out any active cooldown before each attempt, including the retry after a
@@ -590,15 +601,19 @@ namespace EDDBInfo
                 try
                 {
                     using var resp = await httpClient.GetAsync(url, cts.Token).ConfigureAwait(false);
-                    if (resp.StatusCode == HttpStatusCode.TooManyRequests)
+                    if (resp.StatusCode == (HttpStatusCode)429)
                     {
                         var responseBody = await resp.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
                         var delay = GetRateLimitDelay(resp, responseBody, out var delaySource);
+                        if (++rateLimitAttempts >= MAX_RATE_LIMIT_ATTEMPTS)
+                        {
+                            throw new WebException($"EDSM rate limit persisted after {rateLimitAttempts} attempts for {url}");
+                        }
 
                         RateLimitGate.Register(delay, rateLimitDelayAsync);
                         Trace.TraceWarning($@"EDSM rate limit (HTTP 429) for {url}; delaying {delay.TotalSeconds:0.###} seconds before retry ({delaySource}).");
-                        // A 429 is retried without limit. The only way out is the caller's token,
-                        // since each attempt gets a fresh timeout.
+                        // A 429 is retried up to MAX_RATE_LIMIT_ATTEMPTS times, or until the
+                        // caller's token ends it.
                         continue;
                     }
 
@@ -730,7 +745,7 @@ namespace EDDBInfo
             }
 
             if (response.Headers.TryGetValues("X-RateLimit-Reset", out var resetValues) &&
-                TryParseSeconds(resetValues.FirstOrDefault(), out var resetSeconds))
+                TryParseSeconds(resetValues.FirstOrDefault(), out double resetSeconds))
             {
                 // Some APIs send an absolute UTC Unix timestamp in X-RateLimit-Reset instead of a delay.
                 var secondsRemaining = resetSeconds > 1_000_000_000

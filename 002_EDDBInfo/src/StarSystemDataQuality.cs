@@ -5,32 +5,6 @@ using EDDBInfo.Models.Spansh;
 namespace EDDBInfo;
 
 /// <summary>
-/// Represents the origin of star system data
-/// </summary>
-public enum StarSystemDataSource
-{
-    /// <summary>
-    /// Unknown or undefined source
-    /// </summary>
-    Unknown = 0,
-    
-    /// <summary>
-    /// Data from Spansh Galaxy dump (highest priority, most detailed)
-    /// </summary>
-    SpanshDump = 1,
-    
-    /// <summary>
-    /// Data from Spansh API (lower priority than dump)
-    /// </summary>
-    SpanshApi = 2,
-    
-    /// <summary>
-    /// Data from EDSM API (lowest priority)
-    /// </summary>
-    EDSMApi = 3
-}
-
-/// <summary>
 /// Extension methods for StarSystemDataSource
 /// </summary>
 public static class StarSystemDataSourceExtensions
@@ -40,9 +14,9 @@ public static class StarSystemDataSourceExtensions
     /// </summary>
     public static bool IsAuthoritative(this StarSystemDataSource source)
     {
-        // Only Spansh sources count. EDSMApi and Unknown both return false.
-        return source == StarSystemDataSource.SpanshDump || 
-               source == StarSystemDataSource.SpanshApi;
+        // Only service answers count; nav-route and generated fallbacks and Unknown return false.
+        return source == StarSystemDataSource.Spansh || 
+               source == StarSystemDataSource.EDSM;
     }
     
     /// <summary>

@@ -1,4 +1,3 @@
-using EDDBInfo.Edsm;
 using EDDBInfo.Models.Edsm;
 using EDDBInfo.Models.Spansh;
 using EDDBInfo.Spansh;

@@ -568,5 +568,7 @@ namespace EDDBInfo.Models.Edsm
         Null,
         Star,
         Planet,
+        Belt,
+        Moon,
     }
 }

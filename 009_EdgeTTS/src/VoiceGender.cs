@@ -1,0 +1,8 @@
+namespace EdgeTTS;
+
+public enum VoiceGender
+{
+    None,
+    Male,
+    Female
+}
