@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using EDDBInfo;
 using EDDBInfo.Models.Edsm;
 using EDDBInfo.Models.Spansh;
+using StarSystem = EDDBInfo.Models.Spansh.StarSystem;
 using EliteG19s.Utilities;
 
 namespace EliteG19s.Orreries

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using EDDBInfo.Models.Edsm;
 using EDDBInfo.Models.Spansh;
+using Body = EDDBInfo.Models.Spansh.Body;
 
 namespace EliteG19s.Orreries;
 

@@ -1,6 +1,9 @@
 using System.Text.RegularExpressions;
 using EDDBInfo.Models.Edsm;
 using EDDBInfo.Models.Spansh;
+using Body = EDDBInfo.Models.Spansh.Body;
+using StarSystem = EDDBInfo.Models.Spansh.StarSystem;
+using Station = EDDBInfo.Models.Spansh.Station;
 
 namespace EliteG19s.Orreries;
 
