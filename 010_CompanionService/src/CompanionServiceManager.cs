@@ -58,7 +58,8 @@ namespace CompanionService
         /// </summary>
         private const string AuthorizationScopes = "auth capi";
 
-        private const string AUTH_URL = "https://auth.frontierstore.net";
+        /// <summary>Sign-in service address; the setting ELITEG19S_CAPI_AUTH_URL points it elsewhere (e.g. a stand-in on this machine).</summary>
+        public static string AUTH_URL { get; set; } = Environment.GetEnvironmentVariable( "ELITEG19S_CAPI_AUTH_URL" ) ?? "https://auth.frontierstore.net";
 
         private const string AUTH_URL_AUTH = "/auth";
 
@@ -66,7 +67,8 @@ namespace CompanionService
 
         private const string AUTH_URL_ME = "/me";
 
-        private const string BASE_URL = "https://companion.orerve.net";
+        /// <summary>Companion API address; the setting ELITEG19S_CAPI_URL points it elsewhere.</summary>
+        public static string BASE_URL { get; set; } = Environment.GetEnvironmentVariable( "ELITEG19S_CAPI_URL" ) ?? "https://companion.orerve.net";
 
         private const string PROFILE_URL = "/profile";
 
@@ -577,7 +579,7 @@ namespace CompanionService
         /// drops the access token and retries, which forces a new login inside GetRequest. There is
         /// no retry limit here. A response of null counts as 500, so it is not retried.
         /// </summary>
-        private async Task<string> DownloadInformation( string url, AuthorizationInfo auth, CancellationToken token )
+        private async Task<string> DownloadInformation( string url, AuthorizationInfo auth, CancellationToken token, int attempt = 0 )
         {
             try
             {
@@ -586,11 +588,11 @@ namespace CompanionService
                 {
                     var statusCode = ( int )( response?.StatusCode ?? HttpStatusCode.InternalServerError );
                     // Covers the 400 to 499 range, treated as authorization problems.
-                    if ( statusCode > 399 && statusCode < 500 )
+                    if ( statusCode > 399 && statusCode < 500 && attempt < MAX_FAILED_ATTEMPTS )
                     {
                         this.CurrentState = State.LOGGEDOUT;
                         auth.AccessToken = null;
-                        return await this.DownloadInformation( url, auth, token );
+                        return await this.DownloadInformation( url, auth, token, attempt + 1 );
                     }
 
                     return await this.ParseResponse( response, token );
@@ -1145,8 +1147,14 @@ namespace CompanionService
                 // 02/03.
                 var url = BASE_URL + $"/journal/{date.Year}/{date.Month}/{date.Day}";
                 var repeat = true;
+                var attempts = 0;
                 while ( repeat )
                 {
+                    if ( attempts++ >= MAX_FAILED_ATTEMPTS )
+                    {
+                        return false;
+                    }
+
                     var request = await this.GetRequest( url, auth, token );
                     using ( var response = await this.GetResponse( request, token ) )
                     {

@@ -56,7 +56,34 @@ public enum CalbeliaButtons
     Mono0,
     Mono1,
     Mono2,
-    Mono3
+    Mono3,
+    Back,
+    Select,
+    Config,
+    VolumeUp,
+    VolumeDown,
+    Button_H,
+    Button_J,
+    Button1,
+    Button2,
+    Button3,
+    Button4,
+    BUTTON2,
+    BUTTON3,
+    BUTTON4,
+    BUTTON5,
+    BUTTON8,
+    Triangle,
+    Three,
+    Play,
+    Black,
+    // Other spellings of the same buttons.
+    Ok = OK,
+    UP = Up,
+    DOWN = Down,
+    LEFT = Left,
+    RIGHT = Right,
+    MENU = Menu,
 }
 
 public enum CalbeliaLedTarget
@@ -66,13 +93,20 @@ public enum CalbeliaLedTarget
     PerKeyRGB,
     AllButPerKeyRGB,
     All,
+    Zones,
+    Color,
+    Bitmap,
+    Background,
+    Mouse,
 }
 
 public enum CalbeliaEvents
 {
     ButtonDown,
     ButtonUp,
-    ButtonPressed
+    ButtonPressed,
+    LCDSoftButtonDown,
+    LCDSoftButtonUp
 }
 
 public interface IOtherLightProvider

@@ -2,6 +2,7 @@ namespace Calbelia {
     
     public enum ArxDeviceType
     {
+        NONE = 0,
         IPhone = 1,
         /// <summary>
         /// Written as a shift, yet it is just 2, so the device kinds stay a plain run from 1 to 7
@@ -22,6 +23,7 @@ namespace Calbelia {
         /// This is 16, not 2, so the two modes never share a value.
         /// </summary>
         Landscape = 1 << 4,
+        PRIMARY = Portrait,
     }
     
     public enum ArxErrorCodes
@@ -43,7 +45,7 @@ namespace Calbelia {
     
     public interface IArxManager
     {
-        void InitializeArx();
+        void Initialize();
         void DeviceArrived(ArxDeviceType deviceType);
         void DeviceRemoved();
         void OnTap(string id);

@@ -18,7 +18,7 @@ namespace EliteJournalReader.Events
             public FuelCapacity FuelCapacity { get; set; }
             public long Rebuy { get; set; }
             public bool Hot { get; set; }
-            public Module[] Modules { get; set; }
+            public LoadoutModule[] Modules { get; set; }
         }
     }
 
@@ -232,7 +232,7 @@ namespace EliteJournalReader.Events
         {
             public string Vessel { get; set; }
             public int Count { get; set; }
-            public CargoItem[] Inventory { get; set; }
+            public CargoInventoryItem[] Inventory { get; set; }
         }
     }
 

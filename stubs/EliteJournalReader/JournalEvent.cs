@@ -11,7 +11,8 @@ namespace EliteJournalReader
     public class JournalEventArgs : EventArgs
     {
         public DateTime Timestamp { get; set; }
-        [JsonIgnore] public JObject OriginalEvent { get; set; }
+        /// <summary>The parsed journal line. A field, so that stores mapping the properties (LiteDB) leave it out.</summary>
+        [JsonIgnore] public JObject OriginalEvent;
     }
 
     /// <summary>One journal event type; its names are the "event" values it handles.</summary>
@@ -22,8 +23,7 @@ namespace EliteJournalReader
             var name = GetType().Name;
             EventNames = eventNames is { Length: > 0 } ? eventNames : [name.EndsWith("Event") ? name.Substring(0, name.Length - 5) : name];
         }
-        public IReadOnlyList<string> EventNames { get; }
-        public abstract Type ArgsType { get; }
+        internal IReadOnlyList<string> EventNames { get; }
         internal abstract JournalEventArgs Parse(JObject evt);
         internal abstract void Raise(object sender, JournalEventArgs args);
     }
@@ -33,13 +33,12 @@ namespace EliteJournalReader
         protected JournalEvent(params string[] eventNames) : base(eventNames) { }
 
         public event EventHandler<TArgs> Fired;
-        public override Type ArgsType => typeof(TArgs);
         internal override JournalEventArgs Parse(JObject evt) => JournalJson.ToArgs<TArgs>(evt);
         internal override void Raise(object sender, JournalEventArgs args) => Fired?.Invoke(sender, (TArgs)args);
     }
 
     /// <summary>Turns journal JSON into typed arguments (property names are the journal keys).</summary>
-    public static class JournalJson
+    internal static class JournalJson
     {
         public static readonly JsonSerializerSettings Settings = new()
         {
@@ -68,7 +67,7 @@ namespace EliteJournalReader
     }
 
     /// <summary>Reads enums from journal strings (by name or [EnumMember] value, any case) or numbers; unknown values give the default.</summary>
-    public sealed class LenientEnumConverter : JsonConverter
+    internal sealed class LenientEnumConverter : JsonConverter
     {
         public override bool CanWrite => false;
         public override bool CanConvert(Type t) => (Nullable.GetUnderlyingType(t) ?? t).IsEnum;

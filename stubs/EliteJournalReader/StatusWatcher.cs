@@ -11,7 +11,7 @@ namespace EliteJournalReader
     {
         private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(250);
         private readonly string file;
-        private readonly object sync = new();
+        private readonly object sync = new(), pollLock = new();
         private Timer timer;
         private string lastText;
 
@@ -42,7 +42,7 @@ namespace EliteJournalReader
 
         private void Poll(object state)
         {
-            if (!Monitor.TryEnter(file)) return;
+            if (!Monitor.TryEnter(pollLock)) return;
             try
             {
                 if (!File.Exists(file)) return;
@@ -61,7 +61,7 @@ namespace EliteJournalReader
             {
                 Trace.TraceError("Status watcher: " + ex.Message);
             }
-            finally { Monitor.Exit(file); }
+            finally { Monitor.Exit(pollLock); }
         }
 
         public void Dispose() => StopWatching();

@@ -66,7 +66,7 @@ namespace EliteJournalReader
         public bool Rare { get; set; }
     }
 
-    public class CargoItem
+    public class CargoInventoryItem
     {
         public string Name { get; set; }
         public string Name_Localised { get; set; }
@@ -146,7 +146,7 @@ namespace EliteJournalReader
         public EngineeringModifiers[] Modifiers { get; set; }
     }
 
-    public class Module
+    public class LoadoutModule
     {
         public string Slot { get; set; }
         public string Item { get; set; }

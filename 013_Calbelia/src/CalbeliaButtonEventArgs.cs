@@ -1,0 +1,13 @@
+using System;
+
+namespace Calbelia;
+
+public class CalbeliaButtonEventArgs : EventArgs
+{
+    public CalbeliaButtonEventArgs(CalbeliaButtons button)
+    {
+        Button = button;
+    }
+
+    public CalbeliaButtons Button { get; }
+}
