@@ -62,7 +62,6 @@ public sealed class KeyboardDevice : IDisposable
     public bool HasLeds => true;
 
     public event EventHandler<LcdButtonEventArgs>? ButtonDown;
-    public event EventHandler<LcdButtonEventArgs>? ButtonUp;
 
     /// <summary>Shows a colour frame: ColorWidth x ColorHeight pixels, 4 bytes each in B, G, R, A order.</summary>
     public void ShowColorFrame(byte[] bgra)
@@ -234,7 +233,6 @@ public sealed class KeyboardDevice : IDisposable
             if (Enum.TryParse(line, true, out LcdButton button) && Enum.IsDefined(typeof(LcdButton), button))
             {
                 ButtonDown?.Invoke(this, new LcdButtonEventArgs(button));
-                ButtonUp?.Invoke(this, new LcdButtonEventArgs(button));
             }
             else
             {

@@ -1,6 +1,6 @@
-// Stand-in for WASAPI capture: NAudio 2's WasapiLoopbackCapture and the NAudio 3 WasapiRecorder family that part 001
-// is written against. There is no sound card here, so a recorder delivers silence in 10 ms buffers at the device's
-// mix format (48 kHz stereo float) until it is stopped.
+// Stand-in for WASAPI loopback capture: the NAudio 3 WasapiRecorder family that part 001 is written against.
+// There is no sound card here, so a recorder delivers silence in 10 ms buffers at the device's mix format
+// (48 kHz stereo float) until it is stopped.
 using System.Diagnostics;
 using NAudio.CoreAudioApi;
 
@@ -89,36 +89,4 @@ public class WasapiRecorder : IDisposable
     }
 
     public void Dispose() => StopRecording();
-}
-
-public class WasapiLoopbackCapture : IWaveIn
-{
-    private readonly WasapiRecorder recorder;
-
-    public WasapiLoopbackCapture() : this(new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
-    {
-    }
-
-    public WasapiLoopbackCapture(MMDevice captureDevice)
-    {
-        recorder = new WasapiRecorderBuilder().WithDevice(captureDevice).WithLoopbackCapture().Build();
-        recorder.DataAvailable += (buffer, flags, position, qpc) => DataAvailable?.Invoke(this, new WaveInEventArgs(buffer.ToArray(), buffer.Length));
-        recorder.RecordingStopped += (s, e) => RecordingStopped?.Invoke(this, e);
-    }
-
-    public WaveFormat WaveFormat
-    {
-        get => recorder.WaveFormat;
-        set => throw new InvalidOperationException("The loopback capture format is the device's mix format");
-    }
-
-    public event EventHandler<WaveInEventArgs>? DataAvailable;
-
-    public event EventHandler<StoppedEventArgs>? RecordingStopped;
-
-    public void StartRecording() => recorder.StartRecording();
-
-    public void StopRecording() => recorder.StopRecording();
-
-    public void Dispose() => recorder.Dispose();
 }

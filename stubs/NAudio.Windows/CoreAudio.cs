@@ -46,8 +46,6 @@ public class MMDeviceCollection : IEnumerable<MMDevice>
 {
     private readonly List<MMDevice> devices;
     internal MMDeviceCollection(IEnumerable<MMDevice> devices) => this.devices = devices.ToList();
-    public int Count => devices.Count;
-    public MMDevice this[int index] => devices[index];
     public IEnumerator<MMDevice> GetEnumerator() => devices.GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -78,11 +76,10 @@ public class MMDeviceEnumerator : IDisposable
     }
 }
 
-public class DefaultDeviceChangedEventArgs(DataFlow flow, Role role, string defaultDeviceId) : EventArgs
+public class DefaultDeviceChangedEventArgs(DataFlow flow, Role role) : EventArgs
 {
     public DataFlow Flow { get; } = flow;
     public Role Role { get; } = role;
-    public string DefaultDeviceId { get; } = defaultDeviceId;
 }
 
 public class MMDeviceNotificationClient : IDisposable

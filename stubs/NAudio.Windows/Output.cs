@@ -7,7 +7,7 @@ using NAudio.CoreAudioApi;
 
 namespace NAudio.Wave;
 
-public abstract class WavePlayerStandIn : IWavePlayer, IWavePosition
+public abstract class WavePlayerStandIn : IWavePlayer
 {
     private static int fileCounter;
     private readonly object stateLock = new();
@@ -87,8 +87,6 @@ public abstract class WavePlayerStandIn : IWavePlayer, IWavePosition
         }
     }
 
-    public long GetPosition() => Interlocked.Read(ref bytesPlayed);
-
     private void PlaybackThread()
     {
         Exception? error = null;
@@ -131,7 +129,12 @@ public abstract class WavePlayerStandIn : IWavePlayer, IWavePosition
                 }
 
                 writer ??= CreateWriter(format);
-                writer?.Write(buffer, 0, read);
+                if (writer is not null)
+                {
+                    ApplyVolume(format, buffer, read);
+                    writer.Write(buffer, 0, read);
+                }
+
                 Interlocked.Add(ref bytesPlayed, read);
             }
         }
@@ -159,6 +162,33 @@ public abstract class WavePlayerStandIn : IWavePlayer, IWavePosition
         }
 
         PlaybackStopped?.Invoke(this, new StoppedEventArgs(error));
+    }
+
+    /// <summary>Scales 16-bit PCM and 32-bit float samples by Volume, as the device's volume would.</summary>
+    private void ApplyVolume(WaveFormat format, byte[] buffer, int count)
+    {
+        var volume = Volume;
+        if (volume == 1f)
+        {
+            return;
+        }
+
+        if (format.Encoding == WaveFormatEncoding.Pcm && format.BitsPerSample == 16)
+        {
+            for (int i = 0; i + 1 < count; i += 2)
+            {
+                var sample = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, BitConverter.ToInt16(buffer, i) * volume));
+                buffer[i] = (byte)sample;
+                buffer[i + 1] = (byte)(sample >> 8);
+            }
+        }
+        else if (format.Encoding == WaveFormatEncoding.IeeeFloat && format.BitsPerSample == 32)
+        {
+            for (int i = 0; i + 3 < count; i += 4)
+            {
+                Buffer.BlockCopy(BitConverter.GetBytes(BitConverter.ToSingle(buffer, i) * volume), 0, buffer, i, 4);
+            }
+        }
     }
 
     private WaveFileWriter? CreateWriter(WaveFormat format)
@@ -226,9 +256,6 @@ public class WasapiOut : WavePlayerStandIn
 
     public WasapiOut(MMDevice device, AudioClientShareMode shareMode, bool useEventSync, int latency)
     {
-        Device = device;
         DesiredLatency = latency;
     }
-
-    public MMDevice Device { get; }
 }

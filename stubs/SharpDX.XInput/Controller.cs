@@ -16,7 +16,6 @@ public struct Gamepad
 
 public struct State
 {
-    public int PacketNumber;
     public Gamepad Gamepad;
 }
 

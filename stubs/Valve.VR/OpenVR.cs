@@ -35,9 +35,16 @@ public struct HmdMatrix34_t
     public float m0, m1, m2, m3, m4, m5, m6, m7, m8, m9, m10, m11;
 }
 
+public struct HmdVector3_t
+{
+    public float v0, v1, v2;
+}
+
 public struct TrackedDevicePose_t
 {
     public HmdMatrix34_t mDeviceToAbsoluteTracking;
+    public HmdVector3_t vVelocity;
+    public HmdVector3_t vAngularVelocity;
     public bool bPoseIsValid;
     public bool bDeviceIsConnected;
 }
@@ -117,6 +124,7 @@ public class CVROverlay
     public EVROverlayError SetOverlayInputMethod(ulong ulOverlayHandle, VROverlayInputMethod eInputMethod) => EVROverlayError.InvalidHandle;
     public EVROverlayError SetOverlayFlag(ulong ulOverlayHandle, VROverlayFlags eOverlayFlag, bool bEnabled) => EVROverlayError.InvalidHandle;
     public EVROverlayError SetOverlayTexture(ulong ulOverlayHandle, ref Texture_t pTexture) => EVROverlayError.InvalidHandle;
+    public EVROverlayError DestroyOverlay(ulong ulOverlayHandle) => EVROverlayError.InvalidHandle;
     public EVROverlayError ShowOverlay(ulong ulOverlayHandle) => EVROverlayError.InvalidHandle;
     public EVROverlayError HideOverlay(ulong ulOverlayHandle) => EVROverlayError.InvalidHandle;
     public bool PollNextOverlayEvent(ulong ulOverlayHandle, ref VREvent_t pEvent, uint uncbVREvent) => false;

@@ -12,6 +12,7 @@ namespace SharpDX.Direct2D1
         private readonly object frontLock = new();
         private System.Drawing.Bitmap front;
         private Control control;
+        private PaintEventHandler onPaint;
         private int presentPending;
 
         public WindowRenderTarget(Factory factory, RenderTargetProperties renderTargetProperties, HwndRenderTargetProperties hwndProperties)
@@ -44,7 +45,7 @@ namespace SharpDX.Direct2D1
         private Control Attach()
         {
             var c = Control.FromHandle(hwnd);
-            if (c != null) c.Paint += (_, e) => Paint(e.Graphics);
+            if (c != null) c.Paint += onPaint = (_, e) => Paint(e.Graphics);
             return c;
         }
 
@@ -57,6 +58,7 @@ namespace SharpDX.Direct2D1
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
+            if (control != null) control.Paint -= onPaint;
             lock (frontLock) { front?.Dispose(); front = null; }
         }
     }

@@ -92,6 +92,8 @@ namespace SharpDX.DirectWrite
             foreach (var line in Layout())
             {
                 float left = x + Offset(line);
+                // A line centred in an unbounded box lies far outside any target.
+                if (Math.Abs(left) > 1e7f) continue;
                 foreach (var p in line.Pieces)
                     if (p.Text.Trim().Length > 0)
                         g.DrawString(p.Text, p.Font, brush, left + p.X, y + line.Top + line.Baseline - p.Ascent, typographic);
@@ -122,6 +124,29 @@ namespace SharpDX.DirectWrite
         {
             if (s.Length == 0) return 0;
             return measure.MeasureString(s, font, PointF.Empty, typographic).Width;
+        }
+
+        // The word [start, end) in pieces of one style each; ink is its width without the blanks from wordEnd on.
+        private List<Piece> Word(int start, int end, int wordEnd, Style baseStyle, out float ink, out float full, out float ascent, out float descent)
+        {
+            var pieces = new List<Piece>();
+            ink = full = ascent = descent = 0;
+            for (int p = start; p < end;)
+            {
+                var style = styles[p] ?? baseStyle;
+                int q = p + 1;
+                while (q < end && Equals(styles[q] ?? baseStyle, style)) q++;
+                var font = GetFont(style, out var a, out var h);
+                var piece = new Piece { Text = text.Substring(p, q - p), Font = font, Ascent = a, X = full };
+                piece.Width = Width(piece.Text, font);
+                if (p < wordEnd) ink = full + (q <= wordEnd ? piece.Width : Width(text.Substring(p, wordEnd - p), font));
+                full += piece.Width;
+                ascent = Math.Max(ascent, a);
+                descent = Math.Max(descent, h - a);
+                pieces.Add(piece);
+                p = q;
+            }
+            return pieces;
         }
 
         // Words (a run of non-blanks and the blanks after it) are placed on a line until the next one
@@ -165,25 +190,21 @@ namespace SharpDX.DirectWrite
                 while (end < text.Length && !char.IsWhiteSpace(text[end])) end++;
                 int wordEnd = end;
                 while (end < text.Length && text[end] != '\r' && text[end] != '\n' && char.IsWhiteSpace(text[end])) end++;
-                // The word in pieces of one style each; ink is its width without the trailing blanks.
-                var pieces = new List<Piece>();
-                float ink = 0, full = 0, ascent = 0, descent = 0;
-                for (int p = i; p < end;)
-                {
-                    var style = styles[p] ?? baseStyle;
-                    int q = p + 1;
-                    while (q < end && Equals(styles[q] ?? baseStyle, style)) q++;
-                    var font = GetFont(style, out var a, out var h);
-                    var piece = new Piece { Text = text.Substring(p, q - p), Font = font, Ascent = a, X = full };
-                    piece.Width = Width(piece.Text, font);
-                    if (p < wordEnd) ink = full + (q <= wordEnd ? piece.Width : Width(text.Substring(p, wordEnd - p), font));
-                    full += piece.Width;
-                    ascent = Math.Max(ascent, a);
-                    descent = Math.Max(descent, h - a);
-                    pieces.Add(piece);
-                    p = q;
-                }
+                var pieces = Word(i, end, wordEnd, baseStyle, out float ink, out float full, out float ascent, out float descent);
                 if (WordWrapping == WordWrapping.Wrap && line.Pieces.Count > 0 && line.FullWidth + ink > maxWidth) EndLine(false);
+                if (WordWrapping == WordWrapping.Wrap && line.Pieces.Count == 0 && ink > maxWidth && wordEnd - i > 1)
+                {
+                    // A word wider than the line is broken after the last character that still fits.
+                    int lo = 1, hi = wordEnd - i - 1;
+                    while (lo < hi)
+                    {
+                        int mid = (lo + hi + 1) / 2;
+                        Word(i, i + mid, i + mid, baseStyle, out var w, out _, out _, out _);
+                        if (w <= maxWidth) lo = mid; else hi = mid - 1;
+                    }
+                    end = wordEnd = i + lo;
+                    pieces = Word(i, end, wordEnd, baseStyle, out ink, out full, out ascent, out descent);
+                }
                 foreach (var p in pieces) { p.X += line.FullWidth; line.Pieces.Add(p); }
                 line.Width = line.FullWidth + ink;
                 line.FullWidth += full;
