@@ -35,12 +35,7 @@ internal sealed class FlavorSidecar
         this.timingPolicy = timingPolicy ?? FlavorSidecarTimingPolicy.Default;
         this.clock = clock ?? SystemFlavorClock.Instance;
         this.conditionContextFactory = conditionContextFactory ?? new Func<ScriptConditionContext>(
-            () => new ScriptConditionContext(
-                this.clock.UtcNow,
-                currentSystem: null,
-                destinationSystem: null,
-                courier: null,
-                dueTimestamp: null));
+            () => new ScriptConditionContext(this.clock.UtcNow));
     }
 
     internal FlavorSidecarState State { get; private set; }

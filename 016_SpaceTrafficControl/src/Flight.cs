@@ -951,7 +951,7 @@ public class Flight : IDisposable
             FlightRouteFamily.RemoteToRemote,
             FlightPlanRouteResolutionReason.SystemArrivalBoundaryUnavailable,
             false,
-            currentSystemIdentity,
+            currentSystemIdentity ?? Navigation.NavigationSystemIdentity.Empty,
             worldRevision,
             systemNavigationGraph,
             departureStation,
@@ -1088,7 +1088,7 @@ public class Flight : IDisposable
                     creation.Plan.PlanId,
                     creation.Scenario.ScenarioSignature),
                 clock: trafficManager.FlavorClock,
-                contextProvider: () => trafficManager.BuildScriptConditionContext(CurrentSystem));
+                conditionContextFactory: () => trafficManager.BuildScriptConditionContext(CurrentSystem));
             // The extra "goodbye" discriminator keeps the goodbye stream separate from the flavor
             // stream built from the same seed and ids.
             goodbyeRetention = new GoodbyeRetention(
@@ -2021,7 +2021,7 @@ public class Flight : IDisposable
 
         // A speaker that is neither the pilot nor a known actor marks the attempt as failed
         // instead of throwing.
-        Actor? speaker = resource.Speaker == ResourceSpeaker.Pilot
+        Actor? speaker = resource.Speaker == ScriptActors.Pilot
             ? Pilot
             : trafficManager.Actors.TryGetValue(resource.Speaker, out var named)
                 ? named
@@ -2188,7 +2188,7 @@ public class Flight : IDisposable
             return;
         }
 
-        Actor? speaker = resource.Speaker == ResourceSpeaker.Pilot
+        Actor? speaker = resource.Speaker == ScriptActors.Pilot
             ? Pilot
             : trafficManager.Actors.TryGetValue(resource.Speaker, out var named)
                 ? named

@@ -17,7 +17,9 @@ namespace SpaceTrafficControl
         Queued,
         Speaking,
         Completed,
-        Skipped
+        Skipped,
+        Delivered,
+        DeliveryFailed
     }
 
     /// <summary>
@@ -94,7 +96,8 @@ namespace SpaceTrafficControl
         InterBodyTransit,
         Holding,
         PortApproach,
-        SafeFallback
+        SafeFallback,
+        IntrasystemBodyApproach
     }
 
     public enum FlightPlanMilestoneKind
@@ -127,7 +130,9 @@ namespace SpaceTrafficControl
         Holding,
         Approach,
         PortApproach,
-        Completed
+        Completed,
+        Docking,
+        TouristBeacon
     }
 
     /// <summary>
@@ -174,14 +179,17 @@ namespace SpaceTrafficControl
         DepartureGate,
         TransitMidpoint,
         ArrivalGate,
-        PortWaypoint
+        PortWaypoint,
+        Station
     }
 
     public enum FlightRouteAllowanceState
     {
         Armed,
         HeldAtBoundary,
-        Released
+        Released,
+        LimitReached,
+        Suspended
     }
 
     /// <summary>
@@ -195,7 +203,8 @@ namespace SpaceTrafficControl
         MissingSafeAnchor,
         InvalidPlan,
         RouteChanged,
-        SpeechDeliveryFailed
+        SpeechDeliveryFailed,
+        TrafficDeactivated
     }
 
     public enum FlightRouteEventKind
@@ -217,7 +226,10 @@ namespace SpaceTrafficControl
         LocalToLocal,
         LocalToRemote,
         RemoteToLocal,
-        RemoteToRemote
+        RemoteToRemote,
+        Local = LocalToLocal,
+        ToRemote = LocalToRemote,
+        SystemToSystem = RemoteToRemote
     }
 
     /// <summary>
@@ -225,7 +237,8 @@ namespace SpaceTrafficControl
     /// </summary>
     public enum FlightRouteHoldKind
     {
-        Explicit
+        Explicit,
+        Approach = Explicit
     }
 
     /// <summary>
@@ -238,12 +251,16 @@ namespace SpaceTrafficControl
         Holding,
         TerminalHandoff,
         Completed,
-        Cancelled
+        Cancelled,
+        Scheduled = Planned,
+        Terminal = Completed
     }
 
     public enum FlightRouteSegmentKind
     {
         BodyLineTransit,
-        StationaryAnchor
+        StationaryAnchor,
+        BodyLine = BodyLineTransit,
+        Body = StationaryAnchor
     }
 }

@@ -757,7 +757,7 @@ public sealed class FlightRouteCoordinator
             progressFraction = FlightProgressEstimator.CalculateEstimatedProgress(
                 activeElapsed,
                 FlightPlan.PlannedDuration,
-                IsCompletedAtEnd: false);
+                routeTerminal: false);
             remainingDuration = FlightPlan.PlannedDuration!.Value > activeElapsed
                 ? FlightPlan.PlannedDuration.Value - activeElapsed
                 : TimeSpan.Zero;
@@ -794,13 +794,13 @@ public sealed class FlightRouteCoordinator
             routeLeg,
             routeSegment,
             activeHold: null,
-            retainedRouteEvents: Array.Empty<FlightRouteEvent>(),
-            operationalFactStates: Array.Empty<FlightOperationalFactState>(),
+            routeEvents: Array.Empty<FlightRouteEvent>(),
+            operationalFacts: Array.Empty<FlightOperationalFactState>(),
             segmentResolution,
             flightInstanceId: _flightInstanceId,
             eventVersion: null,
             factVersion: null,
-            routeAllowance: CreateActiveAllowanceSnapshot(activeElapsed.Ticks));
+            activeAllowance: CreateActiveAllowanceSnapshot(activeElapsed.Ticks));
     }
 
     /// <summary>
@@ -1444,7 +1444,7 @@ public sealed class FlightRouteCoordinator
                 : FlightProgressEstimator.CalculateEstimatedProgress(
                     activeElapsed,
                     FlightPlan.PlannedDuration,
-                    IsCompletedAtEnd: false);
+                    routeTerminal: false);
         TimeSpan? remainingDuration = !_hasKnownDuration
             ? null
             : completedAtEnd
@@ -1480,13 +1480,13 @@ public sealed class FlightRouteCoordinator
             routeLeg,
             routeSegment,
             activeHold: holdSnapshot,
-            retainedRouteEvents: CreateRetainedRouteEvents(),
-            operationalFactStates: CreateOperationalFactStates(),
+            routeEvents: CreateRetainedRouteEvents(),
+            operationalFacts: CreateOperationalFactStates(),
             segmentResolution,
             flightInstanceId: _flightInstanceId,
             eventVersion: _eventVersion,
             factVersion: _factVersion,
-            routeAllowance: CreateActiveAllowanceSnapshot(activeElapsedTicks));
+            activeAllowance: CreateActiveAllowanceSnapshot(activeElapsedTicks));
     }
 
     private FlightRouteHoldSnapshot? CreateActiveHoldSnapshot(long capturedAtTicks)

@@ -1,4 +1,3 @@
-using EliteJournalReader.Events;
 using SpaceTrafficControl.Navigation;
 
 namespace SpaceTrafficControl;

@@ -182,6 +182,13 @@ namespace SpaceTrafficControl
         private const int MaximumSourceLocations = 8;
         private const int MaximumDiagnosticContextLength = 3072;
 
+        internal RecurringFlightCapabilityException(string code, IEnumerable<string> sourceLocations, string diagnosticContext)
+            : base(BuildMessage(code, sourceLocations, diagnosticContext, out IReadOnlyList<string> normalizedSources))
+        {
+            Code = string.IsNullOrWhiteSpace(code) ? "unknown-capability" : code.Trim();
+            SourceLocations = normalizedSources;
+        }
+
         internal string Code { get; }
         internal IReadOnlyList<string> SourceLocations { get; }
 

@@ -109,6 +109,10 @@ internal sealed class RouteAuthorityFlightRegistration
 /// </summary>
 internal sealed class RouteAuthorityFlightAddedCommand : RouteAuthorityCommand
 {
+    internal RouteAuthorityFlightAddedCommand(RouteAuthorityFlightRegistration registration)
+        : base(RouteAuthorityCommandKind.FlightAdded, registration?.Identity ?? throw new ArgumentNullException(nameof(registration)))
+        => Registration = registration;
+
     public RouteAuthorityFlightRegistration Registration { get; }
 }
 
@@ -189,6 +193,10 @@ internal sealed class RouteAuthorityCreationResult
 /// </summary>
 internal sealed class RouteAuthorityCreationCandidateCompletedCommand : RouteAuthorityCommand
 {
+    internal RouteAuthorityCreationCandidateCompletedCommand(RouteAuthorityCreationResult result)
+        : base(RouteAuthorityCommandKind.CreationCandidateCompleted, result?.Identity ?? throw new ArgumentNullException(nameof(result)))
+        => Result = result;
+
     public RouteAuthorityCreationResult Result { get; }
 }
 

@@ -60,6 +60,7 @@ public sealed class ScriptAuthorityValidator
                         ScriptAuthorityDiagnosticCode.HandoffReceivingReply,
                         graph.LineIndexes[successor],
                         successor,
+                        null,
                         message: "A receiving service reply is not represented by the first-version handoff endpoint."));
                 }
             }
@@ -86,6 +87,7 @@ public sealed class ScriptAuthorityValidator
                         : ScriptAuthorityDiagnosticCode.HandoffPostReadbackNotTerminal,
                     graph.LineIndexes[postReadbackLine],
                     postReadbackLine,
+                    null,
                     message: "The first-version handoff endpoint must end after the pilot readback."));
             }
 
@@ -101,12 +103,12 @@ public sealed class ScriptAuthorityValidator
                 .Any(postReadbackLine => CanReachNonPilot(graph, postReadbackLine));
             var hasPostReadbackContinuation = (readbackLine == null ? Array.Empty<ScriptLine>() : graph.Successors[readbackLine]).Count > 0;
             handoff = new ScriptHandoffMetadata(
-                IsEndpoint: true,
-                ReceivingService: receivingService,
-                SummaryLineIndex: lineIndex,
-                ReadbackLineIndex: readbackLine == null ? null : graph.LineIndexes[readbackLine],
-                HasExactlyOneReadbackInstruction: hasExactlyOneReadbackInstruction,
-                HasPostReadbackContinuation: hasPostReadbackContinuation);
+                true,
+                receivingService,
+                lineIndex,
+                readbackLine == null ? null : graph.LineIndexes[readbackLine],
+                hasExactlyOneReadbackInstruction,
+                hasPostReadbackContinuation);
         }
 
         return new ScriptAuthorityValidationResult(diagnostics, handoff);

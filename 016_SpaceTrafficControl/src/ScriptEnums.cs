@@ -14,7 +14,8 @@ public enum ScriptActors
     Pilot = 0,
     Control,
     Security,
-    ShipComputer
+    ShipComputer,
+    Default = Pilot
 }
 
 public enum ScriptAuthorityAction
@@ -50,7 +51,9 @@ public enum ScriptAuthorityDiagnosticCode
     UnauthorizedInstruction = 0,
     HandoffMissingPilotReadback,
     HandoffReceivingReply,
-    HandoffContinuesAfterPilotReadback
+    HandoffContinuesAfterPilotReadback,
+    HandoffHasPostReadbackContinuation = HandoffContinuesAfterPilotReadback,
+    HandoffPostReadbackNotTerminal
 }
 
 public enum ScriptCategory
@@ -60,7 +63,10 @@ public enum ScriptCategory
     Emergency,
     Mission,
     Flavor,
-    EasterEgg
+    EasterEgg,
+    Ordinary = Normal,
+    Authored = Mission,
+    Conditional = Emergency
 }
 
 public enum ScriptCategoryDiagnosticCode
@@ -87,7 +93,8 @@ public enum ScriptDestinationKind
 {
     Any = 0,
     Space,
-    Planetary
+    Planetary,
+    Unspecified = Any
 }
 
 /// <summary>
@@ -137,7 +144,8 @@ public enum ScriptLinePlaceholders
     HeavyTraffic,
     GrumpyResponses,
     GrumpySecurityResponses,
-    FSD
+    FSD,
+    Username
 }
 
 /// <summary>
@@ -200,7 +208,8 @@ public enum ScriptSecurityBucket
     Other = 0,
     Low,
     Medium,
-    High
+    High,
+    Mid = Medium
 }
 
 /// <summary>
@@ -264,7 +273,10 @@ public enum ScriptTimelineCompletionMode
 {
     None = 0,
     SpeechDelivery,
-    Timer
+    Timer,
+    SpeechTask = SpeechDelivery,
+    Trivial = None,
+    ExternalEvent = Timer
 }
 
 public enum ScriptTimelineEntryKind
@@ -297,14 +309,16 @@ public enum ScriptTimelineRuntimeState
     TimedEntryActive,
     Completed,
     Failed,
-    Cancelled
+    Cancelled,
+    PendingPlayback = Ready
 }
 
 public enum ScriptTypedEventKind
 {
     Travel = 0,
     Hold,
-    Inspection
+    Inspection,
+    Choice
 }
 
 public enum ScriptTypedEventTargetKind
@@ -312,7 +326,8 @@ public enum ScriptTypedEventTargetKind
     None = 0,
     Destination,
     PortWaypoint,
-    ContextualHold
+    ContextualHold,
+    Inspection
 }
 
 /// <summary>
@@ -327,7 +342,9 @@ public enum SpeechDeliveryOutcome
     FailedBeforeCompletion,
     Cancelled,
     Partial,
-    SkippedByExplicitPolicy
+    SkippedByExplicitPolicy,
+    Failed = FailedBeforeCompletion,
+    Unavailable = RejectedBeforeStart
 }
 
 public enum SpeechType
@@ -335,7 +352,10 @@ public enum SpeechType
     Traffic = 0,
     NPC,
     CMDR,
-    Ship
+    Ship,
+    Arrival,
+    TRAFFIC_CONTROL = Traffic,
+    ShipNarration = Ship
 }
 
 /// <summary>

@@ -83,10 +83,10 @@ namespace SpaceTrafficControl
 					flightInstanceId: flight?.FlightInstanceId,
 					planId: flight?.CurrentPlanId,
 					scenarioSignature: flight?.CurrentScenarioSignature,
-					timelineCueId: flight?.CurrentTimelineCueId,
-					timelineStepId: flight?.CurrentTimelineStepId,
-					timelineStepOrder: flight?.CurrentTimelineStepOrder,
-					context: $"script-speech-exception={ex.GetType().Name}");
+					stepCorrelationId: flight?.CurrentTimelineCueId,
+					stepId: flight?.CurrentTimelineStepId,
+					stepOrder: flight?.CurrentTimelineStepOrder,
+					detail: $"script-speech-exception={ex.GetType().Name}");
 			}
 		}
 

@@ -1146,7 +1146,7 @@ namespace SpaceTrafficControl
                 {
                     // The ELSE branch is started with weight 0; its chance comes from being the
                     // fallback rather than from a weight.
-                    randomElt.StartBranch(0, elseBranch: true);
+                    randomElt.StartBranch(0, isElse: true);
                     continue;
                 }
 
@@ -1155,7 +1155,7 @@ namespace SpaceTrafficControl
                 if (weightedMatch.Success)
                 {
                     double weightedProbability = int.Parse(weightedMatch.Groups["modifier"].Value, CultureInfo.InvariantCulture) / 100.0;
-                    randomElt.StartBranch(weightedProbability);
+                    randomElt.StartBranch(weightedProbability, false);
                     continue;
                 }
 

@@ -570,7 +570,7 @@ internal static class ScriptRouteGraph
         public void AddChoice(string choiceId, IEnumerable<string> options, string selectedOption = null)
         {
             int order = Choices.Count;
-            Choices.Add(new ChoiceState(new ScriptChoiceDescriptor(choiceId, order, options, allowsZeroOptions: true, allowsMultipleOptions: true), selectedOption));
+            Choices.Add(new ChoiceState(new ScriptChoiceDescriptor(choiceId, order, options), selectedOption));
         }
 
         private static string GetStepKind(ScriptElement element)

@@ -592,7 +592,7 @@ public sealed class ScriptValidator
         foreach (var line in ScriptElementWalker.EnumerateLines(script))
         {
             var placeholders = GetPlaceholders(line);
-            if (line.ActorType == ScriptActorType.Pilot &&
+            if (line.ActorType == ScriptActors.Pilot &&
                 !placeholders.Contains(ScriptLinePlaceholders.TrafficControl) &&
                 !placeholders.Contains(ScriptLinePlaceholders.SystemSecurity))
             {

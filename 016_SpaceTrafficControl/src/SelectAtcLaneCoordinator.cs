@@ -1,7 +1,4 @@
-using EliteJournalReader.Events;
 using SpaceTrafficControl.Navigation;
-using SpaceTrafficControl.SystemData;
-using SpaceTrafficControl.Utils;
 
 namespace SpaceTrafficControl;
 

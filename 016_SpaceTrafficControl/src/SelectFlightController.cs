@@ -37,7 +37,9 @@ internal enum RouteAuthorityCommandCompletionState
     Coalesced,
     RejectedCapacity,
     RejectedStopping,
-    RejectedDisposed
+    RejectedDisposed,
+    Deferred,
+    Executed = Succeeded
 }
 
 internal enum RouteAuthorityCommandKind
@@ -112,7 +114,9 @@ public enum FlightVisualizationChangeKind
     InactiveFlightCleanup,
     SystemReset,
     FlightStateChanged,
-    SpeakingFlightChanged
+    SpeakingFlightChanged,
+    Cleared,
+    SystemChanged
 }
 
 internal enum GoodbyeRetentionState
@@ -125,7 +129,8 @@ internal enum GoodbyeRetentionState
     Speaking,
     PostSpeechRetention,
     Skipped,
-    Retired
+    Retired,
+    NotSelected = Inactive
 }
 
 /// <summary>

@@ -1,6 +1,4 @@
 using System;
-using EliteJournalReader.Events;
-using EliteJournalReader.Events.Interfaces;
 using System.Collections.Concurrent;
 using System.Globalization;
 

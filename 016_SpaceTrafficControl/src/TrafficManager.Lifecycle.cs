@@ -86,14 +86,6 @@ public partial class TrafficManager : IDisposable
         { "vulture", "Core Dynamics" }
     };
 
-    private readonly partial record struct StationRouteSkipDiagnostic(
-        string StationName,
-        long StationId,
-        bool IsPlanetary,
-        NavigationDataQuality Quality,
-        NavigationHostResolutionSource HostResolutionSource,
-        string PositionState);
-
     private RouteAuthorityCommandExecutionResult ExecuteLifecycleCleanupBoundary(
         long generation,
         RouteAuthorityCleanupReason cleanupReason,

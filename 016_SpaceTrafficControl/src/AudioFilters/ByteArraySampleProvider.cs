@@ -27,6 +27,8 @@ namespace SpaceTrafficControl.AudioFilters
 
         public WaveFormat WaveFormat => this.waveFormat;
 
+        public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
         public int Read(Span<float> buffer)
         {
             int remaining = samples.Length - position;

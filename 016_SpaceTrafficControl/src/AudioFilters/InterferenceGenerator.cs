@@ -19,6 +19,8 @@ namespace SpaceTrafficControl.AudioFilters
 
         public WaveFormat WaveFormat => waveFormat;
 
+        public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
         public int Read(Span<float> buffer)
         {
             for (int i = 0; i < buffer.Length; i++)

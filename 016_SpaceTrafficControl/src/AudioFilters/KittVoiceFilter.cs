@@ -54,6 +54,8 @@ namespace SpaceTrafficControl.AudioFilters
         /// Copies whatever remains up to the buffer size and returns 0 once exhausted, which NAudio
         /// treats as end of stream.
         /// </summary>
+        public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
         public int Read(Span<float> buffer)
         {
             int available = processedSamples.Length - position;

@@ -216,6 +216,8 @@ public class PitchFilter: ISampleProvider
     /// Processes in place on interleaved frames. A trailing odd sample in stereo is processed with
     /// its left value copied to right, and only the left result is written.
     /// </summary>
+    public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
     public int Read(Span<float> buffer)
     {
         var samplesRead = sourceProvider.Read(buffer);

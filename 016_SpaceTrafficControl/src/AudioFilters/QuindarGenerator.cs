@@ -66,6 +66,8 @@ public class QuindarGenerator : ISampleProvider
         sample = 0;
     }
 
+    public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
     public int Read(Span<float> buffer)
     {
         if (duration == 0)

@@ -44,6 +44,8 @@ public class SamplesListSampleProvider : ISampleProvider
 
     public WaveFormat WaveFormat => waveFormat;
 
+    public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
     public int Read(Span<float> buffer)
     {
         if (samplesLeft <= 0)

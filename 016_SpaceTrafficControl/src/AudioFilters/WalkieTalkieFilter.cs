@@ -68,6 +68,8 @@ public class WalkieTalkieFilter : ISampleProvider
 
     public WaveFormat WaveFormat => sourceProvider.WaveFormat;
 
+    public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
     public int Read(Span<float> buffer)
     {
         int samplesRead = sourceProvider.Read(buffer);

@@ -435,6 +435,14 @@ public readonly struct NavigationEpochMetadata : IEquatable<NavigationEpochMetad
     /// </summary>
     public static readonly DateTime FallbackUtc = new(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
+    public NavigationEpochMetadata(DateTime utc, bool isFallback, string? source, DateTime? sourceTimestampUtc = null)
+    {
+        Utc = NormalizeUtc(utc);
+        IsFallback = isFallback;
+        Source = source;
+        SourceTimestampUtc = sourceTimestampUtc is { } timestamp ? NormalizeUtc(timestamp) : null;
+    }
+
     public DateTime Utc { get; }
 
     public DateTime CanonicalUtc => Utc;
@@ -695,4 +703,7 @@ public sealed class NavigationSystemSnapshot
     public string? Allegiance { get; }
 
     public string? SystemAllegiance => Allegiance;
+
+    public static NavigationSystemSnapshot Empty { get; } = new(NavigationSystemIdentity.Empty, null, null, null,
+        NavigationDataQuality.MissingPosition | NavigationDataQuality.MissingSystemCoordinates);
 }

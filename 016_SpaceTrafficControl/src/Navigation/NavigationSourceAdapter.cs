@@ -563,9 +563,9 @@ public static class NavigationSourceAdapter
         if (coordinates is null || coordinates.IsUnknown)
             return null;
 
-        double x = coordinates.X;
-        double y = coordinates.Y;
-        double z = coordinates.Z;
+        double x = (double)coordinates.X;
+        double y = (double)coordinates.Y;
+        double z = (double)coordinates.Z;
         return double.IsFinite(x) && double.IsFinite(y) && double.IsFinite(z)
             ? new NavigationSystemCoordinates(x, y, z)
             : null;

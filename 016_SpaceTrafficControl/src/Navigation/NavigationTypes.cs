@@ -23,7 +23,10 @@ public enum NavigationDataQuality
     /// This is an alias with the same bit as MissingPosition, so the two compare equal and ToString
     /// may print either name.
     /// </summary>
-    MissingSourcePosition = MissingPosition
+    MissingSourcePosition = MissingPosition,
+    Exact = None,
+    Live = None,
+    BestEffort = ApproximateGeometry
 }
 
 public enum NavigationHostResolutionSource
@@ -36,7 +39,9 @@ public enum NavigationHostResolutionSource
 public enum NavigationPortKind
 {
     Space = 0,
-    Planetary
+    Planetary,
+    OrbitalStation = Space,
+    Station = Planetary
 }
 
 public static class NavigationSeedNamespaces
@@ -73,14 +78,17 @@ public enum NavigationWaypointRole
     /// stored as the same numbers.
     /// </summary>
     SystemArrivalFix = SystemArrival,
-    MainStarTransitFix = MainStarTransit
+    MainStarTransitFix = MainStarTransit,
+    NavBeacon = 7
 }
 
 public enum PortHoldingTurnDirection
 {
     Unknown = 0,
     Left,
-    Right
+    Right,
+    Clockwise = Right,
+    Counterclockwise = Left
 }
 
 public enum PortRouteExitCondition
@@ -103,5 +111,6 @@ public enum WaypointNamingProfile
     IndependentThreeLetterCvc,
     AllegianceFiveLetterCvcvc,
     BigCvcvc,
-    SmallDwd
+    SmallDwd,
+    None
 }
