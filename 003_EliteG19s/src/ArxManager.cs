@@ -702,7 +702,7 @@ namespace EliteG19s
 
             if (activeDevices <= 0) { return; }
 
-            var b = orrerySystem.InitializeDraw(orreryGraphicsProvider);
+            var b = OrreryDrawTreeBuilder.Build(orrerySystem, orreryGraphicsProvider);
             var data = new
             {
                 systemName = orrerySystem.StarSystem?.Name,

@@ -281,7 +281,7 @@ namespace EliteG19s
             if (AudioProvider.IsMuted)
             {
                 AudioProvider.Mute(false, 0);
-                _screenManager.SpaceTrafficManager.SetListening(true).FireAndForget();
+                _screenManager.SpaceTrafficManager.SetListening(true);
                 _screenManager.ShowMessage<SoundMutedAnimation, SoundMutedAnimation.Mono>();
                 return;
             }

@@ -78,6 +78,10 @@ namespace EliteG19s
         public abstract void SkipBack(int seconds);
         public abstract void SkipForward(int seconds);
         public abstract void Shuffle();
+        /// <summary>The transport buttons' short forms: pause toggles, skips go 30 seconds.</summary>
+        public virtual void Pause() => TogglePause();
+        public virtual void SkipBack() => SkipBack(30);
+        public virtual void SkipForward() => SkipForward(30);
         public event EventHandler<PlayStateChangedEventArgs> PlayStateChanged;
         public event EventHandler<bool> ShuffleChanged;
         public event EventHandler MediaChanged;
@@ -297,7 +301,7 @@ namespace EliteG19s
                     return false;
                 }
                
-                bitmap = display.DXManager.ConvertBitmap(Metadata.CoverArt, display.RenderTarget);
+                bitmap = display.DXManager.ConvertBitmap(Metadata.CoverArt, display.RenderTarget, null);
                 return bitmap != null;
 
             }
@@ -345,7 +349,7 @@ namespace EliteG19s
             screenManager.UpdateVolumeInfo();
         }
 
-        private void UpdateTitle(AudioMetadata metadata)
+        protected void UpdateTitle(AudioMetadata metadata)
         {
             lock (titleLock)
             {
@@ -516,6 +520,19 @@ namespace EliteG19s
         {
             
         }
+
+        // Video pages only know play/pause and their own skip step.
+        public abstract override void Pause();
+        public abstract override void SkipBack();
+        public abstract override void SkipForward();
+        public override void TogglePause() => Pause();
+        public override void Resume()
+        {
+            if (!IsPlaying)
+                Pause();
+        }
+        public override void SkipBack(int seconds) => SkipBack();
+        public override void SkipForward(int seconds) => SkipForward();
     }
 
 }

@@ -156,6 +156,8 @@ namespace EliteG19s
         /// The filter set is captured once per call, so a swap during a read cannot mix old and new
         /// filters within one buffer. The output is interleaved by channel.
         /// </summary>
+        public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
         public int Read(Span<float> buffer)
         {
             int read = 0;

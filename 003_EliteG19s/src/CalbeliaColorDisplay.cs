@@ -46,7 +46,7 @@ public class CalbeliaColorDisplay : CalbeliaDisplay
         bool rendering = false;
         try
         {
-            splash = DXManager.LoadBitmap(SplashResourceName, isDefer: false, renderTarget);
+            splash = DXManager.LoadBitmap(SplashResourceName, isTransformColors: false, renderTarget);
             renderTarget.BeginDraw();
             renderTarget.Clear(new RawColor4(0f, 0f, 0f, 1f));
             if (splash is not null)

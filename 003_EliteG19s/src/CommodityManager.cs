@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using EDDBInfo.Models.Spansh;
 using EliteG19s.Utilities;
 using HtmlAgilityPack;
+using HtmlDocument = HtmlAgilityPack.HtmlDocument;
 
 namespace EliteG19s;
 

@@ -1,5 +1,4 @@
 using System;
-using EliteG19s.Gamepad;
 using Calbelia;
 
 namespace EliteG19s

@@ -459,7 +459,7 @@ namespace EliteG19s
             }
         }
 
-        internal void SwitchMenuScreen(Menu menu, int index)
+        internal void SwitchMenuScreen(Menu menu, int index = 0)
         {
             MenuScreen.SwitchMenu(menu, index);
         }
@@ -1058,7 +1058,7 @@ namespace EliteG19s
         }
 
 
-        public Bitmap LoadBitmap(string filename, bool isTransformColors)
+        public Bitmap LoadBitmap(string filename, bool isTransformColors = false)
         {
             lock (bitmapCacheLock)
             {
@@ -1308,7 +1308,7 @@ namespace EliteG19s
             brushes.Clear();
         }
 
-        internal void DrawBitmap(Bitmap bitmap, RawRectangleF destRect, float opacity, SharpDX.Direct2D1.BitmapInterpolationMode interpolationMode)
+        internal void DrawBitmap(Bitmap bitmap, RawRectangleF destRect, float opacity = 1f, SharpDX.Direct2D1.BitmapInterpolationMode interpolationMode = SharpDX.Direct2D1.BitmapInterpolationMode.Linear)
         {
             if (bitmap != null && !bitmap.IsDisposed)
                 RenderTarget.DrawBitmap(bitmap, destRect, opacity, interpolationMode);

@@ -3,9 +3,7 @@ using SharpDX.Direct2D1;
 using SharpDX.DirectWrite;
 using SharpDX.Mathematics.Interop;
 using System;
-using static EliteG19s.Constants;
 using static EliteG19s.Display;
-using static EliteG19s.EliteG19smain;
 
 namespace EliteG19s
 {

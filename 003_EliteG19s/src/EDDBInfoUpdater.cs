@@ -4,12 +4,11 @@ namespace EliteG19s
     using CompanionService;
     using EDDBInfo;
     using EDDBInfo.Models.Spansh;
-    using EliteG19s.Configurations;
     using EliteG19s.Utilities;
     using EliteJournalReader;
     using EliteJournalReader.Events;
-    using EliteJournalReader.Events.MarketEvent;
-    using EliteJournalReader.Events.MarketSellEvent;
+    using static EliteJournalReader.Events.MarketEvent;
+    using static EliteJournalReader.Events.MarketSellEvent;
     using Microsoft.Web.WebView2.WinForms;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using EDDBInfo.Models.Spansh;
+using Station = EDDBInfo.Models.Spansh.Station;
 using EliteG19s.Memories;
 using EliteG19s.Status;
 using EliteG19s.Utilities;

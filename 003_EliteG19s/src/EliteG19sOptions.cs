@@ -20,6 +20,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using EliteG19s.Utilities;
 
 namespace EliteG19s
 {

@@ -81,15 +81,5 @@ public interface IBassShakerContext
     /// values outside of this range may cause undefined behavior.</param>
     /// <returns>A <see cref="BassShakerFrequencyPair"/> that contains the left and
     /// right frequencies.</returns>
-    BassShakerFrequencyPair GetFrequenciesInRange(float position)
-    {
-        // Default implementation: both channels get the same frequency, so an implementer only has
-        // to provide GetFrequencyInRange.
-        float frequency = GetFrequencyInRange(position);
-        // Implementations may override this to give left and right different frequencies. The
-        // position is passed through unchanged, so values outside 0 to 1 are not clamped here;
-        // their handling depends on the implementation of GetFrequencyInRange. A result of, for
-        // example, 40 from GetFrequencyInRange(0.5f) becomes the pair (40, 40).
-        return new BassShakerFrequencyPair(frequency, frequency);
-    }
+    BassShakerFrequencyPair GetFrequenciesInRange(float position);
 }

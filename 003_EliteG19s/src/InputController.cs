@@ -341,13 +341,11 @@ namespace EliteG19s
                             BindingModifiers current = BindingModifiers.None;
 
                             // Check each modifier key
-                            if (Keyboard.IsKeyDown(Key.LeftShift)) current |= BindingModifiers.LeftShift;
-                            if (Keyboard.IsKeyDown(Key.LeftAlt)) current |= BindingModifiers.LeftAlt;
-                            if (Keyboard.IsKeyDown(Key.LeftCtrl)) current |= BindingModifiers.LeftCtrl;
-
-                            if (Keyboard.IsKeyDown(Key.RightShift)) current |= BindingModifiers.RightShift;
-                            if (Keyboard.IsKeyDown(Key.RightAlt)) current |= BindingModifiers.RightAlt;
-                            if (Keyboard.IsKeyDown(Key.RightCtrl)) current |= BindingModifiers.RightCtrl;
+                            // WinForms reports modifiers without their side; they count as the left keys.
+                            Keys held = System.Windows.Forms.Control.ModifierKeys;
+                            if (held.HasFlag(Keys.Shift)) current |= BindingModifiers.LeftShift;
+                            if (held.HasFlag(Keys.Alt)) current |= BindingModifiers.LeftAlt;
+                            if (held.HasFlag(Keys.Control)) current |= BindingModifiers.LeftCtrl;
 
                             // Only raise the callback if something changed
                             if (current != bindingModifiers)

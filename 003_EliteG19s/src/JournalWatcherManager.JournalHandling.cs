@@ -46,6 +46,7 @@ using ShieldStateEventArgs = EliteJournalReader.Events.ShieldStateEvent.ShieldSt
 using StartJumpEventArgs = EliteJournalReader.Events.StartJumpEvent.StartJumpEventArgs;
 using StatusFileEvent = EliteJournalReader.Events.StatusFileEvent;
 using StatusFlags = EliteJournalReader.Events.StatusFlags;
+using Station = EDDBInfo.Models.Spansh.Station;
 using UnderAttackEventArgs = EliteJournalReader.Events.UnderAttackEvent.UnderAttackEventArgs;
 
 namespace EliteG19s

@@ -166,6 +166,8 @@ namespace EliteG19s
             // Handlers subscribe to the new watcher's events; the old watcher was disposed, so its
             // subscriptions no longer deliver.
             SetupEventListeners(JournalWatcher);
+            // The event processor subscribes in its constructor, so the new watcher gets a new one.
+            if (screenManager.MemoryManager is { } memoryManager) { memoryManager.EventProcessor?.Stop(); memoryManager.EventProcessor = new Memories.EventProcessor(memoryManager, screenManager); }
 
             await StartWatching();
         }

@@ -9,7 +9,7 @@ public abstract class LargeDisplay : Display
     /// Each large display supplies its own options object instead of taking it from the constructor
     /// argument.
     /// </summary>
-    public abstract DisplayOptions? Options { get; }
+    public DisplayOptions? Options => DisplayOptions;
     public LargeDisplay(ScreenManager screenManager, Size2 size, bool isColor, DisplayOptions? options) : base(screenManager, size, isColor, options)
     {
     }

@@ -124,7 +124,7 @@ namespace EliteG19s
                     var dx = fromStarSystem.Coords.X - toStarSystem.Coords.X;
                     var dy = fromStarSystem.Coords.Y - toStarSystem.Coords.Y;
                     var dz = fromStarSystem.Coords.Z - toStarSystem.Coords.Z;
-                    distance = Math.Sqrt(dx*dx + dy*dy + dz*dz);
+                    distance = Math.Sqrt((double)(dx*dx + dy*dy + dz*dz));
                 }
 
                 double fuelConsumed = ComputeFuelForJump(ship, distance, fuelLevel, ship.FuelReserve, optimalMass, fsdData);

@@ -14,7 +14,7 @@ namespace EliteG19s
 	{
 		private static int windowCounter = 1;
 
-		public override RegularDisplayOptions Options => (RegularDisplayOptions)DisplayOptions;
+		public new RegularDisplayOptions Options => (RegularDisplayOptions)DisplayOptions;
 
 		private RenderTarget renderTarget;
 		private DateTime lastHeaderClick = DateTime.MinValue;

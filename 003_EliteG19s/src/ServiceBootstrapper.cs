@@ -6,6 +6,7 @@ using EdgeTTS;
 using EDDBInfo;
 using EliteG19s.Animations;
 using EliteG19s.Api;
+using EliteG19s.BassShaker;
 using EliteG19s.BassShakerEffects;
 using EliteG19s.CameraFeed;
 using EliteG19s.GPS;
@@ -13,14 +14,12 @@ using EliteG19s.Memories;
 using EliteG19s.Mqtt;
 using EliteG19s.Music;
 using EliteG19s.Radio;
-using EliteG19s.Screens.TrafficControl;
 using EliteG19s.Utilities;
 using EliteG19s.Webhooks;
 using Calbelia;
 using SpaceTrafficControl;
 using System.Diagnostics;
 using static SpaceTrafficControl.TrafficManager;
-using AudioController = EliteG19s.Radio.AudioController;
 
 namespace EliteG19s
 {
@@ -32,7 +31,7 @@ namespace EliteG19s
         /// <summary>
         /// Bootstraps all ScreenManager services in the original initialization order.
         /// </summary>
-        public static void InitializeServices(ScreenManager sm, Version version, string[] args, Splash.ISplashScreen? splash, bool startupWizardShown = false)
+        public static void InitializeServices(ScreenManager sm, Version version, string[] args, ISplashScreen? splash, bool startupWizardShown = false)
         {
             // Options, the preference reader and the DX manager created here are read by every
             // later stage, so this stage must run first.
@@ -172,7 +171,7 @@ namespace EliteG19s
         /// Builds memory, status and journal services and returns the star system provider for the
         /// input stage.
         /// </summary>
-        private static StarSystemInfoProvider InitializeGameState(ScreenManager sm, Splash.ISplashScreen? splash)
+        private static StarSystemInfoProvider InitializeGameState(ScreenManager sm, ISplashScreen? splash)
         {
             sm.DiscordManager = new DiscordManager(sm);
             sm.DiscordManager.OnLinkEstablished += (s, e) =>
@@ -233,7 +232,7 @@ namespace EliteG19s
             };
             try
             {
-                sm.StatusManager.ProcessStarted += (s, e) => sm.FocusEliteWindowAsync().FireAndForget();
+                sm.StatusManager.ProcessStarted += (s, e) => sm.FocusEliteWindowAsync(30, 10).FireAndForget();
             }
             catch (Exception ex)
             {
@@ -346,7 +345,7 @@ namespace EliteG19s
             Trace.TraceInformation("Initializing Calbelia APIs");
             // Default LED colours are the orange HUD colour passed through the DX manager's colour
             // transform.
-            sm.defaultLedColors = [.. sm.DXManager.GetTransformedColor(EliteColors.Orange)];
+            sm.defaultLedColors = sm.DXManager.GetTransformedColor(EliteColors.Orange).ToArray();
             sm.CalbeliaManager = new CalbeliaManager("Elite: Dangerous", sm.Options.CalbeliaSettings.UseDirectUSBConnection);
 
             sm.GameActionExecutor = new GameActionExecutor(sm.PreferenceReader);

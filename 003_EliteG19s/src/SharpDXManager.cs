@@ -18,6 +18,7 @@ using FontStyle = SharpDX.DirectWrite.FontStyle;
 using Image = System.Drawing.Image;
 using Matrix = SharpDX.Matrix;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
+using EliteG19s.Utilities;
 
 namespace EliteG19s
 {
@@ -636,7 +637,7 @@ namespace EliteG19s
             }
         }
 
-        public Bitmap ConvertBitmap(System.Drawing.Bitmap bitmap, RenderTarget renderTarget, Bitmap bmp)
+        public Bitmap ConvertBitmap(System.Drawing.Bitmap bitmap, RenderTarget renderTarget, Bitmap bmp = null)
         {
             if (renderTarget == null || renderTarget.IsDisposed || bitmap == null)
             {
@@ -834,5 +835,11 @@ namespace EliteG19s
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
         public static Vector2 ToVector2(this Vector3 vector) => new(vector.X, vector.Y);
+
+        // Vector4 colours hold 0-255 channels (see EliteColors), in R, G, B, A order.
+        public static Color ToSharpDXColor(this Vector4 color) => new((int)color.X, (int)color.Y, (int)color.Z, (int)color.W);
+        public static Color ToSharpDXColor(this System.Drawing.Color color) => new(color.R, color.G, color.B, color.A);
+        public static System.Drawing.Color ToWindowsColor(this Vector4 color) => System.Drawing.Color.FromArgb((int)color.W, (int)color.X, (int)color.Y, (int)color.Z);
+        public static System.Drawing.Color ToWindowsColor(this Color color) => System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
     }
 }

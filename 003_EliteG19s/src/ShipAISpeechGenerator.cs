@@ -1,5 +1,4 @@
 using EDDBInfo;
-using EDDBInfo.Models.Eddb;
 using EDDBInfo.Models.Spansh;
 using EliteG19s.Utilities;
 using EliteJournalReader;

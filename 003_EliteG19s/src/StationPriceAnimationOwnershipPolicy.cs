@@ -1,3 +1,5 @@
+using EliteG19s.Screens;
+
 namespace EliteG19s
 {
 	internal static class StationPriceAnimationOwnershipPolicy

@@ -101,7 +101,7 @@ public class SteamVRDisplay : VRDisplay, ISteamVRToolbarHost
     internal override bool IsActivelyPresenting =>
         IsAvailable && GetTargetTransform()?.IsEnabled == true;
 
-    public override SteamVRDisplayOptions Options => options;
+    public new SteamVRDisplayOptions Options => options;
 
     internal DateTime LastPublishedUtc
     {

@@ -1,6 +1,10 @@
 using EDDBInfo;
 using EDDBInfo.Models.Edsm;
 using EDDBInfo.Models.Spansh;
+using Body = EDDBInfo.Models.Spansh.Body;
+using Faction = EDDBInfo.Models.Spansh.Faction;
+using StarSystem = EDDBInfo.Models.Spansh.StarSystem;
+using Station = EDDBInfo.Models.Spansh.Station;
 using EliteG19s.Memories;
 using EliteG19s.Utilities;
 using EliteJournalReader.Events;

@@ -134,8 +134,8 @@ internal readonly record struct VesselTransition(
     VesselClassificationState Previous,
     VesselClassificationState Current,
     VesselTransitionEffect Effect,
-    VesselIdentity? IdentityToRemember,
-    string? VrContextKey)
+    VesselIdentity? IdentityToRemember = null,
+    string? VrContextKey = null)
 {
     /// <summary>True when the transition carries an identity to remember.</summary>
     public bool RequiresPersistence => IdentityToRemember.HasValue;

@@ -12,7 +12,7 @@ namespace EliteG19s.Windows
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+            // SetHighDpiMode(PerMonitorV2) is not in net48 or Mono; there the DPI mode comes from the manifest.
         }
     }
 }

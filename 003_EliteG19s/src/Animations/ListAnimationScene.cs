@@ -82,13 +82,13 @@ internal class ListAnimationScene : AnimationScene, ILayoutBoundsAware, IContent
     /// Targets are swapped as a whole array through Volatile, so a reader on another thread sees
     /// either the old list or the new one, never one still being filled.
     /// </summary>
-    internal IReadOnlyList<TooltipTarget> ValueTooltipTargets => Volatile.Read(in valueTooltipTargets);
+    internal IReadOnlyList<TooltipTarget> ValueTooltipTargets => Volatile.Read(ref valueTooltipTargets);
 
     public override bool HandleMouseMove(System.Drawing.Point location)
     {
         // Reads the array once so the loop runs over one snapshot even if a rebuild swaps it
         // midway.
-        var targets = Volatile.Read(in valueTooltipTargets);
+        var targets = Volatile.Read(ref valueTooltipTargets);
         for (int i = 0; i < targets.Count; i++)
         {
             TooltipTarget target = targets[i];

@@ -1,4 +1,3 @@
-using EliteG19s.Utilities.Fonts;
 
 namespace EliteG19s.Animations;
 

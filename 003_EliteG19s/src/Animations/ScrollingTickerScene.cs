@@ -1,5 +1,6 @@
 using System;
-using EliteG19s.Utilities.Fonts;
+using SharpDX;
+using SharpDX.Direct2D1;
 
 namespace EliteG19s.Animations;
 

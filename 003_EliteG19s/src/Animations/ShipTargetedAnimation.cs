@@ -1,5 +1,8 @@
 using EliteJournalReader;
-using EliteG19s.Utilities.Fonts;
+using System.Globalization;
+using SharpDX;
+using SharpDX.DirectWrite;
+using DirectWrite = SharpDX.DirectWrite;
 
 namespace EliteG19s.Animations;
 
@@ -43,12 +46,12 @@ public class ShipTargetedAnimation : MonoAnimation
 
             nameText = DXManager.CreateTextLayout(
                 titleFontSize, 
-                Display.IsColor ? bigDisplay ? FontSize.Size14 : FontSize.Size12 : FontSize.Mono, 
+                Display.IsColor ? bigDisplay ? FontSize.Small : FontSize.ExtraSmall : FontSize.Mono, 
                 target.PilotName_Localised, TextAlignment.Center, 
                 DirectWrite.WordWrapping.Wrap, Display.Width - 10, float.MaxValue);
             legalStatusText = DXManager.CreateTextLayout(
                 MonoFontPolicy.Select(Display.IsMono, MonoFontRole.Compact, EliteFont.EuroCaps), 
-                Display.IsColor ? bigDisplay ? FontSize.Size12 : FontSize.Size10 : FontSize.Mono, 
+                Display.IsColor ? bigDisplay ? FontSize.ExtraSmall : FontSize.Mono : FontSize.Mono, 
                 target.LegalStatus, TextAlignment.Center, 
                 DirectWrite.WordWrapping.Wrap, Display.Width - 10, float.MaxValue);
             // Matches the exact string only. Any other status is drawn with the clean brush.
@@ -59,7 +62,7 @@ public class ShipTargetedAnimation : MonoAnimation
                 var bountyString = string.Format(CultureInfo.InvariantCulture, "Bounty: {0:N0} cr", target.Bounty);
                 bountyText = DXManager.CreateTextLayout(
                     MonoFontPolicy.Select(Display.IsMono, MonoFontRole.Compact, EliteFont.Sintony),
-                    Display.IsColor ? bigDisplay ? FontSize.Size10 : FontSize.Size8 : FontSize.Mono,
+                    Display.IsColor ? bigDisplay ? FontSize.Mono : FontSize.Mono : FontSize.Mono,
                     bountyString, TextAlignment.Center,
                     DirectWrite.WordWrapping.Wrap, Display.Width - 10, float.MaxValue);
                 if (Display.IsColor)
@@ -87,7 +90,7 @@ public class ShipTargetedAnimation : MonoAnimation
 
                 rankText?.Dispose();
                 // Rank is created only on colour displays; the mono renderer never touches it.
-                rankText = DXManager.CreateTextLayout(EliteFont.Sintony, bigDisplay ? FontSize.Size10 : FontSize.Size8, "Rank: " + target.PilotRank.StringValue(), TextAlignment.Center, DirectWrite.WordWrapping.Wrap, Display.Width - 10, float.MaxValue);
+                rankText = DXManager.CreateTextLayout(EliteFont.Sintony, bigDisplay ? FontSize.Mono : FontSize.Mono, "Rank: " + target.PilotRank.StringValue(), TextAlignment.Center, DirectWrite.WordWrapping.Wrap, Display.Width - 10, float.MaxValue);
             }
 
             SetDurationInSeconds(DURATION);

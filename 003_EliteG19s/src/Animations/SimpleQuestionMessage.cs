@@ -1,4 +1,5 @@
-using EliteG19s.Utilities.Fonts;
+using SharpDX;
+using DirectWrite = SharpDX.DirectWrite;
 
 namespace EliteG19s.Animations;
 

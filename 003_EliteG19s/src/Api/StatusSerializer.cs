@@ -53,7 +53,7 @@ internal static class StatusSerializer
             IsBeingInterdicted = sm.IsBeingInterdicted,
             IsInMainShip = sm.IsInMainShip,
             IsInFighter = sm.IsInFighter,
-            IsInSrv = sm.IsInVessel,
+            IsInSrv = sm.IsInSrv,
             IsOnFoot = sm.IsOnFoot,
             IsInWitchspace = sm.IsInWitchspace,
             IsCockpitBreached = sm.IsCockpitBreached,

@@ -50,6 +50,9 @@ internal sealed class BassShakerOutputLimiter : ISampleProvider
 
     public BassShakerOutputMixDiagnostics CurrentDiagnostics => currentDiagnostics;
 
+    public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
+
     public int Read(Span<float> buffer)
     {
         int samples = source.Read(buffer);

@@ -97,6 +97,9 @@ internal sealed class BassShakerTestPreview : ISampleProvider
         }
     }
 
+    public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
+
     public int Read(Span<float> buffer)
     {
         // Settings, gain and target are sampled once per call, so the whole buffer uses one

@@ -31,6 +31,9 @@ namespace EliteG19s.BassShakerEffects
             set => balance = Math.Clamp(value, -1f, 1f);
         }
 
+        public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
+
         public int Read(Span<float> buffer)
         {
             int samplesRead = source.Read(buffer);

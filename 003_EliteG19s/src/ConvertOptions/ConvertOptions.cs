@@ -3,6 +3,7 @@ using EliteG19s.Radio;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
+using EliteG19s.Utilities;
 
 namespace EliteG19s.ConvertOptions
 {

@@ -106,7 +106,7 @@ namespace EliteG19s.Input
                 monitoredDeviceBindingsByButton.Clear();
                 lastBindingRefreshUtc = DateTime.MinValue;
                 lastBindingSummary = null;
-                eliteWindowHandle = nint.Zero;
+                eliteWindowHandle = IntPtr.Zero;
                 hasFocusedKeyboardPoll = false;
             }
 
@@ -393,7 +393,7 @@ namespace EliteG19s.Input
 
             // A zero handle means the game window was not found at the last refresh, which counts
             // as not focused.
-            return localEliteWindowHandle != nint.Zero &&
+            return localEliteWindowHandle != IntPtr.Zero &&
                    environment.GetForegroundWindow() == localEliteWindowHandle;
         }
 

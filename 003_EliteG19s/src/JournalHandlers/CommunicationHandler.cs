@@ -4,6 +4,7 @@ using EliteG19s.Utilities;
 using EliteJournalReader;
 using EliteJournalReader.Events;
 using EDDBInfo.Models.Spansh;
+using Station = EDDBInfo.Models.Spansh.Station;
 using EliteG19s.Status;
 using SpaceTrafficControl;
 

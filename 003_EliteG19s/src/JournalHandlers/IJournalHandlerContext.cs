@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using EliteJournalReader;
 using EliteJournalReader.Events;
-using EliteG19s.Comms;
 using EliteG19s.Status;
 using EliteG19s.Utilities;
 
@@ -13,7 +12,7 @@ namespace EliteG19s.JournalHandlers
     internal interface IJournalHandlerContext
     {
         ScreenManager ScreenManager { get; }
-        EliteG19s.Status.StatusManager StatusManager { get; }
+        EliteG19s.StatusManager StatusManager { get; }
         EliteG19sOptions Options { get; }
         JournalWatcher JournalWatcher { get; }
         bool IsLive { get; }

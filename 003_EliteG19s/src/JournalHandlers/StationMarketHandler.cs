@@ -1,8 +1,9 @@
 using System.Diagnostics;
 using System.Linq;
 using EDDBInfo;
-using EDDBInfo.EliteIDs;
+using static EDDBInfo.EliteIDs;
 using EDDBInfo.Models.Spansh;
+using Station = EDDBInfo.Models.Spansh.Station;
 using EliteG19s.GPS;
 using EliteG19s.Memories;
 using EliteG19s.Screens;

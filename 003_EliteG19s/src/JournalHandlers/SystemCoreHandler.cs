@@ -2,11 +2,11 @@ using EliteJournalReader.Events;
 using System.Diagnostics;
 using System.Threading;
 using EDDBInfo.Models.Spansh;
+using Station = EDDBInfo.Models.Spansh.Station;
 using EliteG19s.Status;
 using EliteG19s.Utilities;
 using CompanionService;
 using Calbelia;
-using Orrery.Domain;
 
 namespace EliteG19s.JournalHandlers;
 
@@ -483,7 +483,7 @@ internal sealed class SystemCoreHandler : JournalHandlerBase
                 latitude: e.Latitude,
                 longitude: e.Longitude,
                 altitude: e.Altitude,
-                heading: e.Heading,
+                headingDegrees: e.Heading,
                 -1);
 
             // Both positions must be known for this to return true, so the first lat/long snapshot
@@ -936,7 +936,7 @@ internal sealed class SystemCoreHandler : JournalHandlerBase
     internal static bool ShouldSeedCommanderIdentityFromCommanderEvent(
         bool isLive,
         bool isWatcherReplaying,
-        EliteG19s.Status.Commander? currentCommander,
+        EliteG19s.Utilities.Commander? currentCommander,
         CommanderEvent.CommanderEventArgs? e)
     {
         // When this returns false for a null e, the later dereferences of e are not reached.

@@ -218,9 +218,9 @@ namespace EliteG19s.Macros
             }
         }
 
-        internal static bool TryGetExternalTargetTabIndex(bool hasExternalTargetTab, out int targetTabIndex)
+        internal static bool TryGetExternalTargetTabIndex(bool hasTargetTab, out int targetTabIndex)
         {
-            if (hasExternalTargetTab)
+            if (hasTargetTab)
             {
                 // The target tab comes after the base tabs, so its zero-based index equals the
                 // base count, which is 4.

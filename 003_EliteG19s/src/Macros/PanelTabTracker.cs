@@ -494,7 +494,7 @@ namespace EliteG19s.Macros
             // Only UI_Up/UI_Down from a known source, while the external panel has focus on
             // tracked tab 3, mark the contact selection unknown. Every other case is left
             // unchanged.
-            if (source == PanelActionObservationSource.Unknown ||
+            if (source == PanelActionObservationSource.AppDispatched ||
                 !IsExternalPanelContactSelectionAction(actionName) ||
                 statusManager.CurrentGuiFocus != StatusGuiFocus.ExternalPanel ||
                 !knownPanelTabIndexes.TryGetValue(StatusGuiFocus.ExternalPanel, out var currentTabIndex) ||
@@ -565,7 +565,7 @@ namespace EliteG19s.Macros
             string actionName,
             PanelActionObservationSource source)
         {
-            if (source != PanelActionObservationSource.Unknown || !pendingKeyboardDuplicateSuppression.HasValue)
+            if (source != PanelActionObservationSource.AppDispatched || !pendingKeyboardDuplicateSuppression.HasValue)
             {
                 return;
             }

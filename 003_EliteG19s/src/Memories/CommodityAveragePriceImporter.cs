@@ -185,7 +185,7 @@ namespace EliteG19s.Memories
             }
 
             return root.ToObject<CommodityAveragePriceSeed>(
-                       JsonSerializer.CreateDefault())
+                       Newtonsoft.Json.JsonSerializer.CreateDefault())
                    ?? throw new InvalidDataException(
                        $"Commodity average-price seed is empty: {seedPath}");
         }

@@ -1,4 +1,3 @@
-using EliteG19s.Events;
 using EliteJournalReader.Events;
 using System.Collections.Generic;
 

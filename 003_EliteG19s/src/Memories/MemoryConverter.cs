@@ -1,4 +1,3 @@
-using EliteG19s.Splash;
 using EliteG19s.Music;
 using EliteG19s.Utilities;
 using EliteJournalReader;
@@ -15,7 +14,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection.Metadata;
 using static EliteG19s.Memories.MemoryManager;
 
 namespace EliteG19s.Memories

@@ -1,8 +1,5 @@
-using EliteG19s.Managers;
 using EliteG19s.Options;
 using EliteG19s.Utilities;
-using EliteG19s.Utilities.DataStructures;
-using EliteFinder.Models;
 using HueApi;
 using Microsoft.Win32;
 using NAudio.Wave.SampleProviders;
@@ -104,8 +101,8 @@ namespace EliteG19s.Menus
                     Max = 2,
                     Step = 0.01,
                     Format = "0.00",
-                    GetValueAction = () => preset.BaseGain,
-                    SetValueAction = value => preset.BaseGain = RoundToFloat(value, 2),
+                    GetValueAction = () => preset.GainScale,
+                    SetValueAction = value => preset.GainScale = RoundToFloat(value, 2),
                 },
                 new MenuSliderItem
                 {
@@ -113,8 +110,8 @@ namespace EliteG19s.Menus
                     Min = 20,
                     Max = 1000,
                     Step = 10,
-                    GetValueAction = () => preset.DurationMilliseconds,
-                    SetValueAction = value => preset.DurationMilliseconds = value,
+                    GetValueAction = () => preset.DurationMs,
+                    SetValueAction = value => preset.DurationMs = (int)value,
                 },
                 new MenuSliderItem
                 {
@@ -123,8 +120,8 @@ namespace EliteG19s.Menus
                     Max = 1,
                     Step = 0.01,
                     Format = "0.00",
-                    GetValueAction = () => preset.Envelope,
-                    SetValueAction = value => preset.Envelope = RoundToFloat(value, 2),
+                    GetValueAction = () => preset.EnvelopeSeconds,
+                    SetValueAction = value => preset.EnvelopeSeconds = RoundToFloat(value, 2),
                 },
                 new MenuSliderItem
                 {
@@ -132,8 +129,8 @@ namespace EliteG19s.Menus
                     Min = 20,
                     Max = 1000,
                     Step = 10,
-                    GetValueAction = () => preset.RetriggerIntervalMilliseconds,
-                    SetValueAction = value => preset.RetriggerIntervalMilliseconds = value,
+                    GetValueAction = () => preset.MinimumRetriggerIntervalMs,
+                    SetValueAction = value => preset.MinimumRetriggerIntervalMs = (int)value,
                 },
             };
 
@@ -147,8 +144,8 @@ namespace EliteG19s.Menus
                     Min = 20,
                     Max = 1000,
                     Step = 10,
-                    GetValueAction = () => preset.SustainHoldMilliseconds,
-                    SetValueAction = value => preset.SustainHoldMilliseconds = value,
+                    GetValueAction = () => preset.SustainHoldMs,
+                    SetValueAction = value => preset.SustainHoldMs = (int)value,
                 });
 
                 items.Add(new MenuSliderItem
@@ -157,8 +154,8 @@ namespace EliteG19s.Menus
                     Min = 20,
                     Max = 1000,
                     Step = 10,
-                    GetValueAction = () => preset.SustainReleaseMilliseconds,
-                    SetValueAction = value => preset.SustainReleaseMilliseconds = value,
+                    GetValueAction = () => preset.ReleaseDurationMs,
+                    SetValueAction = value => preset.ReleaseDurationMs = (int)value,
                 });
             }
 
@@ -178,15 +175,15 @@ namespace EliteG19s.Menus
                     var defaults = WeaponFireBuzzPreset.CreateDefault(category);
                     preset.FrequencyPosition = defaults.FrequencyPosition;
                     preset.WaveType = defaults.WaveType;
-                    preset.BaseGain = defaults.BaseGain;
-                    preset.DurationMilliseconds = defaults.DurationMilliseconds;
-                    preset.RetriggerIntervalMilliseconds = defaults.RetriggerIntervalMilliseconds;
+                    preset.GainScale = defaults.GainScale;
+                    preset.DurationMs = defaults.DurationMs;
+                    preset.MinimumRetriggerIntervalMs = defaults.MinimumRetriggerIntervalMs;
                     // PlaybackMode is reset directly, not through the layout helper, so the menu
                     // is not refreshed if the default mode differs.
                     preset.PlaybackMode = defaults.PlaybackMode;
-                    preset.SustainHoldMilliseconds = defaults.SustainHoldMilliseconds;
-                    preset.SustainReleaseMilliseconds = defaults.SustainReleaseMilliseconds;
-                    preset.Envelope = defaults.Envelope;
+                    preset.SustainHoldMs = defaults.SustainHoldMs;
+                    preset.ReleaseDurationMs = defaults.ReleaseDurationMs;
+                    preset.EnvelopeSeconds = defaults.EnvelopeSeconds;
                 },
             });
 

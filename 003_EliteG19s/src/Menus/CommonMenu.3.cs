@@ -1,27 +1,12 @@
-using AudioVisualizer;
-using AudioVisualizer.Renderer;
-using EddbInfo;
 using EdgeTTS;
-using EliteG19s.Configuration;
 using EliteG19s.GPS;
-using EliteG19s.InformationProvider.CompanionApp;
-using EliteG19s.MediaRemote.Service;
-using EliteG19s.Orrery;
-using EliteG19s.Personality.Services;
-using EliteG19s.Personality.TextGeneration;
-using EliteG19s.StockMarket;
-using EliteG19s.TextToSpeech.Voices;
 using EliteG19s.Utilities;
 using EliteJournalReader.Events;
 using HueApi;
 using HueApi.Models.Requests;
-using InputSimulatorEx.Native;
-using CalbeliaSDKEx;
-using CalbeliaSDKEx.Models;
 using NAudio.CoreAudioApi;
 using Newtonsoft.Json.Linq;
 using SpaceTrafficControl;
-using SpaceTrafficControl.TextToSpeech;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -205,9 +190,9 @@ namespace EliteG19s.Menus
                 "Select Station Voice",
                 $"Choose a voice for {stationDisplayName}",
                 options,
-                itemSelectTimeOut: -1,
-                requireItemAction: true,
-                itemSelect: (selected) =>
+                durationSeconds: -1,
+                isDropdown: true,
+                onHighlight: (selected) =>
                 {
                     var voice = voices.FirstOrDefault(item => item.FriendlyName == selected);
                     if (voice != null)

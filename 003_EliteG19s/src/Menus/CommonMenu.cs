@@ -1,6 +1,5 @@
 using CompanionService;
 using EdgeTTS;
-using Eliza;
 using EliteG19s.Memories;
 using EliteG19s.MonoScreens;
 using EliteG19s.Options;
@@ -558,8 +557,8 @@ namespace EliteG19s.Menus
             return BassShakerFrequencyBandPolicy.ApplyMinimumEdit(
                 minimums,
                 maximums,
-                isSplitBandEditingEnabled: false,
-                targetChannelIndex: 1,
+                editRight: false,
+                channelCount: 1,
                 value);
         }
 
@@ -571,8 +570,8 @@ namespace EliteG19s.Menus
             return BassShakerFrequencyBandPolicy.ApplyMaximumEdit(
                 minimums,
                 maximums,
-                isSplitBandEditingEnabled: false,
-                targetChannelIndex: 1,
+                editRight: false,
+                channelCount: 1,
                 value);
         }
 
@@ -690,8 +689,8 @@ namespace EliteG19s.Menus
                             options.BassShaker.RightMaxFrequency),
                         (float)value);
 
-                    options.BassShaker.LeftMinFrequency = edited.Minimums.LeftFrequencyHz;
-                    options.BassShaker.RightMinFrequency = edited.Minimums.RightFrequencyHz;
+                    options.BassShaker.LeftMinFrequency = edited.Left;
+                    options.BassShaker.RightMinFrequency = edited.Right;
                 }
             });
 
@@ -713,8 +712,8 @@ namespace EliteG19s.Menus
                             options.BassShaker.RightMaxFrequency),
                         (float)value);
 
-                    options.BassShaker.LeftMaxFrequency = edited.Maximums.LeftFrequencyHz;
-                    options.BassShaker.RightMaxFrequency = edited.Maximums.RightFrequencyHz;
+                    options.BassShaker.LeftMaxFrequency = edited.Left;
+                    options.BassShaker.RightMaxFrequency = edited.Right;
                 }
             });
 
@@ -757,7 +756,7 @@ namespace EliteG19s.Menus
                 Max = 20,
                 Step = 0.5,
                 Value = options.BassShaker.BassRemapRumbleMultiplier,
-                SetValueAction = value => options.BassShaker.BassRemapRumbleMultiplier = value
+                SetValueAction = value => options.BassShaker.BassRemapRumbleMultiplier = (float)value
             });
 
             // The slider value is truncated to whole milliseconds when stored.
@@ -1171,7 +1170,7 @@ namespace EliteG19s.Menus
             };
 
             foreach (var category in WeaponFireBuzzCategoryInfo.EditableCategories
-                         .Where(category => category != WeaponFireBuzzCategory.Disabled))
+                         .Where(category => category != WeaponFireBuzzCategory.Off))
             {
                 // The loop variable is copied into a local, so each submenu's lazy item builder
                 // holds on to its own category.

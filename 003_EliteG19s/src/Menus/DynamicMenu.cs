@@ -61,7 +61,7 @@ namespace EliteG19s.Menus
         }
 
         /// <inheritdoc/>
-        public override MenuCommand[] ToMenuCommands(Display display, Action<Menu, MenuCommand[]> updateCallback)
+        public override MenuCommand[] ToMenuCommands(Display display, Action<Menu, MenuCommand[]> updateCallback = null)
         {
             // Each build starts a background reload and returns at once. CreateItems and
             // updateCallback then run on a thread-pool thread, not the UI thread.

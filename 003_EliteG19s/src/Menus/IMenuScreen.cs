@@ -1,5 +1,4 @@
 using EliteG19s.MonoScreens;
-using EliteG19s.MonoScreens.OverlayData;
 using SharpDX;
 using System.Collections.Generic;
 

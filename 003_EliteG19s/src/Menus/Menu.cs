@@ -76,7 +76,7 @@ namespace EliteG19s.Menus
         /// <param name="display">The associated display</param>
         /// <param name="updateCallback">The update callback invoked when menu commands change (defaults to <see langword="null"/>)</param>
         /// <returns>An array of <see cref="MenuCommand"/> generated from the underlying <see cref="Items"/>.</returns>
-        public virtual MenuCommand[] ToMenuCommands(Display display, Action<Menu, MenuCommand[]> updateCallback)
+        public virtual MenuCommand[] ToMenuCommands(Display display, Action<Menu, MenuCommand[]> updateCallback = null)
         {
             // Visibility is checked on each build. Hidden items produce no command, so command
             // positions need not match positions in Items.
@@ -198,7 +198,7 @@ namespace EliteG19s.Menus
             /// <inheritdoc/>
             public override void Activate()
             {
-                Display.SwitchMenuScreen(Menu);
+                Display.SwitchMenuScreen(Menu, 0);
             }
         }
     }

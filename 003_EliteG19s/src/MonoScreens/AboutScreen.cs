@@ -8,7 +8,7 @@ namespace EliteG19s.MonoScreens
 {
     public class AboutScreen: MonoScreen
     {
-        private readonly string about = $"Elite G19s Companion App {System.Reflection.Assembly.GetEntryAssembly().GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>().Version}\r\n\r\n" +
+        private readonly string about = $"Elite G19s Companion App {System.Reflection.Assembly.GetEntryAssembly()?.GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>()?.Version ?? "<unknown version>"}\r\n\r\n" +
             $"Created by Jane Doe\r\njane.doe@mail.example";
 
         const string copyright = "Elite G19s Companion App is created using assets and imagery from the video game Elite: Dangerous, with the permission of Frontier Developments plc, " +

@@ -304,7 +304,7 @@ namespace EliteG19s.MonoScreens
                 if (waveformRenderer.IsEnabled)
                 {
                     EnsureWaveformPersistenceBrush();
-                    waveformRenderer.Draw(Display.RenderTarget, MonoAudioVisualizationPolicy.GetWaveformLaneBounds(Display.Width, Display.Height), Display.GetBrush(EliteBrush.Black), waveformPersistenceBrush);
+                    waveformRenderer.Draw(Display.RenderTarget, MonoAudioVisualizationPolicy.GetWaveformLaneBounds(Display.Width, Display.Height, 0), Display.GetBrush(EliteBrush.Black), waveformPersistenceBrush);
                     return;
                 }
 

@@ -312,7 +312,7 @@ namespace EliteG19s.MonoScreens
             {
                 Scenes.Add(new EliteG19s.Animations.TextPopupAnimationScene(display, "CHECKPOINT",
                     MonoFontPolicy.GetFont(MonoFontRole.Compact),
-                    FontSize.MediumLarge));
+                    FontSize.MediumLarge, EliteG19s.GPS.RacePresentationRules.GetCheckpointAnimationSeconds(a)));
                 IsFullScreen = true;
             }
         }

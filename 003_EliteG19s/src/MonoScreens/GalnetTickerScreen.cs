@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace EliteG19s.MonoScreens
 {

@@ -1,7 +1,6 @@
 using EliteG19s.Fonts;
 using EliteG19s.Menus;
 using EliteG19s.Screens.Ticker;
-using EliteG19s.StatusManagement;
 using EliteG19s.Utilities;
 using Calbelia;
 using RssReader;
@@ -14,7 +13,6 @@ using System.Timers;
 using System.Threading;
 using System.Threading.Tasks;
 using HelperExtensionMethods = EliteG19s.Utilities.HelperExtensionMethods;
-using FileHelper = EliteG19s.Utilities.FileHelper;
 using SharpDX;
 using SharpDX.Direct2D1;
 using SharpDX.DirectWrite;
@@ -476,7 +474,7 @@ namespace EliteG19s.MonoScreens
                 var left = startPosition.X + startBounds.Left;
                 endPosition = new Vector2(left, scrollMetrics.GetEndY(startPosition.Y));
                 scrollStart = ticks;
-                scrollDurationTicks = MonoRssItemScrollPolicy.GetDurationTicks(scrollMetrics.ItemHeight, Display.Height);
+                scrollDurationTicks = MonoRssItemScrollPolicy.GetDurationTicks(scrollMetrics.ItemHeight, Display.Height, 4);
                 scrollStarted = true;
             }
             var position = MonoContentLayoutPolicy.GetScrollProgress(ticks - scrollStart, scrollDurationTicks);

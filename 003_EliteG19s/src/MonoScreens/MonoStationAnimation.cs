@@ -393,19 +393,6 @@ namespace EliteG19s.MonoScreens
         }
     }
 
-    /// <summary>
-    /// Actions for the owner of the station animation when dock, station-data or boundary events
-    /// arrive.
-    /// </summary>
-    internal enum MonoStationAnimationTransition
-    {
-        None,
-        RemoveExisting,
-        CreateNew,
-        RefreshExisting,
-        RemoveAndCreate
-    }
-
     internal static class MonoStationAnimationOwnershipPolicy
     {
         /// <summary>

@@ -216,7 +216,7 @@ namespace EliteG19s.MonoScreens
 			bool stationMatches = hasStationAnimation && CurrentStation != null && station != null && CurrentStation.Equals(station);
 			MonoStationAnimationTransition transition = MonoStationAnimationOwnershipPolicy.ResolveDockTransition(hasStationAnimation, station != null, stationMatches);
 
-			if(transition == MonoStationAnimationTransition.RemoveAnimationOnlyOrNoop || transition == MonoStationAnimationTransition.RemoveExisting)
+			if(transition == MonoStationAnimationTransition.None || transition == MonoStationAnimationTransition.RemoveExisting)
 			{
 				if(transition == MonoStationAnimationTransition.RemoveExisting)
 					RemoveStationAnimation();

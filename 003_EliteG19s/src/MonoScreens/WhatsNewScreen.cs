@@ -26,7 +26,7 @@ namespace EliteG19s.MonoScreens
 			IsModal = true;
 			try
 			{
-				Stream stream = typeof(Screens.WhatsNewScreen).Assembly.GetManifestResourceStream("EliteG19s.WhatsNew.md");
+				Stream stream = typeof(WhatsNewScreen).Assembly.GetManifestResourceStream("EliteG19s.WhatsNew.md");
 				using var reader = new StreamReader(stream);
 				text = reader.ReadToEnd();
 			}

@@ -491,7 +491,7 @@ namespace EliteG19s.Mqtt
                 {
                     await OnRemoteCommandReceived(eventArgs);
                 }
-                else if (topic.Contains("/media/") || topic.EndsWith("/play", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/pause", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/playpause", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/next", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/previous", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/volumeset", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/playmedia", StringComparison.OrdinalIgnoreCase))
+                else if (topic.Contains("/media_player/") || topic.EndsWith("/play", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/pause", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/playpause", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/next", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/previous", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/volumeset", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/playmedia", StringComparison.OrdinalIgnoreCase))
                 {
                     await OnMediaCommandReceived(eventArgs);
                 }
@@ -1063,7 +1063,7 @@ namespace EliteG19s.Mqtt
                 // /media_player/ branch. A topic such as .../media_player/play is handled here and
                 // returns early, so the command switch below only sees topics whose suffix is not
                 // one of these.
-                bool isSuffixCommand = topic.EndsWith("/play", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/pause", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/playpause", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/next", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/previous", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/volumeset", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/playmedia", StringComparison.OrdinalIgnoreCase);
+                bool isSuffixCommand = topic.EndsWith("/play", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/pause", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/playpause", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/next", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/previous", StringComparison.OrdinalIgnoreCase) || topic.EndsWith("/volumeset", StringComparison.OrdinalIgnoreCase);
 
                 if (!isTopicMedia && !isSuffixCommand)
                     return;
@@ -1250,15 +1250,10 @@ namespace EliteG19s.Mqtt
 
                             try
                             {
-                                var musicPlayer = this.ScreenManager.MusicPlayer;
-                                // The player's CurrentTime is set by reflection only if such a
-                                // writable property exists. Any failure is swallowed, so a seek
-                                // either takes effect or is silently dropped.
-                                var currentTimeProperty = musicPlayer.GetType().GetProperty("CurrentTime");
-                                if (currentTimeProperty != null && currentTimeProperty.CanWrite)
-                                {
-                                    currentTimeProperty.SetValue(musicPlayer, TimeSpan.FromSeconds(seekPosition.Value));
-                                }
+                                // CurrentTime is read-only, so the seek is a skip by the distance
+                                // from the current position. Any failure is swallowed.
+                                var provider = this.ScreenManager.AudioProvider;
+                                provider?.SkipForward((int)Math.Round(seekPosition.Value - (provider.CurrentTime?.TotalSeconds ?? 0)));
                             }
                             catch { }
                             break;

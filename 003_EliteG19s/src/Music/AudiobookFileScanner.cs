@@ -1,5 +1,4 @@
 using EliteG19s.Memories;
-using EliteG19s.Music.Merge;
 using LiteDB;
 using Microsoft.WindowsAPICodePack.Shell;
 using Microsoft.WindowsAPICodePack.Shell.PropertySystem;

@@ -1453,7 +1453,7 @@ namespace EliteG19s.Music
                 else
                 {
                     // remember this to an album folder for next time
-                    musicFolders[playlistFolder] = new MusicFolder();
+                    musicFolders[playlistFolder] = new MusicFolder { Id = playlistFolder };
                 }
             }
 
@@ -1500,7 +1500,7 @@ namespace EliteG19s.Music
                     else
                     {
                         // remember this to an album folder for next time
-                        musicFolders[folderName] = new MusicFolder();
+                        musicFolders[folderName] = new MusicFolder { Id = folderName };
                     }
 
                     // can't find the file, or playlist has changed, start anew.

@@ -19,7 +19,6 @@ using Newtonsoft.Json.Linq;
 
 using System.Net.NetworkInformation;
 using EliteG19s.Utilities;
-using EliteG19s.Keyboard;
 using EliteG19s.Memories;
 
 namespace EliteG19s.Music

@@ -11,6 +11,7 @@ using Application = System.Windows.Forms.Application;
 using Matrix = SharpDX.Matrix;
 using Point = System.Drawing.Point;
 using RectangleF = SharpDX.Mathematics.Interop.RawRectangleF;
+using EliteG19s.Utilities;
 
 namespace EliteG19s.OpenXR
 {
@@ -80,7 +81,7 @@ namespace EliteG19s.OpenXR
         private const float MinOverlayWidthMeters = 0.25f;
         private const float MaxOverlayWidthMeters = 3.0f;
         private const float FixedHeadHeight = 1.5f;
-        public override EliteG19s.Options.SteamVRDisplayOptions Options => options;
+        public new EliteG19s.Options.SteamVRDisplayOptions Options => options;
         public bool RightControllerConnected { get; private set; }
         public System.Numerics.Vector3 RightAimPosition { get; private set; }
         public System.Numerics.Quaternion RightAimRotation { get; private set; }

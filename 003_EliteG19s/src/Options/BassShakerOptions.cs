@@ -72,5 +72,16 @@ namespace EliteG19s.Options
 				_ => MainShipTelemetry ?? (MainShipTelemetry = BassShakerTelemetryProfile.CreateDefault(1.0f)),
 			};
 		}
+
+		public float TelemetryGain(BassShakerTelemetryVehicleClass vehicleClass) => GetTelemetryProfile(vehicleClass).GainMultiplier;
+		public void SetTelemetryGain(BassShakerTelemetryVehicleClass vehicleClass, float gain) => GetTelemetryProfile(vehicleClass).GainMultiplier = gain;
+
+		/// <summary>Menu shortcut to the SRV profile's surge sensitivity; stored in that profile.</summary>
+		[Newtonsoft.Json.JsonIgnore]
+		public float SrvSurgeSensitivity
+		{
+			get => GetTelemetryProfile(BassShakerTelemetryVehicleClass.Srv).SurgeSensitivityMultiplier;
+			set => GetTelemetryProfile(BassShakerTelemetryVehicleClass.Srv).SurgeSensitivityMultiplier = value;
+		}
 	}
 }

@@ -1,4 +1,3 @@
-using EliteG19s.Events;
 using EliteG19s.MonoScreens;
 using MeThreeD;
 using SharpDX;

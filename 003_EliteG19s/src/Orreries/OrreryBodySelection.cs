@@ -35,7 +35,7 @@ internal sealed class OrreryBodySelection
     internal static OrreryBodySelection FullSystem(
         OrreryDrawBody focalBody,
         IReadOnlyList<OrreryDrawBody> bodies,
-        bool usedFallback)
+        bool usedFallback = false)
     {
         return new OrreryBodySelection(
             OrreryFramingMode.FullSystem,

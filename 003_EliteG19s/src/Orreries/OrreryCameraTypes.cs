@@ -11,7 +11,11 @@ public enum OrbitQuadrant
     First = 0,
     Second = 1,
     Third = 2,
-    Fourth = 3
+    Fourth = 3,
+    Front = First,
+    Top = Second,
+    Back = Third,
+    Bottom = Fourth
 }
 
 /// <summary>
@@ -32,14 +36,18 @@ public enum OrreryFramingPreset
 {
     Default = 0,
     Optimal = 1,
-    FullSystem = 2
+    FullSystem = 2,
+    Auto = Default,
+    Crew = Default,
+    Gas = Default
 }
 
 internal enum OrreryFramingMode
 {
     FullSystem = 0,
     Neighborhood = 1,
-    ExplicitBodies = 2
+    ExplicitBodies = 2,
+    Body = Neighborhood
 }
 
 internal enum OrreryAdaptiveFramingAction
@@ -55,7 +63,8 @@ internal enum OrreryFlightMarkerKind
     CurrentFlight = 1,
     SpeakingFlight = 2,
     SpeakingRouteWaypoint = 3,
-    HoverRouteWaypoint = 4
+    HoverRouteWaypoint = 4,
+    Flight = CurrentFlight
 }
 
 internal enum OrreryFlightProjectionBranch
@@ -68,7 +77,11 @@ internal enum OrreryFlightProjectionBranch
     WaypointPosition = 5,
     TerminalAnchor = 6,
     CancelledAnchor = 7,
-    MainStarFallback = 8
+    MainStarFallback = 8,
+    DirectRenderedPort = 9,
+    LegacyRenderedPort = 10,
+    HoldLifecycle = 11,
+    TerminalLifecycle = 12
 }
 
 internal enum OrreryCameraViewSequenceKind
@@ -93,13 +106,16 @@ internal enum OrreryCameraViewSequenceStage
     HighlightHold = 5,
     JumpZoomIn = 6,
     JumpHold = 7,
-    JumpReturn = 8
+    JumpReturn = 8,
+    JumpZoomOut = 9
 }
 
 internal enum OrreryCameraViewTransitionKind
 {
     Immediate = 0,
-    Animated = 1
+    Animated = 1,
+    Cut = Immediate,
+    Instant = Immediate
 }
 
 /// <summary>
@@ -110,7 +126,8 @@ internal enum OrreryFrameChangeResult
 {
     Equal = 0,
     Changed = 1,
-    ForcedChanged = 2
+    ForcedChanged = 2,
+    None = Equal
 }
 
 internal enum IntersectionType

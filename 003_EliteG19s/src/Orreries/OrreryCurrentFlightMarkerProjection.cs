@@ -572,7 +572,7 @@ internal static class OrreryCurrentFlightMarkerProjection
             {
                 // Stale snapshots are reported with staleness suppression set, which tells them
                 // apart from snapshots dropped for missing geometry.
-                snapshotAuthority.ObserveSnapshot(snapshot, stalenessSuppressed: true);
+                snapshotAuthority.ObserveSnapshot(snapshot, isStale: true);
                 return false;
             }
         }
@@ -589,7 +589,7 @@ internal static class OrreryCurrentFlightMarkerProjection
              !snapshot.IsConversationActive) ||
             segment == null)
         {
-            snapshotAuthority?.ObserveSnapshot(snapshot, stalenessSuppressed: false);
+            snapshotAuthority?.ObserveSnapshot(snapshot, isStale: false);
             return false;
         }
 
@@ -625,11 +625,11 @@ internal static class OrreryCurrentFlightMarkerProjection
 
         if (resolution == null || !resolution.IsResolved || !resolution.Position.HasValue)
         {
-            snapshotAuthority?.ObserveSnapshot(snapshot, stalenessSuppressed: false);
+            snapshotAuthority?.ObserveSnapshot(snapshot, isStale: false);
             return false;
         }
 
-        snapshotAuthority?.ObserveSnapshot(snapshot, stalenessSuppressed: false);
+        snapshotAuthority?.ObserveSnapshot(snapshot, isStale: false);
         // The anchor waypoint is looked up only for stationary markers that were not placed by
         // transition interpolation; an interpolated position must not be snapped back to its
         // anchor.
@@ -668,7 +668,7 @@ internal static class OrreryCurrentFlightMarkerProjection
                 snapshot.PlanId,
                 snapshot.FlightIdentity,
                 OrreryFlightMarkerKind.Flight,
-                flightInstanceId: snapshot.FlightInstanceId),
+                FlightInstanceId: snapshot.FlightInstanceId),
             snapshot.FlightIdentity,
             snapshot.PlanId,
             snapshot.FlightIdentity,
@@ -783,7 +783,7 @@ internal static class OrreryCurrentFlightMarkerProjection
         // The snapshot is reported as observed only when it produced at least one route marker.
         if (destination.Count > 0)
         {
-            snapshotAuthority?.ObserveSnapshot(snapshot, stalenessSuppressed: false);
+            snapshotAuthority?.ObserveSnapshot(snapshot, isStale: false);
         }
     }
 

@@ -107,7 +107,7 @@ namespace EliteG19s.Orreries
 
         public (Vector2 position, float z)[] RenderedMesh { get; private set; }
         public float RenderedRadius { get; private set; }
-        public (Vector2 position, float min, float max) RenderedPosition { get; private set; }
+        public (Vector2 ScreenPoint, float min, float max) RenderedPosition { get; private set; }
         public Matrix RotationMatrix { get; private set; }
         public float MaxOrbitLineWidth { get; set; }
         public HighlightTypes HighlightType { get; internal set; }

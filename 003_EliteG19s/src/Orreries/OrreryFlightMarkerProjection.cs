@@ -358,7 +358,7 @@ namespace EliteG19s.Orreries
                         role,
                         resolution.IsApproximate,
                         displayPosition,
-                        branch: resolution.Branch,
+                        projectionBranch: resolution.Branch,
                         routePosition: resolution.Position);
                     markers.TryAdd(marker.Key, marker);
                 }
@@ -438,7 +438,7 @@ namespace EliteG19s.Orreries
             {
                 snapshotAuthority?.ObserveSnapshot(
                     snapshot,
-                    snapshotIsStale: false);
+                    isStale: false);
             }
         }
 
@@ -556,9 +556,8 @@ namespace EliteG19s.Orreries
                             resolution.IsApproximate,
                             displayPosition,
                             markerKind,
-                            eligibleForPowerPlayPulse: markerKind == OrreryFlightMarkerKind.SpeakingRouteWaypoint,
-                            callsign: snapshot.FlightPlan.Callsign,
-                            branch: resolution.Branch,
+                            flightCode: snapshot.FlightPlan.Callsign,
+                            projectionBranch: resolution.Branch,
                             routePosition: position));
                     }
 
@@ -606,7 +605,7 @@ namespace EliteG19s.Orreries
 
             // A stale snapshot that is authorised is reported as stale before it is refused, so
             // the authority can track it.
-            snapshotAuthority.ObserveSnapshot(snapshot, snapshotIsStale: true);
+            snapshotAuthority.ObserveSnapshot(snapshot, isStale: true);
             return false;
         }
 

@@ -34,6 +34,15 @@ internal readonly record struct OrreryRenderedPortPosition(
     bool IsApproximate,
     string? Source)
 {
+    internal OrreryRenderedPortPosition(NavigationPortIdentity identity, Vector3 position, bool isApproximate, string? source,
+        string? waypointId, string? waypointName, FlightPlanWaypointRole? waypointRole, bool isCanonicalSmall = false,
+        Vector3? hostBodyPosition = null, float? hostRadius = null)
+        : this(identity, position, isApproximate, source)
+    {
+        (WaypointId, WaypointName, WaypointRole, IsCanonicalSmall) = (waypointId, waypointName, waypointRole, isCanonicalSmall);
+        (RenderedHostCenter, RenderedHostVisualRadius) = (hostBodyPosition, hostRadius);
+    }
+
     internal string? WaypointId { get; init; }
     internal string? WaypointName { get; init; }
     internal FlightPlanWaypointRole? WaypointRole { get; init; }

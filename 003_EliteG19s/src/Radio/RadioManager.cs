@@ -128,7 +128,7 @@ namespace EliteG19s.Radio
                             // If the URL is not MP3, pass to music player.
                             if (generation == Interlocked.Read(ref playbackGeneration))
                             {
-                                screenManager.MusicPlayer.StreamMp3(nonMp3Url);
+                                screenManager.MusicPlayer.StreamMp3(nonMp3Url, null, station.Name, null).FireAndForget();
                             }
                         }
                     );

@@ -51,14 +51,17 @@ public static class RemoteCommandCatalog
         AddHandler(handlers, new SpaceTrafficVolumeDownCommandHandler());
         AddHandler(handlers, new ChangeSpaceTrafficVolumeCommandHandler());
         AddHandler(handlers, new ListenToNPCVoicesCommandHandler());
+        AddHandler(handlers, new SetNPCVoicesEnabledCommandHandler());
         AddHandler(handlers, new NPCVolumeUpCommandHandler());
         AddHandler(handlers, new NPCVolumeDownCommandHandler());
         AddHandler(handlers, new ChangeNPCVolumeCommandHandler());
         AddHandler(handlers, new ListenToCMDRVoicesCommandHandler());
+        AddHandler(handlers, new SetCMDRVoicesEnabledCommandHandler());
         AddHandler(handlers, new CMDRVolumeUpCommandHandler());
         AddHandler(handlers, new CMDRVolumeDownCommandHandler());
         AddHandler(handlers, new ChangeCMDRVolumeCommandHandler());
         AddHandler(handlers, new ListenToShipAICommandHandler());
+        AddHandler(handlers, new SetShipAIEnabledCommandHandler());
         AddHandler(handlers, new ShipAIVolumeUpCommandHandler());
         AddHandler(handlers, new ShipAIVolumeDownCommandHandler());
         AddHandler(handlers, new ChangeShipAIVolumeCommandHandler());

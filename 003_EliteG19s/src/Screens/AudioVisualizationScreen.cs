@@ -7,6 +7,7 @@ using SharpDX.Direct2D1;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using SharpDX;
+using Point = System.Drawing.Point;
 
 namespace EliteG19s.Screens
 {

@@ -3,7 +3,6 @@ using Calbelia;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using EliteG19s.Screens.Configurators;
 using SharpDX;
 using EliteG19s.CameraFeed;
 

@@ -1032,7 +1032,7 @@ namespace EliteG19s.Screens
 			if (Configuration.Icon.HasValue)
 			{
 				iconText = display.CreateText(
-						EliteFont.FontAwesomeSolid,
+						EliteFont.FontAwesome,
 						Configuration.FontSize,
 						Configuration.Icon.Value.AsString(),
 						float.MaxValue,

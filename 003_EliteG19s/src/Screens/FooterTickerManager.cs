@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using EliteG19s;
 using EliteG19s.Animations;
-using EliteG19s.RenderingHelpers.DirectX;
 using EliteG19s.Screens.Status;
-using talteBex.EliteCompanion;
 using static EliteG19s.Screens.StatusScreen;
 using SharpDX;
 using SharpDX.Direct2D1;
@@ -56,7 +54,7 @@ namespace EliteG19s.Screens
             }
         }
 
-        private void StatusManager_OnNavRouteAnalysisUpdated(object sender, SpaceTrafficControl.NavRouteAnalysis analysis)
+        private void StatusManager_OnNavRouteAnalysisUpdated(object sender, NavRouteAnalysis analysis)
         {
             // Record the app start timestamp for scrolling sync
             long ticks = EliteG19s.Utilities.TimeProvider.NowToAppTicks();
@@ -107,7 +105,7 @@ namespace EliteG19s.Screens
             _display.RequestRedraw();
         }
 
-        public void SetNavRoute(SpaceTrafficControl.NavRouteAnalysis analysis, long ticks)
+        public void SetNavRoute(NavRouteAnalysis analysis, long ticks)
         {
             // analysis cached too
             _lastNavRouteAnalysis = analysis;

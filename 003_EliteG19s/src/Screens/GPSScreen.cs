@@ -1,7 +1,6 @@
 using EliteG19s.GPS;
 using EliteG19s.Screens.Buttons;
 using EliteG19s.Fonts;
-using EliteG19s.Screens.Utility;
 using SharpDX;
 using SharpDX.Direct2D1;
 using System;
@@ -71,7 +70,7 @@ namespace EliteG19s.Screens
             targetAltLabel = display.CreateText(EliteFont.Orbitron, FontSize.Medium, "Alt:");
             distanceText = display.CreateText(EliteFont.Telegrama, FontSize.Medium, "n/a");
             etaText = display.CreateText(EliteFont.Telegrama, FontSize.Medium, "n/a");
-            bearingText = display.CreateText(EliteFont.Telegrama, this.Display.Height < 300 ? FontSize.Small : FontSize.Huge, "000");
+            bearingText = display.CreateText(EliteFont.Telegrama, this.Display.Height < 300 ? FontSize.Small : FontSize.XXLarge, "000");
             northText = display.CreateText(EliteFont.Orbitron, FontSize.Medium, "0");
             southText = display.CreateText(EliteFont.Orbitron, FontSize.Medium, "180");
             eastText = display.CreateText(EliteFont.Orbitron, FontSize.Medium, "90");
@@ -971,7 +970,7 @@ namespace EliteG19s.Screens
             {
                 distanceText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, presentation.DistanceText);
                 etaText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, presentation.EtaText);
-                bearingText = Display.CreateText(EliteFont.Telegrama, Display.Height < 300 ? FontSize.Small : FontSize.Huge,
+                bearingText = Display.CreateText(EliteFont.Telegrama, Display.Height < 300 ? FontSize.Small : FontSize.XXLarge,
                                                   presentation.BearingDegrees < 0 ? "n/a" : $"{presentation.BearingDegrees:D3}");
 
                 // A negative distance means there is no waypoint, so the coordinate rows show the

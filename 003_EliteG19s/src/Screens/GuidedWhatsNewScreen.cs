@@ -567,10 +567,10 @@ namespace EliteG19s.Screens
         {
             // A missing resolver or an empty result falls back to the whole header, so there is
             // always at least one rectangle to combine.
-            RectangleF[] rects = step.HighlightResolver?.Invoke(LatestHeaderMetrics) ?? Array.Empty<RectangleF>();
+            RectangleF[] rects = step.HighlightResolver?.Invoke(LatestHeaderMetrics.Value) ?? Array.Empty<RectangleF>();
             if (rects.Length == 0)
             {
-                rects = new[] { LatestHeaderMetrics.Header };
+                rects = new[] { LatestHeaderMetrics.Value.Header };
             }
 
             RectangleF[] adjusted = new RectangleF[rects.Length];

@@ -1,8 +1,6 @@
 using AudioVisualization;
 using EDDBInfo.Models.Spansh;
 using EliteG19s.Animations;
-using EliteG19s.Big;
-using EliteG19s.Components;
 using EliteG19s.Fonts;
 using EliteG19s.GPS;
 using EliteG19s.JournalHandlers;
@@ -13,7 +11,6 @@ using EliteG19s.Screens.GPS;
 using EliteG19s.Screens.Status;
 using EliteG19s.Screens.Ticker;
 using EliteG19s.Utilities;
-using JournalReader;
 using RssReader;
 using SpaceTrafficControl;
 using System;
@@ -191,7 +188,7 @@ namespace EliteG19s.Screens
             var system = status?.CurrentSystem;
             return system is null
                 ? null
-                : status.GetOrrerySystem(system, createIfMissing: true);
+                : status.GetOrrerySystem(system, isUsePrefetched: true);
         }
 
         internal static OrrerySystem ResolveOrrerySystem(

@@ -59,7 +59,7 @@ namespace EliteG19s.Screens
 					RadiusY = 5,
 				};
 				var hovering = boundingBox.Contains(screen.CurrentMouseLocation);
-				var bgrBrush = screen.Display.GetBrush(hovering ? EliteBrush.Grey : EliteBrush.DarkGrey);
+				var bgrBrush = screen.Display.GetBrush(hovering ? EliteBrush.BackgroundHighlight : EliteBrush.Background);
 				var outlineBrush = screen.Display.GetBrush(hovering ? EliteBrush.Orange : EliteBrush.DarkOrange);
 				screen.Display.RenderTarget.FillRoundedRectangle(buttonBgr, bgrBrush);
 				screen.Display.RenderTarget.DrawRoundedRectangle(buttonBgr, outlineBrush);
@@ -601,7 +601,7 @@ namespace EliteG19s.Screens
 									ticks,
 									ref titleScrollAnimStartTicks,
 									ref titleAnimDirection,
-									interlaceTicks: false);
+									monochrome: false);
 							}
 							else
 							{

@@ -53,7 +53,7 @@ namespace EliteG19s.Screens
                 {
                     title.Dispose();
                     bool small = this.Display.Width < 640;
-                    this.title = Display.CreateText(EliteFont.Orbitron, small ? FontSize.SMALL : FontSize.NORMAL, currentSystemName, this.Display.Width - 30);
+                    this.title = Display.CreateText(EliteFont.Orbitron, small ? FontSize.Small : FontSize.Medium, currentSystemName, this.Display.Width - 30);
                     this.title.Layout.TextAlignment = SharpDX.DirectWrite.TextAlignment.Center;
                 }
                 // The info lines sit below the title, at a quarter of the title's height under it.

@@ -296,7 +296,7 @@ namespace EliteG19s.Screens
             }
 
             var narrow = Display.Width < 640;
-            noDataText = Display.CreateText(EliteFont.Orbitron, narrow ? FontSize.Medium : FontSize.Huge, message, Display.Width - 20, Display.Height - 20, TextAlignment.Leading);
+            noDataText = Display.CreateText(EliteFont.Orbitron, narrow ? FontSize.Medium : FontSize.XXLarge, message, Display.Width - 20, Display.Height - 20, TextAlignment.Leading);
             noDataText.Layout.TextAlignment = TextAlignment.Center;
             noDataText.Layout.WordWrapping = WordWrapping.Wrap;
             if (specialtextstart > 0)

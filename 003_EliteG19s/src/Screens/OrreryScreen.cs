@@ -1,5 +1,4 @@
 using EDDBInfo.Models.Spansh;
-using EliteG19s.Calbelia;
 using EliteG19s.Orreries;
 using EliteG19s.Utilities;
 using Newtonsoft.Json;

@@ -1,6 +1,5 @@
 using EliteG19s.Animations;
 using EliteG19s.Fonts;
-using EliteG19s.Localization;
 using EliteG19s.Properties;
 using EliteG19s.Screens.Buttons;
 using SharpDX;
@@ -728,7 +727,7 @@ namespace EliteG19s.Screens
             {
                 currentVolumeTooltipTarget = ReuseTooltipTarget(currentVolumeTooltipTarget, Resources.VolumeTooltip, headerMetrics.Volume, TooltipPlacement.Below);
                 showVolumeTooltip = true;
-                if (HeaderVolumeInteractions.ShouldShowAdjustButtons(isLarge: true, Display.Width))
+                if (HeaderVolumeInteractions.ShouldShowAdjustButtons(isLargeDisplay: true, Display.Width))
                 {
                     currentVolumeDecreaseTooltipTarget = ReuseTooltipTarget(currentVolumeDecreaseTooltipTarget, Resources.DecreaseVolumeTooltip, headerMetrics.VolumeDecrease, TooltipPlacement.Below);
                     currentVolumeIncreaseTooltipTarget = ReuseTooltipTarget(currentVolumeIncreaseTooltipTarget, Resources.IncreaseVolumeTooltip, headerMetrics.VolumeIncrease, TooltipPlacement.Below);
@@ -896,7 +895,7 @@ namespace EliteG19s.Screens
             {
                 // E.g. ticks 12,000,000: 12e6 % 15e6 = 12e6, / 5e6 = 2, third frame.
                 var iconType = (int)(ticks % totalTransmissionAnimLength / ticksPerHalfSecond);
-                DrawHeaderIcon(IconType.Incoming + iconType, IconColor.Blue, iconPosx, startRightPos.Y - 1);
+                DrawHeaderIcon(IconType.Transmission1 + iconType, IconColor.Blue, iconPosx, startRightPos.Y - 1);
                 iconPosx += 16;
             }
             else if (allIconsShow)
@@ -909,7 +908,7 @@ namespace EliteG19s.Screens
                 // Only firegroups 0-9 have icons, from Firegroup1 up; other values draw nothing.
                 if (statusManager.CurrentFiregroup >= 0 && statusManager.CurrentFiregroup < 10)
                 {
-                    DrawHeaderIcon(IconType.Firegroup1 + statusManager.CurrentFiregroup, IconColor.Orange, iconPosx, iconHeight);
+                    DrawHeaderIcon(IconType.LetterA + statusManager.CurrentFiregroup, IconColor.Orange, iconPosx, iconHeight);
                 }
             }
 
@@ -1113,8 +1112,8 @@ namespace EliteG19s.Screens
             bool showAdjustButtons = HeaderVolumeInteractions.ShouldShowAdjustButtons(Display is LargeDisplay, Display.Width);
             // Without adjust buttons both rectangles are empty, so hit tests and the cluster
             // reduce to the volume readout.
-            var decreaseRect = showAdjustButtons ? HeaderVolumeInteractions.CreateAdjustButtonRect(volumeRect, headerHeight, headerVolumeDecreaseLayout.Metrics.Width, isRightButton: false) : RectangleF.Empty;
-            var increaseRect = showAdjustButtons ? HeaderVolumeInteractions.CreateAdjustButtonRect(volumeRect, headerHeight, headerVolumeIncreaseLayout.Metrics.Width, isRightButton: true) : RectangleF.Empty;
+            var decreaseRect = showAdjustButtons ? HeaderVolumeInteractions.CreateAdjustButtonRect(volumeRect, headerHeight, headerVolumeDecreaseLayout.Metrics.Width, isIncrease: false) : RectangleF.Empty;
+            var increaseRect = showAdjustButtons ? HeaderVolumeInteractions.CreateAdjustButtonRect(volumeRect, headerHeight, headerVolumeIncreaseLayout.Metrics.Width, isIncrease: true) : RectangleF.Empty;
             var volumeClusterRect = HeaderVolumeInteractions.CreateClusterRect(volumeRect, decreaseRect, increaseRect);
             // Clamped to zero so a display no taller than the header gives edge strips of no
             // height rather than negative.

@@ -69,7 +69,7 @@ namespace EliteG19s.Screens
                 {
                     try
                     {
-                        return webView.Invoke(() => webView.Size);
+                        return (Size)webView.Invoke(() => webView.Size);
                     }
                     catch
                     {
@@ -371,7 +371,7 @@ namespace EliteG19s.Screens
                 {
                     try
                     {
-                        return webView.Invoke(() => CaptureSyncBitmap(webView));
+                        return (Bitmap)webView.Invoke(() => CaptureSyncBitmap(webView));
                     }
                     catch
                     {
@@ -415,7 +415,7 @@ namespace EliteG19s.Screens
                     if (webView == null || webView.IsDisposed) return false;
                     if (webView.InvokeRequired)
                     {
-                        return webView.Invoke(() => webView.CoreWebView2 != null);
+                        return (bool)webView.Invoke(() => webView.CoreWebView2 != null);
                     }
                     return webView.CoreWebView2 != null;
                 }

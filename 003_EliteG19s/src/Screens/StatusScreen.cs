@@ -1,6 +1,6 @@
 using EDDBInfo.Models;
+using Spansh = EDDBInfo.Models.Spansh;
 using EliteG19s.Fonts;
-using EliteG19s.Calbelia;
 using EliteG19s.Screens.Status;
 using EliteG19s.Utilities;
 using Newtonsoft.Json;
@@ -387,9 +387,9 @@ namespace EliteG19s.Screens
             var current = pricesAnimation != null;
             var sameStation = current && pricesAnimation.CheckSameStation(station);
             switch (StationPriceAnimationOwnershipPolicy.Resolve(
-                hasCurrentAnimation: current,
+                hasExistingAnimation: current,
                 isSameStation: sameStation,
-                hasIncomingMarketData: HasStationMarketData(station)))
+                hasStationMarketData: HasStationMarketData(station)))
             {
                 case StationPriceAnimationTransition.ReuseExisting:
                     pricesAnimation?.UpdatePrices(station);

@@ -1,5 +1,4 @@
 using EliteG19s.Fonts;
-using EliteG19s.Calbelia;
 using EliteG19s.Options;
 using EliteG19s.Screens.Ticker;
 using RssReader;

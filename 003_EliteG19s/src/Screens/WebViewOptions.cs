@@ -1,5 +1,4 @@
 using EliteG19s.Fonts;
-using EliteG19s.Calbelia;
 using Microsoft.Web.WebView2.Core;
 using System.Windows.Forms;
 using Keys = System.Windows.Forms.Keys;

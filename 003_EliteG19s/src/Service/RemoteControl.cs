@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using EliteG19s.Alarms;
 using EliteG19s.Animations;
 using EliteG19s.GPS;
 using EliteG19s.Macros;
@@ -14,7 +13,6 @@ using EliteJournalReader;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SharpDX;
-using Calbelia = EliteG19s.Utilities.Calbelia;
 
 namespace EliteG19s.Service
 {
@@ -122,7 +120,7 @@ namespace EliteG19s.Service
             // Only absolute URIs are streamed; relative or malformed strings are ignored silently.
             if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
             {
-                this.ScreenManager.MusicPlayer.StreamMusic(uri).FireAndForget();
+                this.ScreenManager.MusicPlayer.StreamMusic(uri, () => false).FireAndForget();
             }
         }
 
@@ -497,9 +495,9 @@ namespace EliteG19s.Service
             }
 
             var allOrreryScreens = this.ScreenManager.FindScreens<OrreryScreen>();
-            foreach (var orreryScreen in allOrreryScreens)
+            foreach (var screen in allOrreryScreens)
             {
-                action(orreryScreen);
+                action(screen);
             }
         }
 

@@ -1,4 +1,3 @@
-using EliteG19s.Hue;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using NAudio.CoreAudioApi;

@@ -20,12 +20,12 @@ namespace EliteG19s.Utilities
             return double.IsFinite(value);
         }
 
-        internal static bool IsFinite(Vector2 value)
+        internal static bool IsFinite(this Vector2 value)
         {
             return IsFinite(value.X) && IsFinite(value.Y);
         }
 
-        internal static bool IsFinite(Vector3 value)
+        internal static bool IsFinite(this Vector3 value)
         {
             return IsFinite(value.X) && IsFinite(value.Y) && IsFinite(value.Z);
         }
@@ -35,7 +35,7 @@ namespace EliteG19s.Utilities
             return IsFinite(value.X) && IsFinite(value.Y) && IsFinite(value.Z) && IsFinite(value.W);
         }
 
-        internal static bool IsFinitePositive(float value)
+        internal static bool IsFinitePositive(this float value)
         {
             return IsFinite(value) && value > 0f;
         }

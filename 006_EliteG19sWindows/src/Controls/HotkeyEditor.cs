@@ -108,7 +108,7 @@ namespace EliteG19s.Windows.Controls
 				}
 				else
 				{
-					dh.Bindings = new System.Collections.Generic.List<DeviceButtonBinding> { new DeviceButtonBinding { DeviceInstancePath = dev, DeviceType = selected?.DeviceType ?? DeviceType.Joystick, ButtonName = joystickButtonPressEditor?.SelectedButtonName, ButtonId = joystickButtonPressEditor?.SelectedButtonId ?? -1 } };
+					dh.Bindings = new System.Collections.Generic.List<DeviceButtonBinding> { new DeviceButtonBinding { DeviceInstancePath = dev, DeviceType = selected?.DeviceType ?? DeviceType.DirectInput, ButtonName = joystickButtonPressEditor?.SelectedButtonName, ButtonId = joystickButtonPressEditor?.SelectedButtonId ?? -1 } };
 					dh.FriendlyName = selected?.FriendlyName;
 				}
 
@@ -199,7 +199,7 @@ namespace EliteG19s.Windows.Controls
 			if (_hotkey is WindowsHotkey windowsHotkey)
 			{
 				this.cmbType.SelectedIndex = KeyboardTypeIndex;
-				ModifierKeys modifier = InputSimulator.ModifierKeys.None;
+				InputSimulator.ModifierKeys modifier = InputSimulator.ModifierKeys.None;
 				if (windowsHotkey.UseAlt) modifier |= InputSimulator.ModifierKeys.Alt;
 				if (windowsHotkey.UseCtrl) modifier |= InputSimulator.ModifierKeys.Control;
 				if (windowsHotkey.UseShift) modifier |= InputSimulator.ModifierKeys.Shift;

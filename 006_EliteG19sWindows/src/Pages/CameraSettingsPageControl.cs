@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using EliteG19s.CameraFeed;
+using EliteG19s.Options;
 using EliteG19s.Memories;
 using EliteG19s.Windows.PageBinders;
 

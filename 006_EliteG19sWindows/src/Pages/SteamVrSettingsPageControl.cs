@@ -161,7 +161,7 @@ namespace EliteG19s.Windows.Pages
         {
             return runtime switch
             {
-                VRRuntimePreference.SteamVR => "SteamVR",
+                VRRuntimePreference.OpenVR => "SteamVR",
                 VRRuntimePreference.OpenXR => "OpenXR",
                 _ => "Auto"
             };
@@ -175,7 +175,7 @@ namespace EliteG19s.Windows.Pages
         {
             return selectedItem?.ToString() switch
             {
-                "SteamVR" => VRRuntimePreference.SteamVR,
+                "SteamVR" => VRRuntimePreference.OpenVR,
                 "OpenXR" => VRRuntimePreference.OpenXR,
                 _ => VRRuntimePreference.Auto
             };

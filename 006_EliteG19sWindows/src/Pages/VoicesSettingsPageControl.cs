@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows.Forms;
 using EliteG19s.Memories;
 using EliteG19s.Windows.Controls;
-using EliteG19s.Windows.Forms;
 using EliteG19s.Windows.PageBinders;
 using EliteG19s.Options;
 using SpaceTrafficControl;

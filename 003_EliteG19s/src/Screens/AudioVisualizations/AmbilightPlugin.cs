@@ -55,7 +55,7 @@ namespace EliteG19s.Screens.AudioVisualizations
             beatDetection.BeatDetected += OnBeatDetected;
         }
 
-        private void AmbilightProvider_Update(object sender, Utilities.AmbilightUpdateEventArgs e)
+        private void AmbilightProvider_Update(object sender, AmbilightUpdateEventArgs e)
         {
             // Skips updates until Draw has copied the last frame, so a half-written buffer is
             // never uploaded.

@@ -1,5 +1,4 @@
 using AudioStreamer;
-using EliteG19s.Audio;
 using EliteG19s.MonoScreens;
 using EliteG19s.Options;
 using NAudio.Dsp;

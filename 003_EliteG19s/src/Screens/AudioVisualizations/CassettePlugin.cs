@@ -107,7 +107,7 @@ namespace EliteG19s.Screens.AudioVisualizations
             {
                 currentBackground?.Dispose();
                 currentBackground = null;
-                currentBackground = Display.LoadBitmap($"EliteG19s.Images.cassettes.{index:D3}.jpg");
+                currentBackground = Display.LoadBitmap($"EliteG19s.Images.cassettes.{index:D3}.jpg", false);
                 currentBackgroundIndex = index;
             }
 
@@ -206,18 +206,18 @@ namespace EliteG19s.Screens.AudioVisualizations
             float headerOffset = Screen.HeaderHeight;
 
             // Spin each gear around its own pixel center.
-            using (SharpDX.Direct2D1.TransformedGeometry leftGear = new SharpDX.Direct2D1.TransformedGeometry(Display.RenderTarget.Factory, gear, SharpDX.Matrix3x2.Transformation(gearScale, gearScale, SharpDX.MathUtil.Radians(rotationDegrees), gearLeft.X, headerOffset + gearLeft.Y)))
+            using (SharpDX.Direct2D1.TransformedGeometry leftGear = new SharpDX.Direct2D1.TransformedGeometry(Display.RenderTarget.Factory, gear, SharpDX.Matrix3x2.Transformation(gearScale, gearScale, SharpDX.MathUtil.DegreesToRadians(rotationDegrees), gearLeft.X, headerOffset + gearLeft.Y)))
             {
                 Display.RenderTarget.FillGeometry(leftGear, gearBrush);
             }
-            using (SharpDX.Direct2D1.TransformedGeometry rightGear = new SharpDX.Direct2D1.TransformedGeometry(Display.RenderTarget.Factory, gear, SharpDX.Matrix3x2.Transformation(gearScale, gearScale, SharpDX.MathUtil.Radians(rotationDegrees), gearRight.X, headerOffset + gearRight.Y)))
+            using (SharpDX.Direct2D1.TransformedGeometry rightGear = new SharpDX.Direct2D1.TransformedGeometry(Display.RenderTarget.Factory, gear, SharpDX.Matrix3x2.Transformation(gearScale, gearScale, SharpDX.MathUtil.DegreesToRadians(rotationDegrees), gearRight.X, headerOffset + gearRight.Y)))
             {
                 Display.RenderTarget.FillGeometry(rightGear, gearBrush);
             }
 
             DrawEqualizer(eqRect);
 
-            var playback = MediaPlaybackOverlay.ResolvePlaybackTime(this.Screen.ScreenManager.AudioProvider);
+            var playback = MediaPlaybackTime.Resolve(this.Screen.ScreenManager.AudioProvider);
             if (playback.Elapsed.HasValue && playback.Duration.HasValue && playback.Duration.Value.TotalSeconds > 0)
             {
                 // Clamped so an elapsed time past the duration cannot push the marker beyond the

@@ -101,9 +101,9 @@ namespace EliteG19s.Screens.AudioVisualizations
                     FontAwesome.tint,
                     "Toggle Color Mode",
                     ButtonFontSize,
-                    onToggled: ToggleColorMode,
-                    isCheckedProvider: () => _pluginOptions.MonochromeMode,
-                    allowMenu: true
+                    clickHandler: ToggleColorMode,
+                    isEnabledFunc: () => _pluginOptions.MonochromeMode,
+                    tooltipLeft: true
                 ), toggleRect);
             }
         }

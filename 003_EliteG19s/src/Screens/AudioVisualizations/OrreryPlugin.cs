@@ -103,7 +103,7 @@ namespace EliteG19s.Screens.AudioVisualizations
                 // draw lock because Draw runs inside DrawWithCoverArt's lock.
                 float value = plugin.bars[barIndex];
 
-                if (geometry == null)
+                if (this.geometry == null)
                 {
                     averageValue = value;
 
@@ -1124,7 +1124,7 @@ namespace EliteG19s.Screens.AudioVisualizations
                 else
                 {
                     // Reset to treat synchronize session framing setup without animation.
-                    renderSession.SetFraming(framingPreset: framingPreset);
+                    renderSession.SetFraming(OrreryFramingMode.FullSystem, null, null, null, framingPreset);
                 }
 
                 camera = renderSession.Camera;
@@ -1398,7 +1398,6 @@ namespace EliteG19s.Screens.AudioVisualizations
                             SystemOrreryClock.Instance,
                             8f,
                             renderStyle,
-                            startReplacementBuilder: false,
                             framingPreset: OrreryScreen.ResolveFramingPreset(options.FramingPreset));
                     }
                     else
@@ -1536,7 +1535,7 @@ namespace EliteG19s.Screens.AudioVisualizations
 
                     if (Display.ScreenManager.Options.OrreryOptions.ShowBackground)
                     {
-                        System.Drawing.Image si = Skybox.GetSkybox(Display, orrerySystem);
+                        System.Drawing.Bitmap si = Skybox.GetSkybox(Display, orrerySystem);
 
                         skybox = Display.DXManager.ConvertBitmap(si, Display.RenderTarget, skybox);
                     }

@@ -10,12 +10,6 @@ using EliteG19s.Screens.Buttons;
 
 namespace EliteG19s.Screens.AudioVisualizations
 {
-    public enum ScopeMode
-    {
-        Waveform,
-        Lissajous
-    }
-
     public class PhosphorScopeOptions
     {
         public ScopeMode Mode { get; set; }
@@ -292,7 +286,7 @@ namespace EliteG19s.Screens.AudioVisualizations
                 // phosphor state for the next fade.
                 _backBuffer.CopyFromMemory(_displayMemory, _stride);
 
-                Display.DrawBitmap(_backBuffer, new RectangleF(0f, vector.Y, _width, _height), 1f);
+                Display.DrawBitmap(_backBuffer, new RectangleF(0f, vector.Y, _width, _height), 1f, BitmapInterpolationMode.Linear);
                 DrawLabels(vector);
             }
         }

@@ -4,7 +4,6 @@ using SharpDX;
 using SharpDX.Direct2D1;
 using SharpDX.DirectWrite;
 using SharpDX.DXGI;
-using EliteG19s.Audio;
 using EliteG19s.Fonts;
 using EliteG19s.Screens.Buttons;
 using St = System.Threading;

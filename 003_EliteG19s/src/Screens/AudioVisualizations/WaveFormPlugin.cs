@@ -346,7 +346,7 @@ public class WaveFormPlugin : CoverArtPlugin
     {
     }
 
-    protected override void OnBeatDetected(object sender, Utilities.Audio.BeatDetectedEventArgs e)
+    protected override void OnBeatDetected(object sender, BeatDetectedEventArgs e)
     {
         // The flash lasts six drawn frames; DrawWithCoverArt counts it down.
         _beatFlashFrames = 6;

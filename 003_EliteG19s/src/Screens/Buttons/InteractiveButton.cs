@@ -54,10 +54,10 @@ namespace EliteG19s.Screens.Buttons
             this.display = display;
             Option = icon;
             label = display.CreateText(
-                fontFamily: EliteFont.FontAwesome,
+                font: EliteFont.FontAwesome,
                 fontSize: fontSize,
                 text: icon.AsString(),
-                textAlignment: TextAlignment.Leading);
+                alignment: TextAlignment.Leading);
         }
 
         protected virtual void UpdateBoundingBox(RectangleF value)

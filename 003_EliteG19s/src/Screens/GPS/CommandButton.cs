@@ -18,7 +18,7 @@ namespace EliteG19s.Screens.GPS
             this.display = display;
             // Unbounded layout size so the label measures at its natural width; colour displays
             // get the medium font, mono displays the tiny one.
-            text = display.CreateText(EliteFont.FontAwesome, display.IsColor ? FontSize.Medium : FontSize.Tiny, label, float.MaxValue, float.MaxValue);
+            text = display.CreateText(EliteFont.FontAwesome, display.IsColor ? FontSize.Medium : FontSize.ExtraSmall, label, float.MaxValue, float.MaxValue);
             Height = text.Metrics.Height + (margin * 2);
             Width = text.Metrics.Width + (margin * 2);
         }
@@ -31,7 +31,7 @@ namespace EliteG19s.Screens.GPS
             float x = vector.X;
             // Centres the button vertically within the row height passed in by the caller.
             float y = vector.Y + (height - Height) / 2.0f;
-            var brushOption = display.IsColor ? (isSelected ? EliteBrush.BlueOrange : EliteBrush.White) : EliteBrush.Orange;
+            var brushOption = display.IsColor ? (isSelected ? EliteBrush.Blue : EliteBrush.White) : EliteBrush.Orange;
             var brush = display.GetBrush(brushOption);
             var target = display.RenderTarget;
 

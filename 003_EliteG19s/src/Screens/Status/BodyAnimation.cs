@@ -2,6 +2,7 @@ using EliteG19s;
 using EliteG19s.Animations;
 using EliteG19s.Utilities;
 using EDDBInfo.Models.Spansh;
+using SharpDX;
 using SharpDX.Direct2D1;
 using SharpDX.DirectWrite;
 using System.Globalization;

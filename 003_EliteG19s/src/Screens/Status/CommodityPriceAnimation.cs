@@ -321,7 +321,7 @@ public class CommodityPriceAnimation : LoopingAnimation
                 if (iconBitmap != IconBitmap.NULL)
                 {
                     var rect = new SharpDX.RectangleF(x, y, iconBitmap.Size.Width, iconBitmap.Size.Height);
-                    Display.DrawBitmap(iconBitmap.Bitmap, rect);
+                    Display.DrawBitmap(iconBitmap.Bitmap, rect, 1f, SharpDX.Direct2D1.BitmapInterpolationMode.Linear);
                     offset = iconBitmap.Size.Width + 4;
                     actualX = offset + x;
                 }

@@ -1,6 +1,5 @@
 using System;
 using EliteG19s.Animations;
-using EliteG19s.AudioPlayer;
 using SharpDX;
 
 namespace EliteG19s.Screens.Status

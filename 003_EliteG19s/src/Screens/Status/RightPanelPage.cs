@@ -6,7 +6,6 @@ using SharpDX.Direct2D1;
 using SpaceTrafficControl.Navigation;
 using System.Numerics;
 using System.Windows.Forms;
-using EliteG19s.Events;
 using EliteJournalReader.Events;
 using EliteG19s.Music;
 using SharpDX.Mathematics.Interop;

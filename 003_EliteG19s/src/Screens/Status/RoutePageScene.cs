@@ -22,7 +22,7 @@ internal sealed class RoutePageScene : Animations.ListAnimationScene
         : base(
             display,
             CreatePresentation(route ?? NavigationRouteSnapshot.Empty),
-            LargeStatusScreen.GetMiddleLeftCardWidth(display, includeType1VSLANE: true))
+            LargeStatusScreen.GetMiddleLeftCardWidth(display, rightPanelVisible: true))
     {
     }
 

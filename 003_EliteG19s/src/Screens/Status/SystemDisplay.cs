@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.Serialization.Json;
-using EDDBInfo.Models.Financial;
 using EDDBInfo.Models.Spansh;
-using EDDBInfo.Models.SystemInfo;
 using EliteG19s.Animations;
-using EliteG19s.Screens.Services.EliteAPI;
 using EliteG19s.Utilities;
 using Newtonsoft.Json.Linq;
 using SharpDX;
@@ -16,7 +13,7 @@ using SharpDX.Mathematics.Interop;
 using Bitmap = SharpDX.Direct2D1.Bitmap;
 using Brush = SharpDX.Direct2D1.Brush;
 using Color = SharpDX.Color;
-using Icon = EliteG19s.Utilities.Icon;
+using Icon = EliteG19s.Icon;
 using Rectangle = System.Drawing.Rectangle;
 using RectangleF = SharpDX.RectangleF;
 
@@ -148,7 +145,7 @@ namespace EliteG19s.Screens.Status
                 isEmpty = string.IsNullOrEmpty(text);
                 if (!isEmpty)
                 {
-                    layout = display.CreateText(EliteFont.Sintony, FontSize.Medium, text, wrap: false);
+                    layout = display.CreateTextNoWrap(EliteFont.Sintony, FontSize.Medium, text);
                     layout.CalcMetrics();
                     // Wrapping is off, so the measured width is the full single-line name.
                     Width = layout!.Metrics.Width;

@@ -796,7 +796,7 @@ namespace EliteG19s.Screens.Status
         // The existing target is reused when it is unchanged, so the presenter is not reset on
         // every frame.
         next = previous != null &&
-          previous.Matches(this, tooltipText, bounds, bounds)
+          previous.Matches(this, tooltipText, bounds, bounds, TooltipPlacement.Auto)
             ? previous
             : new TooltipTarget(
                 this,

@@ -1,3 +1,4 @@
+using SharpDX;
 namespace EliteG19s.Screens.Ticker;
 
 /// <summary>

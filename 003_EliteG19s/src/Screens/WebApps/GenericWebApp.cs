@@ -1,6 +1,7 @@
 using meHttpServer;
 using System;
 using System.Windows.Forms;
+using EliteG19s.Utilities;
 
 namespace EliteG19s.Screens.WebApps
 {

@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using EliteG19s.Utilities;
 using Newtonsoft.Json.Linq;
 using SharpDX;
 using SharpDX.Direct2D1;
@@ -130,17 +131,17 @@ namespace EliteG19s.Screens.WebApps
                     {
                         case TwitchState.Playing:
                             Trace.TraceInformation("Switching to play state");
-                            browser.InvokeScript("playVideo", null);
+                            browser.Document.InvokeScript("playVideo", null);
                             _currentState = TwitchState.Playing;
                             break;
                         case TwitchState.Paused:
                             Trace.TraceInformation("Switching to pause state");
-                            browser.InvokeScript("pauseVideo", null);
+                            browser.Document.InvokeScript("pauseVideo", null);
                             _currentState = TwitchState.Paused;
                             break;
                         case TwitchState.Ended:
                             Trace.TraceInformation("Switching to ended state");
-                            browser.InvokeScript("stopVideo", null);
+                            browser.Document.InvokeScript("stopVideo", null);
                             _currentState = TwitchState.Paused;
                             break;
                         default:
@@ -153,7 +154,7 @@ namespace EliteG19s.Screens.WebApps
                 // overlay in Draw.
                 if (_desiredVolume != _actualVolume)
                 {
-                    browser.InvokeScript("setVolume", new object[] { _desiredVolume });
+                    browser.Document.InvokeScript("setVolume", new object[] { _desiredVolume });
                     _actualVolume = _desiredVolume;
                     _showVolume = true;
                 }

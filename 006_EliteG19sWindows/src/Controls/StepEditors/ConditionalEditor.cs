@@ -212,7 +212,7 @@ public sealed class ConditionalEditor : StepEditorBase
         // another.
         return stepType switch
         {
-            StepType.EliteCommand => new CommandEditor(),
+            StepType.Command => new CommandEditor(),
             StepType.KeyPress => new KeyPressEditor(),
             StepType.Delay => new DelayEditor(),
             StepType.GameAction => new GameActionEditor(),
@@ -236,7 +236,7 @@ public sealed class ConditionalEditor : StepEditorBase
     {
         return stepType switch
         {
-            StepType.EliteCommand => new CommandActionStep { Function = "AddToShoppingList" },
+            StepType.Command => new CommandActionStep { Function = "AddToShoppingList" },
             StepType.KeyPress => new KeyPressActionStep { DurationMs = 50, VirtualKey = InputSimulator.VirtualKeyShort.SPACE },
             StepType.Delay => new DelayActionStep { DurationMs = 100 },
             StepType.GameAction => new GameActionStep { ActionName = Utilities.GameActions.All.FirstOrDefault() ?? "UI_Select" },
@@ -244,8 +244,8 @@ public sealed class ConditionalEditor : StepEditorBase
             StepType.WaitForJournalEvent => new WaitForJournalEventActionStep { EventNames = new List<string> { "Music" }, TimeoutMs = 5000 },
             StepType.RunApplication => new RunApplicationActionStep { FileName = string.Empty, Arguments = string.Empty },
             StepType.WaitForGuiFocus => new WaitForGuiFocusActionStep { GuiFocus = EliteJournalReader.Events.StatusGuiFocus.InternalPanel, TimeoutMs = 5000 },
-            StepType.OpenPanelTab => new OpenPanelTabActionStep { Panel = MacroPanel.Left, Index = 0 },
-            StepType.ClosePanel => new ClosePanelActionStep { Panel = MacroPanel.Left },
+            StepType.OpenPanelTab => new OpenPanelTabActionStep { Panel = MacroPanel.ExternalPanel, Index = 0 },
+            StepType.ClosePanel => new ClosePanelActionStep { Panel = MacroPanel.ExternalPanel },
             StepType.SetVariable => new SetVariableActionStep { VariableName = "value", Source = MacroValueSource.Literal(MacroScalarValue.FromBoolean(false)) },
             StepType.Conditional => new ConditionalActionStep
             {

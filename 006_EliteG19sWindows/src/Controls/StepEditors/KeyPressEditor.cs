@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using InputSimulator;
-using StepModifierKeys = EliteG19s.Windows.Controls.StepEditors.ModifierKeys;
+using StepModifierKeys = InputSimulator.ModifierKeys;
 
 namespace EliteG19s.Windows.Controls.StepEditors
 {

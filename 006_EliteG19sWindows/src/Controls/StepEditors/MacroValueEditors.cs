@@ -217,10 +217,10 @@ namespace EliteG19s.Windows.Controls.StepEditors
             return sourceType switch
             {
                 MacroValueSourceType.Variable => MacroValueSource.Variable(variableNameTextBox.Text),
-                MacroValueSourceType.DataPointValue => MacroValueSource.DataPointValue(
+                MacroValueSourceType.DataPoint => MacroValueSource.DataPointValue(
                     dataPointComboBox.SelectedItem is MacroDataPoint dataPoint
                         ? dataPoint
-                        : MacroDataPoint.Duration),
+                        : default),
                 _ => MacroValueSource.Literal(literalEditor.GetValue()),
             };
         }
@@ -260,7 +260,7 @@ namespace EliteG19s.Windows.Controls.StepEditors
                 ? type
                 : MacroValueSourceType.Literal;
             variableTable.Visible = selected == MacroValueSourceType.Variable;
-            dataPointTable.Visible = selected == MacroValueSourceType.DataPointValue;
+            dataPointTable.Visible = selected == MacroValueSourceType.DataPoint;
             literalEditor.Visible = selected == MacroValueSourceType.Literal;
         }
 

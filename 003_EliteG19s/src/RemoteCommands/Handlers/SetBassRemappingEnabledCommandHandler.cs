@@ -1,0 +1,22 @@
+using System.Threading.Tasks;
+using EliteG19s.Service;
+using Newtonsoft.Json.Linq;
+
+namespace EliteG19s.RemoteCommands.Handlers
+{
+    /// <summary>
+    /// Turn bass remapping to the bass shaker on or off. A missing IsEnabled counts as false, as in the Set*Enabled handlers.
+    /// </summary>
+    public class SetBassRemappingEnabledCommandHandler : RemoteCommandHandler
+    {
+        public override string CommandName => "SetBassRemappingEnabled";
+        public override string ExamplePayload => "{\"IsEnabled\": true}";
+
+        public override Task<object> HandleCommandAsync(RemoteControl remoteControl, JObject parameters)
+        {
+            bool isEnabled = PropAsBool(parameters, "IsEnabled", false);
+            remoteControl.SetBassRemappingEnabled(isEnabled);
+            return Task.FromResult<object>(true);
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace EliteG19s
+{
+    public delegate void ScreenEventHandler(object sender, EventArgs e);
+}

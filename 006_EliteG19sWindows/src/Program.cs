@@ -1,0 +1,65 @@
+using System;
+using System.Windows.Forms;
+using EliteG19s.Memories;
+using StopReason = EliteG19s.ScreenManager.StopReason;
+
+namespace EliteG19s.Windows
+{
+    internal static class Program
+    {
+        /// <summary>Reads the options file without writing it back.</summary>
+        private sealed class OptionsProbe(Version version, string[] args) : EliteG19sOptions(version, args, true, false);
+
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            ApplicationConfiguration.Initialize();
+            Version version = AppVersion.Current;
+            IStartupMeasurementSession measurement = StartupMeasurement.InitializeFromArgs(args, version);
+            bool interactive = measurement?.ShouldSkipInteractiveStartupUi != true;
+            // The defaults carry version 0.0.0.0 until an options file is read: a first start.
+            bool wizardShown = interactive && new OptionsProbe(version, args).LastRunVersion == "0.0.0.0"
+                && ShowWizard(new EliteG19sOptions(version, args));
+
+            while (true)
+            {
+                ScreenManager sm;
+                using (SplashForm splash = interactive ? new SplashForm() : null)
+                {
+                    splash?.Show();
+                    splash?.Refresh();
+                    sm = new ScreenManager(version, args, splash, wizardShown);
+                }
+
+                // The program's IHotkeyManager (control issue) is handed over here:
+                // sm.RegisterHotKeys(hotkeyManager);
+
+                // The loop ends when the manager has stopped; OnStop comes from its update task.
+                var loop = new ApplicationContext();
+                using var marshal = new Control();
+                _ = marshal.Handle;
+                sm.OnStop += (_, _) => marshal.BeginInvoke(new Action(loop.ExitThread));
+                if (measurement != null) measurement.Completed += (_, _) => sm.Quit();
+                if (sm.Run()) Application.Run(loop);
+
+                StopReason reason = sm.RequestedStopReason;
+                sm.Dispose();
+                if (reason != StopReason.SettingsWizard) break;
+                wizardShown = ShowWizard(new EliteG19sOptions(version, args));
+            }
+        }
+
+        /// <summary>
+        /// Shows the settings wizard over the options and the commanders' memories; Finish saves
+        /// the options, then the memories are saved here.
+        /// </summary>
+        private static bool ShowWizard(EliteG19sOptions options)
+        {
+            var memoryManager = new MemoryManager(options.DataFolder, options);
+            using var wizard = new SettingsWizardForm(options, memoryManager.Memories);
+            if (wizard.ShowDialog() != DialogResult.OK) return false;
+            memoryManager.Save();
+            return true;
+        }
+    }
+}
