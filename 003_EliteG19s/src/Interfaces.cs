@@ -537,12 +537,14 @@ namespace EliteG19s
 }
 namespace EliteG19s
 {
+#if SECOND_COPY // SteamVRInteractionMode.cs holds the copy the callers use.
     internal enum SteamVRInteractionMode {
         ResizeCorner,
         MoveWholePanel,
         BrightnessSlider,
         Click
     }
+#endif
 }
 namespace EliteG19s
 {

@@ -16,6 +16,7 @@ using System.Windows.Forms;
 using EliteG19s.Animations;
 using EliteG19s.Input;
 using EliteG19s.Menus;
+using Menu = EliteG19s.Menus.Menu;
 using EliteG19s.Options;
 using EliteG19s.Screens;
 using EliteG19s.Utilities;
@@ -1009,7 +1010,7 @@ public class SteamVRDisplay : VRDisplay, ISteamVRToolbarHost
                 // publication, so a failed submit leaves a redraw owed.
                 if (this.publicationBookkeeping.TryRecordPublication(
                     this.IsAvailable,
-                    isContentVisible: true,
+                    hasUsableRenderTarget: true,
                     sharedTextureWasCopied,
                     overlayError == EVROverlayError.None,
                     renderState,

@@ -124,7 +124,7 @@ public class Camera
         return Project(point, viewProjectionMatrix);
     }
 
-    public (Vector2 screenPos, float zValue) RenderWithZ(Vector3 point)
+    public (Vector2 ScreenPoint, float Z) RenderWithZ(Vector3 point)
     {
         return ProjectWithZ(point, viewProjectionMatrix);
     }
@@ -141,7 +141,7 @@ public class Camera
         return new Vector2(x, y);
     }
 
-    public (Vector2 screenPos, float zValue) ProjectWithZ(Vector3 coord, Matrix transMat)
+    public (Vector2 ScreenPoint, float Z) ProjectWithZ(Vector3 coord, Matrix transMat)
     {
         Vector3 point = Vector3.TransformCoordinate(coord, transMat);
         float x = (point.X * width) + halfWidth;

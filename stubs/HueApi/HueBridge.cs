@@ -34,6 +34,9 @@ namespace HueApi
 
         public Task UpdateLightAsync(string lightId, UpdateLight request, CancellationToken cancellationToken = default)
             => Task.FromException(new HueBridgeNotFoundException(IpAddress));
+
+        public Task<IReadOnlyList<string>> GetEntertainmentGroupNamesAsync(CancellationToken cancellationToken = default)
+            => Task.FromException<IReadOnlyList<string>>(new HueBridgeNotFoundException(IpAddress));
     }
 }
 

@@ -305,7 +305,7 @@ namespace EliteG19s.GPS
 			this.velocity = 0;
 			this.AverageSpeed = 0;
 			this.turnRate = 0;
-			Array.Fill( this.lastSpeedMeasurements, 0 );
+			Array.Clear( this.lastSpeedMeasurements, 0, this.lastSpeedMeasurements.Length );
 			this.currentSpeedMeasurementIndex = 0;
 			this.prevPos = baselinePos;
 			this.lastPositionTimeStamp = baselineTime;

@@ -630,11 +630,11 @@ namespace EliteG19s.GPS {
 
             return new RaceHeadingCue(
                 hasCue: true,
-                worldYawRadians: worldYawRadians,
-                carRelativeArrowYawRadians: carRelativeArrowYawRadians,
-                headingDegrees: e.Heading,
-                bearingDegrees: e.BearingToNextWaypoint,
-                distanceToNextWaypointMeters: e.DistanceToNextWaypoint);
+                arrowAngleRadians: carRelativeArrowYawRadians,
+                northMarkerOffsetRadians: NormalizeAngle((float)-e.Heading - HalfPi),
+                headingRadians: e.Heading,
+                bearingRadians: e.BearingToNextWaypoint,
+                distanceMeters: e.DistanceToNextWaypoint);
         }
 
         /// <summary>

@@ -555,7 +555,7 @@ namespace EliteG19s.GPS
             var itinerary = GenerateSingleItinerary(systemAddress, bodyId, body, vehicleType, layout, difficulty);
 
             // Create race with initial checkpoints
-            var race = new Race(gpsManager, mode: mode, difficulty: difficulty, musicTrack: musicTrack);
+            var race = new Race(gpsManager, mode, difficulty, musicTrack);
 
             // Store the itinerary in the race's Variants dictionary
             if (itinerary is not null)
@@ -683,7 +683,7 @@ namespace EliteG19s.GPS
                 int cpCount = CalculateCheckpointCount(rng, level);
 
                 // Create a Race object whose Variants dictionary contains lazily generated routes.
-                var race = new Race(null!, RaceMode.Timed, level);
+                var race = new Race((GPSManager)null!, RaceMode.Timed, level, "None");
                 race.VehicleType = vehicle;
                 race.RaceLayout = layout;
                 race.RaceDifficulty = level;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using EliteG19s.Utilities;
 using SharpDX;
-using static EliteG19s.Widget.Overlay;
 
 namespace EliteG19s.GPS
 {
@@ -76,7 +75,10 @@ namespace EliteG19s.GPS
         Starting,
         Racing,
         Finished,
-        Aborted
+        Aborted,
+        Inactive = NotRacing,
+        NotStarted = NotRacing,
+        Idle = NotRacing
     }
 
     public enum RaceTransientFeedbackKind

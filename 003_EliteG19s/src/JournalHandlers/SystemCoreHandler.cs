@@ -519,8 +519,8 @@ internal sealed class SystemCoreHandler : JournalHandlerBase
 
             if (Ctx.IsLive && Ctx.StatusManager.Exobiology.CheckMovedFarEnough(
                 Ctx.StatusManager.ClosestBody,
+                e.Flags2.HasFlag(EliteJournalReader.Events.MoreStatusFlags.OnFoot),
                 e.Flags2.HasFlag(EliteJournalReader.Events.MoreStatusFlags.InSrv),
-                e.Flags.HasFlag(EliteJournalReader.Events.StatusFlags.IsGliding),
                 Ctx.StatusManager.IsInVessel,
                 currentPosition,
                 out var nextSpecies,

@@ -184,7 +184,7 @@ namespace EliteG19s.Memories
             try
             {
                 using var db = new LiteDatabase(dbPath);
-                foreach (var doc in db.GetCollection(MemoriesCollection).FindAll())
+                foreach (var doc in db.GetCollection(MemoriesCollection).FindAll().ToList())
                 {
                     var key = new MemoryKey { CommanderName = doc["CommanderName"].AsString, IsBetaAccount = doc["IsBetaAccount"].AsBoolean, Platform = doc["Platform"].AsString };
                     var memory = JsonConvert.DeserializeObject<Memory>(doc["Json"].AsString, MemoryJson) ?? new Memory(key.CommanderName, key.Platform);

@@ -125,7 +125,9 @@ namespace EliteG19s.OpenXR
         Unknown = 0,
         Undocked = 1,
         DockingGranted = 2,
-        Docked = 3
+        Docked = 3,
+        Approach = DockingGranted,
+        MissionBoard = Undocked
     }
 
     /// <summary>
@@ -183,7 +185,9 @@ namespace EliteG19s.OpenXR
         SuccessAfterAbandonedMutexRecovery = 1,
         Disposed = 2,
         OwnershipUnavailable = 3,
-        MutexTimeout = 4
+        MutexTimeout = 4,
+        Succeeded = Success,
+        RecoveredAbandonedMutex = SuccessAfterAbandonedMutexRecovery
     }
 
 }

@@ -1,6 +1,5 @@
 using DrawingPath = System.IO.Path;
 using EliteG19s.Options;
-using EliteG19s.QuickList;
 using System.IO;
 using System.Text.Json;
 using SystemPath = System.IO.Path;

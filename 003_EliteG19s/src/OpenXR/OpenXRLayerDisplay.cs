@@ -851,10 +851,10 @@ namespace EliteG19s.OpenXR
 
             return new OverlayMainFrameSlot
             {
-                SharedHandle = (ulong)(slot?.SharedHandle.ToInt64() ?? 0),
-                SharedFenceHandle = (ulong)(slot?.SharedFenceHandle.ToInt64() ?? 0),
+                SharedHandle = (ulong)((long?)slot?.SharedHandle ?? 0),
+                SharedFenceHandle = (ulong)((long?)slot?.SharedFenceHandle ?? 0),
                 SharedFenceValue = (ulong)(slot?.PublishedFenceValue ?? 0),
-                ReleaseFenceHandle = (ulong)(slot?.ReleaseFenceHandle.ToInt64() ?? 0),
+                ReleaseFenceHandle = (ulong)((long?)slot?.ReleaseFenceHandle ?? 0),
                 ReleaseFenceValue = (ulong)(slot?.ReleaseFenceValue ?? 0),
                 PublishSequence = (ulong)(slot?.LastPublishedSequence ?? 0)
             };
@@ -1114,7 +1114,7 @@ namespace EliteG19s.OpenXR
         private static bool TryIntersectControllerRayWithPlane(System.Numerics.Vector3 aimPosition, System.Numerics.Quaternion aimRotation, System.Numerics.Vector3 localForward, System.Numerics.Vector3 quadCenter, System.Numerics.Vector3 planeNormal, out System.Numerics.Vector3 hitPoint)
         {
             System.Numerics.Vector3 worldDirection = System.Numerics.Vector3.Transform(localForward, aimRotation);
-            return OpenXRTransformHelpers.TryIntersectRayWithPlane(aimPosition, worldDirection, quadCenter, planeNormal, out hitPoint, allowReverse: true);
+            return OpenXRTransformHelpers.TryIntersectRayWithPlane(aimPosition, worldDirection, quadCenter, planeNormal, out hitPoint, requireForwardHit: false);
         }
 
         private Point GetVisiblePointFromPixel(int pixelX, int pixelY)

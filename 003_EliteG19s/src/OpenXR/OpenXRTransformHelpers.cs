@@ -210,7 +210,7 @@ internal static class OpenXRTransformHelpers
     /// </summary>
     /// <param name="position">The position vector to convert</param>
     /// <returns>Tuple containing (radius, azimuthRad, elevationRad)</returns>
-    public static (float radius, float azimuthRad, float elevationRad) CartesianToSpherical(Vector3 position)
+    public static (float r, float theta, float phi) CartesianToSpherical(Vector3 position)
     {
         float radius = position.Length();
 

@@ -7,7 +7,6 @@ using SharpDX.Direct2D1;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using SharpDX.Mathematics.Interop;
-using EliteFinder;
 using DXFactory1 = SharpDX.Direct2D1.Factory1;
 using Resource = SharpDX.Direct2D1.Resource;
 using Vector3 = System.Numerics.Vector3;
@@ -29,7 +28,7 @@ internal sealed class OpenXRWaypointLayer : IDisposable
 
 	private readonly RawColor4 transparentColor = new(0, 0, 0, 0);
 	private readonly RawColor4 iconColor;
-	private readonly RawColor4 whiteColor = HelperExtensionMethods.ToSharpDXColor(EliteColors.White);
+	private readonly RawColor4 whiteColor = SharpDXExtensions.ToSharpDXColor(EliteColors.White);
 	private Quaternion rotation = Quaternion.Identity;
 
 	private DXFactory1? d2dFactory;
@@ -52,7 +51,7 @@ internal sealed class OpenXRWaypointLayer : IDisposable
 		ArgumentNullException.ThrowIfNull(options);
 		// A color that fails to parse falls back to orange.
 		try { iconColor = Display.ParseHexColor(options.IconColor); }
-		catch (Exception) { iconColor = HelperExtensionMethods.ToSharpDXColor(EliteColors.Orange); }
+		catch (Exception) { iconColor = SharpDXExtensions.ToSharpDXColor(EliteColors.Orange); }
 	}
 
 	public bool IsVisible => !disposed && isVisible;
@@ -212,7 +211,7 @@ internal sealed class OpenXRWaypointLayer : IDisposable
 
 		metadata.WaypointWidth = (uint)TextureSize;
 		metadata.WaypointHeight = (uint)TextureSize;
-		metadata.WaypointHandle = (ulong)sharedHandle.ToInt64();
+		metadata.WaypointHandle = (ulong)(long)sharedHandle;
 		metadata.WaypointVisible = 1;
 		metadata.WaypointPosX = position.X;
 		metadata.WaypointPosY = position.Y;

@@ -24,6 +24,16 @@ internal readonly struct OrreryBodyHitRegion
         RenderedRadius = renderedRadius;
     }
 
+    /// <summary>Region of a drawn body from its last render; the projected depth band's middle serves as both depths.</summary>
+    internal OrreryBodyHitRegion(OrreryDrawBody body)
+        : this(body?.Body?.Name,
+               body == null ? default : (body.RenderedPosition.ScreenPoint, (body.RenderedPosition.min + body.RenderedPosition.max) / 2f,
+                   (body.RenderedPosition.min + body.RenderedPosition.max) / 2f),
+               body?.RenderedRadius ?? 0f)
+    {
+        Body = body;
+    }
+
     internal OrreryDrawBody Body { get; }
     internal string Name { get; }
     internal (Vector2 ScreenPosition, float Depth, float NormalizedDepth) RenderedPosition { get; }

@@ -345,7 +345,7 @@ internal static class OrreryCurrentFlightMarkerProjection
             return false;
         }
 
-        if (segment.Kind == FlightRouteSegmentKind.Stationary)
+        if (segment.Kind == FlightRouteSegmentKind.StationaryAnchor)
         {
             fromRouteIndex = FindRouteWaypointIndex(
                 orderedRoutePoints,
@@ -355,7 +355,7 @@ internal static class OrreryCurrentFlightMarkerProjection
             return isStationary;
         }
 
-        if (segment.Kind != FlightRouteSegmentKind.Body)
+        if (segment.Kind != FlightRouteSegmentKind.BodyLineTransit)
         {
             return false;
         }
@@ -633,7 +633,7 @@ internal static class OrreryCurrentFlightMarkerProjection
         // The anchor waypoint is looked up only for stationary markers that were not placed by
         // transition interpolation; an interpolated position must not be snapped back to its
         // anchor.
-        FlightPlanWaypoint? waypoint = segment.Kind == FlightRouteSegmentKind.Stationary &&
+        FlightPlanWaypoint? waypoint = segment.Kind == FlightRouteSegmentKind.StationaryAnchor &&
                                       resolution.Branch != OrreryFlightProjectionBranch.TransitionInterpolation
             ? FindWaypoint(
                 runtime.FlightPlan,
@@ -650,7 +650,7 @@ internal static class OrreryCurrentFlightMarkerProjection
         // Rendered line endpoints are attached only to speaking flights on body segments, so only
         // the speaking flight gets its current leg line drawn.
         if (isSpeaking &&
-            segment.Kind == FlightRouteSegmentKind.Body &&
+            segment.Kind == FlightRouteSegmentKind.BodyLineTransit &&
             resolution.RenderedStart.HasValue &&
             resolution.RenderedEnd.HasValue)
         {
@@ -659,9 +659,9 @@ internal static class OrreryCurrentFlightMarkerProjection
         }
         // Stationary markers take the anchor's role; moving markers prefer the role of the
         // resolved line's start waypoint, then the segment's, defaulting to intermediate.
-        FlightPlanWaypointRole waypointRole = segment.Kind == FlightRouteSegmentKind.Stationary
-            ? segment.AnchorWaypointRole ?? FlightPlanWaypointRole.Intermediate
-            : resolution.BodyLineFromWaypointRole ?? segment.FromWaypointRole ?? FlightPlanWaypointRole.Intermediate;
+        FlightPlanWaypointRole waypointRole = segment.Kind == FlightRouteSegmentKind.StationaryAnchor
+            ? segment.AnchorWaypointRole ?? FlightPlanWaypointRole.TransitMidpoint
+            : resolution.BodyLineFromWaypointRole ?? segment.FromWaypointRole ?? FlightPlanWaypointRole.TransitMidpoint;
         marker = new OrreryFlightMarker(
             new OrreryFlightMarkerKey(
                 snapshot.CurrentSystemIdentity,
@@ -853,7 +853,7 @@ internal static class OrreryCurrentFlightMarkerProjection
         // and no active hold.
         if (runtime?.CurrentLeg?.Fraction == null ||
             !double.IsFinite(runtime.CurrentLeg.Fraction.Value) ||
-            runtime.CurrentSegment?.Kind != FlightRouteSegmentKind.Stationary)
+            runtime.CurrentSegment?.Kind != FlightRouteSegmentKind.StationaryAnchor)
         {
             return null;
         }
@@ -871,8 +871,8 @@ internal static class OrreryCurrentFlightMarkerProjection
                     runtime.CurrentLeg.LegId,
                     StringComparison.Ordinal));
         if (transitionLeg == null ||
-            (transitionLeg.Kind != FlightPlanLegKind.Launch &&
-             transitionLeg.Kind != FlightPlanLegKind.Docking) ||
+            (transitionLeg.Kind != FlightPlanLegKind.PortDeparture &&
+             transitionLeg.Kind != FlightPlanLegKind.PortApproach) ||
             transitionLeg.Waypoints == null ||
             transitionLeg.Waypoints.Count < 2)
         {
@@ -1072,7 +1072,7 @@ internal static class OrreryCurrentFlightMarkerProjection
         }
 
         var resolution = new OrreryFlightProjectionResolution();
-        if (segment.Kind == FlightRouteSegmentKind.Body)
+        if (segment.Kind == FlightRouteSegmentKind.BodyLineTransit)
         {
             resolution.HostLookupAttempted =
                 segment.FromBodyIdentity.HasValue || segment.ToBodyIdentity.HasValue;
@@ -1148,7 +1148,7 @@ internal static class OrreryCurrentFlightMarkerProjection
 
         // A main-star anchor that fails to resolve as a waypoint falls back to the rendered main
         // star, marked approximate.
-        if (segment.AnchorWaypointRole == FlightPlanWaypointRole.Main)
+        if (segment.AnchorWaypointRole == FlightPlanWaypointRole.MainStarTransit)
         {
             resolution ??= new OrreryFlightProjectionResolution();
             resolution.MainStarLookupAttempted = true;

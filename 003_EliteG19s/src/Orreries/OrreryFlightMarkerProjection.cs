@@ -20,7 +20,7 @@ namespace EliteG19s.Orreries
 
         internal static bool IsCanonicalSmallPortRole(PortRoutePointRole? role)
         {
-            return role == PortRoutePointRole.CanonicalSmallPort;
+            return role is not (null or PortRoutePointRole.PortWaypoint);
         }
 
         internal static bool TryProjectCanonicalSmallPosition(
@@ -753,7 +753,7 @@ namespace EliteG19s.Orreries
 
             // Only departure-star waypoints fall back to the main star, and that result is always
             // marked approximate.
-            if (waypoint.Role == FlightPlanWaypointRole.DepartureStar)
+            if (waypoint.Role == FlightPlanWaypointRole.MainStarTransit)
             {
                 resolution.MainStarLookupAttempted = true;
                 if (renderedBodies.TryGetMainStarPosition(out var mainStarPosition))
@@ -967,7 +967,7 @@ namespace EliteG19s.Orreries
         private static bool UsesAnchor(FlightPlanWaypointRole role)
         {
             return role is FlightPlanWaypointRole.Station
-                or FlightPlanWaypointRole.ApproachGate;
+                or FlightPlanWaypointRole.ArrivalGate;
         }
 
         private static IReadOnlyList<OrreryFlightMarker> ToReadOnlyList(

@@ -180,7 +180,7 @@ namespace EliteG19s.Screens
             // default direction is computed directly below.
             if (this.cameraViewController?.IsTransitionActive == true)
             {
-                this.CancelCameraViewTransition(this.GetCameraRequestTicks(), restoreDefaultDirection: false);
+                this.CancelCameraViewTransition(this.GetCameraRequestTicks());
             }
 
             this.cameraPosition = CalculateDefaultDirectionPosition(this.cameraPosition, this.cameraTarget);
@@ -532,7 +532,7 @@ namespace EliteG19s.Screens
 
                 this.ObserveBodyGeneration();
 
-                this.RefreshFlightMarkers(Stopwatch.GetTimestamp(), ticks, forceRefresh: false);
+                this.RefreshFlightMarkers(Stopwatch.GetTimestamp(), ticks, force: false);
 
                 DisplayText? labelTextSnapshot;
                 OrreryDrawBody? mainStarSnapshot;
@@ -753,7 +753,7 @@ namespace EliteG19s.Screens
                 }
                 this.nextHighlightSwitchTicks = ticks + HighlightDuration.ToAppTicks();
 
-                if (ShouldStartHighlightTour(this.isFollowingHighlight, !ReferenceEquals(previousBody, this.currentHighlightedBody.Value), startFollow: true))
+                if (ShouldStartHighlightTour(this.isFollowingHighlight, !ReferenceEquals(previousBody, this.currentHighlightedBody.Value), requestCameraView: true))
                 {
                     this.BeginHighlightCameraTour(ticks, previousBodyName);
                 }

@@ -26,7 +26,7 @@ namespace EliteG19s.Screens
             lock (locker)
             {
                 ClearBodyTooltip();
-                CancelCameraViewTransition(ticks, animateToFinal: false);
+                CancelCameraViewTransition(ticks);
 
                 try
                 {
@@ -101,10 +101,10 @@ namespace EliteG19s.Screens
                     }
                     // Radius scale is forced to fit the full-system preset before framing, so body
                     // sizes suit the new system instead of the one previously shown.
-                    renderSession.ReconcileBodyRadiusScale(OrreryFramingPreset.FullSystem, forceFit: true);
+                    renderSession.ReconcileBodyRadiusScale(OrreryFramingPreset.FullSystem, refitCamera: true);
                     renderSession.SetFraming(
-                        OrreryFramingMode.FullSystem,
-                        preset: CurrentFramingPreset);
+                        OrreryFramingMode.FullSystem, null, null, null,
+                        CurrentFramingPreset);
                     MainStarDrawBody = renderSession.Root;
                     camera = renderSession.Camera;
                     // An empty root leaves the screen with no title, no signs and no no-data text;
@@ -303,7 +303,7 @@ namespace EliteG19s.Screens
             {
                 var range = new DirectWrite.TextRange(specialtextstart, message.Length - specialtextstart);
                 noDataText.Layout.SetFontFamilyName("Sintony", range);
-                noDataText.Layout.SetFontSize(narrow ? SharpDXManager.FontSizes[EliteFont.Sintony][FontSize.Medium] : SharpDXManager.FontSizes[EliteFont.Sintony][FontSize.Large], range);
+                noDataText.Layout.SetFontSize(narrow ? SharpDXManager.FontSizes[EliteFont.Sintony][(int)FontSize.Medium] : SharpDXManager.FontSizes[EliteFont.Sintony][(int)FontSize.Large], range);
             }
             // The box is centred in the area below the header, with 5 pixels of padding on each
             // side of the measured text.
@@ -542,7 +542,7 @@ namespace EliteG19s.Screens
                         var orrerySystem = ScreenManager.StatusManager.GetOrrerySystem(system, true);
                         // The lookup runs on a pool thread, so UpdateSystem and the flag are set
                         // off the UI thread.
-                        UpdateSystem(system, orrerySystem, newBodyFound: false);
+                        UpdateSystem(system, orrerySystem, newSystemJumped: false, newBodyFound: false);
                         isShowingCustomOrrery = true;
                     }
                     else
@@ -643,7 +643,7 @@ namespace EliteG19s.Screens
                 }
                 DisableFollowHighlightForManualInput();
                 SuspendAdaptiveFramingForManualInput();
-                CancelCameraViewTransition(GetCameraRequestTicks(), animateToFinal: true);
+                CancelCameraViewTransition(GetCameraRequestTicks());
                 cameraDragActive = true;
                 // The delta is measured from the press point, so the distance covered before
                 // activation is applied as well.

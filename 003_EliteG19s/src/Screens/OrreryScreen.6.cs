@@ -522,7 +522,7 @@ namespace EliteG19s.Screens
                     {
                         var width = 76f * markerScale;
                         var height = 128f * markerScale;
-                        var rect = new RectangleF(pt.position.X - 0.5f * width, pt.position.Y - height, width, height);
+                        var rect = new RectangleF(pt.ScreenPoint.X - 0.5f * width, pt.ScreenPoint.Y - height, width, height);
                         var bmp = screen.Display.LoadBitmap(
                             "EliteG19s.Images.Marker-128-orange.png");
                         if (bmp != null)
@@ -543,8 +543,8 @@ namespace EliteG19s.Screens
                         var width = 79f * markerScale;
                         var height = 128f * markerScale;
                         var rect = new RectangleF(
-                            pt.position.X - 0.5f * width,
-                            pt.position.Y - height,
+                            pt.ScreenPoint.X - 0.5f * width,
+                            pt.ScreenPoint.Y - height,
                             width,
                             height);
                         var bmp = screen.Display.LoadBitmap(

@@ -8,7 +8,7 @@ using Utilities;
 
 public partial class OrreryScreen
 {
-	internal void RequestCameraView(OrreryDrawBody focusBody, OrreryFramingPreset framingPreset,
+	internal bool RequestCameraView(OrreryDrawBody focusBody, OrreryFramingPreset framingPreset,
 		OrreryFramingMode framingMode, OrreryCameraViewTransitionKind transitionKind,
 		long startTicks, long? durationTicks = null, bool preserveCurrentTarget = false,
 		Vector3? target = null, bool followBodyPosition = false,
@@ -52,10 +52,10 @@ public partial class OrreryScreen
 		// stays with the talking flight, and anything else is a user override that also clears any
 		// running sequence.
 		cameraViewOwner = isApplyingCameraViewSequenceStage
-			? OrreryCameraViewOwner.Sequence
+			? OrreryCameraViewOwner.BodySequence
 			: preserveTalkingFlightOwnership
 				? OrreryCameraViewOwner.TalkingFlight
-				: OrreryCameraViewOwner.UserOverride;
+				: OrreryCameraViewOwner.Manual;
 		if (!isApplyingCameraViewSequenceStage && !preserveTalkingFlightOwnership)
 			ClearCameraViewSequence();
 

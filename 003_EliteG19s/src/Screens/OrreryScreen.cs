@@ -235,7 +235,7 @@ namespace EliteG19s.Screens
                     LogTalkingFlightFollowOnly(
                         talkingFlightFlightCode,
                         clearedRouteFramingKey.GetValueOrDefault(),
-                        isLikelyFlight: false,
+                        isFollowingOnly: false,
                         "tracking-released");
                 }
             }
@@ -294,7 +294,7 @@ namespace EliteG19s.Screens
                     MainStarDrawBody != null,
                     orrerySystem?.StarSystem != null))
                 {
-                    ReleaseTalkingFlightFraming(cameraTicks, restoreBodyFraming: false);
+                    ReleaseTalkingFlightFraming(cameraTicks, suppressCurrentFlight: false);
                     talkingFlightSuppressedKey = null;
                     ClearFlightMarkerPresentation();
                     nextFlightMarkerRefreshTicks = AddFlightMarkerRefreshInterval(markerSampleTicks);
@@ -364,7 +364,7 @@ namespace EliteG19s.Screens
                 {
                     bool clearedTalkingFlightFraming = ReleaseTalkingFlightFraming(
                         cameraTicks,
-                        restoreBodyFraming: false);
+                        suppressCurrentFlight: false);
                     talkingFlightSuppressedKey = null;
                     if (clearedTalkingFlightFraming)
                     {

@@ -165,7 +165,7 @@ namespace EliteG19s
 
         public StatusFlags StatusFlags { get; private set; }
         public MoreStatusFlags MoreStatusFlags { get; private set; }
-        public (int, int, int) Pips { get; private set; }
+        public (int system, int engine, int weapons) Pips { get; private set; }
         public int CurrentFiregroup { get; private set; }
         public LegalState LegalState { get; private set; }
         public bool HasLatLong => StatusFlags.HasFlag(StatusFlags.HasLatLong);

@@ -29,7 +29,15 @@ namespace SharpDX.DXGI
         public AdapterDescription1 Description1 => default;
     }
 
-    public class Output : StandInObject { }
+    public class Output : StandInObject
+    {
+        public OutputDescription Description { get; } = new();
+    }
+
+    public class OutputDescription
+    {
+        public string DeviceName { get; set; } = "";
+    }
     public class Device : StandInObject { }
     public class Surface : StandInObject { }
 

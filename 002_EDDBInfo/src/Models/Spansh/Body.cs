@@ -153,6 +153,7 @@ namespace EDDBInfo.Models.Spansh
 
         [JsonIgnore]
         public bool IsPlanet => "Planet".Equals(Type);
+        public bool IsMoon => IsPlanet && Parents?.FirstOrDefault()?.Type == ParentType.Planet;
 
         [JsonIgnore]
         public bool IsBaryCenter => "Null".Equals(Type);

@@ -9,7 +9,7 @@ namespace EliteG19s.Screens.GPS
     /// </summary>
     internal class SetTargetAnimation : DisplayAnimation
     {
-        internal SetTargetAnimation(GPSScreen screen) : base(screen.Display)
+        internal SetTargetAnimation(IScreen screen) : base(screen.Display)
         {
             var waypoint = screen.ScreenManager.GPSManager?.Waypoint ?? Position.UNKNOWN;
             string text = waypoint.IsUnknown ? "NO TARGET SET" : "TARGET SET\n" + (waypoint.Name ?? GPSUtil.CreateWaypointName(waypoint));

@@ -33,7 +33,7 @@ internal interface ILargeStatusOrreryPageFlightOverlayTarget
     /// </summary>
     void SetFlightOverlay(
         IReadOnlyList<FlightVisualizationSnapshot> snapshots,
-        NavigationSystemIdentity? systemIdentity,
+        NavigationSystemIdentity systemIdentity,
         string? speakingFlightIdentity,
         string? speakingFlightInstanceId,
         string? hoveredFlightInstanceId);

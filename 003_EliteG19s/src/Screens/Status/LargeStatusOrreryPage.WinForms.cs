@@ -173,12 +173,9 @@ namespace EliteG19s.Screens.Status
                         model,
                         createdProvider,
                         clock,
-                        bodyRadiusScale: PanelFitMargin,
-                        renderStyleOverride: FixedRenderStyle,
-                        manageDisplayAvailability: true,
-                        defaultCameraZoom: 1.0f,
-                        initialFramingPreset: OrreryFramingPreset.FullSystem,
-                        primaryStarEmphasis: true);
+                        PanelFitMargin,
+                        FixedRenderStyle,
+                        framingPreset: OrreryFramingPreset.FullSystem);
                     ReconcileBodyRadiusScale(snapshot, refitCamera: true);
                     constructed = true;
                 }
@@ -229,7 +226,7 @@ namespace EliteG19s.Screens.Status
                 // the old target cannot be reused. A pure size change only resizes the viewport.
                 if (displayTargetChanged || displayBecameReady)
                 {
-                    renderSession.Rebuild(model, replacementProvider, clock, renderStyleOverride: FixedRenderStyle);
+                    renderSession.Rebuild(model, replacementProvider, clock, style: FixedRenderStyle);
                 }
                 else if (dimensionsChanged)
                 {
@@ -675,7 +672,7 @@ namespace EliteG19s.Screens.Status
                         SharpDX.Direct2D1.AntialiasMode.PerPrimitive);
                     clipPushed = true;
 
-                    cachedFramePublished = renderSession.RenderSampledFrame(nowTicks, compositeCachedPortsTo3D: false);
+                    cachedFramePublished = renderSession.RenderSampledFrame(nowTicks);
                 }
                 finally
                 {
@@ -936,7 +933,7 @@ namespace EliteG19s.Screens.Status
                     var createdProvider = CreateProvider(
                         SanitizeDimension(layoutBounds.Width),
                         SanitizeDimension(layoutBounds.Height));
-                    renderSession.Rebuild(model, createdProvider, clock, renderStyleOverride: FixedRenderStyle);
+                    renderSession.Rebuild(model, createdProvider, clock, style: FixedRenderStyle);
                     ReconcileBodyRadiusScale(snapshot, refitCamera: true);
                     lastDisplayAvailable = createdProvider.IsDisplayAvailable;
                     replacementRenderer = true;

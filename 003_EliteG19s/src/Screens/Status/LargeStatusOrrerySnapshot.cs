@@ -348,7 +348,7 @@ namespace EliteG19s.Screens.Status
 
         private static string CreateRevisionFingerprint(long revision)
         {
-            return string.Create(CultureInfo.InvariantCulture, $"revision:{revision}");
+            return string.Format(CultureInfo.InvariantCulture, "revision:{0}", revision);
         }
 
         private static string Normalize(string value)

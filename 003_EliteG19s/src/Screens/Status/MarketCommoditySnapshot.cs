@@ -47,7 +47,7 @@ public sealed record MarketCommoditySnapshot
         EstimatedProfit = estimatedProfit;
         CargoAverageIsEstimated = cargoAverageIsEstimated;
         ProfitUsesGalacticAverage = usesGalacticAverage;
-        CanonicalKey = canonicalKey ?? string.Empty;
+        CommodityIdentityKey = canonicalKey ?? string.Empty;
     }
 
     public long? CommodityId { get; }
@@ -69,7 +69,7 @@ public sealed record MarketCommoditySnapshot
     public double? EstimatedProfit { get; }
     public bool CargoAverageIsEstimated { get; }
     public bool ProfitUsesGalacticAverage { get; }
-    public string CanonicalKey { get; }
+    public string CommodityIdentityKey { get; }
 
     public int DemandBracket => MarketPresentationNormalizer.CalculateActivityBracket(Demand);
     public int SupplyBracket => MarketPresentationNormalizer.CalculateActivityBracket(Supply);
