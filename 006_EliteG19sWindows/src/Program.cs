@@ -31,8 +31,9 @@ namespace EliteG19s.Windows
                     sm = new ScreenManager(version, args, splash, wizardShown);
                 }
 
-                // The program's IHotkeyManager (control issue) is handed over here:
-                // sm.RegisterHotKeys(hotkeyManager);
+                // Keys typed into the program's windows reach the macros' hotkeys through it.
+                using var hotkeys = new HotkeyManager();
+                sm.RegisterHotKeys(hotkeys);
 
                 // The loop ends when the manager has stopped; OnStop comes from its update task.
                 var loop = new ApplicationContext();
