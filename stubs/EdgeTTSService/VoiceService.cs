@@ -218,6 +218,8 @@ public sealed class VoiceService
             {
                 Lame.lame_set_in_samplerate(lame, sampleRate);
                 Lame.lame_set_num_channels(lame, 1);
+                // MPEG-1 frames: the managed MP3 decoder (NLayer) misreads the MPEG-2 frames of 22 kHz input.
+                Lame.lame_set_out_samplerate(lame, 44100);
                 Lame.lame_set_mode(lame, 3);
                 Lame.lame_set_brate(lame, 48);
                 if (Lame.lame_init_params(lame) < 0)
@@ -247,6 +249,7 @@ public sealed class VoiceService
         [DllImport(Lib)] public static extern IntPtr lame_init();
         [DllImport(Lib)] public static extern int lame_set_in_samplerate(IntPtr gfp, int rate);
         [DllImport(Lib)] public static extern int lame_set_num_channels(IntPtr gfp, int channels);
+        [DllImport(Lib)] public static extern int lame_set_out_samplerate(IntPtr gfp, int rate);
         [DllImport(Lib)] public static extern int lame_set_mode(IntPtr gfp, int mode);
         [DllImport(Lib)] public static extern int lame_set_brate(IntPtr gfp, int kbps);
         [DllImport(Lib)] public static extern int lame_init_params(IntPtr gfp);
