@@ -135,6 +135,8 @@ public class ScreenManager : IDisposable, ISpaceTrafficControlProvider, IAudioMa
 
     public JournalWatcherManager JournalWatcherManager { get; internal set; }
 
+    public PictureConverter.PictureFolderWatcher PictureFolderWatcher { get; internal set; }
+
     public GPS.GPSManager GPSManager { get; internal set; }
     public GPS.RaceExperienceOrchestrator? RaceExperience { get; internal set; }
 
@@ -1574,6 +1576,7 @@ public class ScreenManager : IDisposable, ISpaceTrafficControlProvider, IAudioMa
         keyMonitorTask = null;
 
         PreferenceReader.StopMonitoringBindingPresetChange();
+        PictureFolderWatcher?.Stop();
 
         GPSManager?.SaveWaypoints();
         BassShakerManager?.Stop();

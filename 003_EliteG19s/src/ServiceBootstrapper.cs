@@ -450,6 +450,21 @@ namespace EliteG19s
                     Trace.TraceError("Error starting JournalWatcherManager: " + ex.GetErrorMessage());
                 }
             });
+
+            // Screenshots the game saves as bitmaps become JPEGs tagged with where the commander is.
+            if (sm.Options.IsConvertScreenshots)
+            {
+                Trace.TraceInformation("Starting Screenshot Converter");
+                try
+                {
+                    sm.PictureFolderWatcher = new PictureConverter.PictureFolderWatcher(sm.Options.ScreenshotFolder, true) { GetMetadata = sm.StatusManager.GetPictureMetadata };
+                    sm.PictureFolderWatcher.Start();
+                }
+                catch (Exception ex)
+                {
+                    Trace.TraceError("Error starting Screenshot Converter: " + ex.GetErrorMessage());
+                }
+            }
         }
 
         /// <summary>

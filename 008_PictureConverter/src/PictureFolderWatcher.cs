@@ -9,6 +9,10 @@ namespace PictureConverter
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public string? CurrentSystemName { get; set; }
 
+        /// <summary>Read at each conversion; the program hands in where the commander is.</summary>
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public Func<PictureMetadata?>? GetMetadata { get; set; }
+
         public PictureFolderWatcher(string path, bool isConvertOnStartup)
         {
             // Without an existing folder the watcher keeps no path, filter or startup conversion,
@@ -72,7 +76,7 @@ namespace PictureConverter
 
         private void Convert(string bmpPath)
         {
-            ScreenshotConverter.Convert(bmpPath, null);
+            ScreenshotConverter.Convert(bmpPath, GetMetadata?.Invoke());
         }
 
         #endregion

@@ -184,6 +184,8 @@ namespace EliteG19s.Memories
             try
             {
                 using var db = new LiteDatabase(dbPath);
+                // Dates are stored as UTC; read them back as UTC too (a database setting, kept in the file).
+                db.UtcDate = true;
                 foreach (var doc in db.GetCollection(MemoriesCollection).FindAll().ToList())
                 {
                     var key = new MemoryKey { CommanderName = doc["CommanderName"].AsString, IsBetaAccount = doc["IsBetaAccount"].AsBoolean, Platform = doc["Platform"].AsString };
@@ -531,7 +533,8 @@ namespace EliteG19s.Memories
         {
             if (podcast == null)
                 return null;
-            podcast.Episodes = db.GetCollection<PodcastEpisode>("podcast_episodes").Find(Query.EQ("PodcastId", podcast.Id)).ToList();
+            // Newest first, as feeds list them (the store does not keep the feed's order).
+            podcast.Episodes = db.GetCollection<PodcastEpisode>("podcast_episodes").Find(Query.EQ("PodcastId", podcast.Id)).OrderByDescending(e => e.Date).ToList();
             podcast.Episodes.ForEach(e => e.Feed = podcast);
             return podcast;
         }

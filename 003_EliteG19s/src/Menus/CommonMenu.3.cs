@@ -410,6 +410,42 @@ namespace EliteG19s.Menus
             public bool IsEGOUploadAllowed { get; set; }
         }
 
+        /// <summary>
+        /// The races generated for the closest body, grouped by start and nearest first; picking one
+        /// starts it and shows the race screen.
+        /// </summary>
+        private Task<List<MenuNode>> CreateGeneratedRaceItems()
+        {
+            var status = screenManager.StatusManager;
+            status.GenerateRacesForClosestBody();
+            var groups = new List<GeneratedRaceGroup>();
+            foreach (var race in status.GeneratedRaces)
+            {
+                var itinerary = race.CurrentItinerary;
+                var group = groups.Find(g => g.Name == itinerary?.Name);
+                if (group == null)
+                    groups.Add(group = new GeneratedRaceGroup { Name = itinerary?.Name ?? "Race" });
+                group.Races.Add(race);
+                var start = itinerary?.Waypoints is { Count: > 0 } waypoints ? waypoints[0] : Position.UNKNOWN;
+                var distance = start.IsUnknown || status.CurrentPosition.IsUnknown ? double.MaxValue : GPSUtil.CalculateDistance(status.ClosestBody, status.CurrentPosition, start);
+                if (group.StartPosition.IsUnknown || distance < group.Distance)
+                    (group.StartPosition, group.Distance) = (start, distance);
+            }
+
+            var items = groups.OrderBy(g => g.Distance).Select(g => (MenuNode)new Menu
+            {
+                Name = g.Distance == double.MaxValue ? g.Name : $"{g.Name} ({g.Distance / 1000:0.0} km)",
+                Items = g.Races.Select(r => (MenuNode)new MenuItem
+                {
+                    Name = $"{r.RaceDifficulty} {r.RaceLayout}, {r.CheckpointCount} checkpoints",
+                    Action = () => { screenManager.GPSManager.StartRace(r); screenManager.ActivateRaceScreen(display); }
+                }).ToList()
+            }).ToList();
+            if (items.Count == 0)
+                items.Add(new MenuItem { Name = "No races on this body", Action = () => { } });
+            return Task.FromResult(items);
+        }
+
         private sealed class GeneratedRaceGroup
         {
             public string Name { get; set; }

@@ -111,6 +111,7 @@ namespace EliteG19s.Menus
                     CreateShareGameDataMenu(),
                     CreateMqttMenu(options),
                     CreateUdpJournalMenu(options),
+                    new DynamicMenu { Name = "Races…", CreateItems = CreateGeneratedRaceItems },
                     new DynamicMenu { Name = "Station Voices…", CreateItems = CreateStationVoiceAssignmentItems },
                     new MenuItem { Name = "Exit", Action = () => screenManager.CheckToStop().FireAndForget() }
                 }

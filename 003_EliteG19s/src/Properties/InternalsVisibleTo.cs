@@ -1,1 +1,2 @@
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("EliteG19s.Core.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("EliteG19s.Media.Tests")]

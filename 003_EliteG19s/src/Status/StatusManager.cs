@@ -519,8 +519,37 @@ namespace EliteG19s
 
         public OrrerySystem ReconcileLiveScan(StarSystem system) => GetOrrerySystem(system, true);
 
+        /// <summary>Races on the closest landable body, nearest start first (the races menu offers them).</summary>
+        public IReadOnlyList<Race> GeneratedRaces { get; private set; } = [];
+
         public void GenerateRacesForClosestBody()
         {
+            var body = ClosestBody;
+            var system = CurrentSystem;
+            var gps = screenManager.GPSManager;
+            if (body?.IsLandable != true || system == null || gps == null)
+            {
+                GeneratedRaces = [];
+                return;
+            }
+            var options = screenManager.Options.GPSOptions;
+            var regions = gps.GetCachedRaceRegions(system.Id64, body.BodyId, body, options);
+            GeneratedRaces = new RaceGenerator(body, options).GenerateRacesFromRegions(system.Id64, body.BodyId, body, regions, CurrentPosition).Take(10).ToList();
+        }
+
+        /// <summary>What a converted screenshot records: commander, system, body and the surface position when the game gives one.</summary>
+        internal PictureConverter.PictureMetadata GetPictureMetadata()
+        {
+            var position = HasLatLong ? CurrentPosition : Position.UNKNOWN;
+            return new PictureConverter.PictureMetadata
+            {
+                CommanderName = Commander.Name,
+                SystemName = Location?.SystemName,
+                BodyName = ClosestBody?.Name ?? Location?.BodyName,
+                DateTime = DateTime.UtcNow,
+                Latitude = position.IsUnknown ? null : position.Latitude,
+                Longitude = position.IsUnknown ? null : position.Longitude
+            };
         }
 
         /// <summary>Forgets the system (after an error), so the next update looks it up again.</summary>
