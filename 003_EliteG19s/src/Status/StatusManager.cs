@@ -797,7 +797,8 @@ namespace EliteG19s
             var memory = screenManager.MemoryManager?.Memory;
             if (memory == null || !memory.IsEDSMUploadAllowed || ShouldSuppressExternalUploads)
                 return;
-            edsmUploader.UploadSystemToEDSM(system, location, IsGameInBeta, screenManager.ExitAppCancellationToken).FireAndForget();
+            // Off the position update: the uploader may first ask the user for the API key.
+            Task.Run(() => edsmUploader.UploadSystemToEDSM(system, location, IsGameInBeta, screenManager.ExitAppCancellationToken)).FireAndForget();
         }
 
         /// <summary>Sends one live journal line to EDSM when the commander allows it.</summary>

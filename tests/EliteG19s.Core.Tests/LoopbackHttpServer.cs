@@ -1,7 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 
-namespace EliteG19s.Media.Tests;
+namespace EliteG19s.Core.Tests;
 
 /// <summary>An HttpListener on a free loopback port that answers every request with the given handler.</summary>
 internal sealed class LoopbackHttpServer : IDisposable
@@ -31,9 +31,12 @@ internal sealed class LoopbackHttpServer : IDisposable
             HttpListenerContext context;
             try { context = await listener.GetContextAsync(); }
             catch (Exception) { return; }
-            try { handler(context); }
-            catch (Exception) { }
-            finally { try { context.Response.Close(); } catch (Exception) { } }
+            _ = Task.Run(() =>
+            {
+                try { handler(context); }
+                catch (Exception) { }
+                finally { try { context.Response.Close(); } catch (Exception) { } }
+            });
         }
     }
 

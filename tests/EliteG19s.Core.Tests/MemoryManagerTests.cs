@@ -1,0 +1,93 @@
+using EliteG19s.Memories;
+using EliteJournalReader;
+using EliteJournalReader.Events;
+using LiteDB;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace EliteG19s.Core.Tests;
+
+public class MemoryManagerTests
+{
+    private static EliteG19sOptions Options(TempFolder folder) => new(new Version(1, 0), new[] { "--portable", folder.Path });
+
+    [Fact]
+    public void CommanderMemorySurvivesARestartOnTheSameDataFolder()
+    {
+        using var folder = new TempFolder();
+        var options = Options(folder);
+        var first = new MemoryManager(folder.Path, options);
+        first.SetCommanderName("Jameson", "F42", "PC");
+        first.Memory.ShoppingList["gold"] = 12;
+        first.Memory.EDSMApiKey = "edsm-key";
+        first.Stop();
+
+        var second = new MemoryManager(folder.Path, options);
+        second.SetCommanderName("Jameson", "F42", "PC");
+
+        Assert.Equal(12, second.Memory.ShoppingList["gold"]);
+        Assert.Equal("edsm-key", second.Memory.EDSMApiKey);
+        Assert.Equal("F42", second.Memory.FrontierId);
+    }
+
+    [Fact]
+    public void ApiKeyIsKeptOutOfTheStoredMemory()
+    {
+        using var folder = new TempFolder();
+        var memories = new MemoryManager(folder.Path, Options(folder));
+        memories.SetCommanderName("Jameson", "F42", "PC");
+        memories.Memory.InaraApiKey = "inara-key-123";
+        memories.Save();
+
+        using var db = new LiteDatabase(new ConnectionString { Filename = Path.Combine(folder.Path, "memory.db"), Connection = ConnectionType.Shared });
+        var stored = Assert.Single(db.GetCollection("memories").FindAll());
+        Assert.DoesNotContain("inara-key-123", stored["Json"].AsString);
+    }
+
+    [Fact]
+    public void MemoryRemovedOnTheSettingsPagesLeavesTheDatabase()
+    {
+        using var folder = new TempFolder();
+        var options = Options(folder);
+        var first = new MemoryManager(folder.Path, options);
+        first.SetCommanderName("Jameson", "F42", "PC");
+        first.SetCommanderName("Other", "F43", "PC");
+        first.Save();
+        first.Memories.Remove(first.Memories.Keys.Single(k => k.CommanderName == "Jameson"));
+        first.Save();
+
+        var second = new MemoryManager(folder.Path, options);
+        Assert.Equal(new[] { "Other" }, second.Memories.Keys.Select(k => k.CommanderName));
+    }
+
+    [Fact]
+    public void LegacyMemoryJsonIsTakenOnTheFirstStart()
+    {
+        using var folder = new TempFolder();
+        File.WriteAllText(Path.Combine(folder.Path, "memory.json"), new JArray(new JObject
+        {
+            ["Key"] = new JObject { ["CommanderName"] = "Jameson", ["IsBetaAccount"] = false, ["Platform"] = "PC" },
+            ["Memory"] = new JObject { ["ShoppingList"] = new JObject { ["gold"] = 3 }, ["EDSMApiKey"] = "old-key" },
+        }).ToString());
+        var options = Options(folder);
+        new MemoryManager(folder.Path, options);
+
+        var restarted = new MemoryManager(folder.Path, options);
+        restarted.SetCommanderName("Jameson", null, "PC");
+        Assert.Equal(3, restarted.Memory.ShoppingList["gold"]);
+        Assert.Equal("old-key", restarted.Memory.EDSMApiKey);
+    }
+
+    [Fact]
+    public void LessDetailedScanDoesNotReplaceADetailedOne()
+    {
+        using var folder = new TempFolder();
+        var memories = new MemoryManager(folder.Path, Options(folder));
+        memories.SaveScanEvent(new ScanEvent.ScanEventArgs { SystemAddress = 10477373803, BodyID = 3, BodyName = "Earth", ScanType = ScanType.Detailed });
+        memories.SaveScanEvent(new ScanEvent.ScanEventArgs { SystemAddress = 10477373803, BodyID = 3, BodyName = "Earth", ScanType = ScanType.AutoScan });
+        memories.SaveScanEvent(new ScanEvent.ScanEventArgs { SystemAddress = 10477373803, BodyID = 4, BodyName = "Moon", ScanType = ScanType.Basic });
+
+        Assert.Equal(ScanType.Detailed, memories.GetScanEvent(10477373803, 3).ScanType);
+        Assert.Equal(new[] { "Earth", "Moon" }, memories.GetScanEvents(10477373803).Select(s => s.BodyName).OrderBy(n => n));
+    }
+}

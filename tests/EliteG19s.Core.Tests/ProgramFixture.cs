@@ -1,0 +1,144 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace EliteG19s.Core.Tests;
+
+/// <summary>
+/// The program as it starts (ScreenManager with its services) on a portable data folder: no window, the LAN API on a
+/// free loopback port with an API key, MQTT to a mosquitto broker started here, a journal folder the tests write.
+/// </summary>
+public sealed class ProgramFixture : IDisposable
+{
+    public const string ApiKey = "core-tests-key";
+    private readonly TempFolder folder = new();
+    private readonly Process mosquitto;
+
+    public ProgramFixture()
+    {
+        JournalFolder = Path.Combine(folder.Path, "journal");
+        Directory.CreateDirectory(JournalFolder);
+        ApiPort = FreeTcpPort();
+        MqttPort = FreeTcpPort();
+        string mosquittoConf = Path.Combine(folder.Path, "mosquitto.conf");
+        File.WriteAllText(mosquittoConf, $"listener {MqttPort} localhost\nallow_anonymous true\n");
+        mosquitto = Process.Start(new ProcessStartInfo("mosquitto", $"-c \"{mosquittoConf}\"") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+        WaitForPort(MqttPort);
+
+        JournalFile = Path.Combine(JournalFolder, $"Journal.{DateTime.UtcNow.AddMinutes(-5):yyyy-MM-ddTHHmmss}.01.log");
+        AppendJournal(
+            new JObject { ["event"] = "Fileheader", ["part"] = 1, ["language"] = "English/UK", ["Odyssey"] = true, ["gameversion"] = "4.0.0.1904", ["build"] = "r1" },
+            new JObject { ["event"] = "Commander", ["FID"] = "F4242", ["Name"] = "Jameson" },
+            new JObject { ["event"] = "LoadGame", ["FID"] = "F4242", ["Commander"] = "Jameson", ["Horizons"] = true, ["Odyssey"] = true, ["Ship"] = "SideWinder", ["ShipID"] = 1,
+                ["ShipName"] = "Dart", ["ShipIdent"] = "DA-01", ["FuelLevel"] = 2.0, ["FuelCapacity"] = 2.0, ["GameMode"] = "Solo", ["Credits"] = 1000, ["Loan"] = 0 },
+            new JObject { ["event"] = "Location", ["Docked"] = false, ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L, ["StarPos"] = new JArray(0.0, 0.0, 0.0) });
+
+        string data = Path.Combine(folder.Path, "data");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "options.json"), new JObject
+        {
+            ["Version"] = "1.0",
+            ["Logging"] = new JObject { ["IsEnabled"] = false },
+            ["JournalsFolder"] = JournalFolder,
+            ["DisplayOptions"] = new JObject { ["UseWindow"] = "never" },
+            ["NewsTicker"] = new JObject { ["IsShowGalnetTicker"] = false },
+            ["Api"] = new JObject { ["IsEnabled"] = true, ["Port"] = ApiPort, ["BindAddress"] = IPAddress.Loopback.ToString(), ["ApiKey"] = ApiKey },
+            ["Mqtt"] = new JObject { ["IsEnabled"] = true, ["Broker"] = "localhost", ["Port"] = MqttPort, ["Username"] = "", ["TopicBase"] = "eliteg19s/journal" },
+        }.ToString());
+        // The commander has declined uploads (else the program asks for an EDSM key in a dialog when it goes live).
+        var memories = new EliteG19s.Memories.MemoryManager(data, null);
+        memories.SetCommanderName("Jameson", "F4242", "pc");
+        memories.Memory.IsEDSMUploadAllowed = memories.Memory.IsInaraUploadAllowed = memories.Memory.IsJournalUploadAllowed = false;
+        memories.Save();
+
+        // Started as the desktop program starts it: on a UI thread that runs the message loop until the program stops.
+        var ready = new TaskCompletionSource<ScreenManager>();
+        uiThread = new Thread(() =>
+        {
+            try
+            {
+                var sm = new ScreenManager(new Version(1, 0), new[] { "--portable", data }, null, false);
+                var loop = new ApplicationContext();
+                using var marshal = new Control();
+                _ = marshal.Handle;
+                sm.OnStop += (_, _) => marshal.BeginInvoke(new Action(loop.ExitThread));
+                ready.SetResult(sm);
+                if (sm.Run()) Application.Run(loop);
+            }
+            catch (Exception ex)
+            {
+                ready.TrySetException(ex);
+            }
+        }) { IsBackground = true, Name = "Program UI" };
+        uiThread.SetApartmentState(ApartmentState.STA);
+        uiThread.Start();
+        Sm = ready.Task.GetAwaiter().GetResult();
+    }
+
+    private readonly Thread uiThread;
+
+    public ScreenManager Sm { get; }
+    public string JournalFolder { get; }
+    public string JournalFile { get; }
+
+    /// <summary>Appends events to the journal as the game does, one line each, stamped now.</summary>
+    public void AppendJournal(params JObject[] events)
+    {
+        var lines = events.Select(e =>
+        {
+            var line = new JObject { ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") };
+            line.Merge(e);
+            return line.ToString(Newtonsoft.Json.Formatting.None) + "\r\n";
+        });
+        File.AppendAllText(JournalFile, string.Concat(lines));
+    }
+    public int ApiPort { get; }
+    public int MqttPort { get; }
+
+    public static int FreeTcpPort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static void WaitForPort(int port)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (DateTime.UtcNow < until)
+        {
+            try { using var c = new TcpClient("localhost", port); return; }
+            catch (SocketException) { Thread.Sleep(50); }
+        }
+    }
+
+    /// <summary>Polls until the condition holds (the program works on its own threads).</summary>
+    public static bool Eventually(Func<bool> condition, int timeoutMs = 10000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (DateTime.UtcNow < until)
+        {
+            if (condition()) return true;
+            Thread.Sleep(50);
+        }
+        return condition();
+    }
+
+    public void Dispose()
+    {
+        try { Sm.Quit(); uiThread.Join(15000); } catch (Exception) { }
+        try { Sm.Dispose(); } catch (Exception) { }
+        try { if (!mosquitto.HasExited) mosquitto.Kill(); mosquitto.WaitForExit(5000); } catch (Exception) { }
+        folder.Dispose();
+    }
+}
+
+[CollectionDefinition(Name)]
+public class ProgramCollection : ICollectionFixture<ProgramFixture>
+{
+    public const string Name = "Running program";
+}
