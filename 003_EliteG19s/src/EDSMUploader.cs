@@ -26,7 +26,7 @@ namespace EliteG19s
     /// </summary>
     public class EDSMUploader
     {
-        public const string URL = "https://www.edsm.net/";
+        public static string URL => EDDBInfo.EDSMInfoProvider.BaseAddress + "/"; // the address the EDSM setting points at
         private readonly TimeSpan discardedEventsRefreshInterval;
         private readonly object discardedEventsLock = new();
         private readonly IScreenManager screenManager;
@@ -465,7 +465,7 @@ namespace EliteG19s
 
         private async Task<JournalUploadResponse> SendJournalPayloadAsync(HttpContent content, bool isTestMessage, string description, CancellationToken token)
         {
-            const string endpoint = URL + "api-journal-v1";
+            string endpoint = URL + "api-journal-v1";
             using var response = await httpClient.PostAsync(new Uri(endpoint), content, token).ConfigureAwait(false);
             var value = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
