@@ -8,19 +8,32 @@ namespace EliteG19s.Core.Tests;
 
 /// <summary>
 /// The program as it starts (ScreenManager with its services) on a portable data folder: no window, the LAN API on a
-/// free loopback port with an API key, MQTT to a mosquitto broker started here, a journal folder the tests write.
+/// free loopback port with an API key, MQTT to a mosquitto broker started here, a journal folder the tests write, the
+/// webhook listener on a free loopback port, played audio written into a folder, and the online services (EDSM, Spansh,
+/// Inara, the companion API) pointed at a loopback server that knows nothing (404).
 /// </summary>
 public sealed class ProgramFixture : IDisposable
 {
     public const string ApiKey = "core-tests-key";
     private readonly TempFolder folder = new();
     private readonly Process mosquitto;
+    private readonly LoopbackHttpServer services = new(c => c.Response.StatusCode = 404);
+    private static readonly string[] ServiceVariables = { "ELITEG19S_EDSM_URL", "ELITEG19S_SPANSH_URL", "ELITEG19S_INARA_URL", "ELITEG19S_CAPI_URL", "ELITEG19S_CAPI_AUTH_URL" };
 
     public ProgramFixture()
     {
         JournalFolder = Path.Combine(folder.Path, "journal");
         Directory.CreateDirectory(JournalFolder);
         ApiPort = FreeTcpPort();
+        WebhookPort = FreeTcpPort();
+        AudioFolder = Path.Combine(folder.Path, "played");
+        Environment.SetEnvironmentVariable("ELITEG19S_AUDIO_DIR", AudioFolder);
+        string servicesUrl = services.BaseUrl.TrimEnd('/');
+        foreach (var name in ServiceVariables) Environment.SetEnvironmentVariable(name, servicesUrl);
+        // The variables are read once per process: set the addresses too in case an earlier test read them already.
+        global::EDDBInfo.EDSMInfoProvider.BaseAddress = global::EDDBInfo.SpanshInfoProvider.BaseAddress = servicesUrl;
+        InaraUploader.ApiUrl = servicesUrl + "/";
+        global::CompanionService.CompanionServiceManager.BASE_URL = global::CompanionService.CompanionServiceManager.AUTH_URL = servicesUrl;
         MqttPort = FreeTcpPort();
         string mosquittoConf = Path.Combine(folder.Path, "mosquitto.conf");
         File.WriteAllText(mosquittoConf, $"listener {MqttPort} localhost\nallow_anonymous true\n");
@@ -43,14 +56,16 @@ public sealed class ProgramFixture : IDisposable
             ["Logging"] = new JObject { ["IsEnabled"] = false },
             ["JournalsFolder"] = JournalFolder,
             ["DisplayOptions"] = new JObject { ["UseWindow"] = "never" },
-            ["NewsTicker"] = new JObject { ["IsShowGalnetTicker"] = false },
+            ["NewsTicker"] = new JObject { ["IsShowGalnetTicker"] = false, ["ScreenTickers"] = new JArray(), ["ArxTicker"] = "", ["IsUseTextToSpeech"] = false },
+            ["Webhooks"] = new JObject { ["IsEnabled"] = true, ["Port"] = WebhookPort },
             ["Api"] = new JObject { ["IsEnabled"] = true, ["Port"] = ApiPort, ["BindAddress"] = IPAddress.Loopback.ToString(), ["ApiKey"] = ApiKey },
             ["Mqtt"] = new JObject { ["IsEnabled"] = true, ["Broker"] = "localhost", ["Port"] = MqttPort, ["Username"] = "", ["TopicBase"] = "eliteg19s/journal" },
         }.ToString());
-        // The commander has declined uploads (else the program asks for an EDSM key in a dialog when it goes live).
+        // The commander has declined uploads (else the program asks for an EDSM key in a dialog when it goes live, and
+        // market data goes to EDDN, whose address has no setting).
         var memories = new EliteG19s.Memories.MemoryManager(data, null);
         memories.SetCommanderName("Jameson", "F4242", "pc");
-        memories.Memory.IsEDSMUploadAllowed = memories.Memory.IsInaraUploadAllowed = memories.Memory.IsJournalUploadAllowed = false;
+        memories.Memory.IsEDSMUploadAllowed = memories.Memory.IsInaraUploadAllowed = memories.Memory.IsJournalUploadAllowed = memories.Memory.IsMarketDataUploadAllowed = false;
         memories.Save();
 
         // Started as the desktop program starts it: on a UI thread that runs the message loop until the program stops.
@@ -96,6 +111,9 @@ public sealed class ProgramFixture : IDisposable
     }
     public int ApiPort { get; }
     public int MqttPort { get; }
+    public int WebhookPort { get; }
+    /// <summary>Where the audio output stand-in writes what the program plays, one WAV file per playback.</summary>
+    public string AudioFolder { get; }
 
     public static int FreeTcpPort()
     {
@@ -133,6 +151,8 @@ public sealed class ProgramFixture : IDisposable
         try { Sm.Quit(); uiThread.Join(15000); } catch (Exception) { }
         try { Sm.Dispose(); } catch (Exception) { }
         try { if (!mosquitto.HasExited) mosquitto.Kill(); mosquitto.WaitForExit(5000); } catch (Exception) { }
+        services.Dispose();
+        foreach (var name in ServiceVariables.Append("ELITEG19S_AUDIO_DIR")) Environment.SetEnvironmentVariable(name, null);
         folder.Dispose();
     }
 }
