@@ -1707,7 +1707,7 @@ public class ScreenManager : IDisposable, ISpaceTrafficControlProvider, IAudioMa
                 }
                 else
                 {
-                    Options.DisplayOptions.CalbeliaDisplays = null;
+                    Options.DisplayOptions.SteamVRDisplay = null;
                 }
             }
             else

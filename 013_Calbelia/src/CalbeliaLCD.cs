@@ -70,8 +70,6 @@ public enum CalbeliaButtons
     Button4,
     BUTTON2,
     BUTTON3,
-    BUTTON4,
-    BUTTON5,
     BUTTON8,
     Triangle,
     Three,
@@ -84,6 +82,8 @@ public enum CalbeliaButtons
     LEFT = Left,
     RIGHT = Right,
     MENU = Menu,
+    BUTTON4 = Cancel, // the colour menu's Cancel
+    BUTTON5 = Back,
 }
 
 public enum CalbeliaLedTarget

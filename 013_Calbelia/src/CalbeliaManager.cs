@@ -118,7 +118,7 @@ public class CalbeliaManager : IDisposable
             LcdButton.Mono0 or LcdButton.Up => CalbeliaButtons.Up,
             LcdButton.Mono1 or LcdButton.Down => CalbeliaButtons.Down,
             LcdButton.Mono2 or LcdButton.Ok => CalbeliaButtons.OK,
-            LcdButton.Mono3 or LcdButton.Menu => CalbeliaButtons.Menu,
+            LcdButton.Mono3 or LcdButton.Menu => CalbeliaButtons.Config, // the button InputController opens and closes the menu with
             LcdButton.Left => CalbeliaButtons.Left,
             LcdButton.Right => CalbeliaButtons.Right,
             LcdButton.Cancel => CalbeliaButtons.Cancel,
