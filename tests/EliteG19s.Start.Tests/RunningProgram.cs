@@ -138,8 +138,6 @@ public sealed class RunningProgram : IDisposable
         return found;
     }
 
-    /// <summary>Presses soft buttons on the keyboard stand-in.</summary>
-
     public void AppendJournal(params JObject[] events)
     {
         foreach (var e in events)
