@@ -1,0 +1,93 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using AudioVisualization;
+using EliteG19s.GPS;
+using EliteG19s.Screens;
+using EliteG19s.Screens.AudioVisualizations;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace EliteG19s.Start.Tests;
+
+/// <summary>Issue 11: screens of the colour LCD fed by the running program's managers.</summary>
+public partial class DesktopStartTests
+{
+    [Fact]
+    public void GpsScreenShowsDistanceAndBearingToAWaypoint()
+    {
+        var lcd = program.Display<CalbeliaColorDisplay>();
+        var gps = program.Sm.GPSManager;
+        var updates = new ConcurrentQueue<UpdateReceivedEventArgs>();
+        EventHandler<UpdateReceivedEventArgs> onUpdate = (_, e) => updates.Enqueue(e);
+        program.Sm.SwitchScreen("GPS", "calbelia");
+        try
+        {
+            Assert.True(RunningProgram.Eventually(() => lcd.ActiveScreen is GPSScreen { IsActive: true }, Wait), "GPS is not active: " + lcd.ActiveScreen?.Name);
+            gps.UpdateReceived += onUpdate;
+            // One degree of longitude due east along the equator.
+            gps.SetSingleWaypoint(new Position("Beacon", 0, 1, 0, 0, 100));
+            var status = new JObject
+            {
+                ["timestamp"] = DateTime.UtcNow.AddSeconds(1).ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
+                ["Flags"] = (long)(EliteJournalReader.Events.StatusFlags.HasLatLong | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0,
+                ["Latitude"] = 0.0, ["Longitude"] = 0.0, ["Altitude"] = 0, ["Heading"] = 90, ["BodyName"] = "Sol Test 1", ["Balance"] = 1000,
+            };
+            File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), status.ToString(Newtonsoft.Json.Formatting.None));
+            UpdateReceivedEventArgs update = null;
+            Assert.True(RunningProgram.Eventually(() => (update = updates.LastOrDefault(u => u.CurrentPosition.Latitude == 0 && u.CurrentPosition.Longitude == 0 && u.DistanceToNextWaypoint > 0)) != null, Wait),
+                "no update toward the waypoint");
+            string expected = GPSUtil.CreateDistanceText(update.DistanceToNextWaypoint), distance = null, bearing = null;
+            Assert.True(RunningProgram.Eventually(() => (distance = ShownText(lcd.ActiveScreen, "distanceText")) == expected && (bearing = ShownText(lcd.ActiveScreen, "bearingText")) == "090", Wait),
+                $"GPS shows distance {distance} (expected {expected}), bearing {bearing}");
+        }
+        finally
+        {
+            gps.UpdateReceived -= onUpdate;
+            gps.ClearTrip();
+            program.Sm.SwitchScreen("Status", "calbelia");
+            RunningProgram.Eventually(() => lcd.ActiveScreen?.Name == "Status", Wait);
+        }
+    }
+
+    [Fact]
+    public void AudioVisualizationScreenDrawsFromFftValues()
+    {
+        var lcd = program.Display<CalbeliaColorDisplay>();
+        var fft = program.Sm.FastFourierCollector;
+        program.Sm.SwitchScreen("AudioVisualization", "calbelia");
+        AudioVisualizationScreen screen = null;
+        int before = 0;
+        try
+        {
+            Assert.True(RunningProgram.Eventually(() => (screen = lcd.ActiveScreen as AudioVisualizationScreen) is { IsActive: true, Options: not null }, Wait), "AudioVisualization is not active: " + lcd.ActiveScreen?.Name);
+            before = screen.Options.ActivePlugin;
+            screen.SelectPlugin("Equalizer");
+            Assert.True(RunningProgram.Eventually(() => screen.Plugin is EqualizerPlugin, Wait), "the equalizer was not selected: " + screen.Plugin?.GetType().Name);
+            // The collector raises a spectrum of FftLength / 2 magnitudes; full scale (0 dB) lifts every bar.
+            var raise = (EventHandler<FftValueUpdatedEventArgs>)typeof(FastFourierCollector).GetField(nameof(FastFourierCollector.OnFftValueUpdated), BindingFlags.Instance | BindingFlags.NonPublic).GetValue(fft);
+            var loud = Enumerable.Repeat(1f, fft.FftLength / 2).ToArray();
+            var bars = typeof(EqualizerPlugin).GetField("currentBarValues", BindingFlags.Instance | BindingFlags.NonPublic);
+            float[] drawn = null;
+            string Bars() => drawn == null ? "none" : string.Join(" ", drawn.Select(v => v.ToString("F2")));
+            // Silence first: the bars the screen draws fall; then the loud spectrum lifts them all.
+            Assert.True(RunningProgram.Eventually(() => { raise(fft, new FftValueUpdatedEventArgs(new float[loud.Length], false)); drawn = (float[])bars.GetValue(screen.Plugin); return drawn.Max() < 0.05f; }, Wait),
+                "the drawn bars did not fall on silence: " + Bars());
+            Assert.True(RunningProgram.Eventually(() => { raise(fft, new FftValueUpdatedEventArgs(loud, false)); drawn = (float[])bars.GetValue(screen.Plugin); return drawn.Min() > 0.3f; }, Wait),
+                "the drawn bars did not rise: " + Bars());
+        }
+        finally
+        {
+            if (screen?.Options != null) screen.Options.ActivePlugin = before;
+            program.Sm.SwitchScreen("Status", "calbelia");
+            RunningProgram.Eventually(() => lcd.ActiveScreen?.Name == "Status", Wait);
+        }
+    }
+
+    /// <summary>The text a screen's DisplayText field holds (the text layout keeps it).</summary>
+    private static string ShownText(object screen, string field)
+    {
+        var text = (DisplayText)screen.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(screen);
+        var layout = text?.Layout;
+        return layout == null ? null : (string)layout.GetType().GetField("text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(layout);
+    }
+}
