@@ -87,7 +87,7 @@ namespace EliteG19s.Windows.Controls
         {
             using var picker = new StepTypePickerForm();
             if (picker.ShowDialog(this) != DialogResult.OK) return;
-            using StepEditorBase fresh = CreateEditor(picker.SelectedType);
+            using StepEditorBase fresh = ConditionalEditor.CreateEditor(picker.SelectedType);
             if (fresh == null) return;
             ChangeSteps(_ => lstSteps.Items.Add(fresh.GetStep()), int.MaxValue);
         }
@@ -137,29 +137,12 @@ namespace EliteG19s.Windows.Controls
             editor = null;
             editorIndex = lstSteps.SelectedIndex;
             if (editorIndex < 0 || lstSteps.Items[editorIndex] is not ActionStep step) return;
-            editor = CreateEditor(step.StepType);
+            editor = ConditionalEditor.CreateEditor(step.StepType);
             if (editor == null) return;
             editor.SetStep(step);
             editor.Dock = DockStyle.Fill;
             editorHost.Controls.Add(editor);
         }
-
-        private static StepEditorBase CreateEditor(StepType type) => type switch
-        {
-            StepType.Command => new CommandEditor(),
-            StepType.KeyPress => new KeyPressEditor(),
-            StepType.Delay => new DelayEditor(),
-            StepType.GameAction => new GameActionEditor(),
-            StepType.DefaultMacro => new DefaultMacroEditor(),
-            StepType.WaitForJournalEvent => new WaitForJournalEventEditor(),
-            StepType.RunApplication => new RunApplicationEditor(),
-            StepType.WaitForGuiFocus => new WaitForGuiFocusEditor(),
-            StepType.OpenPanelTab => new OpenPanelTabEditor(),
-            StepType.ClosePanel => new ClosePanelEditor(),
-            StepType.SetVariable => new SetVariableEditor(),
-            StepType.Conditional => new ConditionalEditor(),
-            _ => null
-        };
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {

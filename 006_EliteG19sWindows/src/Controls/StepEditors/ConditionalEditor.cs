@@ -206,7 +206,7 @@ public sealed class ConditionalEditor : StepEditorBase
         }
     }
 
-    private static StepEditorBase? CreateEditor(StepType stepType)
+    internal static StepEditorBase? CreateEditor(StepType stepType)
     {
         // Conditional maps to this editor itself, so conditional steps can nest inside one
         // another.
