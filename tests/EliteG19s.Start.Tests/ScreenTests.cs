@@ -4,6 +4,7 @@ using AudioVisualization;
 using EliteG19s.GPS;
 using EliteG19s.Screens;
 using EliteG19s.Screens.AudioVisualizations;
+using EliteG19s.Screens.Status;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -80,6 +81,54 @@ public partial class DesktopStartTests
             if (screen?.Options != null) screen.Options.ActivePlugin = before;
             program.Sm.SwitchScreen("Status", "calbelia");
             RunningProgram.Eventually(() => lcd.ActiveScreen?.Name == "Status", Wait);
+        }
+    }
+
+    [Fact]
+    public void LargeStatusMarketPanelPagesThroughCommodities()
+    {
+        var status = program.Sm.StatusManager;
+        File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), new JObject
+        {
+            ["timestamp"] = DateTime.UtcNow.AddSeconds(1).ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
+            ["Flags"] = (long)(EliteJournalReader.Events.StatusFlags.Docked | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0, ["Balance"] = 1000,
+        }.ToString(Newtonsoft.Json.Formatting.None));
+        Assert.True(RunningProgram.Eventually(() => status.IsDocked && status.ClosestStation != null, Wait), "not docked: " + program.Where());
+        // The game's Market.json for the station docked at: one commodity on sale, one in demand.
+        var market = new JObject
+        {
+            ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Market", ["MarketID"] = status.ClosestStation.Id,
+            ["StationName"] = status.ClosestStation.Name, ["StarSystem"] = "Sol",
+            ["Items"] = new JArray(
+                new JObject { ["id"] = 128049202, ["Name"] = "$hydrogenfuel_name;", ["Name_Localised"] = "Hydrogen Fuel", ["BuyPrice"] = 80, ["SellPrice"] = 75, ["Stock"] = 500, ["Demand"] = 0 },
+                new JObject { ["id"] = 128049166, ["Name"] = "$water_name;", ["Name_Localised"] = "Water", ["BuyPrice"] = 0, ["SellPrice"] = 420, ["Stock"] = 0, ["Demand"] = 900 }),
+        };
+        File.WriteAllText(Path.Combine(program.JournalFolder, "Market.json"), market.ToString());
+        var display = program.Sm.OpenNewWindow(new EliteG19s.Options.RegularDisplayOptions { Width = 640, Height = 480, ActiveScreen = "LargeStatus" }, false);
+        try
+        {
+            LargeStatusScreen screen = null;
+            Assert.True(RunningProgram.Eventually(() => (screen = display.ActiveScreen as LargeStatusScreen) is { IsActive: true }, Wait), "LargeStatus is not active: " + display.ActiveScreen?.Name);
+            status.EnsureCurrentSystemMarketDataAtGoLive().Wait();
+            var scene = typeof(LargeStatusScreen).GetField("marketPanelScene", BindingFlags.Instance | BindingFlags.NonPublic);
+            var card = typeof(LargeStatusScreen).GetField("marketPanelLayoutCard", BindingFlags.Instance | BindingFlags.NonPublic);
+            LargeStatusMarketPanelScene Panel() => (LargeStatusMarketPanelScene)scene.GetValue(screen);
+            string[] Shown() => ((MarketCommodityGridPageScene)Panel().SelectedPageScene).Opportunities.Select(o => o.CommodityName).ToArray();
+            // Without cargo the panel opens on what can be bought, then pages to what sells.
+            Assert.True(RunningProgram.Eventually(() => Panel()?.NavigationPages.Count == 2, Wait), $"the market panel has no pages (station commodities: {status.ClosestStation.Market?.Commodities?.Count})");
+            Assert.Equal(MarketPageKind.TopBuy, Panel().SelectedPage?.Kind);
+            Assert.Equal(new[] { "Hydrogen Fuel" }, Shown());
+            // Buttons 1 and 2 select a panel, 3 and 4 page the selected one: select the market panel and page on.
+            for (int i = 0; i < 5 && screen.SelectedPanel != ((LayoutCard)card.GetValue(screen)).Card; i++)
+                display.OnButton(new CalbeliaButtonEventArgs { Button = Calbelia.CalbeliaButtons.Button2 });
+            display.OnButton(new CalbeliaButtonEventArgs { Button = Calbelia.CalbeliaButtons.Button4 });
+            Assert.True(RunningProgram.Eventually(() => Panel().SelectedPage?.Kind == MarketPageKind.TopSell, Wait), "the panel did not page: " + Panel().SelectedPage);
+            Assert.Equal(new[] { "Water" }, Shown());
+            Assert.StartsWith("Selling", LargeStatusMarketPanelScene.GetPageTitle(Panel().SelectedPage.Value, Panel().State));
+        }
+        finally
+        {
+            program.Sm.RemoveDisplay(display).Wait();
         }
     }
 

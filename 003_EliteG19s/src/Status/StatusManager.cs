@@ -702,6 +702,7 @@ namespace EliteG19s
                     station.Market ??= new Market();
                     station.Market.Commodities = market.Items.Select(i => new Commodity
                     {
+                        CommodityId = i.Id,
                         Name = i.Name_Localised ?? i.Name,
                         Symbol = i.Name,
                         BuyPrice = i.BuyPrice,
