@@ -129,6 +129,10 @@ public partial class DesktopStartTests
         finally
         {
             program.Sm.RemoveDisplay(display).Wait();
+            // The Status screen scrolls the prices of a station with market data: take them away for the tests that want a still window.
+            File.Delete(Path.Combine(program.JournalFolder, "Market.json"));
+            status.ClosestStation.Market = null;
+            status.NotifyMarketUpdate(true);
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using EliteG19s;
 using EliteG19s.Memories;
 using EliteG19s.Windows.Controls;
@@ -18,9 +19,18 @@ namespace EliteG19s.Windows.Pages
         private EliteG19s.Windows.Controls.ReorderableListControl<CmdrVoiceOverrideListItem, CmdrVoiceOverride> lstCmdrVoiceOverrides;
         private System.Windows.Forms.Label lblCmdrVoiceOverridesPageTitle;
 
+        private IEnumerable<string> knownCommanders;
+
         public CmdrVoiceOverridesSettingsPageControl()
         {
             this.InitializeComponent();
+            this.lstCmdrVoiceOverrides.EditingItem += (s, ea) =>
+            {
+                using var dlg = new CmdrVoiceOverridesEditorForm(ea.Item.Item, knownCommanders);
+                dlg.ShowDialog(FindForm());
+                ea.DeleteRequested = dlg.DeleteRequested;
+                ea.Handled = true;
+            };
         }
 
         public EliteG19s.Windows.Controls.InfoControl HelpControl => this.infoCmdrVoiceOverridesHelp;
@@ -55,6 +65,7 @@ namespace EliteG19s.Windows.Pages
 
             Dictionary<string, string> overrides = options.SpaceTrafficControlOptions.CMDRVoiceOverrides ?? new Dictionary<string, string>();
 
+            knownCommanders = memories?.Keys.Select(k => k.CommanderName).ToList();
             List<CmdrVoiceOverrideListItem> items = new List<CmdrVoiceOverrideListItem>();
             foreach (var kvp in overrides)
             {

@@ -1,0 +1,73 @@
+using System.Reflection;
+using System.Threading;
+using EliteG19s.Memories;
+using EliteG19s.Windows.Controls;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace EliteG19s.Tests;
+
+// Part 006: the settings wizard as Program.Main shows it: pages load from the options, Finish saves what they changed.
+public class SettingsWizardTests
+{
+    [Fact]
+    public void WizardLoadsAPageFromTheOptionsAndFinishSavesItsChange()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "eliteg19s-wizard-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "options.json"), new JObject
+        {
+            ["Version"] = "1.0", ["JournalsFolder"] = data,
+            ["SpaceTrafficControlOptions"] = new JObject { ["CMDRVoiceOverrides"] = new JObject { ["Jameson"] = "fr-FR" } },
+        }.ToString());
+        Exception failure = null;
+        int loaded = -1;
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                string[] args = ["--portable", data];
+                var options = new EliteG19sOptions(new Version(1, 0), args);
+                var memories = new MemoryManager(options.DataFolder, options);
+                using var wizard = (Form)Activator.CreateInstance(Type.GetType("EliteG19s.Windows.SettingsWizardForm, EliteG19s.Windows", true), options, memories.Memories);
+                wizard.Show();
+                var next = (Button)Field(wizard, "btnNext");
+                var pages = (UserControl[])Field(wizard, "pages");
+                // Next through the pages; on the CMDR voice overrides page, Add a row to the one loaded from the options.
+                for (int i = 0; i < pages.Length && wizard.DialogResult != DialogResult.OK; i++)
+                {
+                    Application.DoEvents();
+                    if (pages[i]?.GetType().Name == "CmdrVoiceOverridesSettingsPageControl")
+                    {
+                        var list = (ReorderableListControl<CmdrVoiceOverrideListItem, CmdrVoiceOverride>)pages[i].GetType().GetProperty("CmdrVoiceOverridesList").GetValue(pages[i]);
+                        loaded = list.Items.Count;
+                        list.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Add").PerformClick();
+                    }
+                    next.PerformClick();
+                }
+                Assert.Equal(DialogResult.OK, wizard.DialogResult);
+            }
+            catch (Exception ex)
+            {
+                failure = ex;
+            }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(120000), "the wizard did not finish");
+        try
+        {
+            Assert.Null(failure);
+            Assert.Equal(1, loaded);
+            var saved = JObject.Parse(File.ReadAllText(Path.Combine(data, "options.json")))["SpaceTrafficControlOptions"]?["CMDRVoiceOverrides"];
+            Assert.Equal("fr-FR", (string)saved?["Jameson"]);
+            Assert.Equal("en-US", (string)saved?["New CMDR"]);
+        }
+        finally
+        {
+            try { Directory.Delete(data, true); } catch (IOException) { }
+        }
+    }
+
+    private static object Field(object target, string name) => target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+}
