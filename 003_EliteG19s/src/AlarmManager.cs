@@ -108,7 +108,7 @@ public class AlarmManager
         try
         {
             AlarmDue?.Invoke(this, alarm);
-            popupManager?.ShowMessage(text, 10);
+            popupManager?.ShowMessage<EliteG19s.Animations.AlarmAnimation, EliteG19s.Animations.AlarmAnimation>(alarm);
             screenManager.SpaceTrafficManager?.AddShipChatter(new LiteralSpeechMessage(text), screenManager.ExitAppCancellationToken)?.FireAndForget();
         }
         catch (Exception ex)

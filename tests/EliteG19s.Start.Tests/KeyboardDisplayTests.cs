@@ -63,6 +63,22 @@ public partial class DesktopStartTests
     }
 
     [Fact]
+    public void AnAlarmFallingDueShowsItsAnimationOnEveryDisplay()
+    {
+        try
+        {
+            program.Sm.AlarmManager.AddAlarm(new Alarm { Type = AlarmType.Ship, Name = "Dart", Destination = "Irkutsk", TimeUtc = DateTime.UtcNow });
+            Assert.True(RunningProgram.Eventually(() => Displays().All(d => d.FindMessage<AlarmAnimation>() != null), Wait),
+                "no alarm animation on: " + string.Join(", ", Displays().Where(d => d.FindMessage<AlarmAnimation>() == null).Select(d => d.GetType().Name)));
+            Assert.Empty(program.Sm.AlarmManager.Alarms);
+        }
+        finally
+        {
+            program.Sm.HideMessage(true);
+        }
+    }
+
+    [Fact]
     public void VolumeChangeShowsTheVolumePopup()
     {
         try
