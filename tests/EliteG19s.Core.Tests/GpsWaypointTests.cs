@@ -56,4 +56,21 @@ public class GpsWaypointTests(ProgramFixture program)
             gps.ClearTrip();
         }
     }
+
+    [Fact]
+    public void PositionJumpRestartsInterpolationAtTheNewSample()
+    {
+        Assert.True(ProgramFixture.Eventually(() => program.Sm.StatusManager.IsLive && program.Sm.GPSManager != null));
+        var gps = program.Sm.GPSManager;
+        // Five degrees of latitude in one second: far beyond any speed, so no dead reckoning may follow from it.
+        var start = DateTime.UtcNow.AddSeconds(3);
+        WriteStatus(start, -2, 3);
+        Assert.True(ProgramFixture.Eventually(() => gps.CurrentPosition.Latitude == -2 && gps.CurrentPosition.Longitude == 3));
+        WriteStatus(start.AddSeconds(1), 3, 3);
+        Assert.True(ProgramFixture.Eventually(() => gps.CurrentPosition.Latitude == 3));
+        Thread.Sleep(300);
+        gps.Tick();
+        var predicted = gps.LastInterpolated?.CurrentPosition;
+        Assert.True(predicted is null || GPSUtil.CalculateDistance((program.Sm.StatusManager.ClosestBody?.Radius ?? 1000) * 1000, predicted.Value, gps.CurrentPosition) < 1, $"interpolated to {predicted}");
+    }
 }

@@ -58,4 +58,26 @@ public class JournalTests(ProgramFixture program)
         Assert.DoesNotContain(program.Sm.AlarmManager.Alarms, a => a.Name == "Dart");
         program.Sm.AlarmManager.AlarmDue -= onDue;
     }
+
+    [Fact]
+    public void NavBeaconScanIsSummedUpByTheShipAIOnceItsBodiesArrive()
+    {
+        Assert.True(ProgramFixture.Eventually(() => Status.IsLive));
+        var spoken = new List<string>();
+        EventHandler<SpaceTrafficControl.SpeechEventArgs> onSpeech = (_, e) => { lock (spoken) spoken.Add(e.Text); };
+        program.Sm.SpaceTrafficManager.OnSpeechStart += onSpeech;
+        try
+        {
+            program.AppendJournal(
+                new JObject { ["event"] = "NavBeaconScan", ["SystemAddress"] = 10477373803L, ["NumBodies"] = 1 },
+                new JObject { ["event"] = "Scan", ["ScanType"] = "NavBeaconDetail", ["BodyName"] = "Sol", ["BodyID"] = 0, ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L,
+                    ["DistanceFromArrivalLS"] = 0.0, ["StarType"] = "G", ["Subclass"] = 2 });
+
+            Assert.True(ProgramFixture.Eventually(() => { lock (spoken) return spoken.Any(t => t.Contains("Scan of Sol complete")); }, 30000), string.Join(" | ", spoken));
+        }
+        finally
+        {
+            program.Sm.SpaceTrafficManager.OnSpeechStart -= onSpeech;
+        }
+    }
 }

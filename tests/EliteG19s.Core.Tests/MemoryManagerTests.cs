@@ -90,4 +90,22 @@ public class MemoryManagerTests
         Assert.Equal(ScanType.Detailed, memories.GetScanEvent(10477373803, 3).ScanType);
         Assert.Equal(new[] { "Earth", "Moon" }, memories.GetScanEvents(10477373803).Select(s => s.BodyName).OrderBy(n => n));
     }
+
+    [Fact]
+    public void LegacyMusicFolderPositionIsTakenOnTheFirstStart()
+    {
+        using var folder = new TempFolder();
+        Directory.CreateDirectory(Path.Combine(folder.Path, "MusicCache"));
+        File.WriteAllText(Path.Combine(folder.Path, "MusicCache", "music.json"), new JObject
+        {
+            ["Podcasts"] = new JArray(),
+            ["MusicFolders"] = new JObject { ["/music/album"] = new JObject { ["CurrentlyPlaying"] = "02 High.mp3", ["CurrentPos"] = 1234, ["LastPlayed"] = "2024-01-02T03:04:05Z" } },
+        }.ToString());
+        var memories = new MemoryManager(folder.Path, Options(folder));
+
+        MemoryConverter.ConvertMusic(memories);
+
+        var migrated = Assert.Single(memories.GetMusicFolders());
+        Assert.Equal(("/music/album", "02 High.mp3", 1234L), (migrated.Id, migrated.CurrentlyPlaying, migrated.CurrentlyPlayingPosition));
+    }
 }

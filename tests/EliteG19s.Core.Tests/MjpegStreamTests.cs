@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Drawing.Imaging;
 using System.Text;
+using EliteG19s.CameraFeed;
 using Xunit;
 
 namespace EliteG19s.Core.Tests;
@@ -8,9 +9,14 @@ namespace EliteG19s.Core.Tests;
 // The camera feed reads a network camera's MJPEG stream.
 public class MjpegStreamTests
 {
-    private static byte[] Jpeg(int width, int height)
+    private static byte[] Jpeg(int width, int height, bool white = false)
     {
         using var bitmap = new Bitmap(width, height);
+        if (white)
+        {
+            using var g = Graphics.FromImage(bitmap);
+            g.Clear(Color.White);
+        }
         using var ms = new MemoryStream();
         bitmap.Save(ms, ImageFormat.Jpeg);
         return ms.ToArray();
@@ -115,5 +121,40 @@ public class MjpegStreamTests
             Assert.Empty(frames);
         }
         finally { stream.SignalToStop(); }
+    }
+
+    [Fact]
+    public void AutoShowWithMotionDetectionRunsTheCameraAndReportsMotion()
+    {
+        using var server = new LoopbackHttpServer(ctx =>
+        {
+            ctx.Response.ContentType = "multipart/x-mixed-replace; boundary=frame";
+            ctx.Response.SendChunked = true;
+            var output = ctx.Response.OutputStream;
+            for (int i = 0; i < 40; i++)
+            {
+                var jpeg = Jpeg(64, 48, i % 2 == 1);
+                Write(output, $"--frame\r\nContent-Type: image/jpeg\r\nContent-Length: {jpeg.Length}\r\n\r\n");
+                output.Write(jpeg, 0, jpeg.Length);
+                Write(output, "\r\n");
+                output.Flush();
+                Thread.Sleep(50);
+            }
+        });
+        using var folder = new TempFolder();
+        var options = new EliteG19sOptions(new Version(1, 0), new[] { "--portable", folder.Path });
+        options.Camera.Transport = CameraTransportSelection.Mjpeg;
+        options.Camera.MjpegStreamUrl = server.BaseUrl;
+        options.Camera.Activity.IsAutoShowEnabled = true;
+        options.Camera.Activity.Motion.IsEnabled = true;
+        using var camera = new CameraStreamManager(options);
+        var active = new BlockingCollection<CameraActivityChangedEventArgs>();
+        camera.ActivityChanged += (_, e) => { if (e.IsActive) active.Add(e); };
+
+        camera.RefreshActivityState();
+
+        Assert.True(active.TryTake(out var motion, 5000));
+        Assert.Equal(CameraActivitySource.Motion, motion.Sources);
+        Assert.True(motion.MotionLevelPercent > options.Camera.Activity.Motion.ThresholdPercent);
     }
 }

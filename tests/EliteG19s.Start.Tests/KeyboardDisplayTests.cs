@@ -5,6 +5,7 @@ using EliteG19s.Animations;
 using EliteG19s.Menus;
 using EliteG19s.Screens;
 using EliteG19s.Screens.Ticker;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace EliteG19s.Start.Tests;
@@ -75,6 +76,28 @@ public partial class DesktopStartTests
         finally
         {
             program.Sm.HideMessage(true);
+        }
+    }
+
+    [Fact]
+    public void HyperspaceJumpPlaysTheJumpAnimationUntilArrival()
+    {
+        var jump = RunningProgram.Location(null, 0);
+        foreach (var key in new[] { "Docked", "StationName", "StationType", "MarketID" }) jump.Remove(key);
+        try
+        {
+            program.AppendJournal(new JObject { ["event"] = "StartJump", ["JumpType"] = "Hyperspace", ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L, ["StarClass"] = "G" });
+            Assert.True(RunningProgram.Eventually(() => Displays().All(d => d.FindMessage<FSDAnimation>() != null), Wait), "no jump animation on every display");
+            jump["event"] = "FSDJump";
+            program.AppendJournal(jump);
+            Assert.True(RunningProgram.Eventually(() => Displays().All(d => d.FindMessage<FSDAnimation>() == null), Wait), "the jump animation stayed after arrival");
+        }
+        finally
+        {
+            program.Sm.HideMessage(true);
+            // Back at the station the other tests start from.
+            program.AppendJournal(RunningProgram.Location("Abraham Lincoln", 128016640L));
+            RunningProgram.Eventually(() => program.Sm.StatusManager.ClosestStation?.Name == "Abraham Lincoln", Wait);
         }
     }
 

@@ -26,6 +26,9 @@ namespace EliteG19s.CameraFeed
         private CameraStreamState state = CameraStreamState.Stopped;
         private string message = "Camera stopped";
         private AudioDeviceManager audioDeviceManager;
+        private MotionDetector motionDetector = new();
+        private bool activityActive;
+        private IDisposable activityLease;
         private bool disposed;
 
         public CameraStreamManager(EliteG19sOptions options)
@@ -37,9 +40,24 @@ namespace EliteG19s.CameraFeed
 
         public void SetAudioDeviceManager(AudioDeviceManager audioDeviceManager) => this.audioDeviceManager = audioDeviceManager;
 
-        /// <summary>No motion or sound detection runs without a stream, so the activity is re-reported as idle.</summary>
-        public void RefreshActivityState() =>
-            ActivityChanged?.Invoke(this, new CameraActivityChangedEventArgs(false, CameraActivitySource.None, 0, 0, DateTime.UtcNow));
+        /// <summary>
+        /// While auto-show watches for motion the manager holds a consumer lease of its own, so the stream (and
+        /// the motion detection on its frames) runs without a camera screen showing; the activity is re-reported as idle.
+        /// </summary>
+        public void RefreshActivityState()
+        {
+            var activity = options?.Camera?.Activity;
+            if (activity?.IsAutoShowEnabled == true && activity.Motion?.IsEnabled == true)
+                activityLease ??= AcquireScreenConsumer();
+            else
+                System.Threading.Interlocked.Exchange(ref activityLease, null)?.Dispose();
+            lock (sync) activityActive = false;
+            RaiseActivityChanged(false, 0);
+        }
+
+        private void RaiseActivityChanged(bool active, double motionPercent) =>
+            ActivityChanged?.Invoke(this, new CameraActivityChangedEventArgs(active,
+                active ? CameraActivitySource.Motion : CameraActivitySource.None, motionPercent, 0, DateTime.UtcNow));
 
         public (CameraStreamState State, string Message) GetStatus()
         {
@@ -103,6 +121,7 @@ namespace EliteG19s.CameraFeed
             }
 
             SetState(CameraStreamState.Connecting, "Connecting to camera…");
+            motionDetector = new MotionDetector();
             stream = new MJPEGStream(mjpegUrl);
             stream.NewFrame += Stream_NewFrame;
             stream.VideoSourceError += Stream_VideoSourceError;
@@ -115,6 +134,11 @@ namespace EliteG19s.CameraFeed
             stream = null;
             latestFrame = null;
             SetState(CameraStreamState.Stopped, "Camera stopped");
+            if (activityActive)
+            {
+                activityActive = false;
+                RaiseActivityChanged(false, 0);
+            }
             if (old != null)
             {
                 old.NewFrame -= Stream_NewFrame;
@@ -138,10 +162,15 @@ namespace EliteG19s.CameraFeed
             try
             {
                 CameraFrame frame;
+                double motion;
                 using (e.Frame)
                 {
                     frame = ToFrame(e.Frame);
+                    motion = motionDetector.ProcessFrame(e.Frame) * 100;
                 }
+                var motionOptions = options?.Camera?.Activity?.Motion;
+                bool active = motionOptions?.IsEnabled == true && motion > motionOptions.ThresholdPercent;
+                bool changed;
                 lock (sync)
                 {
                     if (!ReferenceEquals(sender, stream))
@@ -150,6 +179,12 @@ namespace EliteG19s.CameraFeed
                     }
                     latestFrame = frame;
                     SetState(CameraStreamState.Streaming, "Streaming");
+                    changed = active != activityActive;
+                    activityActive = active;
+                }
+                if (changed)
+                {
+                    RaiseActivityChanged(active, motion);
                 }
             }
             catch (Exception ex)

@@ -1,15 +1,20 @@
+using System.Diagnostics;
+
 namespace EliteG19s.GPS;
 
 /// <summary>
 /// Dead reckoning between status samples: speed, heading and turn rate are smoothed exponentially with their time
 /// constants, and the position is carried forward along the turning heading for the time since the last sample
-/// (measured on this machine's clock, at most <see cref="MaximumExtrapolationSeconds"/>).
+/// (measured on this machine's clock, at most <see cref="MaximumExtrapolationSeconds"/>). A sample the
+/// <see cref="TeleportDetector"/> flags restarts the motion from itself.
 /// </summary>
 public class InterpolationEngine
 {
     internal const double MaximumExtrapolationSeconds = 1.5;
     internal const double StoppedAfterSeconds = 1.0;
-    private readonly double velocityTau, headingTau, turnRateTau;
+    private readonly double headingTau;
+    private readonly ExponentialSmoother<double> velocitySmoother, turnRateSmoother;
+    private readonly TeleportDetector teleportDetector = new();
     private readonly object sync = new();
     private Position verifiedPosition = Position.UNKNOWN;
     private DateTime receivedUtc;
@@ -18,9 +23,9 @@ public class InterpolationEngine
 
     public InterpolationEngine(double velocityTau, double headingTau, double turnRateTau)
     {
-        this.velocityTau = velocityTau;
+        velocitySmoother = new ExponentialSmoother<double>(velocityTau);
         this.headingTau = headingTau;
-        this.turnRateTau = turnRateTau;
+        turnRateSmoother = new ExponentialSmoother<double>(turnRateTau);
     }
 
     public InterpolationState CurrentState
@@ -38,20 +43,23 @@ public class InterpolationEngine
         lock (sync)
         {
             double dt = (timestamp - previousTimestamp).TotalSeconds;
-            if (!hasState || dt <= 0)
-            {
-                velocity = hasState ? velocity : Math.Max(0, rawSpeed);
-                heading = headingRad;
-                turnRate = hasState ? turnRate : rawTurnRate;
-            }
-            else
-            {
-                velocity += Alpha(dt, velocityTau) * (Math.Max(0, rawSpeed) - velocity);
-                heading = NormalizeAngle(heading + Alpha(dt, headingTau) * WrapDelta(headingRad - heading));
-                turnRate += Alpha(dt, turnRateTau) * (rawTurnRate - turnRate);
-            }
-            verifiedPosition = position;
             this.radiusMeters = radiusMeters > 0 ? radiusMeters : 1_000_000;
+            var teleport = hasState ? teleportDetector.DetectTeleport(previousPosition, position, Math.Max(0, rawSpeed), this.radiusMeters, dt) : default;
+            if (teleport.IsTeleported)
+            {
+                Trace.TraceInformation($"GPS: {teleport.Reason} of {teleport.SpikeMagnitude:F0} {(teleport.Reason == "Position jump" ? "m" : "m/s")}, motion restarts at {position}");
+                Reset();
+                rawSpeed = rawTurnRate = 0;
+            }
+            if (!hasState || dt > 0)
+            {
+                // A reset smoother takes the first value as is.
+                velocity = velocitySmoother.Update(Math.Max(0, rawSpeed), dt);
+                turnRate = turnRateSmoother.Update(rawTurnRate, dt);
+            }
+            heading = hasState && dt > 0 ? NormalizeAngle(heading + Alpha(dt, headingTau) * WrapDelta(headingRad - heading)) : headingRad;
+            teleportDetector.UpdateBaseline(position, velocity);
+            verifiedPosition = position;
             receivedUtc = DateTime.UtcNow;
             hasState = true;
         }
@@ -85,6 +93,9 @@ public class InterpolationEngine
             hasState = false;
             verifiedPosition = Position.UNKNOWN;
             velocity = heading = turnRate = 0;
+            velocitySmoother.Reset();
+            turnRateSmoother.Reset();
+            teleportDetector.Reset();
         }
     }
 

@@ -30,11 +30,20 @@ namespace EliteG19s.JournalHandlers
             watcher.GetEvent<CodexEntryEvent>().Fired += (s, e) => Ctx.QueueEvent(s, e, OnCodexEntry);
         }
 
+        private int navBeaconBodies;
+        private List<ScanEvent.ScanEventArgs> navBeaconScans = new();
+
         private bool IsCurrentSystem(long systemAddress) => systemAddress != 0 && Ctx.StatusManager.CurrentSystem?.Id64 == systemAddress;
 
         private void OnScan(object sender, ScanEvent.ScanEventArgs e)
         {
             Ctx.ScreenManager.MemoryManager?.SaveScanEvent(e);
+            if (e.ScanType == ScanType.NavBeaconDetail && navBeaconScans.Count < navBeaconBodies)
+            {
+                navBeaconScans.Add(e);
+                if (navBeaconScans.Count == navBeaconBodies && Ctx.IsLive)
+                    SpeakNavBeaconSummary(navBeaconScans).FireAndForget();
+            }
             if (!IsCurrentSystem(e.SystemAddress))
                 return;
             var body = Ctx.StatusManager.OnBodyScanned(e, Ctx.CancellationToken).Result;
@@ -96,8 +105,17 @@ namespace EliteG19s.JournalHandlers
 
         private void OnNavBeaconScan(object sender, NavBeaconScanEvent.NavBeaconScanEventArgs e)
         {
-            if (Ctx.IsLive)
+            navBeaconBodies = e.NumBodies;
+            navBeaconScans = new();
+            if (Ctx.IsLive && e.NumBodies == 0)
                 Ctx.ShipSpeak("ShipAI_NavBeaconScanComplete").FireAndForget();
+        }
+
+        /// <summary>The ship AI's summary of the bodies the nav beacon scan reported.</summary>
+        private async Task SpeakNavBeaconSummary(List<ScanEvent.ScanEventArgs> scans)
+        {
+            var generator = new ShipAISpeechGenerator(new EDDBInfo.BodyResolver(Ctx.StatusManager.InfoProvider), Ctx.StatusManager.Language);
+            await Ctx.ShipSpeak(await generator.BuildNavBeaconSummaryMessage(scans, Ctx.CancellationToken));
         }
 
         private void OnScanOrganic(object sender, ScanOrganicEvent.ScanOrganicEventArgs e)

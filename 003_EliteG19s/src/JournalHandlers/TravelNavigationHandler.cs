@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using EDDBInfo.Models.Spansh;
+using EliteG19s.Animations;
 using EliteG19s.Utilities;
 using EliteJournalReader;
 using EliteJournalReader.Events;
@@ -62,7 +63,10 @@ namespace EliteG19s.JournalHandlers
                 IsHyperspaceSpeechReleasePending = true;
                 Ctx.CancelSystemSpeech();
                 Ctx.ScreenManager.SpaceTrafficManager?.StopTalking().FireAndForget();
-                Ctx.ScreenManager.BassShakerManager?.PlayFSDJumpKick();
+                // The jump animation plays the shaker's kick and resumes the music it pauses here.
+                Ctx.ScreenManager.AudioProvider?.PauseForGameEvent(AudioPauseReason.FSDJump);
+                var route = NavigationRouteSnapshot.Capture(Ctx.StatusManager);
+                Ctx.ScreenManager.ShowMessage<FSDAnimation, FSDAnimation>(e, Ctx.StatusManager.HasFuelScoop, new FsdRouteStatusSnapshot(route.CompletedJumpsIncludingCurrent, route.TotalJumps));
             }
         }
 
@@ -73,6 +77,8 @@ namespace EliteG19s.JournalHandlers
             Ctx.StatusManager.WitchspaceDestinationSystem = null;
             Ctx.StatusManager.SetFuelLevel(e.FuelLevel);
             Arrive(CreateLocation(e), e.Timestamp);
+            foreach (var fsd in Ctx.ScreenManager.GetMessages<FSDAnimation>())
+                fsd.StopStarCreation();
 
             if (Ctx.IsLive)
             {

@@ -12,6 +12,7 @@ namespace EliteG19s.Memories
         /// <summary>
         /// Starts empty rather than null, so a record saved without folders still loads.
         /// </summary>
+        [Newtonsoft.Json.JsonProperty("MusicFolders")]
         public Dictionary<string, EliteG19s.Music.MusicFolder> Folders { get; set; } = new Dictionary<string, EliteG19s.Music.MusicFolder>();
     }
 }

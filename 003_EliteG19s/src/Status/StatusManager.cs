@@ -27,6 +27,7 @@ namespace EliteG19s
     {
         private readonly ScreenManager screenManager;
         private readonly StarSystemInfoProvider infoProvider;
+        internal StarSystemInfoProvider InfoProvider => infoProvider;
         private readonly CachedOrreryProvider orreryProvider;
         private readonly SystemEnricher systemEnricher;
         private readonly NavRouteAnalyzer navRouteAnalyzer;
