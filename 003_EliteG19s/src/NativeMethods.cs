@@ -56,6 +56,7 @@ namespace EliteG19s
         public static bool IsWindow(IntPtr hWnd) => IsWindows && User32IsWindow(hWnd);
         public static bool ShowWindowAsync(IntPtr hWnd, int command) => IsWindows && User32ShowWindowAsync(hWnd, command);
         public static bool ShowWindow(IntPtr hWnd, NativeCommandShow command) => IsWindows && User32ShowWindow(hWnd, (int)command);
+        public static IntPtr GetForegroundWindow() => IsWindows ? User32GetForegroundWindow() : IntPtr.Zero;
         public static short GetAsyncKeyState(int virtualKey) => IsWindows ? User32GetAsyncKeyState(virtualKey) : (short)0;
         public static short GetKeyState(int virtualKey) => IsWindows ? User32GetKeyState(virtualKey) : (short)0;
         public static uint timeBeginPeriod(uint milliseconds) => IsWindows ? WinmmTimeBeginPeriod(milliseconds) : 0;
@@ -170,6 +171,7 @@ namespace EliteG19s
         [DllImport("user32.dll", EntryPoint = "BringWindowToTop")] private static extern bool User32BringWindowToTop(IntPtr hWnd);
         [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")] private static extern bool User32SetForegroundWindow(IntPtr hWnd);
         [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")] private static extern uint User32GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
+        [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")] private static extern IntPtr User32GetForegroundWindow();
         [DllImport("user32.dll", EntryPoint = "GetAsyncKeyState")] private static extern short User32GetAsyncKeyState(int virtualKey);
         [DllImport("user32.dll", EntryPoint = "GetKeyState")] private static extern short User32GetKeyState(int virtualKey);
         [DllImport("user32.dll", EntryPoint = "FindWindowEx", CharSet = CharSet.Unicode)] private static extern IntPtr User32FindWindowEx(IntPtr parent, IntPtr childAfter, string className, string windowTitle);

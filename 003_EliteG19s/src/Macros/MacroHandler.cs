@@ -36,6 +36,7 @@ namespace EliteG19s.Macros
         private readonly HashSet<(string Path, int ButtonId)> pressedButtons = new();
         private readonly CancellationTokenSource cts = new();
         private readonly PanelTabTracker? panelTabTracker;
+        private readonly InterfaceActionMonitor? interfaceActionMonitor;
         private List<Macro> macros = new();
 
         public MacroHandler(IHotkeyManager hotkeyManager, Calbelia.CalbeliaManager calbeliaManager, IEnumerable<IDeviceManager> deviceManagers,
@@ -51,6 +52,14 @@ namespace EliteG19s.Macros
             this.statusManager = statusManager;
             this.options = options;
             if (statusManager != null) panelTabTracker = new PanelTabTracker(statusManager);
+            if (panelTabTracker != null && gameActionExecutor != null)
+            {
+                // Panel actions the user presses on the keyboard or a device keep the tracker's tab index current.
+                interfaceActionMonitor = new InterfaceActionMonitor(this.deviceManagers,
+                    () => gameActionExecutor.Bindings?.Values.Where(b => PanelNavigationCatalog.ObservedInterfaceActionNames.Contains(b.Name, StringComparer.OrdinalIgnoreCase)),
+                    panelTabTracker.ObserveInterfaceAction, new EliteWindowEnvironment());
+                interfaceActionMonitor.Start();
+            }
             if (hotkeyManager != null) hotkeyManager.KeyPressed += OnKeyPressed;
             foreach (var manager in this.deviceManagers)
             {
@@ -131,6 +140,7 @@ namespace EliteG19s.Macros
                 manager.ButtonDown -= OnDeviceButtonDown;
                 manager.ButtonUp -= OnDeviceButtonUp;
             }
+            interfaceActionMonitor?.Dispose();
             panelTabTracker?.Dispose();
         }
 
@@ -362,6 +372,13 @@ namespace EliteG19s.Macros
         {
             var timeout = Task.Delay(timeoutMs > 0 ? timeoutMs : Timeout.Infinite, cts.Token);
             return await Task.WhenAny(task, timeout).ConfigureAwait(false) == task;
+        }
+
+        private sealed class EliteWindowEnvironment : IInterfaceActionMonitorEnvironment
+        {
+            public nint FindEliteWindow() => WindowHelper.FindEliteWindow();
+            public nint GetForegroundWindow() => NativeMethods.GetForegroundWindow();
+            public bool IsVirtualKeyPressed(VirtualKeyShort virtualKey) => (NativeMethods.GetAsyncKeyState((int)virtualKey) & 0x8000) != 0;
         }
     }
 }
