@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using AudioVisualization;
 using EliteG19s.GPS;
+using EliteG19s.Orreries;
 using EliteG19s.Screens;
 using EliteG19s.Screens.AudioVisualizations;
 using EliteG19s.Screens.Status;
@@ -133,6 +134,46 @@ public partial class DesktopStartTests
             File.Delete(Path.Combine(program.JournalFolder, "Market.json"));
             status.ClosestStation.Market = null;
             status.NotifyMarketUpdate(true);
+        }
+    }
+
+    [Fact]
+    public void OrreryScreenShowsTheScannedStarAndPlanetOfTheCurrentSystem()
+    {
+        var lcd = program.Display<CalbeliaColorDisplay>();
+        Assert.True(RunningProgram.Eventually(() => program.Sm.StatusManager.CurrentSystem?.Id64 == 10477373803L, Wait), "not in Sol: " + program.Where());
+        // The game's detailed scans of the arrival star and a planet orbiting it, in the current system.
+        JObject Scan(int id, string name, double distance, JArray parents, double axis, double period, double radius, string key, string type) => new()
+        {
+            ["event"] = "Scan", ["ScanType"] = "Detailed", ["BodyName"] = name, ["BodyID"] = id, ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L,
+            ["DistanceFromArrivalLS"] = distance, ["Parents"] = parents, ["SemiMajorAxis"] = axis, ["OrbitalPeriod"] = period, ["Eccentricity"] = 0.0,
+            ["OrbitalInclination"] = 0.0, ["Periapsis"] = 0.0, ["MeanAnomaly"] = 0.0, ["AscendingNode"] = 0.0, ["Radius"] = radius, ["RotationPeriod"] = 86400.0, [key] = type,
+        };
+        var star = Scan(0, "Sol", 0, null, 0, 0, 695700000.0, "StarType", "G");
+        star.Merge(new JObject { ["Subclass"] = 2, ["StellarMass"] = 1.0, ["Luminosity"] = "V", ["SurfaceTemperature"] = 5778.0, ["AbsoluteMagnitude"] = 4.83, ["Age_MY"] = 4600 });
+        star.Remove("Parents");
+        var planet = Scan(1, "Mercury", 193.0, new JArray(new JObject { ["Star"] = 0 }), 57909050000.0, 7600521.6, 2439700.0, "PlanetClass", "Metal rich body");
+        planet.Merge(new JObject { ["MassEM"] = 0.055, ["SurfaceGravity"] = 3.7, ["SurfaceTemperature"] = 440.0, ["Landable"] = true, ["TerraformState"] = "", ["Atmosphere"] = "" });
+        program.Sm.SwitchScreen("Orrery", "calbelia");
+        var drawn = typeof(OrreryScreen).GetField("bodiesDictionary", BindingFlags.Instance | BindingFlags.NonPublic);
+        OrreryScreen screen = null;
+        IEnumerable<string> Shown() => ((Dictionary<string, OrreryDrawBody>)drawn.GetValue(screen))?.Keys ?? Enumerable.Empty<string>();
+        try
+        {
+            Assert.True(RunningProgram.Eventually(() => (screen = lcd.ActiveScreen as OrreryScreen) is { IsActive: true }, Wait), "Orrery is not active: " + lcd.ActiveScreen?.Name);
+            program.AppendJournal(star, planet);
+            Assert.True(RunningProgram.Eventually(() => Shown().Contains("Sol") && Shown().Contains("Mercury"), Wait),
+                $"the orrery draws [{string.Join(", ", Shown())}]; the system has [{string.Join(", ", program.Sm.StatusManager.CurrentSystem.Bodies.Select(b => b.Name))}]");
+            // The LCD's frame shows the star's yellow disc.
+            Bitmap frame = null;
+            int yellow = 0;
+            Assert.True(RunningProgram.Eventually(() => (frame = program.LcdFrame("color.png")) != null && (yellow = Enumerable.Range(0, frame.Width * frame.Height)
+                .Select(i => frame.GetPixel(i % frame.Width, i / frame.Width)).Count(c => c.R > 200 && c.G > 150 && c.B < 120)) > 2000, Wait), $"color.png has {yellow} yellow pixels");
+        }
+        finally
+        {
+            program.Sm.SwitchScreen("Status", "calbelia");
+            RunningProgram.Eventually(() => lcd.ActiveScreen?.Name == "Status", Wait);
         }
     }
 

@@ -1,0 +1,68 @@
+using System.Collections.Concurrent;
+using EliteG19s.GPS;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace EliteG19s.Core.Tests;
+
+// A surface race in the running program: drive to the start, wait there for the countdown, then cross each checkpoint to the finish.
+[Collection(ProgramCollection.Name)]
+public class GpsRaceTests(ProgramFixture program)
+{
+    private void Drive(GPSManager gps, DateTime timestamp, double longitude)
+    {
+        var status = new JObject
+        {
+            ["timestamp"] = timestamp.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
+            ["Flags"] = (long)(EliteJournalReader.Events.StatusFlags.HasLatLong | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0,
+            ["Latitude"] = -1, ["Longitude"] = longitude, ["Altitude"] = 0, ["Heading"] = 90, ["BodyName"] = "Sol Test 1", ["Balance"] = 1000
+        };
+        File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), status.ToString(Newtonsoft.Json.Formatting.None));
+        Assert.True(ProgramFixture.Eventually(() => gps.CurrentPosition.Latitude == -1 && gps.CurrentPosition.Longitude == longitude), $"position {longitude} not taken");
+    }
+
+    [Fact]
+    public void RaceStartsAfterTheCountdownAtTheStartAndFinishesAtTheLastCheckpoint()
+    {
+        Assert.True(ProgramFixture.Eventually(() => program.Sm.StatusManager.IsLive && program.Sm.GPSManager != null));
+        var gps = program.Sm.GPSManager;
+        var events = new ConcurrentQueue<string>();
+        EventHandler<RaceReadyToStartEventArgs> onReady = (_, _) => events.Enqueue("ready");
+        EventHandler<RaceStartedEventArgs> onStarted = (_, _) => events.Enqueue("started");
+        EventHandler<RaceCheckpointEventArgs> onCheckpoint = (_, _) => events.Enqueue("checkpoint");
+        EventHandler<RaceFinishEventArgs> onFinish = (_, _) => events.Enqueue("finish");
+        gps.RaceReadyToStart += onReady; gps.RaceStarted += onStarted; gps.RaceCheckpoint += onCheckpoint; gps.RaceFinish += onFinish;
+        try
+        {
+            // Start and two checkpoints 0.02° apart along a parallel, each reached within 100 m.
+            var route = new Itinerary { Name = "Test Rally", Waypoints = [new Position("Start", -1, 0, 0, 0, 100), new Position("CP1", -1, 0.02, 0, 0, 100), new Position("CP2", -1, 0.04, 0, 0, 100)] };
+            var t = DateTime.UtcNow.AddSeconds(10);
+            Drive(gps, t, -0.02);
+            gps.StartRace(new Race(gps, route, RaceMode.Timed, RaceLevel.Harmless, "None"));
+            var race = gps.Race;
+            Assert.Equal(RaceState.GoToStart, race.State);
+
+            // Arrived at the start and parked there (the game writes no status while nothing changes).
+            Drive(gps, t.AddSeconds(1), -0.01);
+            Drive(gps, t.AddSeconds(4), 0);
+            Assert.True(ProgramFixture.Eventually(() => race.State == RaceState.Racing, 40000), "race not started: " + string.Join(",", events));
+            Assert.Equal(new[] { "ready", "started" }, events);
+
+            Drive(gps, t.AddSeconds(5), 0.01);
+            Drive(gps, t.AddSeconds(6), 0.02);
+            Assert.True(ProgramFixture.Eventually(() => events.Contains("checkpoint")), "first checkpoint not counted");
+            Assert.Equal(RaceState.Racing, race.State);
+            Drive(gps, t.AddSeconds(7), 0.03);
+            Drive(gps, t.AddSeconds(8), 0.04);
+            Assert.True(ProgramFixture.Eventually(() => race.State == RaceState.Finished), "not finished: " + string.Join(",", events));
+            Assert.Equal(new[] { "ready", "started", "checkpoint", "finish" }, events);
+            Assert.Equal(new[] { 1, 2 }, race.CheckpointHistory.Select(c => c.CheckpointIndex));
+            Assert.Equal(0, race.CheckpointsRemaining);
+        }
+        finally
+        {
+            gps.RaceReadyToStart -= onReady; gps.RaceStarted -= onStarted; gps.RaceCheckpoint -= onCheckpoint; gps.RaceFinish -= onFinish;
+            gps.ClearTrip();
+        }
+    }
+}
