@@ -62,7 +62,8 @@ public class JournalTests(ProgramFixture program)
     [Fact]
     public void NavBeaconScanIsSummedUpByTheShipAIOnceItsBodiesArrive()
     {
-        Assert.True(ProgramFixture.Eventually(() => Status.IsLive));
+        // Live for the commander: lines written while the journal is replayed for a newly known commander are not spoken.
+        Assert.True(ProgramFixture.Eventually(() => program.Sm.JournalWatcherManager?.CurrentCommander?.Name == "Jameson" && Status.IsLive));
         var spoken = new List<string>();
         EventHandler<SpaceTrafficControl.SpeechEventArgs> onSpeech = (_, e) => { lock (spoken) spoken.Add(e.Text); };
         program.Sm.SpaceTrafficManager.OnSpeechStart += onSpeech;
@@ -78,6 +79,44 @@ public class JournalTests(ProgramFixture program)
         finally
         {
             program.Sm.SpaceTrafficManager.OnSpeechStart -= onSpeech;
+        }
+    }
+
+    [Fact]
+    public void MarketReportSpeaksProfitableCargoAndABuyShortensTheShoppingList()
+    {
+        Assert.True(ProgramFixture.Eventually(() => program.Sm.JournalWatcherManager?.CurrentCommander?.Name == "Jameson" && Status.IsLive && program.Sm.MemoryManager.Memory.Name == "Jameson"));
+        Memory memory = program.Sm.MemoryManager.Memory;
+        var spoken = new List<string>();
+        EventHandler<SpaceTrafficControl.SpeechEventArgs> onSpeech = (_, e) => { lock (spoken) spoken.Add(e.Text); };
+        program.Sm.SpaceTrafficManager.OnSpeechStart += onSpeech;
+        memory.Cargo["gold"] = new CargoItem { CommodityName = "gold", Quantity = 4 };
+        memory.Cargo["silver"] = new CargoItem { CommodityName = "silver", Quantity = 2 };
+        memory.ShoppingList["bertrandite"] = 5;
+        try
+        {
+            JObject Item(string name, string local, int sell, int mean, int stock) =>
+                new() { ["Name"] = $"${name}_name;", ["Name_Localised"] = local, ["SellPrice"] = sell, ["MeanPrice"] = mean, ["BuyPrice"] = sell, ["Stock"] = stock };
+            program.AppendJournal(new JObject { ["event"] = "Market", ["MarketID"] = 128000000L, ["StationName"] = "Hutton Orbital", ["StarSystem"] = "Alpha Centauri",
+                ["Items"] = new JArray(Item("gold", "Gold", 13000, 10000, 0), Item("silver", "Silver", 5000, 5000, 0), Item("bertrandite", "Bertrandite", 1500, 1600, 100)) });
+
+            string Report() { lock (spoken) return string.Join(" ", spoken); }
+            Assert.True(ProgramFixture.Eventually(() => Report().Contains("Market report for Hutton Orbital") && Report().Contains("bertrandite"), 30000), Report());
+            string report = Report();
+            Assert.Contains("Gold sells at 30 percent profit", report);
+            Assert.DoesNotContain("Silver", report);
+            Assert.Contains("Shopping list items are available here", report);
+
+            program.AppendJournal(new JObject { ["event"] = "MarketBuy", ["MarketID"] = 128000000L, ["Type"] = "bertrandite", ["Type_Localised"] = "Bertrandite", ["Count"] = 3, ["BuyPrice"] = 1500, ["TotalCost"] = 4500 });
+            Assert.True(ProgramFixture.Eventually(() => memory.ShoppingList.TryGetValue("bertrandite", out int left) && left == 2), string.Join(",", memory.ShoppingList));
+        }
+        finally
+        {
+            program.Sm.SpaceTrafficManager.OnSpeechStart -= onSpeech;
+            memory.Cargo.Remove("gold");
+            memory.Cargo.Remove("silver");
+            memory.ShoppingList.Remove("bertrandite");
+            program.Sm.MemoryManager.Save();
         }
     }
 }

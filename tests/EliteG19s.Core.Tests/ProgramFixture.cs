@@ -27,6 +27,7 @@ public sealed class ProgramFixture : IDisposable
         ApiPort = FreeTcpPort();
         WebhookPort = FreeTcpPort();
         AudioFolder = Path.Combine(folder.Path, "played");
+        ScreenshotFolder = Directory.CreateDirectory(Path.Combine(folder.Path, "pictures")).FullName;
         Environment.SetEnvironmentVariable("ELITEG19S_AUDIO_DIR", AudioFolder);
         string servicesUrl = services.BaseUrl.TrimEnd('/');
         foreach (var name in ServiceVariables) Environment.SetEnvironmentVariable(name, servicesUrl);
@@ -55,6 +56,8 @@ public sealed class ProgramFixture : IDisposable
             ["Version"] = "1.0",
             ["Logging"] = new JObject { ["IsEnabled"] = false },
             ["JournalsFolder"] = JournalFolder,
+            ["ScreenshotFolder"] = ScreenshotFolder,
+            ["IsConvertScreenshots"] = true,
             ["DisplayOptions"] = new JObject { ["UseWindow"] = "never" },
             ["NewsTicker"] = new JObject { ["IsShowGalnetTicker"] = false, ["ScreenTickers"] = new JArray(), ["ArxTicker"] = "", ["IsUseTextToSpeech"] = false },
             ["Webhooks"] = new JObject { ["IsEnabled"] = true, ["Port"] = WebhookPort },
@@ -114,6 +117,8 @@ public sealed class ProgramFixture : IDisposable
     public int WebhookPort { get; }
     /// <summary>Where the audio output stand-in writes what the program plays, one WAV file per playback.</summary>
     public string AudioFolder { get; }
+    /// <summary>The game's pictures folder, whose screenshots the program converts.</summary>
+    public string ScreenshotFolder { get; }
 
     public static int FreeTcpPort()
     {

@@ -177,6 +177,37 @@ public partial class DesktopStartTests
         }
     }
 
+    [Fact]
+    public void StatusScreenTickerShowsTheOrganicSampleCountProgressing()
+    {
+        var status = program.Sm.StatusManager;
+        Assert.True(RunningProgram.Eventually(() => status.CurrentSystem?.Id64 == 10477373803L, Wait), "not in Sol: " + program.Where());
+        // The exobiology panel sits under the Status stack of displays taller than 270 px.
+        var display = program.Sm.OpenNewWindow(new EliteG19s.Options.RegularDisplayOptions { Width = 320, Height = 480, ActiveScreen = "Status" }, false);
+        JObject Organic(string type) => new()
+        {
+            ["event"] = "ScanOrganic", ["ScanType"] = type, ["Genus"] = "$Codex_Ent_Tussocks_Genus_Name;", ["Genus_Localised"] = "Tussock",
+            ["Species"] = "$Codex_Ent_Tussocks_07_Name;", ["Species_Localised"] = "Tussock Catena", ["Variant"] = "$Codex_Ent_Tussocks_07_F_Name;",
+            ["Variant_Localised"] = "Tussock Catena - Yellow", ["SystemAddress"] = 10477373803L, ["Body"] = 3,
+        };
+        string shown = null;
+        bool Shows(string text) => RunningProgram.Eventually(() => (shown = display.ActiveScreen is StatusScreen screen && screen.FindAnimation<ExobiologyInfoAnimation>().FirstOrDefault() is { } panel
+            ? (string)panel.Scenes[0].GetType().GetField("shownText", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(panel.Scenes[0]) : null)?.Contains(text) == true, Wait);
+        try
+        {
+            Assert.True(RunningProgram.Eventually(() => display.ActiveScreen is StatusScreen { IsActive: true }, Wait), "Status is not active: " + display.ActiveScreen?.Name);
+            program.AppendJournal(Organic("Log"));
+            Assert.True(Shows("Tussock Catena - Yellow 1/3"), "the exobiology ticker shows: " + shown);
+            program.AppendJournal(Organic("Sample"));
+            Assert.True(Shows("Tussock Catena - Yellow 2/3"), "the exobiology ticker shows: " + shown);
+        }
+        finally
+        {
+            program.Sm.RemoveDisplay(display).Wait();
+            status.Exobiology.Reset(status.Exobiology.SystemAddress, status.Exobiology.SystemName);
+        }
+    }
+
     /// <summary>The text a screen's DisplayText field holds (the text layout keeps it).</summary>
     private static string ShownText(object screen, string field)
     {
