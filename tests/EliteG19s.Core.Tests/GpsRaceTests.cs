@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using EliteG19s.GPS;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace EliteG19s.Core.Tests;
@@ -11,13 +10,7 @@ public class GpsRaceTests(ProgramFixture program)
 {
     private void Drive(GPSManager gps, DateTime timestamp, double longitude)
     {
-        var status = new JObject
-        {
-            ["timestamp"] = timestamp.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
-            ["Flags"] = (long)(EliteJournalReader.Events.StatusFlags.HasLatLong | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0,
-            ["Latitude"] = -1, ["Longitude"] = longitude, ["Altitude"] = 0, ["Heading"] = 90, ["BodyName"] = "Sol Test 1", ["Balance"] = 1000
-        };
-        File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), status.ToString(Newtonsoft.Json.Formatting.None));
+        program.WriteSurfaceStatus(timestamp, -1, longitude);
         Assert.True(ProgramFixture.Eventually(() => gps.CurrentPosition.Latitude == -1 && gps.CurrentPosition.Longitude == longitude), $"position {longitude} not taken");
     }
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using EliteG19s.GPS;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace EliteG19s.Core.Tests;
@@ -9,17 +8,6 @@ namespace EliteG19s.Core.Tests;
 [Collection(ProgramCollection.Name)]
 public class GpsWaypointTests(ProgramFixture program)
 {
-    private void WriteStatus(DateTime timestamp, double latitude, double longitude)
-    {
-        var status = new JObject
-        {
-            ["timestamp"] = timestamp.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
-            ["Flags"] = (long)(EliteJournalReader.Events.StatusFlags.HasLatLong | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0,
-            ["Latitude"] = latitude, ["Longitude"] = longitude, ["Altitude"] = 0, ["Heading"] = 90, ["BodyName"] = "Sol Test 1", ["Balance"] = 1000
-        };
-        File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), status.ToString(Newtonsoft.Json.Formatting.None));
-    }
-
     [Fact]
     public void WaypointGivesDistanceAndBearingAndIsReached()
     {
@@ -36,7 +24,7 @@ public class GpsWaypointTests(ProgramFixture program)
             // One degree of longitude due east along the equator, reached within 100 m.
             gps.SetSingleWaypoint(new Position("Beacon", 0, 1, 0, 0, 100));
             var start = DateTime.UtcNow.AddSeconds(1);
-            WriteStatus(start, 0, 0);
+            program.WriteSurfaceStatus(start, 0, 0);
             UpdateReceivedEventArgs away = null;
             Assert.True(ProgramFixture.Eventually(() => (away = updates.LastOrDefault(u => u.CurrentPosition.Longitude == 0 && u.CurrentPosition.Latitude == 0)) != null), "no update from the status position");
             double radius = (program.Sm.StatusManager.ClosestBody?.Radius ?? 1000) * 1000;
@@ -44,7 +32,7 @@ public class GpsWaypointTests(ProgramFixture program)
             Assert.Equal(Math.PI / 2, away.BearingToNextWaypoint, 3);
             Assert.Empty(reached);
 
-            WriteStatus(start.AddSeconds(1), 0, 0.9995);
+            program.WriteSurfaceStatus(start.AddSeconds(1), 0, 0.9995);
             Assert.True(ProgramFixture.Eventually(() => !reached.IsEmpty), "not reached; updates: " + string.Join(" | ", updates.Select(u => $"{u.CurrentPosition} d={u.DistanceToNextWaypoint}")));
             Assert.Equal("Beacon", reached.Single().Waypoint.Name);
             Assert.True(reached.Single().IsLast);
@@ -64,9 +52,9 @@ public class GpsWaypointTests(ProgramFixture program)
         var gps = program.Sm.GPSManager;
         // Five degrees of latitude in one second: far beyond any speed, so no dead reckoning may follow from it.
         var start = DateTime.UtcNow.AddSeconds(3);
-        WriteStatus(start, -2, 3);
+        program.WriteSurfaceStatus(start, -2, 3);
         Assert.True(ProgramFixture.Eventually(() => gps.CurrentPosition.Latitude == -2 && gps.CurrentPosition.Longitude == 3));
-        WriteStatus(start.AddSeconds(1), 3, 3);
+        program.WriteSurfaceStatus(start.AddSeconds(1), 3, 3);
         Assert.True(ProgramFixture.Eventually(() => gps.CurrentPosition.Latitude == 3));
         Thread.Sleep(300);
         gps.Tick();

@@ -112,6 +112,18 @@ public sealed class ProgramFixture : IDisposable
         });
         File.AppendAllText(JournalFile, string.Concat(lines));
     }
+    /// <summary>Writes Status.json as the game does on a planet's surface, in the main ship at the given position.</summary>
+    public void WriteSurfaceStatus(DateTime timestamp, double latitude, double longitude)
+    {
+        var status = new JObject
+        {
+            ["timestamp"] = timestamp.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
+            ["Flags"] = (long)(EliteJournalReader.Events.StatusFlags.HasLatLong | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0,
+            ["Latitude"] = latitude, ["Longitude"] = longitude, ["Altitude"] = 0, ["Heading"] = 90, ["BodyName"] = "Sol Test 1", ["Balance"] = 1000
+        };
+        File.WriteAllText(Path.Combine(JournalFolder, "Status.json"), status.ToString(Newtonsoft.Json.Formatting.None));
+    }
+
     public int ApiPort { get; }
     public int MqttPort { get; }
     public int WebhookPort { get; }
