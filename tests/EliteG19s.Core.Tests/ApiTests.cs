@@ -48,6 +48,18 @@ public class ApiTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task WebAppPageIsServedWithTheCdnAddressAndAsksTheStatusRouteWithTheKeyHeader()
+    {
+        using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        string page = await client.GetStringAsync($"http://localhost:{program.WebAppPort}/");
+        Assert.Contains(WebserverManager.DefaultCdnBaseUrl, page);
+        Assert.DoesNotContain(WebserverManager.CdnBaseUrlToken, page);
+        Assert.Contains("/config.json", page);
+        Assert.Contains("/api/status", page);
+        Assert.Contains("X-API-Key", page);
+    }
+
+    [Fact]
     public async Task UnknownCommandIsAnErrorNotASuccess()
     {
         using var client = Client();

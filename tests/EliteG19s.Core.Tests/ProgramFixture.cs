@@ -8,9 +8,10 @@ namespace EliteG19s.Core.Tests;
 
 /// <summary>
 /// The program as it starts (ScreenManager with its services) on a portable data folder: no window, the LAN API on a
-/// free loopback port with an API key, MQTT to a mosquitto broker started here, a journal folder the tests write, the
-/// webhook listener on a free loopback port, played audio written into a folder, and the online services (EDSM, Spansh,
-/// Inara, the companion API) pointed at a loopback server that knows nothing (404).
+/// free loopback port with an API key, the Web App page server on a free port, MQTT to a mosquitto broker started here,
+/// a journal folder the tests write, the webhook listener on a free loopback port, played audio written into a folder,
+/// and the online services (EDSM, Spansh, Inara, the companion API) pointed at a loopback server that knows nothing
+/// (404).
 /// </summary>
 public sealed class ProgramFixture : IDisposable
 {
@@ -26,6 +27,7 @@ public sealed class ProgramFixture : IDisposable
         Directory.CreateDirectory(JournalFolder);
         ApiPort = FreeTcpPort();
         WebhookPort = FreeTcpPort();
+        WebAppPort = FreeTcpPort();
         AudioFolder = Path.Combine(folder.Path, "played");
         ScreenshotFolder = Directory.CreateDirectory(Path.Combine(folder.Path, "pictures")).FullName;
         Environment.SetEnvironmentVariable("ELITEG19S_AUDIO_DIR", AudioFolder);
@@ -61,6 +63,7 @@ public sealed class ProgramFixture : IDisposable
             ["DisplayOptions"] = new JObject { ["UseWindow"] = "never" },
             ["NewsTicker"] = new JObject { ["IsShowGalnetTicker"] = false, ["ScreenTickers"] = new JArray(), ["ArxTicker"] = "", ["IsUseTextToSpeech"] = false },
             ["Webhooks"] = new JObject { ["IsEnabled"] = true, ["Port"] = WebhookPort },
+            ["Webserver"] = new JObject { ["IsEnabled"] = true, ["Port"] = WebAppPort },
             ["Api"] = new JObject { ["IsEnabled"] = true, ["Port"] = ApiPort, ["BindAddress"] = IPAddress.Loopback.ToString(), ["ApiKey"] = ApiKey },
             ["Mqtt"] = new JObject { ["IsEnabled"] = true, ["Broker"] = "localhost", ["Port"] = MqttPort, ["Username"] = "", ["TopicBase"] = "eliteg19s/journal" },
         }.ToString());
@@ -127,6 +130,7 @@ public sealed class ProgramFixture : IDisposable
     public int ApiPort { get; }
     public int MqttPort { get; }
     public int WebhookPort { get; }
+    public int WebAppPort { get; }
     /// <summary>Where the audio output stand-in writes what the program plays, one WAV file per playback.</summary>
     public string AudioFolder { get; }
     /// <summary>The game's pictures folder, whose screenshots the program converts.</summary>
