@@ -59,7 +59,6 @@ public enum CalbeliaButtons
     Mono3,
     Back,
     Select,
-    Config,
     VolumeUp,
     VolumeDown,
     Button_H,
@@ -82,6 +81,7 @@ public enum CalbeliaButtons
     LEFT = Left,
     RIGHT = Right,
     MENU = Menu,
+    Config = Menu, // the menu button InputController opens and closes the menu with
     BUTTON4 = Cancel, // the colour menu's Cancel
     BUTTON5 = Back,
 }

@@ -47,6 +47,8 @@ public class CalbeliaManager : IDisposable
     private int flashPeriodMs;
     private bool flashUpdatesOtherProvider;
     private double otherProviderIntensity = 1;
+    // The displays that draw on the LCDs: presses of each LCD's buttons belong to its display.
+    private object? colorDisplay, monoDisplay;
 
     public CalbeliaManager(string appName, bool useDirectUsb)
     {
@@ -118,7 +120,7 @@ public class CalbeliaManager : IDisposable
             LcdButton.Mono0 or LcdButton.Up => CalbeliaButtons.Up,
             LcdButton.Mono1 or LcdButton.Down => CalbeliaButtons.Down,
             LcdButton.Mono2 or LcdButton.Ok => CalbeliaButtons.OK,
-            LcdButton.Mono3 or LcdButton.Menu => CalbeliaButtons.Config, // the button InputController opens and closes the menu with
+            LcdButton.Mono3 or LcdButton.Menu => CalbeliaButtons.Menu,
             LcdButton.Left => CalbeliaButtons.Left,
             LcdButton.Right => CalbeliaButtons.Right,
             LcdButton.Cancel => CalbeliaButtons.Cancel,
@@ -126,7 +128,8 @@ public class CalbeliaManager : IDisposable
         };
         try
         {
-            SimulateEvent(null, CalbeliaEvents.ButtonDown, button);
+            SimulateEvent(e.Button is LcdButton.Mono0 or LcdButton.Mono1 or LcdButton.Mono2 or LcdButton.Mono3 ? monoDisplay : colorDisplay,
+                CalbeliaEvents.ButtonDown, button);
         }
         catch (Exception ex)
         {
@@ -284,6 +287,7 @@ public class CalbeliaManager : IDisposable
             return;
         }
 
+        colorDisplay = sender;
         lock (colorPixels)
         {
             bitmap.CopyPixels(colorPixels, ColorWidth * 4);
@@ -299,6 +303,7 @@ public class CalbeliaManager : IDisposable
             return;
         }
 
+        monoDisplay = sender;
         lock (monoPixels)
         {
             bitmap.CopyPixels(monoPixels, MonoWidth * 4);

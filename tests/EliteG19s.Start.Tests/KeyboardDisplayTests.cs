@@ -143,7 +143,7 @@ public partial class DesktopStartTests
         HideMessages();
         try
         {
-            Press(display, CalbeliaButtons.Config); // the keyboard's menu button
+            Press(display, CalbeliaButtons.Menu);
             Assert.True(RunningProgram.Eventually(() => display.IsShowMenu && display.MenuScreen.ActiveMenu == display.MenuScreen.MainMenu, Wait), $"Menu opened no main menu: shown {display.IsShowMenu}, menu {display.MenuScreen.ActiveMenu?.Name}, message {display.Message?.GetType().Name}");
             Thread.Sleep(300); // the menu restores its saved place as it activates
             Assert.Equal(0, display.MenuScreen.SelectedItemIndex);
@@ -161,7 +161,7 @@ public partial class DesktopStartTests
             Assert.True(RunningProgram.Eventually(() => !display.IsShowMenu && display.ActiveScreen?.Name == "GPS", Wait), $"menu shown {display.IsShowMenu}, screen {display.ActiveScreen?.Name}");
 
             // Cancel closes the menu.
-            Press(display, CalbeliaButtons.Config); // the keyboard's menu button
+            Press(display, CalbeliaButtons.Menu);
             Assert.True(RunningProgram.Eventually(() => display.IsShowMenu, Wait), "Menu did not open the menu again");
             Press(display, CalbeliaButtons.Cancel);
             Assert.True(RunningProgram.Eventually(() => !display.IsShowMenu, Wait), "Cancel stayed in " + display.MenuScreen.ActiveMenu?.Name);
@@ -207,9 +207,63 @@ public partial class DesktopStartTests
         }
     }
 
+    [Fact]
+    public void MenuButtonOpensTheMenuAndPicksAPromptsHighlightedOption()
+    {
+        var color = program.Display<CalbeliaColorDisplay>();
+        HideMessages();
+        try
+        {
+            // The remote control's menu button opens the menu.
+            program.Sm._remoteControl.ButtonMenu(null, 0);
+            Assert.True(RunningProgram.Eventually(() => color.IsShowMenu, Wait), "the remote's Menu did not open the menu");
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = false);
+
+            // The keyboard's Menu button picks the highlighted option of a prompt.
+            var answer = program.Sm.PopupManager.Ask(color, "Question", "Which one?", ["First", "Second"], 60, false, null);
+            Assert.True(RunningProgram.Eventually(() => color.FindMessage<InteractiveMessage>() != null, Wait), "no prompt");
+            KeyboardPress("Right", "Right", "Menu");
+            Assert.True(answer.Wait(Wait), "the prompt stayed");
+            Assert.Equal("Second", answer.Result);
+        }
+        finally
+        {
+            HideMessages();
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = false);
+        }
+    }
+
+    [Fact]
+    public void MonoButtonsMoveTheMonoMenu()
+    {
+        var color = program.Display<CalbeliaColorDisplay>();
+        var mono = program.Display<CalbeliaMonoDisplay>();
+        HideMessages();
+        try
+        {
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = true);
+            Assert.True(RunningProgram.Eventually(() => color.MenuScreen.IsActive && mono.MenuScreen.IsActive, Wait), "the menus did not open");
+            Thread.Sleep(300); // the menus restore their saved places as they activate
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.MenuScreen.SwitchMenu(d.MenuScreen.MainMenu, 0));
+            KeyboardPress("Mono1"); // Down under the mono LCD
+            Assert.True(RunningProgram.Eventually(() => mono.MenuScreen.SelectedItemIndex == 1, Wait), "mono menu at " + mono.MenuScreen.SelectedItemIndex);
+            Assert.Equal(0, color.MenuScreen.SelectedItemIndex);
+        }
+        finally
+        {
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = false);
+        }
+    }
+
+    /// <summary>Presses of the keyboard's soft buttons, through the keyboard stand-in's buttons.txt.</summary>
+    private void KeyboardPress(params string[] buttons)
+    {
+        File.AppendAllLines(Path.Combine(program.KeyboardFolder, "buttons.txt"), buttons);
+        Thread.Sleep(500);
+    }
+
     /// <summary>
-    /// A button for the colour LCD. The keyboard's presses (buttons.txt) go to the first keyboard display that takes
-    /// them, which may be the mono one; Menu opens the menu on both, the others are aimed as the remote control aims them.
+    /// A button for the colour LCD, aimed as the remote control aims it.
     /// </summary>
     private void Press(CalbeliaColorDisplay display, CalbeliaButtons button)
     {
