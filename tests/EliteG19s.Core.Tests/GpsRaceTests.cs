@@ -35,8 +35,13 @@ public class GpsRaceTests(ProgramFixture program)
             var race = gps.Race;
             Assert.Equal(RaceState.GoToStart, race.State);
 
-            // Arrived at the start and parked there (the game writes no status while nothing changes).
+            // Heading east with the start due east: the race HUD's arrow points ahead (up) and it counts the route's checkpoints.
             Drive(gps, t.AddSeconds(1), -0.01);
+            var hud = program.Sm.RaceExperience;
+            Assert.True(ProgramFixture.Eventually(() => Math.Cos(hud.CurrentHeadingCue.ArrowAngleRadians) > 0.9), $"the arrow turns {hud.CurrentHeadingCue.ArrowAngleRadians:F2} rad");
+            Assert.Equal(2, hud.GetCurrentPresentation().Progress.Total);
+
+            // Arrived at the start and parked there (the game writes no status while nothing changes).
             Drive(gps, t.AddSeconds(4), 0);
             Assert.True(ProgramFixture.Eventually(() => race.State == RaceState.Racing, 40000), "race not started: " + string.Join(",", events));
             Assert.Equal(new[] { "ready", "started" }, events);

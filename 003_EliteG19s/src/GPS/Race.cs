@@ -332,7 +332,8 @@ namespace EliteG19s.GPS
 
             // Ensure GPS manager uses the correct itinerary and body
             gpsManager.SetItinerary(itinerary, false);
-            CheckpointsRemaining = itinerary.Waypoints.Count - 1;
+            // The raced itinerary sets the count too: a race built from another's variants has none yet.
+            CheckpointCount = CheckpointsRemaining = itinerary.Waypoints.Count - 1;
 
             // Set default max height for SLF training races
             if (VehicleType == VehicleType.SLF && MaxHeightMeters <= 0)

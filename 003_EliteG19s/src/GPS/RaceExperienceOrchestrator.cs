@@ -617,15 +617,15 @@ namespace EliteG19s.GPS {
             float carRelativeArrowYawRadians;
 
             // A negative distance means there is no waypoint, so the cue points along the heading
-            // and the arrow is fixed at -π/2.
+            // and the arrow straight ahead.
             if(e.DistanceToNextWaypoint < 0) {
                 worldYawRadians = NormalizeAngle((float)e.Heading);
-                carRelativeArrowYawRadians = -HalfPi;
+                carRelativeArrowYawRadians = 0f;
             } else {
-                // Relative bearing: 90 minus 30 gives 60 in the world frame, and the arrow's own
-                // frame shifts this by a further quarter turn.
+                // Relative bearing: 90 minus 30 gives 60. The arrow shapes point up (ahead), so
+                // they turn by the relative bearing itself.
                 worldYawRadians = NormalizeAngle((float)(e.BearingToNextWaypoint - e.Heading));
-                carRelativeArrowYawRadians = NormalizeAngle(worldYawRadians - HalfPi);
+                carRelativeArrowYawRadians = worldYawRadians;
             }
 
             return new RaceHeadingCue(
