@@ -168,12 +168,12 @@ namespace EliteG19s
             // KillTask clears it as a second stop signal alongside the token.
             IsRunning = true;
 
-            // Cell size is fixed from the desktop size when the loop starts. A resolution change
-            // takes effect only after a restart.
-            PrepareSample();
-
             try
             {
+                // Cell size is fixed from the desktop size when the loop starts. A resolution
+                // change takes effect only after a restart.
+                PrepareSample();
+
                 while (IsRunning && !token.IsCancellationRequested)
                 {
                     var colors = Sample();
@@ -287,15 +287,14 @@ namespace EliteG19s
 
         private void PrepareSample()
         {
-            PrepareSample(NativeMethods.User32.GetDesktopWindow());
+            // The primary screen's size, as the rest of the program takes it (user32 is Windows only).
+            PrepareSample(Screen.PrimaryScreen.Bounds.Size);
         }
 
-        private void PrepareSample(IntPtr handle)
+        private void PrepareSample(Size size)
         {
-            NativeMethods.User32.RECT rect = new NativeMethods.User32.RECT();
-            NativeMethods.User32.GetWindowRect(handle, ref rect);
-            var width = rect.right - rect.left;
-            var height = rect.bottom - rect.top;
+            var width = size.Width;
+            var height = size.Height;
 
             // Integer division drops the remainder. For example, 1366 / 4 = 341, which leaves the
             // rightmost 2 columns unsampled; 1920×1080 gives 480×360 cells.

@@ -506,8 +506,8 @@ namespace EliteG19s
 
             sm.AmbilightProvider = new AmbilightProvider(sm.Options.AmbilightUpdateInterval);
             sm.PhilipsHueManager = new PhilipsHueManager(new PhilipsHueConfiguration(sm), sm.StatusManager);
-            // With Hue on, the LED timer is enabled only after Hue starts and streaming is
-            // available; otherwise it is enabled at once.
+            // The keyboard's LED timer and ambilight start whatever the light bridge does; once Hue
+            // streams, it joins them as the other light provider.
             if (sm.Options.PhilipsHue.IsEnabled)
             {
                 Trace.TraceInformation("Start Philips Hue");
@@ -520,15 +520,11 @@ namespace EliteG19s
                         sm.CalbeliaManager.OtherLightProvider = new PhilipsHueProvider(sm);
                         sm.CheckAmbilight();
                         Trace.TraceInformation("Philips Hue light effects enabled.");
-                        sm.CalbeliaManager.EnableTimer();
                     }
                 }, sm.ExitAppCancellationToken);
             }
-            else
-            {
-                sm.CheckAmbilight();
-                sm.CalbeliaManager.EnableTimer();
-            }
+            sm.CheckAmbilight();
+            sm.CalbeliaManager.EnableTimer();
 
             // Releases Live handlers waiting on this task; TrySetResult leaves an already finished
             // task as it is.

@@ -207,11 +207,136 @@ public partial class DesktopStartTests
         }
     }
 
+    [Fact]
+    public void WhatsNewShowsTheNotesOnTheLcdsAndTheHeaderTourOnTheWindow()
+    {
+        var lcds = new List<CalbeliaDisplay>();
+        program.Sm.WithDisplays<CalbeliaDisplay>(lcds.Add);
+        var window = program.Display<RegularDisplay>();
+        var steps = typeof(GuidedWhatsNewScreen).GetField("steps", BindingFlags.Instance | BindingFlags.NonPublic);
+        int Steps() => window.ActiveScreen is GuidedWhatsNewScreen screen ? ((System.Collections.IList)steps.GetValue(screen)).Count : -1;
+        try
+        {
+            // The keyboard's LCDs scroll the notes: orange text under the colour header, dark text on the mono panel.
+            foreach (var (lcd, file) in new[] { ((CalbeliaDisplay)program.Display<CalbeliaColorDisplay>(), "color.png"), (program.Display<CalbeliaMonoDisplay>(), "mono.png") })
+            {
+                program.Sm.SwitchScreen("WhatsNew", "calbelia", lcds.IndexOf(lcd));
+                Assert.True(RunningProgram.Eventually(() => lcd.ActiveScreen?.Name == "WhatsNew", Wait), "What's New not active on " + file);
+                Thread.Sleep(500);
+                File.Delete(Path.Combine(program.KeyboardFolder, file)); // a frame drawn from here on
+                Bitmap frame = null;
+                Assert.True(RunningProgram.Eventually(() => (frame = program.LcdFrame(file)) != null
+                    && (lcd.IsMono ? DarkShare(frame) > 0.003 : RunningProgram.OrangeTextWidth(frame, 60, 210) > 0), Wait), "no notes on " + file);
+            }
+
+            // The window tours its header as after the settings wizard, then scrolls the notes once the tour is skipped.
+            typeof(ScreenManager).GetField("guidedTourPending", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(program.Sm, true);
+            program.Sm.SwitchScreen("WhatsNew", "regular");
+            Assert.True(RunningProgram.Eventually(() => Steps() == 3, Wait), $"the tour has {Steps()} steps on {window.ActiveScreen?.Name}");
+            window.OnButton(new CalbeliaButtonEventArgs { Button = CalbeliaButtons.Cancel });
+            Assert.True(RunningProgram.Eventually(() => Steps() == 0 && window.ActiveScreen is GuidedWhatsNewScreen { AnimationCount: > 0 }, Wait), "no notes after the tour: " + window.ActiveScreen?.Name);
+        }
+        finally
+        {
+            program.Sm.SwitchScreen("Status");
+            RunningProgram.Eventually(() => Displays().All(d => d.ActiveScreen?.Name == "Status"), Wait);
+        }
+    }
+
+    [Fact]
+    public void MonoNewsItemOpenedWithOkGoesBackToItsTickerWhenReadAndOnOk()
+    {
+        var mono = program.Display<CalbeliaMonoDisplay>();
+        var lcds = new List<CalbeliaDisplay>();
+        program.Sm.WithDisplays<CalbeliaDisplay>(lcds.Add);
+        const string ticker = MonoScreens.RssTickerScreen.NAME_PREFIX + "Local";
+        var items = typeof(MonoScreens.RssTickerScreen).GetField("ticker", BindingFlags.Instance | BindingFlags.NonPublic);
+        try
+        {
+            for (int read = 0; read < 2; read++)
+            {
+                program.Sm.SwitchScreen(ticker, "calbelia", lcds.IndexOf(mono));
+                Assert.True(RunningProgram.Eventually(() => mono.ActiveScreen?.Name == ticker && ((ITicker)items.GetValue(mono.ActiveScreen)).ActiveAnimation != null, Wait),
+                    "the ticker shows no item: " + mono.ActiveScreen?.Name);
+                Press(mono, CalbeliaButtons.Ok);
+                Assert.True(RunningProgram.Eventually(() => mono.ActiveScreen?.Name == "RssItem", Wait), "Ok opened no item");
+                // First the reader goes back by itself once the item is read, then on Ok.
+                if (read == 1) Press(mono, CalbeliaButtons.Ok);
+                Assert.True(RunningProgram.Eventually(() => mono.ActiveScreen?.Name == ticker, 60000), $"the item stayed open (pass {read}): " + mono.ActiveScreen?.Name);
+            }
+        }
+        finally
+        {
+            program.Sm.SwitchScreen("Status", "calbelia", lcds.IndexOf(mono));
+            RunningProgram.Eventually(() => mono.ActiveScreen?.Name == "Status", Wait);
+        }
+    }
+
+    [Fact]
+    public void KeyboardAmbilightFromTheMenuLightsTheKeysWithTheScreensColours()
+    {
+        var display = program.Display<CalbeliaColorDisplay>();
+        string leds = null;
+        try
+        {
+            display.IsShowMenu = true;
+            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.IsActive, Wait), "the menu did not open");
+            Thread.Sleep(300);
+            var lighting = display.MenuScreen.MainMenu.FindMenu("Lighting…");
+            int toggle = lighting.Items.FindIndex(i => i.Name == "Keyboard Ambilight");
+            display.MenuScreen.SwitchMenu(lighting, toggle);
+            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.ActiveMenu == lighting && display.MenuScreen.SelectedItemIndex == toggle, Wait), "the Lighting menu did not open");
+            Press(display, CalbeliaButtons.OK);
+            // The keys take the sampled screen's colours: the window's corner of the X screen is not black.
+            Assert.True(RunningProgram.Eventually(() => (leds = Leds())?.Contains("bitmap") == true
+                && leds.Substring(leds.IndexOf("bitmap")).Split(' ', '\n').Any(key => key.Trim().Length == 6 && key.Trim() != "000000"), Wait), "no ambilight bitmap in leds.txt: " + leds);
+        }
+        finally
+        {
+            program.Sm.Options.CalbeliaSettings.Ambilight = false;
+            program.Sm.CheckAmbilight();
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = false);
+        }
+    }
+
     /// <summary>
-    /// A button for the colour LCD. The keyboard's presses (buttons.txt) go to the first keyboard display that takes
+    /// Named to run (by name) after the window's journal test, which a docked Status.json would hold up, and before
+    /// the jump test, whose disposed jump animation leaves the LED timer off.
+    /// </summary>
+    [Fact]
+    public void GameInDangerFlashesTheKeyboardWithTheLightBridgeOptionOnAndNoBridge()
+    {
+        Assert.True(program.Sm.Options.PhilipsHue.IsEnabled);
+        void Status(EliteJournalReader.Events.StatusFlags flags) => File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), new JObject
+        {
+            ["timestamp"] = DateTime.UtcNow.AddSeconds(1).ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
+            ["Flags"] = (long)(flags | EliteJournalReader.Events.StatusFlags.Docked | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0, ["Balance"] = 1000,
+        }.ToString(Newtonsoft.Json.Formatting.None));
+        // The keyboard zone's colours in turn: flashing shows one colour, another, then the first again.
+        var shown = new List<string>();
+        bool Alternates()
+        {
+            string keyboard = Leds()?.Split('\n').FirstOrDefault(l => l.StartsWith("keyboard"));
+            if (keyboard != null && keyboard != shown.LastOrDefault()) shown.Add(keyboard);
+            return Enumerable.Range(2, Math.Max(0, shown.Count - 2)).Any(i => shown[i] == shown[i - 2]);
+        }
+        try
+        {
+            Status(EliteJournalReader.Events.StatusFlags.InDanger);
+            Assert.True(RunningProgram.Eventually(Alternates, Wait), "the keyboard did not flash: " + string.Join(" | ", shown));
+        }
+        finally
+        {
+            Status(0);
+            RunningProgram.Eventually(() => program.Sm.CalbeliaManager.CanLedColorBeSet, Wait);
+        }
+    }
+
+    /// <summary>
+    /// A button for a keyboard LCD. The keyboard's presses (buttons.txt) go to the first keyboard display that takes
     /// them, which may be the mono one; Menu opens the menu on both, the others are aimed as the remote control aims them.
     /// </summary>
-    private void Press(CalbeliaColorDisplay display, CalbeliaButtons button)
+    private void Press(CalbeliaDisplay display, CalbeliaButtons button)
     {
         var lcds = new List<CalbeliaDisplay>();
         program.Sm.WithDisplays<CalbeliaDisplay>(lcds.Add);
@@ -223,6 +348,19 @@ public partial class DesktopStartTests
     {
         program.Sm.HideMessage(true);
         Assert.True(RunningProgram.Eventually(() => Displays().All(d => d.Message == null), Wait), "a message stays");
+    }
+
+    private string Leds()
+    {
+        try
+        {
+            using var file = new FileStream(Path.Combine(program.KeyboardFolder, "leds.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            return new StreamReader(file).ReadToEnd();
+        }
+        catch (IOException)
+        {
+            return null;
+        }
     }
 
     private IEnumerable<Display> Displays()

@@ -75,6 +75,7 @@ public sealed class RunningProgram : IDisposable
             },
             ["Api"] = new JObject { ["IsEnabled"] = false },
             ["Mqtt"] = new JObject { ["IsEnabled"] = false },
+            ["PhilipsHue"] = new JObject { ["IsEnabled"] = true }, // the light bridge option on, with no bridge to find here
         };
         File.WriteAllText(Path.Combine(Data, "options.json"), options.ToString());
 

@@ -394,8 +394,11 @@ namespace EliteG19s.MonoScreens
             // its own after scrolling.
             if (!this.ScreenManager.AudioProvider.IsMuted)
             {
-                currentlyReading = new LiteralSpeechMessage($"{rssItem.Title}\n\n{rssItem.Text}");
-                this.ScreenManager.SpaceTrafficManager.AddShipChatter(currentlyReading, cancellationTokenSource.Token).FireAndForget();
+                var reading = currentlyReading = new LiteralSpeechMessage($"{rssItem.Title}\n\n{rssItem.Text}");
+                // The reading ends when its speech task does (spoken, failed or dropped); a newer
+                // item's reading is left alone.
+                this.ScreenManager.SpaceTrafficManager.AddShipChatter(reading, cancellationTokenSource.Token)
+                    .ContinueWith(_ => Interlocked.CompareExchange(ref currentlyReading, null, reading)).FireAndForget();
             }
             else
             {

@@ -201,7 +201,8 @@ public abstract class ScrollItemTickerAnimation : ScrollTickerAnimation
 
     public virtual void Activate(ScreenManager screenManager)
     {
-        screenManager.SwitchScreen<RssItemScreenOptions>(Display, "RssItem", new RssItemScreenOptions(){ Item = Item, ScreenName = "News" });
+        // The reader returns to the ticker screen showing the item (a mono display may have no "News").
+        screenManager.SwitchScreen<RssItemScreenOptions>(Display, "RssItem", new RssItemScreenOptions(){ Item = Item, ScreenName = Display.ActiveScreen?.Name });
     }
 
     /// <summary>
