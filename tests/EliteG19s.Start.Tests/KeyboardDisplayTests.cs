@@ -91,6 +91,9 @@ public partial class DesktopStartTests
             jump["event"] = "FSDJump";
             program.AppendJournal(jump);
             Assert.True(RunningProgram.Eventually(() => Displays().All(d => d.FindMessage<FSDAnimation>() == null), Wait), "the jump animation stayed after arrival");
+            // Its LED fade ends by giving the keyboard's LEDs back to the LED timer.
+            var timerEnabled = typeof(CalbeliaManager).GetField("timerEnabled", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.True(RunningProgram.Eventually(() => (bool)timerEnabled.GetValue(program.Sm.CalbeliaManager), Wait), "the LED timer stayed off after the jump");
         }
         finally
         {
@@ -348,8 +351,7 @@ public partial class DesktopStartTests
     }
 
     /// <summary>
-    /// Named to run (by name) after the window's journal test, which a docked Status.json would hold up, and before
-    /// the jump test, whose disposed jump animation leaves the LED timer off.
+    /// Named to run (by name) after the window's journal test, which a docked Status.json would hold up.
     /// </summary>
     [Fact]
     public void GameInDangerFlashesTheKeyboardWithTheLightBridgeOptionOnAndNoBridge()

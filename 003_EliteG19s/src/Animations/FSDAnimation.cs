@@ -999,9 +999,10 @@ namespace EliteG19s.Animations
                     // so the LEDs are reset to their defaults and the timer is enabled again.
                     if (playLedAnimation == true)
                     {
-                        // This runs after the token is cleared, so the new completion task reads a
-                        // default token and is not cancelled. It finishes unless a later reset
-                        // cancels the next source, which this task does not watch.
+                        // The source was cancelled above, so the new completion task gets a default
+                        // token and is not cancelled. It finishes unless a later reset cancels the
+                        // next source, which this task does not watch.
+                        ledCleanupToken = CancellationToken.None;
                         LedAnimationComplete();
                     }
                 }
