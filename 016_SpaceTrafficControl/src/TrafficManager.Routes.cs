@@ -460,6 +460,10 @@ public partial class TrafficManager
         RouteAuthorityCommandCompletion completion = await submission.Completion.ConfigureAwait(false);
         if (completion.State == RouteAuthorityCommandCompletionState.Failed)
             Trace.TraceWarning($"TrafficManager: {detail} cleanup failed: {completion.Error?.Message}");
+
+        // The boundary left the lane stopping; once its consumer has retired it runs again for the next traffic.
+        await _routeAuthorityLane.StopAsync().ConfigureAwait(false);
+        _routeAuthorityLane.Restart();
     }
 
     internal Task<RouteAuthorityCommandCompletion> SubmitTimelineMutationAsync(Flight flight, RouteAuthorityTimelineMutationKind mutation, long ticks)

@@ -56,6 +56,25 @@ public class TrafficManagerTests
     }
 
     [Fact]
+    public async Task AfterAJumpTheNewSystemsTrafficSpeaks()
+    {
+        using var manager = new TrafficManager(null, null, new SpaceTrafficControlOptions { StartDelay = 0 }, Tts, null);
+        var spoken = new TaskCompletionSource<Flight>();
+        manager.OnSpeechStart += (s, e) => { if (e.Flight?.DepartureStation.Name.EndsWith(" II") == true) spoken.TrySetResult(e.Flight); };
+        manager.Start();
+        await manager.UpdateCurrentSystem(Sol());
+        var other = Sol();
+        other.Id64 = 10477373804;
+        other.Name = "Sol II";
+        foreach (var station in other.GetAllStations())
+            station.Name += " II";
+        await manager.UpdateCurrentSystem(other);
+
+        await spoken.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        manager.Stop();
+    }
+
+    [Fact]
     public void EachChannelsVolumeChangeReachesItsEvent()
     {
         using var manager = new TrafficManager(null, null, new SpaceTrafficControlOptions(), null, null);
