@@ -1,5 +1,7 @@
+extern alias plugin;
 using NAudio.Wave;
 using Xunit;
+using Proxy = plugin::EliteG19s.VoiceAttack.RemoteControlProxy;
 
 namespace EliteG19s.Core.Tests;
 
@@ -67,5 +69,26 @@ public class MusicFolderTests(ProgramFixture program)
         // One output file per playback: both tracks reached the output with sound in them.
         var played = Directory.GetFiles(program.AudioFolder, "*.wav").Where(HasTrackSound);
         Assert.True(ProgramFixture.Eventually(() => played.Count() >= 2), "the output did not receive both tracks");
+    }
+
+    [Fact]
+    public async Task APlaylistFromTheVoiceHostPlaysInsteadOfTheFolder()
+    {
+        using var music = new TempFolder();
+        using var list = new TempFolder();
+        WriteTone(Path.Combine(music.Path, "01 Low.wav"), 440);
+        WriteTone(Path.Combine(music.Path, "02 High.wav"), 880);
+        WriteTone(Path.Combine(list.Path, "Listed.wav"), 660);
+        File.WriteAllText(Path.Combine(list.Path, "list.m3u"), "#EXTM3U\nListed.wav\n");
+        var player = program.Sm.MusicPlayer;
+        player.PlayFromMusicFolder(music.Path);
+        Assert.True(ProgramFixture.Eventually(() => player.IsPlaying && player.CurrentTime > TimeSpan.Zero));
+        string first = player.CurrentPath;
+
+        new Proxy().ListenToPlaylist(Path.Combine(list.Path, "list.m3u"));
+
+        Assert.True(ProgramFixture.Eventually(() => player.CurrentPath != first));
+        Assert.Equal(Path.Combine(list.Path, "Listed.wav"), player.CurrentPath);
+        await player.Stop();
     }
 }

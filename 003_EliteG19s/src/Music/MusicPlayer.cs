@@ -1385,13 +1385,8 @@ namespace EliteG19s.Music
                     };
                     if (ofd.ShowDialog() == DialogResult.OK)
                     {
-                        lock (_lock)
-                        {
-                            StoreCurrentPosition();
-                            musicFiles.Clear();
-                            string playlist = ofd.FileName;
-                            ParseAndPlayPlaylist(playlist, display);
-                        }
+                        string playlist = ofd.FileName;
+                        ParseAndPlayPlaylist(playlist, display);
                     }
                 }
                 catch (Exception ex)
@@ -1411,6 +1406,8 @@ namespace EliteG19s.Music
         {
             lock (_lock)
             {
+                StoreCurrentPosition();
+                musicFiles.Clear();
                 string playlistFolder = Path.GetDirectoryName(m3uPath);
                 using (StreamReader sr = new StreamReader(m3uPath))
                 {
