@@ -207,6 +207,94 @@ public partial class DesktopStartTests
         }
     }
 
+    [Fact]
+    public async Task AudiobooksMenuListsTheBooksByAuthorAndPlaysTheChosenOne()
+    {
+        var display = program.Display<CalbeliaColorDisplay>();
+        string folder = program.Sm.Options.Music.AudiobookFolder;
+        string chapter = Path.Combine(program.Root, "audiobooks", "Jane Austen", "Pride and Prejudice", "01.mp3");
+        Directory.CreateDirectory(Path.GetDirectoryName(chapter));
+        File.WriteAllBytes(chapter, await program.Sm.TTSManager.SpeakAsync("<speak version=\"1.0\" xml:lang=\"en-GB\"><voice name=\"en-GB-RyanNeural\">It is a truth universally acknowledged.</voice></speak>"));
+        program.Sm.Options.Music.AudiobookFolder = Path.Combine(program.Root, "audiobooks");
+        try
+        {
+            OpenMenu(display, "Audiobooks…");
+            Assert.True(RunningProgram.Eventually(() => Shown(display) == "Jane Austen", Wait), "shown: " + Shown(display));
+            Press(display, CalbeliaButtons.OK);
+            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.ActiveMenu?.Name == "Jane Austen" && Shown(display) == "Pride and Prejudice", Wait), "shown: " + Shown(display));
+            Press(display, CalbeliaButtons.OK);
+            Assert.True(RunningProgram.Eventually(() => program.Sm.MusicPlayer.CurrentPath == chapter, Wait), "playing: " + program.Sm.MusicPlayer.CurrentPath);
+        }
+        finally
+        {
+            await program.Sm.MusicPlayer.Stop();
+            program.Sm.Options.Music.AudiobookFolder = folder;
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = false);
+        }
+    }
+
+    [Fact]
+    public void ADynamicMenuShowsItsLoadedItemsOnEachFirstOpen()
+    {
+        var display = program.Display<CalbeliaColorDisplay>();
+        try
+        {
+            for (int i = 0; i < 10; i++)
+            {
+                OpenMenu(display, () => new DynamicMenu { Name = "Radio…", CreateItems = () => Task.FromResult(new List<MenuNode> { new EliteG19s.Menus.MenuItem { Name = "Loopback FM" } }) });
+                Assert.True(RunningProgram.Eventually(() => Shown(display) == "Loopback FM", 2000), $"open {i} shows {Shown(display)}");
+            }
+        }
+        finally
+        {
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = false);
+        }
+    }
+
+    [Fact]
+    public async Task StationVoicesVoiceOpensItsListOnOkAndUpDownMoveOn()
+    {
+        var display = program.Display<CalbeliaColorDisplay>();
+        var overrides = program.Sm.Options.SpaceTrafficControlOptions.StationVoiceOverrides ??= new Dictionary<string, string>();
+        const string key = "station:Abraham Lincoln|system-name:Sol";
+        overrides[key] = (await program.Sm.TTSManager.GetVoices()).First().ShortName;
+        try
+        {
+            OpenMenu(display, "Station Voices…");
+            Assert.True(RunningProgram.Eventually(() => Shown(display).StartsWith("Manual Overrides (1)"), Wait), "shown: " + Shown(display));
+            Press(display, CalbeliaButtons.OK);
+            Press(display, CalbeliaButtons.OK);
+            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.ActiveMenu?.Name == "Abraham Lincoln - Sol", Wait), "opened " + display.MenuScreen.ActiveMenu?.Name);
+            Press(display, CalbeliaButtons.Down);
+            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.SelectedItemIndex == 1, Wait), "Down to Voice: " + display.MenuScreen.SelectedItemIndex);
+            Press(display, CalbeliaButtons.Down);
+            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.SelectedItemIndex == 2, Wait), "Down left not Voice: " + display.MenuScreen.SelectedItemIndex);
+            Press(display, CalbeliaButtons.Up);
+            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.SelectedItemIndex == 1, Wait), "Up: " + display.MenuScreen.SelectedItemIndex);
+            Press(display, CalbeliaButtons.OK);
+            Assert.True(RunningProgram.Eventually(() => display.Message is InteractiveMessage, Wait), "OK on Voice showed " + display.Message?.GetType().Name);
+        }
+        finally
+        {
+            overrides.Remove(key);
+            HideMessages();
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = false);
+        }
+    }
+
+    private static void OpenMenu(CalbeliaColorDisplay display, string name) => OpenMenu(display, () => display.MenuScreen.MainMenu.FindMenu(name));
+
+    private static void OpenMenu(CalbeliaColorDisplay display, Func<EliteG19s.Menus.Menu> menu)
+    {
+        display.IsShowMenu = true;
+        Assert.True(RunningProgram.Eventually(() => display.MenuScreen.IsActive && display.MenuScreen.MainMenu != null, Wait), "the menu did not open");
+        Thread.Sleep(300); // the menu restores its saved place as it activates
+        display.MenuScreen.SwitchMenu(menu(), 0);
+    }
+
+    /// <summary>The labels of the menu's items on the screen.</summary>
+    private static string Shown(CalbeliaColorDisplay display) => string.Join(", ", ((ISelectorScreen)display.MenuScreen).MenuCommands?.Select(c => c.Label) ?? []);
+
     /// <summary>
     /// A button for the colour LCD. The keyboard's presses (buttons.txt) go to the first keyboard display that takes
     /// them, which may be the mono one; Menu opens the menu on both, the others are aimed as the remote control aims them.

@@ -37,12 +37,14 @@ namespace EliteG19s.Menus
 
         /// <summary>
         /// Commands that a menu delivers later (a dynamic menu's loaded items) reach the screen only
-        /// while that menu is the one shown.
+        /// while that menu is the one shown, and only after the screen holding this lock has shown
+        /// the commands the menu gave first.
         /// </summary>
         public void UpdateOptions(Menu menu, MenuCommand[] commands)
         {
-            if (menu != null && ReferenceEquals(menu, ActiveMenu))
-                screen?.UpdateOptions(commands);
+            lock (this)
+                if (menu != null && ReferenceEquals(menu, ActiveMenu))
+                    screen?.UpdateOptions(commands);
         }
 
         public Menu Find(string name) => MainMenu?.FindMenu(name);
@@ -66,7 +68,8 @@ namespace EliteG19s.Menus
                 return;
 
             ApplyDynamicNames(menu);
-            screen.UpdateOptions(menu.ToMenuCommands(display, UpdateOptions));
+            lock (this)
+                screen.UpdateOptions(menu.ToMenuCommands(display, UpdateOptions));
         }
 
         private static void ApplyDynamicNames(Menu menu)
@@ -179,6 +182,7 @@ namespace EliteG19s.Menus
                             .Select(podcast => (MenuNode)new MenuItem { Name = podcast.Name, Action = () => Remote.ListenToPodcast(podcast.Name) })
                             .ToList() ?? new List<MenuNode>())
                     },
+                    new DynamicMenu { Name = "Audiobooks…", CreateItems = CreateAudiobookItems },
                     new MenuToggleItem { Name = "Spotify", DynamicIsChecked = () => options.Spotify.Enabled, ToggleAction = ToggleSpotify },
                     new MenuToggleItem
                     {
@@ -195,6 +199,23 @@ namespace EliteG19s.Menus
                     }
                 }
             };
+        }
+
+        /// <summary>
+        /// One menu per author of the audiobook folder's books; choosing a book plays it.
+        /// </summary>
+        private async Task<List<MenuNode>> CreateAudiobookItems()
+        {
+            var player = screenManager.MusicPlayer;
+            var items = new List<MenuNode>();
+            foreach (var author in await player.GetAudiobooksGroupedByAuthorAsync(CancellationToken.None))
+            {
+                var books = new Menu { Name = author.Key };
+                foreach (var book in author)
+                    books.Items.Add(new MenuItem { Name = await player.GetAudiobookDisplayTitleAsync(book, CancellationToken.None), Action = () => player.PlayAudiobook(book).FireAndForget() });
+                items.Add(books);
+            }
+            return items;
         }
 
         private Service.RemoteControl Remote => screenManager._remoteControl ?? new Service.RemoteControl(screenManager);

@@ -162,13 +162,13 @@ namespace EliteG19s.Menus
             }
 
             /// <summary>
-            /// Handle on button event - will do nothing if <see cref="IsDropdown"/> is <see langword="true"/>
+            /// Handle on button event - H and J do nothing if <see cref="IsDropdown"/> is <see langword="true"/>
             /// </summary>
             public override bool OnButton(CalbeliaButtons button)
             {
                 // In dropdown mode H and J are swallowed, and returning true stops other handlers
                 // from seeing them.
-                if(_item.IsDropdown)
+                if(_item.IsDropdown && (button == CalbeliaButtons.Button_H || button == CalbeliaButtons.Button_J))
                     return true; // do nothing
 
                 return base.OnButton(button);

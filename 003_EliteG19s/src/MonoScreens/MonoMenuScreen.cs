@@ -113,8 +113,12 @@ namespace EliteG19s.MonoScreens
             {
                 _common.ActiveMenu?.OnClose?.Invoke();
                 _common.ActiveMenu = menu;
-                var options = menu.ToMenuCommands(Display, _common.UpdateOptions);
-                UpdateOptions(options);
+                // Held until the first commands are shown, so loaded items delivered meanwhile come after them.
+                lock (_common)
+                {
+                    var options = menu.ToMenuCommands(Display, _common.UpdateOptions);
+                    UpdateOptions(options);
+                }
             }
 
             Select(index);

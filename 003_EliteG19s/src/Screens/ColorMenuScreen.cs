@@ -128,8 +128,12 @@ namespace EliteG19s.Screens
                 common.ActiveMenu?.OnClose?.Invoke();
                 common.ActiveMenu = menu;
 
-                var commands = menu.ToMenuCommands(Display, common.UpdateOptions);
-                UpdateOptions(commands);
+                // Held until the first commands are shown, so loaded items delivered meanwhile come after them.
+                lock (common)
+                {
+                    var commands = menu.ToMenuCommands(Display, common.UpdateOptions);
+                    UpdateOptions(commands);
+                }
                 UpdateButtons(menu);
 
                 var menuTitle = menu.DynamicName?.Invoke() ?? menu.Name;
