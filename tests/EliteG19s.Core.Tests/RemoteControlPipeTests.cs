@@ -22,4 +22,29 @@ public class RemoteControlPipeTests(ProgramFixture program)
         Assert.NotNull(status);
         Assert.Equal("Jameson", status.CommanderName);
     }
+
+    [Fact]
+    public void ShoppingListRepliesToTheVoiceHostAreSpokenInWords()
+    {
+        Assert.True(ProgramFixture.Eventually(() => program.Sm.MemoryManager.Memory?.Name == "Jameson"));
+        var spoken = new List<string>();
+        EventHandler<SpaceTrafficControl.SpeechEventArgs> onSpeech = (_, e) => { lock (spoken) spoken.Add(e.Text); };
+        program.Sm.SpaceTrafficManager.OnSpeechStart += onSpeech;
+        string Spoken() { lock (spoken) return string.Join(" | ", spoken); }
+        try
+        {
+            var proxy = new Proxy();
+            proxy.AddToShoppingList("gold", 20);
+            proxy.SpeakMessage("ShipAI_NotANumber", "twenty");
+
+            Assert.True(ProgramFixture.Eventually(() => spoken.Count >= 2, 30000), Spoken());
+            Assert.Equal("Added 20 tons of gold to the shopping list. | That is not a number.", Spoken());
+        }
+        finally
+        {
+            program.Sm.SpaceTrafficManager.OnSpeechStart -= onSpeech;
+            program.Sm.MemoryManager.Memory.ShoppingList.Clear();
+            program.Sm.MemoryManager.Save();
+        }
+    }
 }

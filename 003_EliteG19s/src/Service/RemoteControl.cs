@@ -635,11 +635,11 @@ namespace EliteG19s.Service
         }
 
         /// <summary>
-        /// Only the key is spoken; args are not used.
+        /// Speaks the line the key names, its placeholders filled from args.
         /// </summary>
         public void SpeakMessage(string key, params object[] args)
         {
-            this.Speak(key, isUseCache: true);
+            this.ScreenManager.SpaceTrafficManager.AddShipChatter(new SpeechMessage(key, args), this.ScreenManager.ExitAppCancellationToken).FireAndForget();
         }
 
         public void SetBassRemappingEnabled(bool isEnabled)
