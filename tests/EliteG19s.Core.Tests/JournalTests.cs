@@ -41,6 +41,29 @@ public class JournalTests(ProgramFixture program)
     }
 
     [Fact]
+    public void NewJournalsFirstLinesAreFollowedAndACommanderNewToTheProgramGoesLive()
+    {
+        Assert.True(ProgramFixture.Eventually(() => Status.IsLive && program.Sm.JournalWatcherManager?.CurrentCommander?.Name == "Jameson"));
+        try
+        {
+            // The game begins a new journal: its first lines come together.
+            program.AppendJournal(ProgramFixture.GameStart("Barnard's Star", 10477373804L));
+            Assert.True(ProgramFixture.Eventually(() => Status.CurrentSystem?.Name == "Barnard's Star"), Status.CurrentSystem?.Name);
+
+            // A commander the program does not know yet (as on a first start) appears in the live journal.
+            program.Sm.Options.LastCommander = null;
+            program.AppendJournal(new JObject { ["event"] = "Commander", ["FID"] = "F4242", ["Name"] = "Jameson" });
+            Assert.True(ProgramFixture.Eventually(() => Status.Commander.Name == "Jameson" && Status.IsLive && program.Sm.JournalWatcherManager.CurrentCommander?.Name == "Jameson", 30000),
+                $"'{Status.Commander.Name}', live {Status.IsLive}");
+        }
+        finally
+        {
+            program.AppendJournal(new JObject { ["event"] = "Location", ["Docked"] = false, ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L, ["StarPos"] = new JArray(0.0, 0.0, 0.0) });
+            ProgramFixture.Eventually(() => Status.CurrentSystem?.Name == "Sol");
+        }
+    }
+
+    [Fact]
     public async Task AlarmAddedThroughThePluginIsStoredAndFires()
     {
         Assert.True(ProgramFixture.Eventually(() => program.Sm.MemoryManager.Memory.Name == "Jameson"));

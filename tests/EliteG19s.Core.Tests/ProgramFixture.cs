@@ -42,12 +42,7 @@ public sealed class ProgramFixture : IDisposable
         WaitForPort(MqttPort);
 
         JournalFile = Path.Combine(JournalFolder, $"Journal.{DateTime.UtcNow.AddMinutes(-5):yyyy-MM-ddTHHmmss}.01.log");
-        AppendJournal(
-            new JObject { ["event"] = "Fileheader", ["part"] = 1, ["language"] = "English/UK", ["Odyssey"] = true, ["gameversion"] = "4.0.0.1904", ["build"] = "r1" },
-            new JObject { ["event"] = "Commander", ["FID"] = "F4242", ["Name"] = "Jameson" },
-            new JObject { ["event"] = "LoadGame", ["FID"] = "F4242", ["Commander"] = "Jameson", ["Horizons"] = true, ["Odyssey"] = true, ["Ship"] = "SideWinder", ["ShipID"] = 1,
-                ["ShipName"] = "Dart", ["ShipIdent"] = "DA-01", ["FuelLevel"] = 2.0, ["FuelCapacity"] = 2.0, ["GameMode"] = "Solo", ["Credits"] = 1000, ["Loan"] = 0 },
-            new JObject { ["event"] = "Location", ["Docked"] = false, ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L, ["StarPos"] = new JArray(0.0, 0.0, 0.0) });
+        AppendJournal(GameStart("Sol", 10477373803L));
 
         string data = Path.Combine(folder.Path, "data");
         Directory.CreateDirectory(data);
@@ -112,6 +107,16 @@ public sealed class ProgramFixture : IDisposable
         });
         File.AppendAllText(JournalFile, string.Concat(lines));
     }
+
+    /// <summary>The lines the game writes together as it begins a journal: Fileheader, Commander, LoadGame, Location.</summary>
+    public static JObject[] GameStart(string system, long systemAddress) =>
+    [
+        new JObject { ["event"] = "Fileheader", ["part"] = 1, ["language"] = "English/UK", ["Odyssey"] = true, ["gameversion"] = "4.0.0.1904", ["build"] = "r1" },
+        new JObject { ["event"] = "Commander", ["FID"] = "F4242", ["Name"] = "Jameson" },
+        new JObject { ["event"] = "LoadGame", ["FID"] = "F4242", ["Commander"] = "Jameson", ["Horizons"] = true, ["Odyssey"] = true, ["Ship"] = "SideWinder", ["ShipID"] = 1,
+            ["ShipName"] = "Dart", ["ShipIdent"] = "DA-01", ["FuelLevel"] = 2.0, ["FuelCapacity"] = 2.0, ["GameMode"] = "Solo", ["Credits"] = 1000, ["Loan"] = 0 },
+        new JObject { ["event"] = "Location", ["Docked"] = false, ["StarSystem"] = system, ["SystemAddress"] = systemAddress, ["StarPos"] = new JArray(0.0, 0.0, 0.0) },
+    ];
     /// <summary>Writes Status.json as the game does on a planet's surface, in the main ship at the given position.</summary>
     public void WriteSurfaceStatus(DateTime timestamp, double latitude, double longitude)
     {

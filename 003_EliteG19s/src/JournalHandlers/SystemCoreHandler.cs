@@ -356,12 +356,11 @@ internal sealed class SystemCoreHandler : JournalHandlerBase
         // Reset state when file starts from the beginning to avoid duplicates
         if (e.Part <= 1)
         {
-            // Parts 0 and 1 both reset state, queue and commander, so a replay from the first file
-            // does not double-apply events.
+            // Parts 0 and 1 both reset state and commander, so a replay from the first file does
+            // not double-apply events. The queue is kept: it holds the lines that follow this one.
             ResetPendingStatusApproachBodyName();
             ResetGpsAutoShow();
             Ctx.CurrentCommander = null;
-            Ctx.ClearEventQueue();
             Ctx.StatusManager.ClearAll();
         }
 
@@ -970,8 +969,11 @@ internal sealed class SystemCoreHandler : JournalHandlerBase
     private async Task OnCommanderEvent(object? sender, EliteJournalReader.Events.CommanderEvent.CommanderEventArgs? e)
     {
         // The pending-handler count is paired with the decrement in finally, so a throwing
-        // SetCommanderName still releases it.
-        Ctx.IncrementPendingAsyncHandlers();
+        // SetCommanderName still releases it. It is held only during a replay: live, a new
+        // commander restarts watching, whose go-live waits for that count to reach zero.
+        bool isCounted = !Ctx.IsLive;
+        if (isCounted)
+            Ctx.IncrementPendingAsyncHandlers();
         try
         {
             // Activation replay still needs this event to install the CMDR journal.
@@ -991,7 +993,8 @@ internal sealed class SystemCoreHandler : JournalHandlerBase
         }
         finally
         {
-            Ctx.DecrementPendingAsyncHandlers();
+            if (isCounted)
+                Ctx.DecrementPendingAsyncHandlers();
         }
     }
 
