@@ -204,6 +204,8 @@ namespace EliteJournalReader
                 args = journalEvent?.Parse(evt) ?? JournalJson.ToArgs(evt, typeof(JournalEventArgs));
                 if (args is NavRouteEvent.NavRouteEventArgs { Route: null } route)
                     route.Route = ReadSideFile<NavRouteEvent.NavRouteEventArgs>("NavRoute.json")?.Route;
+                if (args is MarketEvent.MarketEventArgs { Items: null } market)
+                    market.Items = ReadMarketJson()?.Items;
             }
             catch (Exception ex)
             {

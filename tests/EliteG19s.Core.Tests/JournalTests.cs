@@ -64,6 +64,36 @@ public class JournalTests(ProgramFixture program)
     }
 
     [Fact]
+    public void MarketJsonOfALiveMarketLineGivesTheDockedStationItsPrices()
+    {
+        Assert.True(ProgramFixture.Eventually(() => Status.IsLive));
+        int updates = 0;
+        EventHandler<MarketUpdateEventArgs> onUpdate = (_, _) => Interlocked.Increment(ref updates);
+        Status.OnMarketUpdate += onUpdate;
+        string marketJson = Path.Combine(program.JournalFolder, "Market.json");
+        try
+        {
+            program.AppendJournal(new JObject { ["event"] = "Docked", ["StationName"] = "Galileo", ["StationType"] = "Coriolis", ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L,
+                ["MarketID"] = 128000042L, ["StationGovernment"] = "$government_Democracy;", ["StationEconomy"] = "$economy_Industrial;" });
+            Assert.True(ProgramFixture.Eventually(() => Status.ClosestStation?.Name == "Galileo"), Status.ClosestStation?.Name);
+
+            // The game writes the prices into Market.json and the journal line without them.
+            File.WriteAllText(marketJson, new JObject { ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Market", ["MarketID"] = 128000042L,
+                ["StationName"] = "Galileo", ["StarSystem"] = "Sol", ["Items"] = new JArray(new JObject { ["id"] = 128049202, ["Name"] = "$hydrogenfuel_name;",
+                    ["Name_Localised"] = "Hydrogen Fuel", ["BuyPrice"] = 100, ["SellPrice"] = 90, ["MeanPrice"] = 110, ["Stock"] = 500, ["Demand"] = 0 }) }.ToString());
+            program.AppendJournal(new JObject { ["event"] = "Market", ["MarketID"] = 128000042L, ["StationName"] = "Galileo", ["StarSystem"] = "Sol" });
+
+            Assert.True(ProgramFixture.Eventually(() => updates > 0 && Status.ClosestStation?.Market?.Commodities?.Any(c => c.Name == "Hydrogen Fuel" && c.BuyPrice == 100) == true),
+                $"{updates} updates, {Status.ClosestStation?.Market?.Commodities?.Count} commodities");
+        }
+        finally
+        {
+            Status.OnMarketUpdate -= onUpdate;
+            File.Delete(marketJson);
+        }
+    }
+
+    [Fact]
     public async Task AlarmAddedThroughThePluginIsStoredAndFires()
     {
         Assert.True(ProgramFixture.Eventually(() => program.Sm.MemoryManager.Memory.Name == "Jameson"));

@@ -247,6 +247,8 @@ internal sealed class StationMarketHandler : JournalHandlerBase
                 }
             }
 
+            Ctx.StatusManager.UpdateStationMarket(e);
+
             if (Ctx.IsLive || Ctx.IsReplaying)
             {
                 if (!Ctx.ErrorDetected && e.Items is { Count: > 0 } &&

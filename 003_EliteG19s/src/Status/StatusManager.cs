@@ -697,28 +697,33 @@ namespace EliteG19s
                 return;
             try
             {
-                var market = await Task.Run(() => screenManager.JournalWatcherManager?.JournalWatcher?.ReadMarketJson()).ConfigureAwait(false);
-                if (market?.Items is { Count: > 0 } && market.MarketID == station.Id)
-                {
-                    station.Market ??= new Market();
-                    station.Market.Commodities = market.Items.Select(i => new Commodity
-                    {
-                        CommodityId = i.Id,
-                        Name = i.Name_Localised ?? i.Name,
-                        Symbol = i.Name,
-                        BuyPrice = i.BuyPrice,
-                        SellPrice = i.SellPrice,
-                        Supply = i.Stock,
-                        Demand = i.Demand
-                    }).ToList();
-                    station.Market.UpdateTime = market.Timestamp;
-                    NotifyMarketUpdate();
-                }
+                UpdateStationMarket(await Task.Run(() => screenManager.JournalWatcherManager?.JournalWatcher?.ReadMarketJson()).ConfigureAwait(false));
             }
             catch (Exception ex)
             {
                 Trace.TraceWarning("Reading Market.json failed: " + ex.GetErrorMessage());
             }
+        }
+
+        /// <summary>Gives the docked station the prices of its market (a Market event or Market.json) and tells the market screens.</summary>
+        public void UpdateStationMarket(MarketEvent.MarketEventArgs market)
+        {
+            var station = ClosestStation;
+            if (station == null || market?.Items is not { Count: > 0 } || market.MarketID != station.Id)
+                return;
+            station.Market ??= new Market();
+            station.Market.Commodities = market.Items.Select(i => new Commodity
+            {
+                CommodityId = i.Id,
+                Name = i.Name_Localised ?? i.Name,
+                Symbol = i.Name,
+                BuyPrice = i.BuyPrice,
+                SellPrice = i.SellPrice,
+                Supply = i.Stock,
+                Demand = i.Demand
+            }).ToList();
+            station.Market.UpdateTime = market.Timestamp;
+            NotifyMarketUpdate();
         }
 
         // ---- Nav route ----
