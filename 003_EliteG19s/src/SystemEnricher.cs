@@ -412,7 +412,9 @@ internal class SystemEnricher
 				Allegiance = lStation.Allegiance,
 				PrimaryEconomy = lStation.Economy,
 				Id = lStation.MarketID,
-				ControllingFaction = lStation.Faction?.Name
+				ControllingFaction = lStation.Faction?.Name,
+				DistanceToArrival = lStation.DistanceFromStar,
+				Services = lStation.Services?.ToList()
 			};
 		}
 		else if (!lStation.Equals(station))

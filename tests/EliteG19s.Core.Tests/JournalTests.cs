@@ -32,6 +32,10 @@ public class JournalTests(ProgramFixture program)
                     ["StationEconomy"] = "$economy_Industrial;", ["StationServices"] = new JArray("dock", "refuel"), ["DistFromStarLS"] = 6784240.0 });
 
             Assert.True(ProgramFixture.Eventually(() => Status.Location?.SystemName == "Alpha Centauri" && Status.Location?.Station?.Name == "Hutton Orbital"), $"{Status.Location?.SystemName} {Status.Location?.Station?.Name}");
+            // The station card's distance and services come from the Docked line.
+            Assert.True(ProgramFixture.Eventually(() => Status.ClosestStation?.Name == "Hutton Orbital"), Status.ClosestStation?.Name);
+            Assert.Equal(6784240.0, Status.ClosestStation.DistanceToArrival);
+            Assert.Equal(2, Status.ClosestStation.Services?.Count);
             Assert.True(ProgramFixture.Eventually(() => { lock (positions) return positions.Count > 0; }));
         }
         finally
