@@ -208,6 +208,28 @@ public partial class DesktopStartTests
         }
     }
 
+    [Fact]
+    public void StatusScreenLabelsTheSystemsAllegiance()
+    {
+        var lcd = program.Display<CalbeliaColorDisplay>();
+        EDDBInfo.Models.Spansh.Station station = null;
+        Assert.True(RunningProgram.Eventually(() => (station = program.Sm.StatusManager.ClosestStation) != null, Wait), "not docked: " + program.Where());
+        string shown = null;
+        try
+        {
+            // Undocked, the Status screen shows the system's information.
+            program.AppendJournal(new JObject { ["event"] = "Undocked", ["StationName"] = station.Name, ["StationType"] = "Orbis", ["MarketID"] = station.Id });
+            Assert.True(RunningProgram.Eventually(() => (shown = lcd.ActiveScreen is StatusScreen screen && screen.FindAnimation<SystemInfoAnimation>().FirstOrDefault() is { } info
+                ? ShownText(info.Scenes[0], "infoLayout") : null) != null, Wait), "the Status screen shows no system information: " + program.Where());
+            Assert.Equal("Allegiance: Federation", shown);
+        }
+        finally
+        {
+            program.AppendJournal(RunningProgram.Docked(station.Name, "Sol", 10477373803L, station.Id));
+            RunningProgram.Eventually(() => program.Sm.StatusManager.ClosestStation?.Name == station.Name, Wait);
+        }
+    }
+
     /// <summary>The text a screen's DisplayText field holds (the text layout keeps it).</summary>
     private static string ShownText(object screen, string field)
     {

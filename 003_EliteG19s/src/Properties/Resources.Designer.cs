@@ -48,14 +48,7 @@ namespace EliteG19s.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to &lt;div id=&quot;mySidepanel&quot; class=&quot;sidepanel&quot;&gt;
-        ///  &lt;input type=&quot;radio&quot; value=&quot;Faction&quot; id=&quot;Faction&quot; name=&quot;Allegiance&quot; checked=&quot;&quot;&gt;
-        ///  &lt;label for=&quot;Faction&quot;&gt;Faction&lt;/label&gt;
-        ///  &lt;input type=&quot;radio&quot; value=&quot;Power&quot; id=&quot;Power&quot; name=&quot;Allegiance&quot;&gt;
-        ///  &lt;label for=&quot;Power&quot;&gt;Power&lt;/label&gt;
-        ///  &lt;input type=&quot;radio&quot; value=&quot;Superpower&quot; id=&quot;Superpower&quot; name=&quot;Allegiance&quot;&gt;
-        ///  &lt;label for=&quot;Superpower&quot;&gt;Superpower&lt;/label&gt;
-        ///&lt;/div&gt;.
+        ///   Looks up a localized string similar to Allegiance.
         /// </summary>
         public static string Allegiance {
             get {
