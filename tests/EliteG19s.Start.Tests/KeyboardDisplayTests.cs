@@ -207,6 +207,47 @@ public partial class DesktopStartTests
         }
     }
 
+    [Fact]
+    public void TurningEdsmUploadsOnAsksForTheKeyOnceWhenCancelClosesTheMenu()
+    {
+        var display = program.Display<CalbeliaColorDisplay>();
+        var memory = program.Sm.MemoryManager.Memory;
+        var prompts = new List<CompanionConfirmationCodeForm>();
+        try
+        {
+            display.IsShowMenu = true;
+            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.IsActive, Wait), "the menu did not open");
+            Thread.Sleep(300);
+            var share = display.MenuScreen.MainMenu.FindMenu("Share Game Data…");
+            int edsm = share.Items.FindIndex(i => i.Name == "Upload to EDSM");
+            display.MenuScreen.SwitchMenu(share, edsm);
+            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.ActiveMenu == share && display.MenuScreen.SelectedItemIndex == edsm, Wait), "the Share Game Data menu did not open");
+            Press(display, CalbeliaButtons.OK);
+            Assert.True(RunningProgram.Eventually(() => memory.IsEDSMUploadAllowed, Wait), "OK did not turn EDSM uploads on");
+
+            // Cancel closes the menu; the key is asked for in a dialog, answered here with a key.
+            var cancel = Task.Run(() => Press(display, CalbeliaButtons.Cancel));
+            CompanionConfirmationCodeForm Prompt() => program.Window.Invoke(() => Application.OpenForms.OfType<CompanionConfirmationCodeForm>().FirstOrDefault(f => f.Visible && !prompts.Contains(f)));
+            while (RunningProgram.Eventually(() => Prompt() != null, prompts.Count == 0 ? Wait : 3000))
+            {
+                var prompt = Prompt();
+                prompts.Add(prompt);
+                prompt.Invoke(() => { prompt.Code = "edsm-key"; prompt.DialogResult = DialogResult.OK; });
+            }
+            Assert.True(cancel.Wait(Wait), "Cancel did not return");
+            Assert.Single(prompts);
+            Assert.Equal("edsm-key", memory.EDSMApiKey);
+            Assert.False(display.IsShowMenu);
+        }
+        finally
+        {
+            memory.IsEDSMUploadAllowed = false;
+            memory.EDSMApiKey = null;
+            HideMessages();
+            program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = false);
+        }
+    }
+
     /// <summary>
     /// A button for the colour LCD. The keyboard's presses (buttons.txt) go to the first keyboard display that takes
     /// them, which may be the mono one; Menu opens the menu on both, the others are aimed as the remote control aims them.

@@ -64,9 +64,12 @@ namespace EliteG19s.MonoScreens
             base.DrawScreen(vector, ticks);
         }
 
+        /// <summary>
+        /// Closing the menu resets it to the main menu (Display.IsShowMenu), which runs the open
+        /// menu's close action.
+        /// </summary>
         private void ExitMenu()
         {
-            _common.ActiveMenu?.OnClose?.Invoke();
             Display.IsShowMenu = false;
         }
 

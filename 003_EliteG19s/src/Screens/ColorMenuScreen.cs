@@ -156,9 +156,12 @@ namespace EliteG19s.Screens
             SetExtraNavButtons(extraButtons);
         }
 
+        /// <summary>
+        /// Closing the menu resets it to the main menu (Display.IsShowMenu), which runs the open
+        /// menu's close action.
+        /// </summary>
         private void ExitMenu()
         {
-            common.ActiveMenu?.OnClose?.Invoke();
             this.Display.IsShowMenu = false;
         }
 
