@@ -147,6 +147,8 @@ internal sealed class ShipEquipmentHandler : JournalHandlerBase
                 }
             }
             Ctx.StatusManager.SetMotionTelemetryVehicleState(motionTelemetryVehicleIsSrv);
+            if (Ctx.IsLive)
+                Ctx.StatusManager.StartMotionTelemetry();
 
             // Re-apply VR transform on mode switch now that Ship is known.
             if (Ctx.IsLive && Ctx.StatusManager.IsTrainingSession && !(isInSRV || isInTaxi || isOnFoot))

@@ -46,6 +46,9 @@ namespace EliteG19s
         private long modelUpdateVersion;
         private bool motionTrustSuspended;
         private bool? motionVehicleIsSrv;
+        private readonly IMotionTelemetryService motionTelemetry;
+        private readonly MotionAttitudeEstimator motionAttitude = new();
+        private MotionData? motionData;
         private bool disposed;
 
         // The state the last position event reported, so the next one can tell what changed.
@@ -70,6 +73,12 @@ namespace EliteG19s
             navRouteAnalyzer = new NavRouteAnalyzer(screenManager.MemoryManager);
             edsmUploader = new EDSMUploader(screenManager);
             Language = CultureInfo.GetCultureInfo("en-US");
+            motionTelemetry = new MotionTelemetryService(screenManager.Options?.MotionTelemetry);
+            motionTelemetry.MotionDataUpdated += (_, data) =>
+            {
+                motionData = data;
+                motionAttitude.Update(data);
+            };
         }
 
         // ---- Events ----
@@ -311,21 +320,41 @@ namespace EliteG19s
                 ExternalPanelTopologyChanged?.Invoke(this, new ExternalPanelTopologyChangedEventArgs(had, hasTargetTab, reason));
         }
 
-        // ---- Motion telemetry (reads the game's memory; there is no game process to read here) ----
+        // ---- Motion telemetry (reads the game's memory; the service runs on Windows only) ----
 
         public bool IsMotionTelemetryEnabled => screenManager.Options?.MotionTelemetry?.IsEnabled == true;
-        public bool IsMotionTelemetryRunning => false;
-        public MotionData? CurrentMotionData => null;
-        public MotionData? CurrentAlternateMotionData => null;
-        public MotionAttitude? CurrentMotionAttitude => null;
+        public bool IsMotionTelemetryRunning => motionTelemetry.IsRunning;
+        public MotionData? CurrentMotionData => IsMotionTelemetryRunning ? motionData : null;
+        public MotionData? CurrentAlternateMotionData => motionTelemetry.CurrentAlternateMotionData;
+        public MotionAttitude? CurrentMotionAttitude => IsMotionTelemetryRunning ? motionAttitude.Current : null;
         public OpenXR.OpenXRSceneDiagnostics CurrentOpenXRSceneDiagnostics => OpenXR.OpenXRSceneDiagnostics.Unknown;
 
         internal static bool? ResolveMotionTelemetryExplicitOdysseyFromLoadGame(bool horizons, bool odyssey) => odyssey ? true : horizons ? false : null;
-        internal void SetMotionTelemetryVehicleState(bool? isSrv) => motionVehicleIsSrv = isSrv;
-        internal void SyncMotionTelemetryVehicleStateFromStatus() => motionVehicleIsSrv = IsInSrv ? true : IsInMainShip || IsInFighter ? false : null;
+        internal void SetMotionTelemetryVehicleState(bool? isSrv)
+        {
+            motionVehicleIsSrv = isSrv;
+            motionTelemetry.SetVehicleState(isSrv);
+        }
+
+        internal void SyncMotionTelemetryVehicleStateFromStatus() => SetMotionTelemetryVehicleState(IsInSrv ? true : IsInMainShip || IsInFighter ? false : null);
         internal void SuspendMotionTelemetryTrust() => motionTrustSuspended = true;
         internal void ResumeMotionTelemetryTrust() => motionTrustSuspended = false;
-        internal void StopMotionTelemetry() => motionVehicleIsSrv = null;
+
+        internal void StopMotionTelemetry()
+        {
+            motionVehicleIsSrv = null;
+            motionTelemetry.Stop();
+        }
+
+        /// <summary>Starts reading the motion of the running game's process when the option is on.</summary>
+        internal void StartMotionTelemetry()
+        {
+            if (!IsMotionTelemetryEnabled || Process.GetProcessesByName("EliteDangerous64").FirstOrDefault() is not { } game)
+                return;
+            motionTelemetry.SetGameVersion(GameVersion);
+            motionTelemetry.SetExplicitOdyssey(IsOdyssey);
+            motionTelemetry.Start(game.Id);
+        }
 
         // ---- Position ----
 
@@ -383,6 +412,7 @@ namespace EliteG19s
             if (isLive && !wasLive)
             {
                 Live?.Invoke(this, EventArgs.Empty);
+                StartMotionTelemetry();
             }
             return Task.CompletedTask;
         }
@@ -930,6 +960,7 @@ namespace EliteG19s
             capiMonitor?.Stop();
             capiCts?.Cancel();
             navRouteCts?.Cancel();
+            motionTelemetry.Stop();
         }
 
         public void Dispose()
