@@ -614,6 +614,9 @@ public class CommodityManager
     /// </summary>
     public CommoditySearchResult BestSearchResult { get; set; }
 
+    /// <summary>The market site searched for commodities; the environment variable ELITEG19S_INARA_SITE_URL points it elsewhere (a local stand-in).</summary>
+    public static string SiteAddress { get; set; } = Environment.GetEnvironmentVariable("ELITEG19S_INARA_SITE_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://inara.cz";
+
     public CommodityManager(IStatusProvider statusProvider, ISpaceTrafficControlProvider spaceTrafficControlProvider, EliteG19s.Memories.IMemoryProvider memoryProvider)
     {
         this.statusProvider = statusProvider;
@@ -663,7 +666,7 @@ public class CommodityManager
             int pi1DemandSupplyVariable = isBuying ? 1 : 2;  //If isBuying, pass 1, use value 2 for isSelling.
             // The escaped "pa1%5B%5D" is "pa1[]", the array-style commodity filter. The system
             // name is URL-escaped because names can contain spaces and symbols.
-            string requestUrl = $"https://inara.cz/elite/commodities/" +
+            string requestUrl = $"{SiteAddress}/elite/commodities/" +
                 $"?formbrief=1" +
                 $"&pi1={pi1DemandSupplyVariable}" +
                 $"&pa1%5B%5D={commodityId}" +
@@ -909,8 +912,9 @@ public class CommodityManager
         foreach (var match in AllCommodities)
         {
             double distance = TextUtilities.JaroWinklerSimilarity(commodity, match.Value, 0.1, 4);
-            // Convert Jaro WinklerSimilarity into distance
-            int levenshteinDistance = (int) ((1.0 - distance) * Math.Max(commodity.Length, match.Value.Length));
+            // Convert Jaro WinklerSimilarity into distance, keeping the fraction so that close names
+            // ("tritium", "titanium") do not tie.
+            double levenshteinDistance = (1.0 - distance) * Math.Max(commodity.Length, match.Value.Length);
 
             // Strict less-than keeps the earlier entry on a tie, so among equally close names the
             // one met first in the dictionary's enumeration wins.
@@ -920,11 +924,11 @@ public class CommodityManager
                 bestMatch = match;
             }
         }
-        // Accepts a match only when the rough edit count is at most a quarter of the spoken
-        // length, using integer division. "copper" (6 characters) allows 1, "gold" allows 1, and
-        // anything under 4 characters must score 0. Value is null only if AllCommodities were
-        // empty, because the first entry always beats Double.MaxValue.
-        if (bestMatch.Value == null || minDistance > commodity.Length / 4)
+        // Accepts a match only when the rough edit count, truncated, is at most a quarter of the
+        // spoken length, using integer division. "copper" (6 characters) allows 1, "gold" allows
+        // 1, and anything under 4 characters must score 0. Value is null only if AllCommodities
+        // were empty, because the first entry always beats Double.MaxValue.
+        if (bestMatch.Value == null || (int)minDistance > commodity.Length / 4)
         {
             return (-1, null);
         }

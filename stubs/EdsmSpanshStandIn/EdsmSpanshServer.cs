@@ -1,10 +1,14 @@
-// Stand-in for the EDSM and Spansh web services: answers the endpoints the code calls from a store folder.
+// Stand-in for the EDSM and Spansh web services and the market site's commodity search: answers the endpoints the
+// code calls from a store folder.
 //   spansh/<id64>.json   the dump {"system":...} served at /api/dump/<id64> (unknown id64: 404, as Spansh does)
 //   edsm/systems/*.json  one EDSM system each {id,id64,name,coords,information,bodies,stations,factions,controllingFaction};
 //                        a station may carry "ships" for /api-system-v1/stations/shipyard (unknown system: {})
+//                        and "commodities" [{id (the search's commodity id),name,buyPrice,sellPrice,stock,demand}]
+//                        for /elite/commodities/ (pi1=1 buy: stock > 0, pi1=2 sell: demand > 0; pa1[] the commodity
+//                        id, ps1 the reference system), answered as the site's result table, nearest first
 //   edsm/discard.json    optional list for /api-journal-v1/discard
 // Uploads (api-logs-v1/set-log, api-journal-v1) are accepted with msgnum 100 and appended to edsm/uploads.log.
-// Point ELITEG19S_SPANSH_URL and ELITEG19S_EDSM_URL at its address.
+// Point ELITEG19S_SPANSH_URL, ELITEG19S_EDSM_URL and ELITEG19S_INARA_SITE_URL at its address.
 using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
@@ -57,7 +61,7 @@ public sealed class EdsmSpanshServer : IDisposable
             try
             {
                 context.Response.StatusCode = answer.status;
-                context.Response.ContentType = "application/json";
+                context.Response.ContentType = answer.body.StartsWith("<") ? "text/html" : "application/json";
                 context.Response.ContentLength64 = bytes.Length;
                 await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
                 context.Response.Close();
@@ -105,6 +109,8 @@ public sealed class EdsmSpanshServer : IDisposable
             case "api-system-v1/stations/shipyard":
                 var (owner, station) = systems.SelectMany(s => (s["stations"] ?? new JArray()).Select(t => (s, t))).FirstOrDefault(p => q["marketId"] is { } m && (string)p.t["marketId"] == m);
                 return Json(owner == null ? null : With(Header(owner), ("marketId", station["marketId"]), ("sId", station["id"]), ("sName", station["name"]), ("ships", station["ships"] ?? new JArray())));
+            case "elite/commodities":
+                return (200, CommoditySearch(systems, q));
             case "api-v1/sphere-systems":
                 double D(string key) => double.Parse(q[key], CultureInfo.InvariantCulture);
                 double x = D("x"), y = D("y"), z = D("z"), radius = D("radius");
@@ -115,6 +121,25 @@ public sealed class EdsmSpanshServer : IDisposable
                 return (200, new JArray(near).ToString(Formatting.None));
         }
         return (404, NotFound);
+    }
+
+    /// <summary>The stations that buy or sell the commodity as the site's result table: station and system in the first
+    /// cell, the distance (ly) in the fourth's and the price in the sixth's data-order.</summary>
+    private static string CommoditySearch(List<JObject> systems, NameValueCollection q)
+    {
+        bool isBuying = q["pi1"] == "1";
+        var origin = systems.FirstOrDefault(s => string.Equals((string)s["name"], q["ps1"], StringComparison.OrdinalIgnoreCase))?["coords"];
+        string Text(string value) => value.Replace("&", "&amp;").Replace("<", "&lt;");
+        var rows = from s in systems
+                   where origin != null && s["coords"] is JObject
+                   from station in s["stations"] ?? new JArray()
+                   from c in station["commodities"] ?? new JArray()
+                   where (string)c["id"] == q["pa1[]"] && (isBuying ? (int?)c["stock"] > 0 : (int?)c["demand"] > 0)
+                   let d = Math.Sqrt(Math.Pow((double)s["coords"]["x"] - (double)origin["x"], 2) + Math.Pow((double)s["coords"]["y"] - (double)origin["y"], 2) + Math.Pow((double)s["coords"]["z"] - (double)origin["z"], 2))
+                   orderby d
+                   select $"<tr><td><a><span>{Text((string)station["name"])}|</span><span>{Text((string)s["name"])}</span></a></td><td></td><td></td>"
+                       + $"<td data-order=\"{d.ToString("0.##", CultureInfo.InvariantCulture)}\"></td><td></td><td data-order=\"{(int)c[isBuying ? "buyPrice" : "sellPrice"]}\"></td></tr>";
+        return "<html><body><table><tbody>" + string.Concat(rows) + "</tbody></table></body></html>";
     }
 
     private static (int, string) Json(JObject answer) => (200, answer?.ToString(Formatting.None) ?? NotFound);

@@ -10,7 +10,7 @@ namespace EliteG19s.Core.Tests;
 /// The program as it starts (ScreenManager with its services) on a portable data folder: no window, the LAN API on a
 /// free loopback port with an API key, MQTT to a mosquitto broker started here, a journal folder the tests write, the
 /// webhook listener on a free loopback port, played audio written into a folder, and the online services (EDSM, Spansh,
-/// Inara, the companion API) pointed at a loopback server that knows nothing (404).
+/// Inara and its commodity search, the companion API) pointed at a loopback server that knows nothing (404).
 /// </summary>
 public sealed class ProgramFixture : IDisposable
 {
@@ -18,7 +18,7 @@ public sealed class ProgramFixture : IDisposable
     private readonly TempFolder folder = new();
     private readonly Process mosquitto;
     private readonly LoopbackHttpServer services = new(c => c.Response.StatusCode = 404);
-    private static readonly string[] ServiceVariables = { "ELITEG19S_EDSM_URL", "ELITEG19S_SPANSH_URL", "ELITEG19S_INARA_URL", "ELITEG19S_CAPI_URL", "ELITEG19S_CAPI_AUTH_URL" };
+    private static readonly string[] ServiceVariables = { "ELITEG19S_EDSM_URL", "ELITEG19S_SPANSH_URL", "ELITEG19S_INARA_URL", "ELITEG19S_INARA_SITE_URL", "ELITEG19S_CAPI_URL", "ELITEG19S_CAPI_AUTH_URL" };
 
     public ProgramFixture()
     {
@@ -34,6 +34,7 @@ public sealed class ProgramFixture : IDisposable
         // The variables are read once per process: set the addresses too in case an earlier test read them already.
         global::EDDBInfo.EDSMInfoProvider.BaseAddress = global::EDDBInfo.SpanshInfoProvider.BaseAddress = servicesUrl;
         InaraUploader.ApiUrl = servicesUrl + "/";
+        CommodityManager.SiteAddress = servicesUrl;
         global::CompanionService.CompanionServiceManager.BASE_URL = global::CompanionService.CompanionServiceManager.AUTH_URL = servicesUrl;
         MqttPort = FreeTcpPort();
         string mosquittoConf = Path.Combine(folder.Path, "mosquitto.conf");
