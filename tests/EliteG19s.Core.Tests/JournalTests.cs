@@ -32,11 +32,68 @@ public class JournalTests(ProgramFixture program)
                     ["StationEconomy"] = "$economy_Industrial;", ["StationServices"] = new JArray("dock", "refuel"), ["DistFromStarLS"] = 6784240.0 });
 
             Assert.True(ProgramFixture.Eventually(() => Status.Location?.SystemName == "Alpha Centauri" && Status.Location?.Station?.Name == "Hutton Orbital"), $"{Status.Location?.SystemName} {Status.Location?.Station?.Name}");
+            // The station card's distance and services come from the Docked line.
+            Assert.True(ProgramFixture.Eventually(() => Status.ClosestStation?.Name == "Hutton Orbital"), Status.ClosestStation?.Name);
+            Assert.Equal(6784240.0, Status.ClosestStation.DistanceToArrival);
+            Assert.Equal(2, Status.ClosestStation.Services?.Count);
             Assert.True(ProgramFixture.Eventually(() => { lock (positions) return positions.Count > 0; }));
         }
         finally
         {
             Status.OnPositionUpdated -= onPosition;
+        }
+    }
+
+    [Fact]
+    public void NewJournalsFirstLinesAreFollowedAndACommanderNewToTheProgramGoesLive()
+    {
+        Assert.True(ProgramFixture.Eventually(() => Status.IsLive && program.Sm.JournalWatcherManager?.CurrentCommander?.Name == "Jameson"));
+        try
+        {
+            // The game begins a new journal: its first lines come together.
+            program.AppendJournal(ProgramFixture.GameStart("Barnard's Star", 10477373804L));
+            Assert.True(ProgramFixture.Eventually(() => Status.CurrentSystem?.Name == "Barnard's Star"), Status.CurrentSystem?.Name);
+
+            // A commander the program does not know yet (as on a first start) appears in the live journal.
+            program.Sm.Options.LastCommander = null;
+            program.AppendJournal(new JObject { ["event"] = "Commander", ["FID"] = "F4242", ["Name"] = "Jameson" });
+            Assert.True(ProgramFixture.Eventually(() => Status.Commander.Name == "Jameson" && Status.IsLive && program.Sm.JournalWatcherManager.CurrentCommander?.Name == "Jameson", 30000),
+                $"'{Status.Commander.Name}', live {Status.IsLive}");
+        }
+        finally
+        {
+            program.AppendJournal(new JObject { ["event"] = "Location", ["Docked"] = false, ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L, ["StarPos"] = new JArray(0.0, 0.0, 0.0) });
+            ProgramFixture.Eventually(() => Status.CurrentSystem?.Name == "Sol");
+        }
+    }
+
+    [Fact]
+    public void MarketJsonOfALiveMarketLineGivesTheDockedStationItsPrices()
+    {
+        Assert.True(ProgramFixture.Eventually(() => Status.IsLive));
+        int updates = 0;
+        EventHandler<MarketUpdateEventArgs> onUpdate = (_, _) => Interlocked.Increment(ref updates);
+        Status.OnMarketUpdate += onUpdate;
+        string marketJson = Path.Combine(program.JournalFolder, "Market.json");
+        try
+        {
+            program.AppendJournal(new JObject { ["event"] = "Docked", ["StationName"] = "Galileo", ["StationType"] = "Coriolis", ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L,
+                ["MarketID"] = 128000042L, ["StationGovernment"] = "$government_Democracy;", ["StationEconomy"] = "$economy_Industrial;" });
+            Assert.True(ProgramFixture.Eventually(() => Status.ClosestStation?.Name == "Galileo"), Status.ClosestStation?.Name);
+
+            // The game writes the prices into Market.json and the journal line without them.
+            File.WriteAllText(marketJson, new JObject { ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Market", ["MarketID"] = 128000042L,
+                ["StationName"] = "Galileo", ["StarSystem"] = "Sol", ["Items"] = new JArray(new JObject { ["id"] = 128049202, ["Name"] = "$hydrogenfuel_name;",
+                    ["Name_Localised"] = "Hydrogen Fuel", ["BuyPrice"] = 100, ["SellPrice"] = 90, ["MeanPrice"] = 110, ["Stock"] = 500, ["Demand"] = 0 }) }.ToString());
+            program.AppendJournal(new JObject { ["event"] = "Market", ["MarketID"] = 128000042L, ["StationName"] = "Galileo", ["StarSystem"] = "Sol" });
+
+            Assert.True(ProgramFixture.Eventually(() => updates > 0 && Status.ClosestStation?.Market?.Commodities?.Any(c => c.Name == "Hydrogen Fuel" && c.BuyPrice == 100) == true),
+                $"{updates} updates, {Status.ClosestStation?.Market?.Commodities?.Count} commodities");
+        }
+        finally
+        {
+            Status.OnMarketUpdate -= onUpdate;
+            File.Delete(marketJson);
         }
     }
 

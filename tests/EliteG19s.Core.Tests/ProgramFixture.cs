@@ -10,8 +10,8 @@ namespace EliteG19s.Core.Tests;
 /// The program as it starts (ScreenManager with its services) on a portable data folder: no window, the LAN API on a
 /// free loopback port with an API key, the Web App page server on a free port, MQTT to a mosquitto broker started here,
 /// a journal folder the tests write, the webhook listener on a free loopback port, played audio written into a folder,
-/// and the online services (EDSM, Spansh, Inara, the companion API) pointed at a loopback server that knows nothing
-/// (404).
+/// and the online services (EDSM, Spansh, Inara and its commodity search, the companion API) pointed at a loopback
+/// server that knows nothing (404).
 /// </summary>
 public sealed class ProgramFixture : IDisposable
 {
@@ -19,7 +19,7 @@ public sealed class ProgramFixture : IDisposable
     private readonly TempFolder folder = new();
     private readonly Process mosquitto;
     private readonly LoopbackHttpServer services = new(c => c.Response.StatusCode = 404);
-    private static readonly string[] ServiceVariables = { "ELITEG19S_EDSM_URL", "ELITEG19S_SPANSH_URL", "ELITEG19S_INARA_URL", "ELITEG19S_CAPI_URL", "ELITEG19S_CAPI_AUTH_URL" };
+    private static readonly string[] ServiceVariables = { "ELITEG19S_EDSM_URL", "ELITEG19S_SPANSH_URL", "ELITEG19S_INARA_URL", "ELITEG19S_INARA_SITE_URL", "ELITEG19S_CAPI_URL", "ELITEG19S_CAPI_AUTH_URL" };
 
     public ProgramFixture()
     {
@@ -36,6 +36,7 @@ public sealed class ProgramFixture : IDisposable
         // The variables are read once per process: set the addresses too in case an earlier test read them already.
         global::EDDBInfo.EDSMInfoProvider.BaseAddress = global::EDDBInfo.SpanshInfoProvider.BaseAddress = servicesUrl;
         InaraUploader.ApiUrl = servicesUrl + "/";
+        CommodityManager.SiteAddress = servicesUrl;
         global::CompanionService.CompanionServiceManager.BASE_URL = global::CompanionService.CompanionServiceManager.AUTH_URL = servicesUrl;
         MqttPort = FreeTcpPort();
         string mosquittoConf = Path.Combine(folder.Path, "mosquitto.conf");
@@ -44,12 +45,7 @@ public sealed class ProgramFixture : IDisposable
         WaitForPort(MqttPort);
 
         JournalFile = Path.Combine(JournalFolder, $"Journal.{DateTime.UtcNow.AddMinutes(-5):yyyy-MM-ddTHHmmss}.01.log");
-        AppendJournal(
-            new JObject { ["event"] = "Fileheader", ["part"] = 1, ["language"] = "English/UK", ["Odyssey"] = true, ["gameversion"] = "4.0.0.1904", ["build"] = "r1" },
-            new JObject { ["event"] = "Commander", ["FID"] = "F4242", ["Name"] = "Jameson" },
-            new JObject { ["event"] = "LoadGame", ["FID"] = "F4242", ["Commander"] = "Jameson", ["Horizons"] = true, ["Odyssey"] = true, ["Ship"] = "SideWinder", ["ShipID"] = 1,
-                ["ShipName"] = "Dart", ["ShipIdent"] = "DA-01", ["FuelLevel"] = 2.0, ["FuelCapacity"] = 2.0, ["GameMode"] = "Solo", ["Credits"] = 1000, ["Loan"] = 0 },
-            new JObject { ["event"] = "Location", ["Docked"] = false, ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L, ["StarPos"] = new JArray(0.0, 0.0, 0.0) });
+        AppendJournal(GameStart("Sol", 10477373803L));
 
         string data = Path.Combine(folder.Path, "data");
         Directory.CreateDirectory(data);
@@ -115,6 +111,16 @@ public sealed class ProgramFixture : IDisposable
         });
         File.AppendAllText(JournalFile, string.Concat(lines));
     }
+
+    /// <summary>The lines the game writes together as it begins a journal: Fileheader, Commander, LoadGame, Location.</summary>
+    public static JObject[] GameStart(string system, long systemAddress) =>
+    [
+        new JObject { ["event"] = "Fileheader", ["part"] = 1, ["language"] = "English/UK", ["Odyssey"] = true, ["gameversion"] = "4.0.0.1904", ["build"] = "r1" },
+        new JObject { ["event"] = "Commander", ["FID"] = "F4242", ["Name"] = "Jameson" },
+        new JObject { ["event"] = "LoadGame", ["FID"] = "F4242", ["Commander"] = "Jameson", ["Horizons"] = true, ["Odyssey"] = true, ["Ship"] = "SideWinder", ["ShipID"] = 1,
+            ["ShipName"] = "Dart", ["ShipIdent"] = "DA-01", ["FuelLevel"] = 2.0, ["FuelCapacity"] = 2.0, ["GameMode"] = "Solo", ["Credits"] = 1000, ["Loan"] = 0 },
+        new JObject { ["event"] = "Location", ["Docked"] = false, ["StarSystem"] = system, ["SystemAddress"] = systemAddress, ["StarPos"] = new JArray(0.0, 0.0, 0.0) },
+    ];
     /// <summary>Writes Status.json as the game does on a planet's surface, in the main ship at the given position.</summary>
     public void WriteSurfaceStatus(DateTime timestamp, double latitude, double longitude)
     {
