@@ -493,6 +493,8 @@ public class UdpJournalWatcher : JournalWatcher
             // live token.
             this.udpFallbackCancellation?.Cancel();
             this.udpFallbackCancellation?.Dispose();
+            // base.Dispose stops watching again, which cancels this source; a disposed one would throw.
+            this.udpFallbackCancellation = null;
             
             if (udpReceiver != null)
             {

@@ -81,4 +81,19 @@ public class UdpJournalReceiverTests
             Assert.Equal("Shutdown", (string)e.JournalEvent["event"]);
         }
     }
+
+    [Fact]
+    public async Task JournalWatcherWithUdpOnIsDisposedWhileItWaitsForTheGame()
+    {
+        using var folder = new TempFolder();
+        var options = new EliteG19sOptions(new Version(1, 0), ["--portable", folder.Path]);
+        options.UdpJournal.IsEnabled = true;
+        options.UdpJournal.ListenPort = FreeUdpPort();
+        var watcher = new UdpJournalWatcher(folder.Path, options);
+        await watcher.StartWatching();
+        Assert.Equal("File (monitoring for UDP)", watcher.CurrentMode);
+        // As the program's exit stops and disposes it; a throw here left the exit waiting for ever.
+        watcher.StopWatching();
+        watcher.Dispose();
+    }
 }
