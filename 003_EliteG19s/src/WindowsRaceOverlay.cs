@@ -20,6 +20,7 @@ internal sealed class WindowsRaceOverlay : IDisposable
     private readonly RaceOverlay2DOptions options;
     private OverlayForm? form;
     private Thread? uiThread;
+    private ApplicationContext? loop;
     private volatile bool visible, disposed;
     private double relativeBearing, distance = -1;
     private float roll;
@@ -46,7 +47,7 @@ internal sealed class WindowsRaceOverlay : IDisposable
                 form = null;
             }
             ready.Set();
-            if (form != null) Application.Run(new ApplicationContext());
+            if (form != null) Application.Run(loop = new ApplicationContext());
         }) { IsBackground = true, Name = "Race overlay" };
         uiThread.SetApartmentState(ApartmentState.STA);
         uiThread.Start();
@@ -95,7 +96,9 @@ internal sealed class WindowsRaceOverlay : IDisposable
         OverlayForm? target = form;
         if (target != null && target.IsHandleCreated)
         {
-            try { target.BeginInvoke(new Action(() => { target.Dispose(); Application.ExitThread(); })); }
+            // The loop's own context ends it: with the form as its main form the quit goes to this thread (under Mono,
+            // Application.ExitThread and a context without a main form quit the program's first message loop).
+            try { target.BeginInvoke(new Action(() => { loop!.MainForm = target; loop.ExitThread(); target.Dispose(); })); }
             catch (InvalidOperationException) { }
         }
         disposed = true;

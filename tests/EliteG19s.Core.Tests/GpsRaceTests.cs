@@ -1,10 +1,12 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using EliteG19s.GPS;
 using Xunit;
 
 namespace EliteG19s.Core.Tests;
 
-// A surface race in the running program: drive to the start, wait there for the countdown, then cross each checkpoint to the finish.
+// A surface race in the running program: drive to the start, wait there for the countdown, then cross each checkpoint to the finish;
+// the desktop overlay shows the way while the race runs and goes away at the finish, the program's message loop running on.
 [Collection(ProgramCollection.Name)]
 public class GpsRaceTests(ProgramFixture program)
 {
@@ -25,6 +27,8 @@ public class GpsRaceTests(ProgramFixture program)
         EventHandler<RaceCheckpointEventArgs> onCheckpoint = (_, _) => events.Enqueue("checkpoint");
         EventHandler<RaceFinishEventArgs> onFinish = (_, _) => events.Enqueue("finish");
         gps.RaceReadyToStart += onReady; gps.RaceStarted += onStarted; gps.RaceCheckpoint += onCheckpoint; gps.RaceFinish += onFinish;
+        program.Sm.Options.RaceOverlay2D.Enabled = true;
+        var overlay = typeof(ScreenManager).GetField("raceOverlay", BindingFlags.Instance | BindingFlags.NonPublic);
         try
         {
             // Start and two checkpoints 0.02° apart along a parallel, each reached within 100 m.
@@ -40,6 +44,7 @@ public class GpsRaceTests(ProgramFixture program)
             Drive(gps, t.AddSeconds(4), 0);
             Assert.True(ProgramFixture.Eventually(() => race.State == RaceState.Racing, 40000), "race not started: " + string.Join(",", events));
             Assert.Equal(new[] { "ready", "started" }, events);
+            Assert.NotNull(overlay.GetValue(program.Sm));
 
             Drive(gps, t.AddSeconds(5), 0.01);
             Drive(gps, t.AddSeconds(6), 0.02);
@@ -51,9 +56,12 @@ public class GpsRaceTests(ProgramFixture program)
             Assert.Equal(new[] { "ready", "started", "checkpoint", "finish" }, events);
             Assert.Equal(new[] { 1, 2 }, race.CheckpointHistory.Select(c => c.CheckpointIndex));
             Assert.Equal(0, race.CheckpointsRemaining);
+            Assert.True(ProgramFixture.Eventually(() => overlay.GetValue(program.Sm) == null), "the overlay stayed after the finish");
+            Assert.False(ProgramFixture.Eventually(() => !program.LoopRunning, 3000), "the overlay's end ended the program's message loop");
         }
         finally
         {
+            program.Sm.Options.RaceOverlay2D.Enabled = false;
             gps.RaceReadyToStart -= onReady; gps.RaceStarted -= onStarted; gps.RaceCheckpoint -= onCheckpoint; gps.RaceFinish -= onFinish;
             gps.ClearTrip();
         }

@@ -97,6 +97,9 @@ public sealed class ProgramFixture : IDisposable
 
     private readonly Thread uiThread;
 
+    /// <summary>Whether the program's message loop still runs (its UI thread ends with the loop).</summary>
+    public bool LoopRunning => uiThread.IsAlive;
+
     public ScreenManager Sm { get; }
     public string JournalFolder { get; }
     public string JournalFile { get; }
