@@ -20,6 +20,10 @@ namespace SharpDX
 
     internal static class Gdi
     {
+        // libgdiplus is not safe when called from several threads at once (its text goes through one shared font map),
+        // and the program measures and draws text from its render and worker threads: the stand-in's text calls take this.
+        public static readonly object Sync = new();
+
         public static System.Drawing.Color ToColor(RawColor4 c, float opacity = 1f) => System.Drawing.Color.FromArgb(
             Byte(c.A * opacity), Byte(c.R), Byte(c.G), Byte(c.B));
 

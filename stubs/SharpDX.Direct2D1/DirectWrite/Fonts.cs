@@ -17,6 +17,21 @@ namespace SharpDX.DirectWrite
         public Factory(FactoryType factoryType) { }
         public void RegisterFontFileLoader(FontFileLoader fontFileLoader) { }
         public void RegisterFontCollectionLoader(FontCollectionLoader fontCollectionLoader) { }
+
+        // The GDI+ fonts its text formats and layouts draw with, disposed with the factory: libgdiplus can crash when the
+        // finalizer deletes fonts at exit.
+        internal readonly Dictionary<(string, float, System.Drawing.FontStyle), (System.Drawing.Font Font, float Ascent, float LineHeight)> Fonts = new();
+
+        internal void DisposeFonts()
+        {
+            lock (Gdi.Sync)
+            {
+                foreach (var entry in Fonts.Values) entry.Font.Dispose();
+                Fonts.Clear();
+            }
+        }
+
+        protected override void Dispose(bool disposing) { if (disposing) DisposeFonts(); }
     }
 
     public interface FontCollectionLoader
@@ -104,8 +119,11 @@ namespace SharpDX.DirectWrite
                     using var sha = System.Security.Cryptography.SHA1.Create();
                     var path = Path.Combine(folder, BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "") + ".ttf");
                     if (!File.Exists(path)) File.WriteAllBytes(path, bytes);
-                    names.AddFontFile(path);
-                    FcConfigAppFontAddFile(IntPtr.Zero, path);
+                    lock (Gdi.Sync)
+                    {
+                        names.AddFontFile(path);
+                        FcConfigAppFontAddFile(IntPtr.Zero, path);
+                    }
                 }
                 finally { stream.ReleaseFileFragment(context); file.Release(); }
             }
@@ -137,10 +155,11 @@ namespace SharpDX.DirectWrite
 
         public TextFormat(Factory factory, string fontFamilyName, FontCollection fontCollection, FontWeight fontWeight, FontStyle fontStyle, FontStretch fontStretch, float fontSize)
         {
-            FontFamilyName = fontFamilyName; FontCollection = fontCollection; FontWeight = fontWeight;
+            Factory = factory; FontFamilyName = fontFamilyName; FontCollection = fontCollection; FontWeight = fontWeight;
             FontStyle = fontStyle; FontStretch = fontStretch; FontSize = fontSize;
         }
 
+        internal Factory Factory { get; }
         public string FontFamilyName { get; }
         public FontCollection FontCollection { get; }
         public FontWeight FontWeight { get; }

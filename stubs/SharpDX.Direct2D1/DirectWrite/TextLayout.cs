@@ -32,12 +32,12 @@ namespace SharpDX.DirectWrite
     public class TextLayout : TextFormat
     {
         private sealed record Style(string Family, float Size, FontWeight Weight, FontStyle FontStyle);
-        private sealed class Piece { public string Text; public GdiFont Font; public float X, Width, Ascent; }
+        private sealed class Piece { public string Text; public Style Style; public float X, Width, Ascent; }
         private sealed class Line { public List<Piece> Pieces = new(); public float Width, FullWidth, Top, Height, Baseline, Descent; public bool Newline; }
 
-        [ThreadStatic] private static Graphics measure;
-        [ThreadStatic] private static StringFormat typographic;
-        [ThreadStatic] private static Dictionary<(string, float, GdiFontStyle), (GdiFont Font, float Ascent, float LineHeight)> fonts;
+        // One measuring surface for every thread, as the text calls hold Gdi.Sync.
+        private static Graphics measure;
+        private static StringFormat typographic;
 
         private readonly string text;
         private readonly Style[] styles;
@@ -45,7 +45,7 @@ namespace SharpDX.DirectWrite
         private List<Line> lines;
 
         public TextLayout(Factory factory, string text, TextFormat textFormat, float maxWidth, float maxHeight)
-            : base(factory, textFormat.FontFamilyName, textFormat.FontCollection, textFormat.FontWeight, textFormat.FontStyle, textFormat.FontStretch, textFormat.FontSize)
+            : base(factory ?? textFormat.Factory, textFormat.FontFamilyName, textFormat.FontCollection, textFormat.FontWeight, textFormat.FontStyle, textFormat.FontStretch, textFormat.FontSize)
         {
             this.text = text ?? string.Empty;
             styles = new Style[this.text.Length];
@@ -89,29 +89,30 @@ namespace SharpDX.DirectWrite
 
         internal void Draw(Graphics g, float x, float y, System.Drawing.Brush brush)
         {
-            foreach (var line in Layout())
-            {
-                float left = x + Offset(line);
-                // A line centred in an unbounded box lies far outside any target.
-                if (Math.Abs(left) > 1e7f) continue;
-                foreach (var p in line.Pieces)
-                    if (p.Text.Trim().Length > 0)
-                        g.DrawString(p.Text, p.Font, brush, left + p.X, y + line.Top + line.Baseline - p.Ascent, typographic);
-            }
+            lock (Gdi.Sync)
+                foreach (var line in Layout())
+                {
+                    float left = x + Offset(line);
+                    // A line centred in an unbounded box lies far outside any target.
+                    if (Math.Abs(left) > 1e7f) continue;
+                    foreach (var p in line.Pieces)
+                        if (p.Text.Trim().Length > 0)
+                            g.DrawString(p.Text, GetFont(p.Style, out _, out _), brush, left + p.X, y + line.Top + line.Baseline - p.Ascent, typographic);
+                }
         }
 
         private GdiFont GetFont(Style s, out float ascent, out float lineHeight)
         {
             var style = (s.Weight >= FontWeight.SemiBold ? GdiFontStyle.Bold : 0) | (s.FontStyle != FontStyle.Normal ? GdiFontStyle.Italic : 0);
-            fonts ??= new();
+            // The factory's fonts, disposed with it: layouts hold their styles, not the fonts.
+            var fonts = Factory.Fonts;
             var key = (s.Family, s.Size, style);
             if (!fonts.TryGetValue(key, out var entry))
             {
-                var family = FontCollection.Resolve(s.Family);
+                using var family = FontCollection.Resolve(s.Family);
                 if (!family.IsStyleAvailable(style))
                     style = new[] { GdiFontStyle.Regular, GdiFontStyle.Bold, GdiFontStyle.Italic }.FirstOrDefault(family.IsStyleAvailable);
-                // Unused fonts are left to the finalizer, as layouts may still hold them.
-                if (fonts.Count > 512) fonts.Clear();
+                if (fonts.Count > 512) Factory.DisposeFonts();
                 float size = Math.Max(0.1f, s.Size), em = family.GetEmHeight(style);
                 fonts[key] = entry = (new GdiFont(family, size, style, GraphicsUnit.Pixel), size * family.GetCellAscent(style) / em, size * family.GetLineSpacing(style) / em);
             }
@@ -137,7 +138,7 @@ namespace SharpDX.DirectWrite
                 int q = p + 1;
                 while (q < end && Equals(styles[q] ?? baseStyle, style)) q++;
                 var font = GetFont(style, out var a, out var h);
-                var piece = new Piece { Text = text.Substring(p, q - p), Font = font, Ascent = a, X = full };
+                var piece = new Piece { Text = text.Substring(p, q - p), Style = style, Ascent = a, X = full };
                 piece.Width = Width(piece.Text, font);
                 if (p < wordEnd) ink = full + (q <= wordEnd ? piece.Width : Width(text.Substring(p, wordEnd - p), font));
                 full += piece.Width;
@@ -153,7 +154,11 @@ namespace SharpDX.DirectWrite
         // would pass MaxWidth; a line break character always ends the line.
         private List<Line> Layout()
         {
-            if (lines != null) return lines;
+            lock (Gdi.Sync) return lines ??= Measure();
+        }
+
+        private List<Line> Measure()
+        {
             if (measure == null)
             {
                 measure = Graphics.FromImage(new System.Drawing.Bitmap(1, 1));
@@ -214,7 +219,7 @@ namespace SharpDX.DirectWrite
                 i = end;
             }
             if (line.Pieces.Count > 0 || result.Count == 0 || result[result.Count - 1].Newline) EndLine(false);
-            return lines = result;
+            return result;
         }
     }
 }
