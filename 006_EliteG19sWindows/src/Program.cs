@@ -14,6 +14,11 @@ namespace EliteG19s.Windows
         private static void Main(string[] args)
         {
             ApplicationConfiguration.Initialize();
+            // The renderer registers its embedded fonts (icons, the HUD faces) when it starts; under Mono, GDI+ knows
+            // only the fonts registered before it first draws text (the wizard, the splash), so they come first.
+            using (var factory = new SharpDX.DirectWrite.Factory(SharpDX.DirectWrite.FactoryType.Shared))
+            using (var loader = new Fonts.ResourceFontLoader(factory))
+                new SharpDX.DirectWrite.FontCollection(factory, loader, loader.Key).Dispose();
             Version version = AppVersion.Current;
             IStartupMeasurementSession measurement = StartupMeasurement.InitializeFromArgs(args, version);
             bool interactive = measurement?.ShouldSkipInteractiveStartupUi != true;
