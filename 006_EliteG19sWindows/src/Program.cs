@@ -10,6 +10,9 @@ namespace EliteG19s.Windows
         /// <summary>Reads the options file without writing it back.</summary>
         private sealed class OptionsProbe(Version version, string[] args) : EliteG19sOptions(version, args, true, false);
 
+        /// <summary>The defaults of a first start, written only by the wizard's Finish.</summary>
+        private sealed class FirstStartOptions(Version version, string[] args) : EliteG19sOptions(version, args, false, true);
+
         [STAThread]
         private static void Main(string[] args)
         {
@@ -22,9 +25,11 @@ namespace EliteG19s.Windows
             Version version = AppVersion.Current;
             IStartupMeasurementSession measurement = StartupMeasurement.InitializeFromArgs(args, version);
             bool interactive = measurement?.ShouldSkipInteractiveStartupUi != true;
-            // The defaults carry version 0.0.0.0 until an options file is read: a first start.
-            bool wizardShown = interactive && new OptionsProbe(version, args).LastRunVersion == "0.0.0.0"
-                && ShowWizard(new EliteG19sOptions(version, args));
+            // The defaults carry version 0.0.0.0 until an options file is read: a first start. Until its wizard
+            // finishes nothing writes the options file, and a cancelled one ends the start, so the next is a first start.
+            bool firstStart = interactive && new OptionsProbe(version, args).LastRunVersion == "0.0.0.0";
+            bool wizardShown = firstStart && ShowWizard(new FirstStartOptions(version, args));
+            if (firstStart && !wizardShown) return;
 
             while (true)
             {

@@ -7,7 +7,8 @@ using Xunit;
 
 namespace EliteG19s.Tests;
 
-// Part 006: the settings wizard as Program.Main shows it: pages load from the options, Finish saves what they changed.
+// Part 006: the settings wizard as Program.Main shows it: pages load from the options, Finish saves what they changed;
+// a first start's wizard, cancelled, ends that start and opens again on the next.
 public class SettingsWizardTests
 {
     [Fact]
@@ -67,6 +68,42 @@ public class SettingsWizardTests
         {
             try { Directory.Delete(data, true); } catch (IOException) { }
         }
+    }
+
+    [Fact]
+    public void FirstStartWizardCancelledOpensAgainOnTheNextStart()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "eliteg19s-first-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        var main = Type.GetType("EliteG19s.Windows.Program, EliteG19s.Windows", true).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
+        try
+        {
+            // Program.Main on an empty data folder twice, the user cancelling the wizard each time.
+            for (int start = 1; start <= 2; start++)
+            {
+                var ui = new Thread(() => main.Invoke(null, [new[] { "--portable", data }])) { IsBackground = true };
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.Start();
+                Form wizard = null;
+                Assert.True(Eventually(() => (wizard = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "SettingsWizardForm")) != null), $"start {start} shows no wizard");
+                wizard.Invoke(new Action(() => ((Button)Field(wizard, "btnCancel")).PerformClick()));
+                Assert.True(ui.Join(30000), $"start {start} went on after the wizard was cancelled");
+            }
+        }
+        finally
+        {
+            try { Directory.Delete(data, true); } catch (IOException) { }
+        }
+    }
+
+    private static bool Eventually(Func<bool> condition)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; Thread.Sleep(100))
+        {
+            try { if (condition()) return true; }
+            catch (InvalidOperationException) { }
+        }
+        return false;
     }
 
     private static object Field(object target, string name) => target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
