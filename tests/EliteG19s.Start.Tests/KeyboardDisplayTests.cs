@@ -330,13 +330,7 @@ public partial class DesktopStartTests
         string leds = null;
         try
         {
-            display.IsShowMenu = true;
-            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.IsActive, Wait), "the menu did not open");
-            Thread.Sleep(300);
-            var lighting = display.MenuScreen.MainMenu.FindMenu("Lighting…");
-            int toggle = lighting.Items.FindIndex(i => i.Name == "Keyboard Ambilight");
-            display.MenuScreen.SwitchMenu(lighting, toggle);
-            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.ActiveMenu == lighting && display.MenuScreen.SelectedItemIndex == toggle, Wait), "the Lighting menu did not open");
+            OpenMenu(display, "Lighting…", "Keyboard Ambilight");
             Press(display, CalbeliaButtons.OK);
             // The keys take the sampled screen's colours: the window's corner of the X screen is not black.
             Assert.True(RunningProgram.Eventually(() => (leds = Leds())?.Contains("bitmap") == true
@@ -457,14 +451,18 @@ public partial class DesktopStartTests
         }
     }
 
-    private static void OpenMenu(CalbeliaColorDisplay display, string name) => OpenMenu(display, () => display.MenuScreen.MainMenu.FindMenu(name));
+    private static void OpenMenu(CalbeliaColorDisplay display, string name, string item = null) => OpenMenu(display, () => display.MenuScreen.MainMenu.FindMenu(name), item);
 
-    private static void OpenMenu(CalbeliaColorDisplay display, Func<EliteG19s.Menus.Menu> menu)
+    /// <summary>Opens the menu on the display and switches to the given menu, its item selected (else the first).</summary>
+    private static void OpenMenu(CalbeliaColorDisplay display, Func<EliteG19s.Menus.Menu> menu, string item = null)
     {
         display.IsShowMenu = true;
         Assert.True(RunningProgram.Eventually(() => display.MenuScreen.IsActive && display.MenuScreen.MainMenu != null, Wait), "the menu did not open");
         Thread.Sleep(300); // the menu restores its saved place as it activates
-        display.MenuScreen.SwitchMenu(menu(), 0);
+        var shown = menu();
+        int index = item == null ? 0 : shown.Items.FindIndex(i => i.Name == item);
+        display.MenuScreen.SwitchMenu(shown, index);
+        Assert.True(RunningProgram.Eventually(() => display.MenuScreen.ActiveMenu == shown && display.MenuScreen.SelectedItemIndex == index, Wait), shown.Name + " did not open");
     }
 
     /// <summary>The labels of the menu's items on the screen.</summary>
@@ -478,13 +476,7 @@ public partial class DesktopStartTests
         var prompts = new List<CompanionConfirmationCodeForm>();
         try
         {
-            display.IsShowMenu = true;
-            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.IsActive, Wait), "the menu did not open");
-            Thread.Sleep(300);
-            var share = display.MenuScreen.MainMenu.FindMenu("Share Game Data…");
-            int edsm = share.Items.FindIndex(i => i.Name == "Upload to EDSM");
-            display.MenuScreen.SwitchMenu(share, edsm);
-            Assert.True(RunningProgram.Eventually(() => display.MenuScreen.ActiveMenu == share && display.MenuScreen.SelectedItemIndex == edsm, Wait), "the Share Game Data menu did not open");
+            OpenMenu(display, "Share Game Data…", "Upload to EDSM");
             Press(display, CalbeliaButtons.OK);
             Assert.True(RunningProgram.Eventually(() => memory.IsEDSMUploadAllowed, Wait), "OK did not turn EDSM uploads on");
 
