@@ -351,11 +351,6 @@ public partial class DesktopStartTests
     public void GameInDangerFlashesTheKeyboardWithTheLightBridgeOptionOnAndNoBridge()
     {
         Assert.True(program.Sm.Options.PhilipsHue.IsEnabled);
-        void Status(EliteJournalReader.Events.StatusFlags flags) => File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), new JObject
-        {
-            ["timestamp"] = DateTime.UtcNow.AddSeconds(1).ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
-            ["Flags"] = (long)(flags | EliteJournalReader.Events.StatusFlags.Docked | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0, ["Balance"] = 1000,
-        }.ToString(Newtonsoft.Json.Formatting.None));
         // The keyboard zone's colours in turn: flashing shows one colour, another, then the first again.
         var shown = new List<string>();
         bool Alternates()
@@ -366,12 +361,12 @@ public partial class DesktopStartTests
         }
         try
         {
-            Status(EliteJournalReader.Events.StatusFlags.InDanger);
+            program.WriteStatus(EliteJournalReader.Events.StatusFlags.InDanger | EliteJournalReader.Events.StatusFlags.Docked);
             Assert.True(RunningProgram.Eventually(Alternates, Wait), "the keyboard did not flash: " + string.Join(" | ", shown));
         }
         finally
         {
-            Status(0);
+            program.WriteStatus(EliteJournalReader.Events.StatusFlags.Docked);
             RunningProgram.Eventually(() => program.Sm.CalbeliaManager.CanLedColorBeSet, Wait);
         }
     }

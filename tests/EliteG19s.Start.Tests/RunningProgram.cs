@@ -149,6 +149,13 @@ public sealed class RunningProgram : IDisposable
         }
     }
 
+    /// <summary>Writes Status.json as the game does, in the main ship with the given flags, a second ahead.</summary>
+    public void WriteStatus(EliteJournalReader.Events.StatusFlags flags) => File.WriteAllText(Path.Combine(JournalFolder, "Status.json"), new JObject
+    {
+        ["timestamp"] = DateTime.UtcNow.AddSeconds(1).ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
+        ["Flags"] = (long)(flags | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0, ["Balance"] = 1000,
+    }.ToString(Newtonsoft.Json.Formatting.None));
+
     public static JObject Location(string station, long marketId) => new()
     {
         ["event"] = "Location", ["Docked"] = true, ["StationName"] = station, ["StationType"] = "Orbis", ["MarketID"] = marketId, ["StarSystem"] = "Sol",

@@ -89,11 +89,7 @@ public partial class DesktopStartTests
     public void LargeStatusMarketPanelPagesThroughCommodities()
     {
         var status = program.Sm.StatusManager;
-        File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), new JObject
-        {
-            ["timestamp"] = DateTime.UtcNow.AddSeconds(1).ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
-            ["Flags"] = (long)(EliteJournalReader.Events.StatusFlags.Docked | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0, ["Balance"] = 1000,
-        }.ToString(Newtonsoft.Json.Formatting.None));
+        program.WriteStatus(EliteJournalReader.Events.StatusFlags.Docked);
         Assert.True(RunningProgram.Eventually(() => status.IsDocked && status.ClosestStation != null, Wait), "not docked: " + program.Where());
         // The game's Market.json for the station docked at: one commodity on sale, one in demand.
         var market = new JObject
@@ -215,15 +211,10 @@ public partial class DesktopStartTests
         EDDBInfo.Models.Spansh.Station station = null;
         Assert.True(RunningProgram.Eventually(() => (station = program.Sm.StatusManager.ClosestStation) != null, Wait), "not docked: " + program.Where());
         string shown = null;
-        void WriteStatus(EliteJournalReader.Events.StatusFlags flags) => File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), new JObject
-        {
-            ["timestamp"] = DateTime.UtcNow.AddSeconds(1).ToString("yyyy-MM-ddTHH:mm:ssZ"), ["event"] = "Status",
-            ["Flags"] = (long)(flags | EliteJournalReader.Events.StatusFlags.InMainShip), ["Flags2"] = 0, ["Balance"] = 1000,
-        }.ToString(Newtonsoft.Json.Formatting.None));
         try
         {
             // Undocked, the Status screen shows the system's information.
-            WriteStatus(0);
+            program.WriteStatus(0);
             program.AppendJournal(new JObject { ["event"] = "Undocked", ["StationName"] = station.Name, ["StationType"] = "Orbis", ["MarketID"] = station.Id });
             Assert.True(RunningProgram.Eventually(() => (shown = lcd.ActiveScreen is StatusScreen screen && screen.FindAnimation<SystemInfoAnimation>().FirstOrDefault() is { } info
                 ? ShownText(info.Scenes[0], "infoLayout") : null) != null, Wait), "the Status screen shows no system information: " + program.Where());
@@ -231,7 +222,7 @@ public partial class DesktopStartTests
         }
         finally
         {
-            WriteStatus(EliteJournalReader.Events.StatusFlags.Docked);
+            program.WriteStatus(EliteJournalReader.Events.StatusFlags.Docked);
             program.AppendJournal(RunningProgram.Location(station.Name, station.Id));
             RunningProgram.Eventually(() => program.Sm.StatusManager.IsDocked && program.Sm.StatusManager.ClosestStation?.Name == station.Name, Wait);
             Thread.Sleep(1000); // the screens take the last position update before the next test opens its window
