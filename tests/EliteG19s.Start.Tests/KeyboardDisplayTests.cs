@@ -324,6 +324,36 @@ public partial class DesktopStartTests
     }
 
     [Fact]
+    public void ColorNewsArticleOpenedWithOkGoesBackToNewsWhenItsPartsAreSpoken()
+    {
+        var display = program.Display<CalbeliaColorDisplay>();
+        var lcds = new List<CalbeliaDisplay>();
+        program.Sm.WithDisplays<CalbeliaDisplay>(lcds.Add);
+        var tickers = typeof(TickerScreen).GetField("tickers", BindingFlags.Instance | BindingFlags.NonPublic);
+        int ends = 0;
+        EventHandler<SpaceTrafficControl.SpeechEventArgs> counted = (_, _) => Interlocked.Increment(ref ends);
+        program.Sm.SpaceTrafficManager.OnSpeechEnd += counted;
+        try
+        {
+            program.Sm.SwitchScreen("News", "calbelia", lcds.IndexOf(display));
+            Assert.True(RunningProgram.Eventually(() => display.ActiveScreen is TickerScreen { IsActive: true } news
+                && ((System.Collections.IEnumerable)tickers.GetValue(news)).Cast<RssTicker>().Any(t => t.ActiveAnimation != null), Wait),
+                "the ticker shows no item: " + display.ActiveScreen?.Name);
+            Press(display, CalbeliaButtons.Ok);
+            Assert.True(RunningProgram.Eventually(() => display.ActiveScreen?.Name == "RssItem", Wait), "Ok opened no article");
+            // The article is spoken in parts (title, then text); the reader goes back once the last has ended.
+            Assert.True(RunningProgram.Eventually(() => display.ActiveScreen?.Name == "News", 90000), $"the article stayed open after {ends} spoken parts");
+            Assert.True(ends >= 2, $"{ends} spoken parts");
+        }
+        finally
+        {
+            program.Sm.SpaceTrafficManager.OnSpeechEnd -= counted;
+            program.Sm.SwitchScreen("Status", "calbelia", lcds.IndexOf(display));
+            RunningProgram.Eventually(() => display.ActiveScreen?.Name == "Status", Wait);
+        }
+    }
+
+    [Fact]
     public void KeyboardAmbilightFromTheMenuLightsTheKeysWithTheScreensColours()
     {
         var display = program.Display<CalbeliaColorDisplay>();

@@ -51,15 +51,6 @@ namespace EliteG19s.Screens
 		{
 			OnActivated += new ScreenEventHandler(Screen_OnActivated);
 			OnDeactivated += new ScreenEventHandler(Screen_OnDeactivated);
-			// Clears the reading marker only when narration of this exact text ends, so the
-			// auto-return below can fire.
-			ScreenManager.SpaceTrafficManager.OnSpeechEnd += (s, e) =>
-			{
-				if (e.Actor.Type == SpaceTrafficControl.SpeechType.ShipNarration && e.Text == currentlyReading)
-				{
-					currentlyReading = null;
-				}
-			};
 		}
 
 		protected override RssItemScreenOptions CreateDefaultOptions()
@@ -147,11 +138,14 @@ namespace EliteG19s.Screens
 			{
 				// Splitting on blank lines gives one speech message per paragraph; "a\nb" becomes
 				// "a\n\nb" and is spoken as two parts.
-				currentlyReading = item.Title + "\n\n" + item.Text.Replace("\n", "\n\n"); // To get a proper pause both before and after newlines
+				var reading = currentlyReading = item.Title + "\n\n" + item.Text.Replace("\n", "\n\n"); // To get a proper pause both before and after newlines
 				IEnumerable<LiteralSpeechMessage> messages = currentlyReading.Split(["\n\n"], StringSplitOptions.RemoveEmptyEntries)
 					.Select(p => new LiteralSpeechMessage(p.Trim()) { Language = item.Language });
 				var combinedMessage = new CombinedSpeechMessage(messages) { Language = item.Language };
-				ScreenManager.SpaceTrafficManager.AddShipChatter(combinedMessage, cancellationTokenSource.Token).FireAndForget();
+				// The reading ends when its speech task does (every part spoken, failed or dropped); a
+				// newer article's reading is left alone.
+				ScreenManager.SpaceTrafficManager.AddShipChatter(combinedMessage, cancellationTokenSource.Token)
+					.ContinueWith(_ => Interlocked.CompareExchange(ref currentlyReading, null, reading)).FireAndForget();
 			}
 			else
 			{
