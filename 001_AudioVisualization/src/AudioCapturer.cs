@@ -44,6 +44,7 @@ namespace AudioVisualization
             stopThreadEvent.Reset();
 
             cancellationTokenSource = new CancellationTokenSource();
+            CancellationTokenSource cts = cancellationTokenSource;
             CancellationToken token = cancellationTokenSource.Token;
 
             // LongRunning gives the loop its own thread, since it blocks for the whole capture
@@ -83,6 +84,7 @@ namespace AudioVisualization
                         MMDevice device = deviceEnumerator
                             .GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
+                        StopRecorder();
                         StartRecorder(device);
                     }
                     catch (Exception ex)
@@ -106,12 +108,15 @@ namespace AudioVisualization
                 }
                 finally
                 {
-                    // The recorder is always torn down on this thread when the loop ends, whether
-                    // by Stop, cancellation or a failed start.
+                    // The recorder is torn down on this thread when the loop ends, whether by Stop,
+                    // cancellation or a failed start, unless a newer Start already owns it.
                     lock (_lock)
                     {
-                        StopRecorder();
-                        captureTask = null;
+                        if (cancellationTokenSource is null || ReferenceEquals(cancellationTokenSource, cts))
+                        {
+                            StopRecorder();
+                            captureTask = null;
+                        }
                     }
                 }
             }, token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
