@@ -266,6 +266,7 @@ public class FastFourierCollector : IDisposable
         isStopping = false;
         ReevaluateCaptureDeviceBinding("startup-selection");
 
+        stopThreadEvent.Reset();
         cancellationTokenSource = new CancellationTokenSource();
         var token = cancellationTokenSource.Token;
         // The long-running task only waits for stopThreadEvent and then tears capture down. Stop
@@ -309,7 +310,7 @@ public class FastFourierCollector : IDisposable
     {
         get
         {
-            if (stream == null)
+            if (stream == null && (collectTask == null || collectTask.IsCompleted))
             {
                 Initialize();
             }
@@ -592,6 +593,7 @@ public class FastFourierCollector : IDisposable
                     System.Diagnostics.Trace.TraceError($"Error requiring FastFourierCollector ({attempt}: {ex.Message}");
                     System.Diagnostics.Trace.TraceInformation(ex.ToString());
                     stream = null;
+                    streamDeviceId = null;
                     isStreamRecording = false;
                     if (attempt < 3) // retry a few times
                     {
@@ -682,6 +684,35 @@ public class FastFourierCollector : IDisposable
                     localStream.RecordingStopped += Stream_RecordingStopped;
                     // This flags the next published snapshot as coming from a new stream.
                     isStreamChanged = true;
+
+                    var previousStream = stream;
+                    if (previousStream != null && !ReferenceEquals(previousStream, localStream))
+                    {
+                        if (streamDataAvailableHandler != null)
+                        {
+                            previousStream.DataAvailable -= streamDataAvailableHandler;
+                        }
+                        previousStream.RecordingStopped -= Stream_RecordingStopped;
+                        previousStream.RecordingStopped -= SwitchDeviceOnRecordingStopped;
+                        Task.Run(() =>
+                        {
+                            try
+                            {
+                                previousStream.StopRecording();
+                            }
+                            catch
+                            {
+                            }
+                            try
+                            {
+                                previousStream.Dispose();
+                            }
+                            catch (Exception disposeEx)
+                            {
+                                System.Diagnostics.Trace.TraceWarning("FastFourierCollector.OpenStream: Exception during stream disposal: " + disposeEx.Message);
+                            }
+                        });
+                    }
 
                     stream = localStream;
                     streamDataAvailableHandler = localHandler;
