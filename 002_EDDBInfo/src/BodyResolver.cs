@@ -83,7 +83,7 @@ namespace EDDBInfo
             }
             else
             {
-                body.SubType = TranslatePlanetClass(scan.PlanetClass);
+                body.SubType = string.IsNullOrEmpty(scan.PlanetClass) ? body.SubType : TranslatePlanetClass(scan.PlanetClass);
             }
             body.IsLandable = scan.Landable ?? body.IsLandable;
             // A body is the main star if its name equals the system name or the system name plus "
