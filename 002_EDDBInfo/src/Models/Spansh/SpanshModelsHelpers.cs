@@ -198,6 +198,7 @@ namespace EDDBInfo.Models.Spansh
 
 			return new Ring
 			{
+				Id64 = src.Id64,
 				InnerRadius = src.InnerRadius,
 				Mass = src.Mass,
 				Name = src.Name,
