@@ -237,6 +237,27 @@ public partial class DesktopStartTests
     }
 
     [Fact]
+    public void DropdownSelectAnswersWithTheHighlightedOption()
+    {
+        var color = program.Display<CalbeliaColorDisplay>();
+        HideMessages();
+        try
+        {
+            var answer = program.Sm.PopupManager.Ask(color, "Question", "Which one?", ["First", "Second"], 60, true, null);
+            Assert.True(RunningProgram.Eventually(() => color.FindMessage<InteractiveMessage>() != null, Wait), "no prompt");
+            KeyboardPress("Right", "Right");
+            // The Select button sits at the bottom left of the prompt.
+            color.FindMessage<InteractiveMessage>().HandleMouseClick(15, color.Height - 45);
+            Assert.True(answer.Wait(Wait), "the prompt stayed");
+            Assert.Equal("Second", answer.Result);
+        }
+        finally
+        {
+            HideMessages();
+        }
+    }
+
+    [Fact]
     public void MonoButtonsMoveTheMonoMenu()
     {
         var color = program.Display<CalbeliaColorDisplay>();

@@ -268,7 +268,7 @@ namespace EliteG19s.Animations
         var sink = false;
         for (var t = 0; t < this.options.Length; t++)
         {
-          var hit = t >= this.topVisibleIndex && this.options[t].IsHit(x, y);
+          var hit = (this.isHorizontal || (t >= this.topVisibleIndex && t - this.topVisibleIndex < this.optionsPerScreen)) && this.options[t].IsHit(x, y);
           sink = sink || hit;
           this.options[t].IsHighlighted = hit;
 
@@ -311,10 +311,10 @@ namespace EliteG19s.Animations
 
         if (this.isDropdown && this.selectButton.IsHit(x, y))
         {
-          // Select closes the dropdown without calling SelectButton, so it relies on an option
-          // already chosen through Select or MENU.
+          // Select records the highlighted option through SelectButton and closes the dropdown.
           if (this.highlightedButton >= 0 && this.highlightedButton < this.options.Length)
           {
+            this.SelectButton(this.options[this.highlightedButton]);
             this.IsFinished = true;
             return true;
           }
