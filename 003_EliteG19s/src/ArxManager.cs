@@ -673,7 +673,7 @@ namespace EliteG19s
                 buying = (from c in imports
                           let price = c.SellPrice
                           let avgPrice = ScreenManager.MemoryManager.Memory?.GetAveragePrice(c.Name) ?? c.SellPrice
-                          let perc = price / avgPrice
+                          let perc = avgPrice == 0 ? 1 : price / avgPrice
                           let diff = price - avgPrice
                           let trend = Math.Sign(diff) + 1
                           where c.Demand > 0
@@ -682,7 +682,7 @@ namespace EliteG19s
                 selling = (from c in exports
                            let price = c.BuyPrice
                            let avgPrice = ScreenManager.MemoryManager.Memory?.GetAveragePrice(c.Name) ?? c.BuyPrice
-                           let perc = price / avgPrice
+                           let perc = avgPrice == 0 ? 1 : price / avgPrice
                            let diff = price - avgPrice
                            let trend = Math.Sign(diff) + 1
                            where c.Stock > 0
@@ -960,17 +960,24 @@ namespace EliteG19s
                 feedUrl = TickerScreen.GALNET_RSS_URL;
             }
 
-            var rssfeed = new RssFeedManager(feedUrl);
-            await rssfeed.UpdateFeedAsync();
-
-            var messages = rssfeed.RssItems.Select(i => new
+            try
             {
-                header = i.Title,
-                date = i.Date.ToUpper(System.Globalization.CultureInfo.InvariantCulture),
-                articleText = i.Text.Split('\n'),
-            });
+                var rssfeed = new RssFeedManager(feedUrl);
+                await rssfeed.UpdateFeedAsync();
 
-            UpdateArxData("view", "news", messages);
+                var messages = rssfeed.RssItems.Select(i => new
+                {
+                    header = i.Title,
+                    date = i.Date.ToUpper(System.Globalization.CultureInfo.InvariantCulture),
+                    articleText = i.Text.Split('\n'),
+                });
+
+                UpdateArxData("view", "news", messages);
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError("Error in ArxManager.UpdateNews: " + ex.Message);
+            }
         }
 
         public void UpdateRadioPresets()
@@ -993,7 +1000,7 @@ namespace EliteG19s
             var playlists = ScreenManager.MusicPlayer.GetFolders().Select(folderName => new
             {
                 name = folderName,
-                active = ScreenManager.MusicPlayer.IsSelected(folderName) || folderName.Equals(selectedFolder, StringComparison.Ordinal),
+                active = ScreenManager.MusicPlayer.IsSelected(folderName),
             });
 
             UpdateArxData("view", "music", playlists);
