@@ -67,6 +67,12 @@ namespace EliteG19s
                 // would dispose the provider being installed.
                 if (ReferenceEquals(windowsMediaAudioProvider, provider)) return;
 
+                // The active provider is switched away before disposal, so it never points at a
+                // disposed instance.
+                bool wasActive = windowsMediaAudioProvider != null && ReferenceEquals(AudioProvider, windowsMediaAudioProvider);
+                if (wasActive)
+                    SetAudioProvider(new ScreenManager.NullAudioProvider(_screenManager));
+
                 DisposeWindowsMediaProvider();
 
                 windowsMediaAudioProvider = provider;
@@ -76,6 +82,9 @@ namespace EliteG19s
                 {
                     windowsMediaAudioProvider.PlayStateChanged += OnWindowsMediaPlayStateChanged;
                 }
+
+                if (wasActive)
+                    SetAudioProvider(null);
             }
         }
 
