@@ -99,9 +99,11 @@ namespace EliteG19s
                 return cached.Item3;
             }
 
+            bool gateTaken = false;
             try
             {
                 await metadataGate.WaitAsync(ct).ConfigureAwait(false);
+                gateTaken = true;
 
                 // Checked again after taking the gate, since another caller may have cached this
                 // song while this one was waiting.
@@ -144,8 +146,8 @@ namespace EliteG19s
             finally
             {
                 // Guards Release for the case where WaitAsync was cancelled before the gate was
-                // taken. With a 1-count gate, a count of zero means some caller holds it.
-                if (metadataGate.CurrentCount == 0)
+                // taken. Only the caller that took the gate releases it.
+                if (gateTaken)
                     metadataGate.Release();
             }
 
