@@ -61,6 +61,7 @@ namespace EliteG19s
 
         private float _vol;
         private long mediaVersion;
+        private long infoRequestVersion;
 
         private bool isPlaying;
         private bool isShuffle;
@@ -333,13 +334,16 @@ namespace EliteG19s
         protected virtual void UpdateInfo(ScreenManager screenManager, AudioMetadata metadata)
         {
             // The lookup may block on network calls, so it runs on the thread pool. When several
-            // updates overlap they can finish in any order, and the last one to finish wins.
+            // updates overlap they can finish in any order, and only the most recent one is applied.
+            long request = Interlocked.Increment(ref infoRequestVersion);
             Task.Run(() =>
             {
                 if (metadata == null)
                     metadata = AudioMetadata.EMPTY;
                 metadata = screenManager.AudioMetadataRetriever.UpdateCoverArt(metadata);
 
+                if (Interlocked.Read(ref infoRequestVersion) != request)
+                    return;
                 UpdateTitle(metadata);
                 screenManager.UpdateAudioInfo();
             });
