@@ -694,6 +694,8 @@ public class CommodityManager
             {
                 Trace.TraceInformation("No result from Inara: " + requestUrl);
                 Trace.TraceInformation(responseHtml);
+                Speak(new SpeechMessage("ShipAI_NoInaraResults", commodityName), true);
+                return;
             }
             
             var rows = listbody.SelectNodes("tr");
@@ -711,7 +713,7 @@ public class CommodityManager
                 var distStr = row.SelectSingleNode("td[4]").Attributes["data-order"].Value.Trim();
 
                 bool priceOk = int.TryParse(priceStr, out int price);
-                bool distOk = double.TryParse(distStr, out double dist);
+                bool distOk = double.TryParse(distStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double dist);
 
                 // Rows with an empty name or an unparsable number are skipped rather than failing
                 // the whole search.
