@@ -162,7 +162,7 @@ namespace EliteG19s
                 // 30 * 1000 / 500 = 60 slices of 500 ms, so Stop or cancellation is noticed within
                 // about half a second.
                 for (int i = 0; _isRunning && !token.IsCancellationRequested && i < DELAY_TOTAL_S * 1000 / DELAY_UNIT_MS; i++)
-                    try { Task.Delay(DELAY_UNIT_MS, token).Wait(); }
+                    try { Task.Delay(DELAY_UNIT_MS, token).GetAwaiter().GetResult(); }
                     catch (OperationCanceledException) { break; }
             }
 
