@@ -190,8 +190,9 @@ namespace EliteG19s.ConvertOptions
 
                                     if (targetRegular != null)
                                     {
-                                        // Apply FullScreen
-                                        targetRegular.FullScreen = true;
+                                        // Apply FullScreen only when the index maps to an attached screen, as in the JSON
+                                        if (index > 0 && index <= screens.Length)
+                                            targetRegular.FullScreen = true;
 
                                         // Ensure ShowOnDisplay exists and set Id (device name)
                                         if (targetRegular.ShowOnDisplay == null)
@@ -302,23 +303,19 @@ namespace EliteG19s.ConvertOptions
             // Changed radiosidewinder.com url from http to https
             if (Options.RadioStations != null)
             {
-                // SingleOrDefault throws if more than one station matches, and that exception
-                // escapes this converter.
-                var radioSidewindwerStation = Options.RadioStations.SingleOrDefault(r => r.Url.AbsoluteUri.StartsWith("http://radiosidewinder.com"));
-                if (radioSidewindwerStation != null)
+                // Every station that matches is updated.
+                foreach (var radioSidewindwerStation in Options.RadioStations.Where(r => r.Url.AbsoluteUri.StartsWith("http://radiosidewinder.com")))
                 {
                     // Replace changes every "http:" in the address, not only the scheme.
                     radioSidewindwerStation.Url = new Uri(radioSidewindwerStation.Url.AbsoluteUri.Replace("http:", "https:"));
                 }
                 
                 // Changed Radio Skvortsov url
-                radioSidewindwerStation = Options.RadioStations.SingleOrDefault(r => r.Name == "Radio Skvortsov");
-                if (radioSidewindwerStation != null)
+                foreach (var radioSidewindwerStation in Options.RadioStations.Where(r => r.Name == "Radio Skvortsov"))
                 {
                      radioSidewindwerStation.Url = new Uri("https://cast1.torontocast.com:3225/stream.m3u");
                 }
-                radioSidewindwerStation = Options.RadioStations.SingleOrDefault(r => r.Name == "Hutton Orbital Radio");
-                if (radioSidewindwerStation != null)
+                foreach (var radioSidewindwerStation in Options.RadioStations.Where(r => r.Name == "Hutton Orbital Radio"))
                 {
                     radioSidewindwerStation.Url = new Uri("https://quincy.torontocast.com/hutton");
                 }
