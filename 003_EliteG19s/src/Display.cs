@@ -478,7 +478,8 @@ namespace EliteG19s
             {
                 var request_IsInitialScreen = request != null && request.IsInitialScreen;
                 var request_Initiator = request?.Initiator ?? ScreenSwitchInitiator.Default;
-                request = CreateScreenSwitchRequest(configuredInitialScreen);
+                request = CreateScreenSwitchRequest(configuredInitialScreen)
+                    ?? CreateScreenSwitchRequest(ResolveScreenName(configuredInitialScreen));
                 request.IsInitialScreen = request_IsInitialScreen;
                 request.Initiator = request_Initiator;
             }
