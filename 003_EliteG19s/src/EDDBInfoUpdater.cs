@@ -394,7 +394,7 @@ namespace EliteG19s
                                 .Values
                                 .Where(m => moduleRegex.IsMatch(m.Name))
                                 .Where(m => m.Name != "Int_PlanetApproachSuite")
-                                .Where(m => m.Sku == null || m.Name == "ELITE_HORIZONS_V_PLANETARY_LANDINGS")
+                                .Where(m => m.Sku == null || m.Sku == "ELITE_HORIZONS_V_PLANETARY_LANDINGS")
                                 .Select(m => m.Name)
                         }
                     };
@@ -689,7 +689,7 @@ namespace EliteG19s
                         timestamp = e.Timestamp.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                         itemName = e.Type,
                         itemPrice = e.SellPrice,
-                        legalItem = e.IllegalGoods,
+                        legalItem = !e.IllegalGoods,
                     }
                 };
 
