@@ -394,9 +394,11 @@ namespace EliteG19s
                         enrichedEvent["_stationName"] = stationName;
                     }
 
-                    // transientState is dereferenced here without a null check. A null state
-                    // throws, and the catch below turns that into false.
-                    enrichedEvent["_shipId"] = transientState.ShipID;
+                    // The ship id is only added when a transient state is present.
+                    if (transientState != null)
+                    {
+                        enrichedEvent["_shipId"] = transientState.ShipID;
+                    }
 
                     var payload = new JObject
                     {
