@@ -2,6 +2,7 @@ using EliteG19s.Memories;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -313,8 +314,8 @@ namespace EliteG19s.EdDb
         }
 
         /// <summary>
-        /// Replaces a division of two numeric literals with 0 instead of computing it. For example,
-        /// "x: 1 / 3" becomes "x: 0". Operands are runs of digits and dots only, so a sign or
+        /// Replaces a division of two numeric literals with its computed quotient. For example,
+        /// "x: 1 / 2" becomes "x: 0.5". Operands are runs of digits and dots only, so a sign or
         /// exponent is not part of the match.
         /// </summary>
         private static string ReplaceNumericDivisions(string input)
@@ -360,8 +361,15 @@ namespace EliteG19s.EdDb
                     {
                         // Truncating the builder drops the left operand together with any
                         // whitespace before the slash. Moving i skips past the right operand.
+                        string leftText = sb.ToString(leftStart, leftEnd - leftStart + 1);
+                        string rightText = input.Substring(rightBound, fwdIdx - rightBound);
+                        double leftValue, rightValue;
                         sb.Length = leftStart;
-                        sb.Append('0');
+                        if (double.TryParse(leftText, NumberStyles.Float, CultureInfo.InvariantCulture, out leftValue) &&
+                            double.TryParse(rightText, NumberStyles.Float, CultureInfo.InvariantCulture, out rightValue))
+                            sb.Append((leftValue / rightValue).ToString("R", CultureInfo.InvariantCulture));
+                        else
+                            sb.Append('0');
                         i = fwdIdx - 1;
                         continue;
                     }
