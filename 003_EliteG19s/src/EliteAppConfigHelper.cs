@@ -427,15 +427,15 @@ public static class EliteAppConfigHelper
         {
             var configPath = Path.Combine(installPath, configFile);
             var fileStatus = GetFileConfigStatus(configPath, udpOptions);
-            // Falls through to the next file only on the exact "Not configured" result; "File not
-            // found", "Disabled" and read errors stop the search and are reported for this file.
-            if (!fileStatus.StartsWith("Not configured"))
+            // Falls through to the next file on "Not configured" or "File not found"; "Disabled"
+            // and read errors stop the search and are reported for this file.
+            if (!fileStatus.StartsWith("Not configured") && fileStatus != "File not found")
             {
                 return $"{configFile}: {fileStatus}";
             }
         }
 
-        // Reached when both files exist but neither has a complete Journal entry.
+        // Reached when neither file exists or has a complete Journal entry.
         return "Not configured";
     }
 
