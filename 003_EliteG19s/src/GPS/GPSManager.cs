@@ -369,7 +369,7 @@ namespace EliteG19s.GPS
 				}
 
 				// Needed to update RaceGenerator calculations when the body is changed
-				var systemBodyChanged = this.cachedbody == null || this.cachedbody.Name != newBodyName;
+				var systemBodyChanged = this.cachedbody?.Name != newBodyName || this.MetersPerDegree == 0;
 				// A new body changes the radius used for distances, so MetersPerDegree is
 				// recalculated. Path and scan points from the old body are dropped.
 				if ( systemBodyChanged )
