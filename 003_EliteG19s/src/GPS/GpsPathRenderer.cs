@@ -523,7 +523,7 @@ namespace EliteG19s.GPS
                     // Auto-fit only ever zooms out. Comparing against animatingToZoom as well
                     // stops a running zoom-out from being restarted toward the same or a smaller
                     // target.
-                    if (targetStep > mapWidthMeters && targetStep > animatingToZoom)
+                    if (targetStep > mapWidthMeters && (!animatingFromZoom.HasValue || targetStep > animatingToZoom))
                     {
                         StartZoomAnimation(targetStep, ticks);
                     }
