@@ -91,7 +91,8 @@ public static class PathReconstructor
         double lonDeg = lon * 180.0 / Math.PI;
         // Altitude moves linearly with the fraction. Halfway from 100 m to 140 m gives 120 m.
         double alt = from.Altitude + (to.Altitude - from.Altitude) * fraction;
-        double heading = from.HeadingDegrees + (to.HeadingDegrees - from.HeadingDegrees) * fraction;
+        double headingDelta = ((to.HeadingDegrees - from.HeadingDegrees) % 360.0 + 540.0) % 360.0 - 180.0;
+        double heading = ((from.HeadingDegrees + headingDelta * fraction) % 360.0 + 360.0) % 360.0;
 
         // The name records the fraction to three decimals, such as "Interpolated_0.250". The body
         // radius is stored as the position's radius.
