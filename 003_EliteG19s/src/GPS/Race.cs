@@ -363,6 +363,8 @@ namespace EliteG19s.GPS
                 State = RaceState.Aborted;
                 gpsManager.FireRaceAborted();
             }
+            waitAtStart?.Cancel();
+            waitAtStart = null;
             // Clear altitude buffer on race end/abort to free memory
             altitudeSamples.Clear();
         }
@@ -580,7 +582,7 @@ namespace EliteG19s.GPS
 
                     // Only Outrun ends on an expired timer. Other modes keep racing and simply
                     // score zero base points once overdue.
-                    if (Mode == RaceMode.Outrun)
+                    if (Mode == RaceMode.Outrun && State == RaceState.Racing)
                     {
                         // In outrun mode, the game ends if the timer runs out
                         if (TimeRemaining.Ticks <= 0)
