@@ -96,6 +96,10 @@ namespace EliteG19s.GPS {
                race.TimeRemaining <= TimeSpan.Zero) {
                 race.GameOver();
                 race = gpsManager.Race;
+                if(race is null) {
+                    ResetRaceScopedState(null);
+                    return RacePresentationModel.Inactive;
+                }
             }
 
             RaceHeadingCue headingCue;
