@@ -825,8 +825,8 @@ namespace EliteG19s.GPS
             List<Position> waypoints;
             if (layout == RaceLayout.Circular)
             {
-                // The route is generated inside the whole region, and only waypoint 0 is then
-                // moved to the pinned start, so leg 1 can be longer than the normal spacing.
+                // The route is generated inside the whole region, and is then shifted as a whole
+                // so that waypoint 0 sits on the pinned start.
                 waypoints = GenerateCircularCheckpoints(rnd, body!, cpCount, vehicleType, region);
             }
             else
@@ -840,6 +840,13 @@ namespace EliteG19s.GPS
             }
 
             var firstCp = waypoints[0];
+            double shiftLat = startLocation.lat - firstCp.Latitude;
+            double shiftLon = startLocation.lon - firstCp.Longitude;
+            for (int i = 1; i < waypoints.Count; i++)
+            {
+                var wp = waypoints[i];
+                waypoints[i] = new Position(wp.Name, wp.Latitude + shiftLat, wp.Longitude + shiftLon, wp.Altitude, wp.HeadingDegrees, wp.RadiusMeters);
+            }
             double headingDeg = rnd.NextDouble() * 360.0;
             double startAltitude = firstCp.Altitude;
             waypoints[0] = new Position(firstCp.Name, startLocation.lat, startLocation.lon, startAltitude, headingDeg, firstCp.RadiusMeters);
