@@ -162,8 +162,8 @@ internal sealed class CombatHandler : JournalHandlerBase
     /// Handles bounty events.
     /// </summary>
     private void OnBountyEvent(object? sender, BountyEvent.BountyEventArgs e) {
-        // Outside live and replay mode the bounty is ignored completely and nothing is spoken.
-        if (!Ctx.IsLive && !Ctx.IsReplaying) {
+        // Outside live mode the bounty is ignored completely and nothing is spoken.
+        if (!Ctx.IsLive) {
             return;
         }
         List<SpeechMessage> messages = [];
