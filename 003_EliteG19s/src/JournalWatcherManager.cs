@@ -346,7 +346,7 @@ namespace EliteG19s
         public async Task SetCurrentCommander(Commander cmdr)
         {
             // A non-PC commander clears the filter, so events of every commander get processed.
-            if (!cmdr.IsPC)
+            if (cmdr == null || !cmdr.IsPC)
             {
                 CurrentCommander = null;
                 return;
