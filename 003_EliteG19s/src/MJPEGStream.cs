@@ -112,12 +112,11 @@ namespace EliteG19s
                             while (!token.IsCancellationRequested)
                             {
                                 int read = await stream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false);
-                                // A zero-byte read is treated as a pause, not end of stream; the
-                                // loop polls every 50 ms until cancelled.
+                                // A zero-byte read means the server closed the stream; it is
+                                // reported once by the outer catch and ends the loop.
                                 if (read <= 0)
                                 {
-                                    await Task.Delay(50, token).ConfigureAwait(false);
-                                    continue;
+                                    throw new EndOfStreamException("MJPEG stream closed by server.");
                                 }
 
                                 ms.Write(buffer, 0, read);

@@ -59,6 +59,8 @@ public class MjpegStreamTests
             Assert.True(frames.TryTake(out var second, 5000));
             Assert.Equal(new Size(64, 48), first);
             Assert.Equal(new Size(32, 24), second);
+            Assert.True(errors.TryTake(out var closed, 5000));
+            Assert.Equal("MJPEG stream closed by server.", closed);
             Assert.Empty(errors);
         }
         finally { stream.SignalToStop(); }
