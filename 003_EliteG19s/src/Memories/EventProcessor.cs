@@ -33,9 +33,17 @@ namespace EliteG19s.Memories
             if (Watcher == null)
                 return;
 
-            // Every journal message moves LastTimestamp forward. InvokeHandler then drops any
-            // queued event older than that, which keeps replayed history from being applied twice.
-            Watcher.MessageReceived += (s, e) => MemoryManager.Memory.TryUpdateLastTimestamp(e.Timestamp);
+            // Journal messages move LastTimestamp forward while nothing is queued; queued events
+            // move it forward as they run. InvokeHandler then drops any queued event older than
+            // that, which keeps replayed history from being applied twice.
+            Watcher.MessageReceived += (s, e) =>
+            {
+                lock (handlers)
+                {
+                    if (handlers.Count == 0)
+                        MemoryManager.Memory.TryUpdateLastTimestamp(e.Timestamp);
+                }
+            };
 
             Watcher.GetEvent<FileheaderEvent>().Fired += OnFileHeader;
             Watcher.GetEvent<LoadGameEvent>().Fired += OnLoadGame;
@@ -118,8 +126,16 @@ namespace EliteG19s.Memories
                             var handler = handlers.Dequeue();
                             // Non-PC commanders still have their events dequeued, but the events
                             // are discarded rather than kept for later.
-                            if (StatusManager.Commander.IsPC)
-                                handler?.Invoke(memory);
+                            try
+                            {
+                                if (StatusManager.Commander.IsPC)
+                                    handler?.Invoke(memory);
+                            }
+                            catch (Exception ex)
+                            {
+                                Trace.TraceError("Error processing memory event: " + ex.GetErrorMessage());
+                                Trace.TraceInformation(ex.StackTrace);
+                            }
                         }
                     }
                     catch (Exception ex)
@@ -140,6 +156,7 @@ namespace EliteG19s.Memories
                 return;
             }
             eventHandler.Invoke(this, memory, args);
+            memory.TryUpdateLastTimestamp(args.Timestamp);
         }
 
         private void OnFileHeader(object sender, FileheaderEvent.FileheaderEventArgs e)
