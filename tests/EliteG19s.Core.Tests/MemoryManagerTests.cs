@@ -92,6 +92,23 @@ public class MemoryManagerTests
     }
 
     [Fact]
+    public void LegacyScanOfThePrimaryStarIsConverted()
+    {
+        using var folder = new TempFolder();
+        JObject Scan(int bodyId, string name) => new() { ["Type"] = "Scan", ["Value"] = new JObject { ["SystemAddress"] = 10477373803L, ["BodyID"] = bodyId, ["BodyName"] = name } };
+        File.WriteAllText(Path.Combine(folder.Path, "memory.json"), new JArray(new JObject
+        {
+            ["Key"] = new JObject { ["CommanderName"] = "Jameson", ["IsBetaAccount"] = false, ["Platform"] = "PC" },
+            ["Memory"] = new JObject { ["RecentScanEvents"] = new JObject { ["Sol"] = new JArray(Scan(0, "Sol"), Scan(3, "Earth")) } },
+        }).ToString());
+        var memories = new MemoryManager(folder.Path, Options(folder));
+
+        MemoryConverter.ConvertHistoricalEvents(memories, null, null);
+
+        Assert.Equal(new[] { "Earth", "Sol" }, memories.GetScanEvents(10477373803).Select(s => s.BodyName).OrderBy(n => n));
+    }
+
+    [Fact]
     public void LegacyMusicFolderPositionIsTakenOnTheFirstStart()
     {
         using var folder = new TempFolder();

@@ -717,9 +717,9 @@ namespace EliteG19s.Memories
 
             foreach (var scan in scans)
             {
-                // Entries with zero SystemAddress or BodyID are dropped. They would otherwise
+                // Entries with zero SystemAddress are dropped. They would otherwise
                 // share a "0:…" key and overwrite each other.
-                if (scan is null || scan.SystemAddress == 0 || scan.BodyID == 0)
+                if (scan is null || scan.SystemAddress == 0)
                     continue;
 
                 pending.Add(scan);
@@ -816,7 +816,7 @@ namespace EliteG19s.Memories
 
             foreach (var scan in scans)
             {
-                if (scan is null || scan.SystemAddress == 0 || scan.BodyID == 0)
+                if (scan is null || scan.SystemAddress == 0)
                     continue;
 
                 pending.Add(scan);
