@@ -40,8 +40,7 @@ namespace EliteG19s.Memories
             return Equals(obj as MemoryKey);
         }
         /// <summary>
-        /// Platform is not compared, so keys that differ only by platform count as equal even
-        /// though their hashes can differ.
+        /// Commander name, beta flag and platform are all compared.
         /// </summary>
         public bool Equals(MemoryKey that)
         {
@@ -49,6 +48,7 @@ namespace EliteG19s.Memories
                 that != null
                 && ((that.CommanderName == null && CommanderName == null) || (that.CommanderName == CommanderName))
                 && that.IsBetaAccount == IsBetaAccount
+                && that.Platform == Platform
                 ;
         }
     }
