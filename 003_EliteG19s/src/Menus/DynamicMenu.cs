@@ -49,6 +49,7 @@ namespace EliteG19s.Menus
 
         private List<MenuNode> dynamicItems;
         private List<MenuNode> previousItems;
+        private volatile bool deliveringUpdate;
 
         /// <summary>
         /// Instantiates a new <see cref="DynamicMenu"/>
@@ -63,9 +64,11 @@ namespace EliteG19s.Menus
         /// <inheritdoc/>
         public override MenuCommand[] ToMenuCommands(Display display, Action<Menu, MenuCommand[]> updateCallback = null)
         {
-            // Each build starts a background reload and returns at once. CreateItems and
+            // Each build, except one made while new items are being delivered, starts a background
+            // reload and returns at once. CreateItems and
             // updateCallback then run on a thread-pool thread, not the UI thread.
-            _ = Task.Run(async () => await RefreshAsync(display, updateCallback).ConfigureAwait(false));
+            if (!deliveringUpdate)
+                _ = Task.Run(async () => await RefreshAsync(display, updateCallback).ConfigureAwait(false));
             // The last loaded items are shown at once. An empty or missing previous result falls
             // back to StaticItems.
             var items = previousItems?.Count > 0 ? previousItems : StaticItems;
@@ -87,7 +90,9 @@ namespace EliteG19s.Menus
             // the new items.
             previousItems = dynamicItems;
 
-            updateCallback?.Invoke(this, commands);
+            deliveringUpdate = true;
+            try { updateCallback?.Invoke(this, commands); }
+            finally { deliveringUpdate = false; }
 
             // Old nodes lose their parent only after the display has the replacement commands.
             oldItems?.ForEach(item => item.UpdateParent(null));
