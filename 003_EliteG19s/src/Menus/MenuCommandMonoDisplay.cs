@@ -71,9 +71,9 @@ namespace EliteG19s.Menus
             // both axes.
             RectangleF rect = new RectangleF(vector.X + 2, vector.Y + 2, CheckboxSize.Width, CheckboxSize.Height);
 
-            // Selection decides the fill: black when selected, orange otherwise.
+            // Selection decides the fill: black when selected, white otherwise.
             display.RenderTarget.FillRectangle(rect,
-                display.GetBrush(isSelected ? EliteBrush.Black : EliteBrush.Orange));
+                display.GetBrush(isSelected ? EliteBrush.Black : EliteBrush.White));
 
             // The outline is drawn after the fill and the checkmark after the outline, so neither
             // is hidden.
