@@ -183,7 +183,7 @@ namespace EliteG19s.Menus
                 double step = Math.Log10(Step);
                 // Decimal places follow Step: 0.05 gives log10 of about -1.3, floored to -2, so 2
                 // places. A step of 5 or more gives 0 places.
-                int roundToPlaces = step >= 0 ? 0 : (int)-Math.Floor(step);
+                int roundToPlaces = Step <= 0 ? 2 : step >= 0 ? 0 : (int)-Math.Floor(step);
                 double val = Math.Round(Min + (position * range), roundToPlaces);
                 if(val > Max) val = Max;
                 if(val < Min) val = Min;
