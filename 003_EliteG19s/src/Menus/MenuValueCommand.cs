@@ -74,6 +74,7 @@ namespace EliteG19s.Menus
         /// </summary>
         public override void Activate()
         {
+            if(allowedValues == null || allowedValues.Length == 0) return;
             // move to next value
             selectedValueIndex = (selectedValueIndex + 1) % allowedValues.Length;
             // Goes through the virtual Value setter so subclasses see every change. With three
@@ -93,6 +94,7 @@ namespace EliteG19s.Menus
             switch(button)
             {
                 case CalbeliaButtons.Button_H:
+                    if(allowedValues == null || allowedValues.Length == 0) return true;
                     // move to previous value
                     selectedValueIndex--;
                     // Stepping back from index 0 wraps to the last entry.
@@ -101,6 +103,7 @@ namespace EliteG19s.Menus
                     UpdateLabel();
                     return true;
                 case CalbeliaButtons.Button_J:
+                    if(allowedValues == null || allowedValues.Length == 0) return true;
                     // move to next value
                     selectedValueIndex = (selectedValueIndex + 1) % allowedValues.Length;
                     Value = allowedValues[selectedValueIndex];
