@@ -334,7 +334,7 @@ namespace EliteG19s.Menus
 
         /// <summary>
         /// Picks the capture device shared by the visualizations and the bass remapper; the first
-        /// choice is the system default. The device list is read once, when the item is first shown.
+        /// choice is the system default. The device list is read again each time the menu is built.
         /// </summary>
         private MenuNode CreateSharedAudioDeviceMenuItem(string name)
         {

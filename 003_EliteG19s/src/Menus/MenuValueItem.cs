@@ -15,7 +15,7 @@ namespace EliteG19s.Menus
     {
         /// <summary>
         /// One command is built and then reused by every later build, including builds for another
-        /// display.
+        /// display, unless dynamic allowed values are set, in which case each build makes a new one.
         /// </summary>
         private MenuValueItemCommand cmd = null;
         private string[] allowedValues = null;
@@ -80,15 +80,18 @@ namespace EliteG19s.Menus
         /// <inheritdoc/>
         public override MenuCommand ToMenuCommand(Display display)
         {
+            string previousValue = null;
             if(DynamicAllowedValues != null)
             {
-                // Refreshed on every build, with a null result giving an empty list. Only the
-                // first build hands a list to a command.
+                // Refreshed on every build, with a null result giving an empty list. Each build
+                // hands the refreshed list to a new command, keeping the current value.
                 this.allowedValues = DynamicAllowedValues.Invoke()?.ToArray() ?? new string[0];
+                previousValue = cmd?.Value;
+                cmd = null;
             }
 
             // Read on every build, even when the cached command is returned.
-            var defaultValue = GetValueAction?.Invoke();
+            var defaultValue = GetValueAction?.Invoke() ?? previousValue;
             if(cmd == null)
             {
                 cmd = new MenuValueItemCommand(display, this, allowedValues);
