@@ -683,7 +683,7 @@ namespace EliteG19s.MonoScreens
         protected abstract IEnumerable<MenuCommand> CreateOptions();
 
         public IEnumerable<MenuCommand> MenuCommands { get => options; set => UpdateOptions(value); }
-        public MenuCommand SelectedItem { get => options?[SelectedItemIndex]; }
+        public MenuCommand SelectedItem { get => options != null && SelectedItemIndex >= 0 && SelectedItemIndex < options.Length ? options[SelectedItemIndex] : null; }
         public int SelectedItemIndex { get; private set; }
         public int PageSize => pageSize;
 
@@ -703,6 +703,7 @@ namespace EliteG19s.MonoScreens
             SelectedItemIndex = Math.Min(options.Length - 1, SelectedItemIndex);
             if (options.Length != 0)
             {
+                SelectedItemIndex = Math.Max(0, SelectedItemIndex);
                 options[SelectedItemIndex].IsSelected = true;
                 page = (SelectedItemIndex / pageSize);
             }
