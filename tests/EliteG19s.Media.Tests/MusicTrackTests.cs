@@ -41,6 +41,27 @@ public class MusicTrackTests
         Assert.Equal(tone, ReadSamples(Assert.Single(Directory.GetFiles(played, "*.wav"))));
     }
 
+    [Fact]
+    public void ATrackGivenAsAUriPlaysAndAnEndHandlerCanPlayItAgain()
+    {
+        using var folder = new TempFolder();
+        string track = Path.Combine(folder.Path, "02 Tone.wav");
+        short[] tone = WriteTone(track, 660, TimeSpan.FromSeconds(0.5));
+        string played = AudioOutput.CaptureOutputInto(folder);
+        var options = new EliteG19sOptions(new Version(1, 0), new[] { "--portable", folder.Path });
+        using var devices = new AudioDeviceManager(options);
+        using var player = new MediaFoundationTrackPlayer(new Uri(track), null, "Tone", null, devices) { Volume = 1f };
+        int ends = 0;
+        player.OnTrackEnded += (_, _) => { if (Interlocked.Increment(ref ends) == 1) player.Play(); };
+
+        player.Play();
+
+        Assert.True(AudioOutput.Eventually(() => Volatile.Read(ref ends) == 2), $"the track ended {Volatile.Read(ref ends)} times");
+        var outputs = Directory.GetFiles(played, "*.wav");
+        Assert.Equal(2, outputs.Length);
+        Assert.All(outputs, output => Assert.Equal(tone, ReadSamples(output)));
+    }
+
     private static short[] WriteTone(string path, double frequency, TimeSpan length)
     {
         var format = new WaveFormat(8000, 16, 1);

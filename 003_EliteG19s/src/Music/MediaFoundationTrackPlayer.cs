@@ -142,9 +142,21 @@ public class MediaFoundationTrackPlayer : IDisposable
     {
         // remove .\ from the start of the filename
         path = path.Replace(".\\", "");
+        if (Uri.TryCreate(path, UriKind.Absolute, out var uri))
+        {
+            // Non-file URIs are streamed as given and keep the metadata passed to the constructor.
+            if (!uri.IsFile)
+            {
+                this.path = path;
+                return;
+            }
+            if (path.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+            {
+                path = uri.LocalPath;
+            }
+        }
         this.path = path;
-        // Runs on every Play. For a player built from a Uri, the path is an absolute URI string,
-        // so File.Exists fails and Play throws FileNotFoundException.
+        // Runs on every Play. A local file that is missing makes Play throw FileNotFoundException.
         if (!System.IO.File.Exists(path))
         {
             throw new FileNotFoundException("File not found", path);
@@ -674,7 +686,13 @@ public class MediaFoundationTrackPlayer : IDisposable
             if (isNaturalEnd)
             {
                 //is natural end
-                OnTrackEnded?.Invoke(this, EventArgs.Empty);
+                // Raised once this task has completed, so a handler calling Play starts a new loop.
+                var endingTask = playTask;
+                _ = Task.Run(() =>
+                {
+                    try { endingTask?.Wait(); } catch { }
+                    OnTrackEnded?.Invoke(this, EventArgs.Empty);
+                });
             }
         }
     }
