@@ -91,4 +91,18 @@ public class MusicFolderTests(ProgramFixture program)
         Assert.Equal(Path.Combine(list.Path, "Listed.wav"), player.CurrentPath);
         await player.Stop();
     }
+
+    [Fact]
+    public async Task AFolderWhoseFilesHaveUpperCaseExtensionsPlays()
+    {
+        using var music = new TempFolder();
+        string track = Path.Combine(music.Path, "01 LOW.WAV");
+        WriteTone(track, 440);
+        var player = program.Sm.MusicPlayer;
+
+        player.PlayFromMusicFolder(music.Path);
+
+        Assert.True(ProgramFixture.Eventually(() => player.IsPlaying && player.CurrentPath == track), "playing: " + player.CurrentPath);
+        await player.Stop();
+    }
 }

@@ -302,8 +302,7 @@ namespace EliteG19s.Music
         /// </summary>
         public void SelectNone()
         {
-            // "." is added back as false because RefreshFiles reads it through the indexer, which
-            // throws when the key is missing.
+            // "." is added back as false so the root-level files stay deselected.
             selectedFolder.Clear();
             selectedFolder["."] = false;
             string mainFolder = ScreenManager.Options.Music.DefaultFolder;
@@ -1304,15 +1303,15 @@ namespace EliteG19s.Music
                     // The "." entry stands for loose files directly in the music folder; they are
                     // scanned without subfolders, so files in selected subfolders are not added
                     // twice.
-                    if (selectedFolder["."])
+                    if (selectedFolder.TryGetValue(".", out bool rootSelected) && rootSelected)
                     {
                         // scan music folder, don't go into sub-folders
                         ProcessDir(folder, allFiles, false);
                     }
 
-                    // The "." key is also in this list with true, so the root is scanned a second
+                    // The "." key is left out of this list, so the root is not scanned a second
                     // time recursively by way of Path.Combine.
-                    var selectedDirs = selectedFolder.Where(kv => kv.Value).Select(kv => kv.Key);
+                    var selectedDirs = selectedFolder.Where(kv => kv.Value && kv.Key != ".").Select(kv => kv.Key);
                     foreach (var dir in selectedDirs)
                     {
                         var di = Path.Combine(folder, dir);
@@ -1524,9 +1523,8 @@ namespace EliteG19s.Music
                 {
                     foreach (var file in Directory.EnumerateFiles(path, "*.*", SearchOption.TopDirectoryOnly))
                     {
-                        // The extension match is case-sensitive, so names like ".MP3" are left
-                        // out.
-                        if (knownExtensions.Contains(Path.GetExtension(file)))
+                        // The extension match ignores case, so names like ".MP3" are included.
+                        if (knownExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
                         {
                             allFiles.Add(file);
                         }
@@ -1554,7 +1552,7 @@ namespace EliteG19s.Music
                 {
                     foreach (var file in Directory.EnumerateFiles(current, "*.*", SearchOption.TopDirectoryOnly))
                     {
-                        if (knownExtensions.Contains(Path.GetExtension(file)))
+                        if (knownExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
                         {
                             allFiles.Add(file);
                         }
