@@ -77,11 +77,16 @@ namespace EliteG19s.Music
                 return null;
 
             // Limit to 1 download at a time
-            while (!downloadMutex.WaitOne(500) && !cancellationToken.IsCancellationRequested) { }
-            // The wait loop can end on cancellation without owning the handle, so return before
-            // reaching the finally that would Set it.
+            bool acquired = false;
+            while (!(acquired = downloadMutex.WaitOne(500)) && !cancellationToken.IsCancellationRequested) { }
+            // The wait loop can end on cancellation with or without owning the handle, so return
+            // before reaching the finally, releasing the handle only when it was taken.
             if (cancellationToken.IsCancellationRequested)
+            {
+                if (acquired)
+                    downloadMutex.Set();
                 return null;
+            }
 
             Podcast pc = memoryManager.GetPodcast(feedUri.ToString());
             if (pc != null)
@@ -219,13 +224,18 @@ namespace EliteG19s.Music
                                 var ep = new PodcastEpisode
                                 {
                                     Feed = pc,
-                                    Title = item.Title.Text,
+                                    Title = item.Title?.Text,
                                     Date = item.PublishDate,
                                     Url = mediaUrl,
                                     IsDownloaded = false
                                 };
 
                                 existingEpisodesMap.TryGetValue(mediaUrl.ToString(), out var existingEp);
+                                if (existingEp != null)
+                                {
+                                    ep.IsDownloaded = existingEp.IsDownloaded;
+                                    ep.LocalPath = existingEp.LocalPath;
+                                }
                                 ep.Chapters = await ExtractChaptersAsync(item, existingEp, cancellationToken, semaphore).ConfigureAwait(false);
 
                                 return ep;
@@ -286,7 +296,7 @@ namespace EliteG19s.Music
 			PodcastDownloader? downloader = null;
 			// Lookup and registration happen under one lock so two callers for the same file
 			// cannot both create downloaders.
-			lock (lockObj)
+			lock (lockObj) lock (activeDownloads)
             {
                 if (activeDownloads.TryGetValue(episode.LocalPath, out var existing))
                 {
@@ -331,7 +341,7 @@ namespace EliteG19s.Music
             catch (Exception ex)
             {
                 // Clean up on failure so later attempts can retry
-                try { lock (lockObj) { activeDownloads.Remove(episode.LocalPath); } } catch { }
+                try { lock (lockObj) lock (activeDownloads) { activeDownloads.Remove(episode.LocalPath); } } catch { }
                 fileLocks.TryRemove(episode.LocalPath, out _);
 
                 Trace.TraceError($"Error starting streaming download for {episode.Title}: {ex.GetErrorMessage()}");
