@@ -127,16 +127,18 @@ namespace EliteG19s.Music
 
 				// UrlLinkFrame subframe
 				var urlLink = chapter.SubFrames.OfType<TagLib.Id3v2.UrlLinkFrame>().FirstOrDefault();
-				var url = urlLink?.ToString();
+				var url = urlLink?.Text?.FirstOrDefault();
 				if (!string.IsNullOrEmpty(url))
 					return url;
 
 
 				// TXXX often carries arbitrary values; check if it's a valid URI
 				var txxx = chapter.SubFrames.OfType<TagLib.Id3v2.TextInformationFrame>()
-					.FirstOrDefault(f => f.FrameId.ToString() == "TXXX" && System.Uri.IsWellFormedUriString(f.ToString(), UriKind.Absolute));
+					.Where(f => f.FrameId.ToString() == "TXXX")
+					.SelectMany(f => f.Text ?? Array.Empty<string>())
+					.FirstOrDefault(t => System.Uri.IsWellFormedUriString(t, UriKind.Absolute));
 				if (txxx != null)
-					return txxx.ToString();
+					return txxx;
 
 				return null;
 			}
