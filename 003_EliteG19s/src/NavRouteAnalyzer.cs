@@ -70,7 +70,8 @@ namespace EliteG19s
             }
 
             // Get FSD data: prefer MemoryManager by symbol, fallback to fixed mass if available
-            var fsdData = _memoryManager?.GetFsdBySymbol(ship.FsdModuleItem) ?? new FrameShiftDriveData();
+            var knownFsdData = _memoryManager?.GetFsdBySymbol(ship.FsdModuleItem);
+            var fsdData = knownFsdData ?? new FrameShiftDriveData();
 
             double fuelLevel = ship.FuelLevel;
             // A ship-reported optimal mass wins; otherwise the FSD table value is used, and zero
@@ -127,7 +128,7 @@ namespace EliteG19s
                     distance = Math.Sqrt((double)(dx*dx + dy*dy + dz*dz));
                 }
 
-                double fuelConsumed = ComputeFuelForJump(ship, distance, fuelLevel, ship.FuelReserve, optimalMass, fsdData);
+                double fuelConsumed = ComputeFuelForJump(ship, distance, fuelLevel, ship.FuelReserve, optimalMass, knownFsdData);
 
                 var leg = new LegInfo
                 {
