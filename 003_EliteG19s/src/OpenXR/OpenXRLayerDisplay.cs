@@ -1593,6 +1593,7 @@ namespace EliteG19s.OpenXR
                 // The shared fence is signalled on the immediate context after CopyResource, so
                 // reaching the new value implies the copy into the shared texture has completed.
                 d3dDeviceContext4.Signal(mainPublishSlot.SharedFence, (long)nextPublishedFenceValue);
+                context.Flush();
                 mainPublishSlot.CurrentFenceValue = nextPublishedFenceValue;
 
                 OverlaySharedMemoryWriteResult metadataWriteResult = PublishMetadata(
