@@ -77,6 +77,15 @@ namespace EliteG19s.OpenXR
             }
             try
             {
+                var current = ReadFullMetadataUnsafe();
+                if (current.HostProcessId != unchecked((uint)Environment.ProcessId) ||
+                    current.HostGeneration != hostGeneration)
+                {
+                    return new OverlaySharedMemoryWriteResult(
+                        OverlaySharedMemoryWriteOutcome.OwnershipUnavailable,
+                        attemptCount: 1);
+                }
+
                 var snapshot = OverlayProtocol.ProjectHostMetadataForWrite(in data, false);
                 // Header values are stamped after projection, so whatever the caller passed in
                 // these fields is overwritten.
