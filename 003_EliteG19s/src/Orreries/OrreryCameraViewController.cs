@@ -82,7 +82,7 @@ namespace EliteG19s.Orreries
             // new destination even after a cut.
             SetDestinationGeometry(destinationPose);
 
-            if (transitionKind == OrreryCameraViewTransitionKind.Cut)
+            if (transitionKind == OrreryCameraViewTransitionKind.Immediate)
             {
                 currentPose = destinationPose;
                 transition = null;
