@@ -85,7 +85,7 @@ namespace EliteG19s.Orreries
             {
                 // Gas Giants - Classes and temperature-based variations
                 "CLASS I GAS GIANT" or "SUDARSKY CLASS I GAS GIANT" => celestialBody.SurfaceTemperature < 80 ? new SharpDX.Color(40, 47, 130) : new SharpDX.Color(109, 88, 65),
-                "CLASS II GAS GIANT" or "SUDARSKY CLASS II GAS GIANt" => new SharpDX.Color(206, 176, 152),
+                "CLASS II GAS GIANT" or "SUDARSKY CLASS II GAS GIANT" => new SharpDX.Color(206, 176, 152),
                 "CLASS III GAS GIANT" or "SUDARSKY CLASS III GAS GIANT" => celestialBody.SurfaceTemperature switch
                 {
                     > 700 => new SharpDX.Color(81, 72, 78),
