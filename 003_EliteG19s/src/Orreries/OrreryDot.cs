@@ -71,7 +71,7 @@ namespace EliteG19s.Orreries {
 			// Uses the projected gap between vertex 0 and vertex 1 as the diameter, so the dot
 			// keeps its size relative to the scene as the camera zooms.
 			camera.RenderMesh(mesh, points);
-			var radius = ResolveScreenRadius(points[1].X - points[0].X);
+			var radius = ResolveScreenRadius((points[1].X - points[0].X) / 2f);
 			renderTarget.FillEllipse(new SharpDX.Direct2D1.Ellipse() {
 				Point = points[2],
 				RadiusX = radius,
