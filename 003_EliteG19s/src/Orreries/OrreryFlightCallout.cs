@@ -172,7 +172,7 @@ namespace EliteG19s.Orreries
                 return markerPosition - Vector3.UnitZ * DepthBias;
             }
             float length = (float)Math.Sqrt(lengthSquared);
-            return markerPosition - (fromCamera / length) * DepthBias;
+            return markerPosition + (fromCamera / length) * DepthBias;
         }
 
         internal void PrepareForOrdering(Camera camera) {
