@@ -173,7 +173,7 @@ namespace EliteG19s.Orreries {
             if (disposed) {
                 return;
             }
-            brush.Dispose();
+            brush?.Dispose();
             strokeStyle.Dispose();
             Parent = null;
             hasEndpoints = false;
