@@ -295,7 +295,8 @@ namespace EliteG19s.Orreries
                 throw new ArgumentNullException(nameof(renderedBodies));
             }
 
-            if (!snapshot.IsActive)
+            if (!snapshot.IsActive
+                || !IsProjectionAuthorized(snapshot, snapshotAuthority))
             {
                 return Array.Empty<OrreryFlightMarker>();
             }
