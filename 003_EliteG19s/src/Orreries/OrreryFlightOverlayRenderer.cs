@@ -486,6 +486,7 @@ namespace EliteG19s.Orreries
                     calloutOrder[index].SetLayout(new OrreryFlightMarkerCalloutLayoutPlan());
                 }
 
+                calloutLayoutDirty = true;
                 return;
             }
 
