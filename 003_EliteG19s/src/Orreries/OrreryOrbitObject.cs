@@ -171,7 +171,7 @@ namespace EliteG19s.Orreries
                 float maxZ = updatePoints.Max(p => p.Z);
                 // Caps the sort Z at the curve's highest point while keeping it at least LittleBit
                 // past the owner or the parent.
-                deltaZ = Math.Min(maxZ, Math.Max(mesh - LittleBit, ownerZ + LittleBit));
+                deltaZ = Math.Min(maxZ, Math.Max(mesh + LittleBit, ownerZ + LittleBit));
             }
 
             Position = new Vector3(0, 0, deltaZ) + Owner.Parent.Position;
@@ -395,7 +395,8 @@ namespace EliteG19s.Orreries
             {
                 // If the last point lies in front of or over the body's disc, the closing segment
                 // would cross the body, so it is dropped.
-                if ((Owner.RenderedPosition.ScreenPoint - prev.ScreenPoint).Length() < Owner.RenderedRadius && prevWorldPoint.Z > ownerMinZ && prevWorldPoint.Z < ownerMaxZ)
+                var lastWorldZ = Vector3.TransformCoordinate(prevWorldPoint, worldTranslationMatrix).Z;
+                if ((Owner.RenderedPosition.ScreenPoint - prev.ScreenPoint).Length() < Owner.RenderedRadius && lastWorldZ > ownerMinZ && lastWorldZ < ownerMaxZ)
                 {
                     return;
                 }
