@@ -250,6 +250,14 @@ internal sealed class OrreryRenderedBodyPositionIndex
         if (waypoint?.PortIdentity is not { IsKnown: true } identity)
             return false;
 
+        if (waypoint.Id is { } waypointId &&
+            portPositions.TryGetValue(
+                OrreryRenderedPortPositionKey.ForWaypoint(identity, waypointId),
+                out port))
+        {
+            return true;
+        }
+
         return TryGetPortPosition(identity, out port);
     }
 
