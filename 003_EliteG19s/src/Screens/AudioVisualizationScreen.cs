@@ -342,6 +342,7 @@ namespace EliteG19s.Screens
                 // Only the current plugin is deactivated, because it is the only one that was
                 // activated.
                 Plugin.OnDeactivated();
+                lastActivatedPluginIndex = -1;
 
                 // de-register from FFT updates
                 ScreenManager.FastFourierCollector.Release(this);
