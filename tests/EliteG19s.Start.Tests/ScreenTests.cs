@@ -86,6 +86,46 @@ public partial class DesktopStartTests
     }
 
     [Fact]
+    public void AudioVisualizationDetectsEveryBeatWhileMusicPlays()
+    {
+        var lcd = program.Display<CalbeliaColorDisplay>();
+        var fft = program.Sm.FastFourierCollector;
+        program.Sm.SwitchScreen("AudioVisualization", "calbelia");
+        AudioVisualizationScreen screen = null;
+        BeatDetectionManager beats = null;
+        int before = 0, count = 0;
+        EventHandler<BeatDetectedEventArgs> onBeat = (_, _) => Interlocked.Increment(ref count);
+        try
+        {
+            Assert.True(RunningProgram.Eventually(() => (screen = lcd.ActiveScreen as AudioVisualizationScreen) is { IsActive: true, Options: not null }, Wait), "AudioVisualization is not active: " + lcd.ActiveScreen?.Name);
+            before = screen.Options.ActivePlugin;
+            screen.SelectPlugin("Starfield");
+            Assert.True(RunningProgram.Eventually(() => screen.Plugin is StarfieldPlugin, Wait), "the starfield was not selected: " + screen.Plugin?.GetType().Name);
+            var raise = (EventHandler<FftValueUpdatedEventArgs>)typeof(FastFourierCollector).GetField(nameof(FastFourierCollector.OnFftValueUpdated), BindingFlags.Instance | BindingFlags.NonPublic).GetValue(fft);
+            beats = (BeatDetectionManager)typeof(CoverArtPlugin).GetProperty("BeatDetection", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(screen.Plugin);
+            beats.BeatDetected += onBeat;
+            // Three full-scale hits, each after half a second of silence: every hit is a beat.
+            for (int hit = 0; hit < 3; hit++)
+            {
+                for (int i = 0; i < 25; i++)
+                {
+                    raise(fft, new FftValueUpdatedEventArgs(new float[fft.FftLength / 2], false));
+                    Thread.Sleep(20);
+                }
+                raise(fft, new FftValueUpdatedEventArgs(Enumerable.Repeat(1f, fft.FftLength / 2).ToArray(), false));
+            }
+            Assert.Equal(3, count);
+        }
+        finally
+        {
+            if (beats != null) beats.BeatDetected -= onBeat;
+            if (screen?.Options != null) screen.Options.ActivePlugin = before;
+            program.Sm.SwitchScreen("Status", "calbelia");
+            RunningProgram.Eventually(() => lcd.ActiveScreen?.Name == "Status", Wait);
+        }
+    }
+
+    [Fact]
     public void LargeStatusMarketPanelPagesThroughCommodities()
     {
         var status = program.Sm.StatusManager;

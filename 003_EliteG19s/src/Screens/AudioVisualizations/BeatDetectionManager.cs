@@ -127,9 +127,8 @@ namespace EliteG19s.Screens.AudioVisualizations
             // Beats closer than 100 ms apart are ignored.
             bool minTimeElapsed = timeSinceLastBeat > TimeSpan.FromMilliseconds(100).ToAppTicks();
 
-            // beatEndTicks is only reset to zero by Reset, so once one beat fires no later beat
-            // fires until Reset runs.
-            if (beatEndTicks == 0 && minTimeElapsed && (kickBeat || snareBeat || bassBeat))
+            // A new beat may fire only once the previous beat's window has ended.
+            if (!IsBeatActive && minTimeElapsed && (kickBeat || snareBeat || bassBeat))
             {
                 // Beat detected!
                 beatStartTicks = currentTicks;
