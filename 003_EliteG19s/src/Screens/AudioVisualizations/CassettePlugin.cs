@@ -171,6 +171,8 @@ namespace EliteG19s.Screens.AudioVisualizations
 
         public override void DrawWithCoverArt(SharpDX.Vector2 vector, long ticks)
         {
+            lock (metadataLock)
+            {
             if (currentBackground != null)
             {
                 Display.DrawBitmap(currentBackground, backgroundRect, 1, SharpDX.Direct2D1.BitmapInterpolationMode.Linear);
@@ -245,6 +247,7 @@ namespace EliteG19s.Screens.AudioVisualizations
             // This is drawn last, so the translucent band covers the bottom strip, including any
             // tape area under it.
             Display.RenderTarget.FillRectangle(transparentBackgroundRect, transparentBackgroundBrush);
+            }
         }
 
         protected override void DrawEqualizerBackground(SharpDX.RectangleF rect)
@@ -329,6 +332,7 @@ namespace EliteG19s.Screens.AudioVisualizations
                     SetTape(0);
                     titleText?.Dispose();
                     titleText = null;
+                    existingTitle = null;
                 }
             }
         }
