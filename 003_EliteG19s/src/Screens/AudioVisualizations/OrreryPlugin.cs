@@ -531,7 +531,7 @@ namespace EliteG19s.Screens.AudioVisualizations
                     bars[b] = bars[b] + ((Math.Sign(diff) > 0 ? 0.5f : 0.1f) * diff);
                 }
 
-                if (mainStarDrawBody.RingDrawObjects.Any() && generalOptions.RingsRippleEffect && originalRadiuses.TryGetValue(mainStarDrawBody, out (float radius, float[] alpha, int an) original))
+                if (mainStarDrawBody != null && mainStarDrawBody.RingDrawObjects.Any() && generalOptions.RingsRippleEffect && originalRadiuses.TryGetValue(mainStarDrawBody, out (float radius, float[] alpha, int an) original))
                 {
                     float targetAverage = average;
                     
@@ -755,7 +755,7 @@ namespace EliteG19s.Screens.AudioVisualizations
                     float beatProgress = BeatDetection.GetBeatProgress();
                     
                     // Exaggerate planet scaling during beats
-                    if (generalOptions.PlanetSizeEffect && lastBeatEvent != null)
+                    if (generalOptions.PlanetSizeEffect && lastBeatEvent != null && primaryBody != null)
                     {
                         float beatIntensity = BeatDetection.GetBeatIntensity();
                         float effectScale = beatIntensity;
@@ -847,7 +847,7 @@ namespace EliteG19s.Screens.AudioVisualizations
                         }
                     }
                 }
-                else if (beatEndTicks > 0)
+                else if (beatEndTicks > 0 && primaryBody != null)
                 {
                     // Reset to original radius when beat is not active
                     primaryBody.Radius = primaryOriginalRadius.radius;
@@ -1292,8 +1292,6 @@ namespace EliteG19s.Screens.AudioVisualizations
         {
             lock (locker)
             {
-                isSwitchingSystem = true;
-
                 if (string.IsNullOrEmpty(generalOptions.DefaultSystemName))
                 {
                     generalOptions.DefaultSystemName = "None";
@@ -1341,6 +1339,7 @@ namespace EliteG19s.Screens.AudioVisualizations
             this.newOrrerySystem = orrerySystem;
             this.newSystemJumped = newSystemJumped;
             this.newBodyFound = newBodyFound;
+            isSwitchingSystem = true;
         }
 
         private void InitializeOrrery()
@@ -1481,7 +1480,7 @@ namespace EliteG19s.Screens.AudioVisualizations
 
                         foreach (OrreryDrawBody db in bodies)
                         {
-                            if (angles.TryGetValue(db.Body.Name, out double angle))
+                            if (db is not null && db.Body?.Name is not null && angles.TryGetValue(db.Body.Name, out double angle))
                             {
                                 db.UpdatePosition(angle, currentTicks);
                             }
