@@ -246,8 +246,6 @@ public class VoidParticlesPlugin : CoverArtPlugin
 
         lock (_lock)
         {
-            _flashFrames = 4;
-
             // Compact dead particles before filling
             for (int i = _particles.Count - 1; i >= 0; i--)
                 if (_particles[i].Age >= _particles[i].MaxAge) _particles.RemoveAt(i);
