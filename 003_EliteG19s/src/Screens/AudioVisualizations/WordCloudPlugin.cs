@@ -362,7 +362,7 @@ namespace EliteG19s.Screens.AudioVisualizations
                     var transform = Matrix3x2.Scaling(scale, scale, center) * Matrix3x2.Rotation(rotation, center);
                     display.RenderTarget.Transform = transform;
 
-                    DisplayText.Draw(Position, brush);
+                    DisplayText.Draw(new Vector2(center.X - DisplayText.Metrics.Width * 0.5f, center.Y - DisplayText.Metrics.Height * 0.5f), brush);
 
                     // Restore transform
                     display.RenderTarget.Transform = oldTransform;
