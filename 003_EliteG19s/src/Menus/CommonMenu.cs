@@ -586,13 +586,14 @@ namespace EliteG19s.Menus
 
             try
             {
-                // Array index matches the WaveOut device number; if listing fails, an empty list
-                // is cached and the device menu has no choices.
-                cachedAudioDevices = new string[WaveOut.DeviceCount];
-                for (int i = 0; i < cachedAudioDevices.Length; i++)
+                // Friendly names of the active output endpoints, which SetValueAction matches;
+                // if listing fails, an empty list is cached and the device menu has no choices.
+                using (var enumerator = new MMDeviceEnumerator())
                 {
-                    var capabilities = WaveOut.GetCapabilities(i);
-                    cachedAudioDevices[i] = capabilities.ProductName;
+                    cachedAudioDevices = enumerator
+                        .EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
+                        .Select(device => device.FriendlyName)
+                        .ToArray();
                 }
             }
             catch

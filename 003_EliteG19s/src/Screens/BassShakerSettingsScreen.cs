@@ -1013,12 +1013,12 @@ public sealed class BassShakerSettingsScreen : LayoutScreen
         var bassShakerDevices = new List<string> { DefaultDeviceName };
         try
         {
-            for (int deviceIndex = 0;
-                 deviceIndex < NAudio.Wave.WaveOut.DeviceCount;
-                 deviceIndex++)
+            using var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+            foreach (var device in enumerator.EnumerateAudioEndPoints(
+                         NAudio.CoreAudioApi.DataFlow.Render,
+                         NAudio.CoreAudioApi.DeviceState.Active))
             {
-                string productName =
-                    NAudio.Wave.WaveOut.GetCapabilities(deviceIndex).ProductName;
+                string productName = device.FriendlyName;
                 if (!string.IsNullOrWhiteSpace(productName) &&
                     !bassShakerDevices.Contains(
                         productName,
