@@ -104,9 +104,9 @@ internal sealed class BassShakerSliderControl : IDisposable
         label.Draw(new Vector2(RowBounds.Left, labelY), display.GetBrush(EliteBrush.Orange));
         display.RenderTarget.FillRectangle(TrackBounds, display.GetBrush(EliteBrush.BackgroundHighlight));
 
-        // Snaps to WheelStep, not Step, so the fill and the text show the wheel grid even after a
-        // tap set a finer value.
-        var actualValue = SnapValue(Value, Minimum, Maximum, WheelStep);
+        // Snaps to the finer of Step and WheelStep, so the fill and the text show the value a tap
+        // or the wheel actually stored.
+        var actualValue = SnapValue(Value, Minimum, Maximum, Math.Min(Step, WheelStep));
         // A range with Maximum at or below Minimum draws an empty fill, avoiding a division by
         // zero.
         var percent = Maximum <= Minimum
