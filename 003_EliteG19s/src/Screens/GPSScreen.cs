@@ -418,6 +418,7 @@ namespace EliteG19s.Screens
         protected override void DrawScreen(Vector2 vector, long ticks)
         {
             vector.X = 5;
+            float arrowTopY = vector.Y;
 
             var labelBrush = Display.GetBrush(EliteBrush.Orange);
             var textBrush = Display.GetBrush(EliteBrush.Yellow);
@@ -617,11 +618,13 @@ namespace EliteG19s.Screens
                     if (time != lastTime || timeText == null)
                     {
                         lastTime = time;
+                        timeText?.Dispose();
                         timeText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, presentation.TimerText);
                     }
                 }
                 else
                 {
+                    timeText?.Dispose();
                     timeText = null;
                     lastTime = -1;
                 }
@@ -646,6 +649,7 @@ namespace EliteG19s.Screens
                         if (scoreText == null || !string.Equals(lastScoreTextValue, presentation.ScoreText, StringComparison.Ordinal))
                         {
                             lastScoreTextValue = presentation.ScoreText;
+                            scoreText?.Dispose();
                             scoreText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, presentation.ScoreText);
                         }
                         scoreLabel.Draw(new Vector2(vector.X, vector.Y), labelBrush);
@@ -655,6 +659,7 @@ namespace EliteG19s.Screens
                     else
                     {
                         lastScoreTextValue = null;
+                        scoreText?.Dispose();
                         scoreText = null;
                     }
 
@@ -665,6 +670,7 @@ namespace EliteG19s.Screens
                     if (raceText == null || !string.Equals(lastRaceTextValue, presentation.PhaseText, StringComparison.Ordinal))
                     {
                         lastRaceTextValue = presentation.PhaseText;
+                        raceText?.Dispose();
                         raceText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, presentation.PhaseText ?? string.Empty);
                     }
                     if (statusLabel == null)
@@ -674,6 +680,7 @@ namespace EliteG19s.Screens
                     if (statusText == null || !string.Equals(lastStatusTextValue, presentation.StatusText, StringComparison.Ordinal))
                     {
                         lastStatusTextValue = presentation.StatusText;
+                        statusText?.Dispose();
                         statusText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, presentation.StatusText ?? string.Empty);
                     }
                     raceLabel.Draw(new Vector2(vector.X, vector.Y), labelBrush);
@@ -697,7 +704,7 @@ namespace EliteG19s.Screens
                     float scale = 0.2f;
                     float mapArrowSize = 415 * scale;
                     float mapArrowX = 10 + mapArrowSize / 2;
-                    float mapArrowY = vector.Y + targetLatLabel.Metrics.Height * 10 + mapArrowSize / 2;
+                    float mapArrowY = arrowTopY + targetLatLabel.Metrics.Height * 10 + mapArrowSize / 2;
                     bearingPos = new Vector2(mapArrowX - bearingText.Metrics.Width / 2, mapArrowY - bearingText.Metrics.Height - 2);
                 }
                 else
@@ -745,8 +752,11 @@ namespace EliteG19s.Screens
                             RadiusX = 3,
                             RadiusY = 3
                         };
-                        // This brush is made anew every frame and not disposed.
-                        Display.RenderTarget.FillRoundedRectangle(backRect, Display.CreateBrush(EliteColors.BackgroundHighlight, 0.8f));
+                        // This brush is made anew every frame and disposed after use.
+                        using (var backBrush = Display.CreateBrush(EliteColors.BackgroundHighlight, 0.8f))
+                        {
+                            Display.RenderTarget.FillRoundedRectangle(backRect, backBrush);
+                        }
 
                         selectedIconInfoText.Draw(new Vector2(overlayX, overlayY), Display.GetBrush(EliteBrush.LightBlue));
                     }
@@ -903,6 +913,7 @@ namespace EliteG19s.Screens
                 if (y >= -1 && y <= Display.Height + 1)
                     rt.DrawLine(new Vector2(0, y), new Vector2(Display.Width, y), gridBrush, 1f);
             }
+            gridBrush.Dispose();
         }
 
         private void DrawMapScale(RenderTarget rt, float ppm)
@@ -968,6 +979,9 @@ namespace EliteG19s.Screens
 
             lock (textLock)
             {
+                distanceText?.Dispose();
+                etaText?.Dispose();
+                bearingText?.Dispose();
                 distanceText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, presentation.DistanceText);
                 etaText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, presentation.EtaText);
                 bearingText = Display.CreateText(EliteFont.Telegrama, Display.Height < 300 ? FontSize.Small : FontSize.XXLarge,
@@ -996,6 +1010,9 @@ namespace EliteG19s.Screens
                         alt = position.Altitude.ToString("F0", CultureInfo.InvariantCulture) + "m";
                     }
 
+                    targetLatText?.Dispose();
+                    targetLonText?.Dispose();
+                    targetAltText?.Dispose();
                     targetLatText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, lat);
                     targetLonText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, lon);
                     targetAltText = Display.CreateText(EliteFont.Telegrama, FontSize.Medium, alt);
