@@ -293,11 +293,11 @@ namespace EliteG19s.Screens
             for (var i = 0; i < growableIndex; i++)
                 LayoutChild(Children[i], ChildRectangleAtY(allocation, Children[i], baseY[i], nominalHeight[i]), available);
 
-            // The extra space is measured against the bottom of the nominal stack, which is below
-            // the allocation bottom when the percentages sum to less than 100.
-            var bottom = baseY[Children.Count - 1] + nominalHeight[Children.Count - 1];
+            // The extra space is measured against the allocation bottom, or against the bottom of
+            // the nominal stack when that lies further down.
+            var bottom = Math.Max(allocation.Bottom, baseY[Children.Count - 1] + nominalHeight[Children.Count - 1]);
             var y = baseY[growableIndex];
-            // What the nominal stack has left after the growable child takes its required height,
+            // What the allocation has left after the growable child takes its required height,
             // clamped at zero. For example, with 30/40/30 of 100 px and child 1 needing 60: bottom
             // = top+100, y = top+30, extra = 100-30-60 = 10.
             var extra = Math.Max(0f, bottom - y - requiredHeight[growableIndex]);
@@ -313,7 +313,7 @@ namespace EliteG19s.Screens
             for (var i = growableIndex + 1; i < Children.Count; i++)
             {
                 // Each following card keeps the share it had before the extra space was added.
-                var share = followingNominal <= 0f ? 0f : extra * nominalHeight[i] / followingNominal;
+                var share = followingNominal <= 0f ? 0f : Math.Min(nominalHeight[i], extra * nominalHeight[i] / followingNominal);
                 // A later child that needs more than its nominal height gets at least its required
                 // height. The stack may then run past the allocation.
                 if (requiredHeight[i] > nominalHeight[i])
