@@ -482,7 +482,7 @@ namespace EliteG19s.Screens
 				if (SelectedItemIndex < 0)
 					SelectedItemIndex = options.Length - 1;
 				else if (SelectedItemIndex >= options.Length)
-					SelectedItemIndex = 0;
+					SelectedItemIndex = oldPage < totalPages - 1 ? options.Length - 1 : 0;
 
 				options[SelectedItemIndex].IsSelected = true;
 
