@@ -198,7 +198,7 @@ namespace EliteG19s.Screens
                         {
                             foreach (var body in bodies)
                             {
-                                if (lastValues.TryGetValue(body.Body.Name, out var lastTheta))
+                                if (body is not null && body.Body?.Name is not null && lastValues.TryGetValue(body.Body.Name, out var lastTheta))
                                 {
                                     body.UpdatePosition(lastTheta, ticks);
                                 }
