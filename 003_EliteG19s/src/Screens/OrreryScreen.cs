@@ -425,7 +425,7 @@ namespace EliteG19s.Screens
                 ResolveFlightCalloutLimit(Display is LargeDisplay),
                 flightMarkerCalloutProjectionResults);
             renderSession.SetFlightOverlay(CreateFlightOverlayPresentation(
-                flightMarkerCalloutProjectionResults,
+                flightMarkerProjectionResults,
                 flightMarkerCalloutProjectionResults,
                 speakingFlightWaypointProjectionResults,
                 speakingFlightRouteSegments,

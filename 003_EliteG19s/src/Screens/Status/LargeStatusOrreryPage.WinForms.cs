@@ -329,7 +329,7 @@ namespace EliteG19s.Screens.Status
             // to 0.75, so the stroke is 1.5.
             var routeScale = MathF.Max(0.75f, renderSession.GraphicsProvider.Height / 240f);
             renderSession.SetFlightOverlay(new OrreryFlightOverlayPresentation(
-                flightMarkerCalloutProjectionResults,
+                flightMarkerProjectionResults,
                 flightMarkerCalloutProjectionResults,
                 speakingFlightWaypointProjectionResults,
                 speakingFlightRouteSegments,
