@@ -104,9 +104,9 @@ namespace EliteG19s.Screens
             if (presentation.HeadingCue.HasCue)
             {
                 // The arrow path is about 415 units tall (y from -207 to 210), so it is scaled
-                // down to fit the dial. The scale is held between 0.18 and 0.32 whatever the
-                // radius.
-                var arrowScale = MathUtil.Clamp(arrowRadius / 110f, 0.18f, 0.32f);
+                // down to fit the dial. Its farthest point lies about 261 units from the origin,
+                // so dividing the radius by 265 keeps the arrow inside the circle at any angle.
+                var arrowScale = arrowRadius / 265f;
 
                 // The transform scales the arrow, rotates it about its own origin and then moves
                 // it to the dial centre. The wrapper is created and disposed on every frame.
