@@ -297,9 +297,9 @@ namespace EliteG19s.Screens
         {
             lock (_animationsLock)
             {
-                // OfType is lazy: the lock covers only building the query, and the list is read
-                // later when the caller enumerates it.
-                return _animations.OfType<TAnimation>();
+                // The matches are copied under the lock, so the caller enumerates a snapshot
+                // rather than the live list.
+                return _animations.OfType<TAnimation>().ToList();
             }
         }
 
