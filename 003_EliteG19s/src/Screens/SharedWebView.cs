@@ -97,8 +97,9 @@ namespace EliteG19s.Screens
                 if (_initTask != null)
                 {
                     // An existing task is only reused while it is still usable; a cancelled or
-                    // faulted task, or a missing or disposed control, triggers a fresh start.
-                    bool isStuckOrFailed = _initTask.IsCanceled || _initTask.IsFaulted || _webView == null || _webView.IsDisposed;
+                    // faulted task, or a completed task whose control is missing or disposed,
+                    // triggers a fresh start.
+                    bool isStuckOrFailed = _initTask.IsCanceled || _initTask.IsFaulted || (_initTask.IsCompleted && (_webView == null || _webView.IsDisposed));
                     if (!isStuckOrFailed)
                     {
                         return;
