@@ -89,6 +89,7 @@ internal class BodyAnimation : LoopingAnimation
         private readonly TickerBand<BodyItem, BodyTickerRenderer> tickerBand;
         private readonly float singleLineHeight;
         private readonly float textDeltaY;
+        private readonly List<DisplayText> bodyLayouts = new List<DisplayText>();
 
         public BodyAnimationScene(Display display, StarSystem system) : base(display)
         {
@@ -173,6 +174,7 @@ internal class BodyAnimation : LoopingAnimation
             // part.
             int typeIndex = title.IndexOf('\uF124');
             DisplayText styledText = Display.CreateText(EliteFont.Sintony, FontSize.MediumLarge, title, false);
+            bodyLayouts.Add(styledText);
             if (typeIndex > 0)
             {
                 // Arrow glyph in the icon font; the distance text after it (skipping the glyph and
@@ -201,7 +203,7 @@ internal class BodyAnimation : LoopingAnimation
 
         protected override Vector2 RenderScene(Vector2 vector, long ticksInScene)
         {
-            tickerBand.Render(vector.Y + singleLineHeight / 2, Display.Width, ticksInScene);
+            tickerBand?.Render(vector.Y + singleLineHeight / 2, Display.Width, ticksInScene);
             // Each scene row takes 36 pixels of vertical space.
             vector.Y += 36;
             return vector;
@@ -212,6 +214,10 @@ internal class BodyAnimation : LoopingAnimation
             if (disposing)
             {
                 tickerBand?.Dispose();
+                foreach (var bodyLayout in bodyLayouts)
+                {
+                    bodyLayout.Dispose();
+                }
             }
             base.Dispose(disposing);
         }
