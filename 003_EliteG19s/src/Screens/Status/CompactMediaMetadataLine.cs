@@ -172,6 +172,7 @@ internal sealed class CompactMediaMetadataScrollState {
     private long scrollStartTicks;
     private long lastTicks;
     private bool scrollStarted;
+    private bool rebasePending;
 
     internal CompactMediaMetadataScrollState(
         float contentWidth,
@@ -193,11 +194,12 @@ internal sealed class CompactMediaMetadataScrollState {
         IsComplete = snapshot.Value.IsComplete;
         if (snapshot.Value.HasStarted && !IsComplete) {
             scrollStarted = true;
-            // A restored scroll is rebased so its start lies ElapsedTicks before zero and
-            // lastTicks is 0, so the first GetOffset call with any non-negative tick count treats
-            // the saved progress as already elapsed and resumes there instead of restarting.
+            // A restored scroll starts ElapsedTicks before zero with lastTicks at 0, and the first
+            // GetOffset call rebases it onto that call's tick count, so the saved progress is
+            // treated as already elapsed and resumes there instead of restarting.
             scrollStartTicks = -snapshot.Value.ElapsedTicks;
             lastTicks = 0L;
+            rebasePending = true;
         }
     }
 
@@ -234,6 +236,12 @@ internal sealed class CompactMediaMetadataScrollState {
             scrollStartTicks = ticks;
             lastTicks = ticks;
             return 0f;
+        }
+
+        if (rebasePending) {
+            rebasePending = false;
+            scrollStartTicks = ticks + scrollStartTicks;
+            lastTicks = ticks;
         }
 
         // When the tick source goes backwards, restart the scroll from rest
