@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using EDDBInfo.Models.Spansh;
@@ -35,6 +36,7 @@ internal class StationAnimation : LoopingAnimation
 
         private readonly TickerBand<StationItem, StationTickerItem> tickerBand;
         private readonly float singleLineHeight;
+        private readonly List<DisplayText> stationLayouts = new List<DisplayText>();
 
         public StationAnimationScene(Display display, StarSystem system) : base(display)
         {
@@ -63,6 +65,7 @@ internal class StationAnimation : LoopingAnimation
             // Clearing first means a null system or one without stations leaves the ticker empty
             // rather than showing stale stations.
             tickerBand.Clear();
+            DisposeStationLayouts();
             var stations = system?.GetAllStations()?.Where(s => s != null).ToList();
             if (stations == null || !stations.Any())
                 return;
@@ -82,6 +85,7 @@ internal class StationAnimation : LoopingAnimation
                 // font overrides below are skipped.
                 int distanceIndicatorPosition = stationTitle.IndexOf('\uF124');
                 DisplayText layout = Display.CreateText(EliteFont.Sintony, FontSize.MediumLarge, stationTitle, false);
+                stationLayouts.Add(layout);
                 if (distanceIndicatorPosition > 0)
                 {
                     layout.Layout.SetFontFamilyName("FontAwesome", new TextRange(distanceIndicatorPosition, 1));
@@ -119,9 +123,20 @@ internal class StationAnimation : LoopingAnimation
             if (disposing)
             {
                 tickerBand.Dispose();
+                DisposeStationLayouts();
             }
 
             base.Dispose(disposing);
+        }
+
+        private void DisposeStationLayouts()
+        {
+            foreach (var stationLayout in stationLayouts)
+            {
+                stationLayout.Dispose();
+            }
+
+            stationLayouts.Clear();
         }
 
         private Icon FindStationIcon(Station station)
