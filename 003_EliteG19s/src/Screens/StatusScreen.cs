@@ -282,10 +282,10 @@ namespace EliteG19s.Screens
                     }
 
                     // Rebuilds on an undocked system change, or when nothing is showing for a
-                    // known system. Without forceUpdate, the same system is skipped.
+                    // known system. The same system is skipped unless the screen is empty.
                     if ((e.IsSystemChange && !e.IsDocked) || AnimationCount == 0 && CurrentSystem != null)
                     {
-                        UpdateSystem(e.StarSystem, forceUpdate: false);
+                        UpdateSystem(e.StarSystem, forceUpdate: AnimationCount == 0);
                     }
 
                     if (e.CancellationToken.IsCancellationRequested)
@@ -439,6 +439,10 @@ namespace EliteG19s.Screens
             {
                 var animation = FindAnimation<StationAnimation>().FirstOrDefault();
                 animation?.UpdateStations(CurrentSystem);
+                if (animation == null && stations.Any())
+                {
+                    CreateSystemAnimations(true);
+                }
 
                 // Always overwrite the cache once we are inside the CurrentSystem != null
                 // branch — otherwise a System A → System B (both inhabited) transition
@@ -450,9 +454,9 @@ namespace EliteG19s.Screens
         }
 
         /// <summary>
-        /// The zoom is added, then cleared again right away once the token is not cancelled, and
-        /// started only after the name and price animations exist. This keeps the zoom animation
-        /// object running by itself even though it is no longer in the screen's list.
+        /// The zoom is added first and, once the token is not cancelled, started only after the
+        /// name and price animations exist. This keeps the zoom animation in the screen's list so
+        /// it is drawn and released with the others.
         /// </summary>
         private void CreateStationAnimations(Spansh.Station station, CancellationToken token)
         {
@@ -471,8 +475,6 @@ namespace EliteG19s.Screens
             {
                 return;
             }
-
-            ClearAnimations();
 
             var stationNameAnimation = new StationNameAnimation(Display, station, icon);
             stationNameAnimation.Start();
