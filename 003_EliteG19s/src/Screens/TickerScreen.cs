@@ -234,7 +234,12 @@ namespace EliteG19s.Screens
         {
             // The timestamp is set before fetching, so a fetch that fails still counts as recent.
             lastUpdate = DateTime.Now;
-            foreach (var ticker in tickers)
+            List<ITicker> snapshot;
+            lock (tickersLock)
+            {
+                snapshot = tickers.ToList();
+            }
+            foreach (var ticker in snapshot)
             {
                 try
                 {
