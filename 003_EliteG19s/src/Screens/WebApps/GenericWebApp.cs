@@ -28,7 +28,7 @@ namespace EliteG19s.Screens.WebApps
         public override Uri GetStartUrl(int httpPort)
         {
             // With no options or no Url, a blank page is shown.
-            return new Uri(CurrentOptions?.Url ?? "about:blank");
+            return new Uri(string.IsNullOrEmpty(CurrentOptions?.Url) ? "about:blank" : CurrentOptions.Url);
         }
 
         public override void Deactivate(WebBrowser browser)
