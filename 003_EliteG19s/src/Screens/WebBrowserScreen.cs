@@ -33,6 +33,7 @@ namespace EliteG19s.Screens
         /// DrawScreen takes it and EndDraw releases it, so it is held for the whole frame.
         /// </summary>
         private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(1, 1);
+        private bool _drawAcquired;
         private readonly Dictionary<string, IWebApp> _webApps = new Dictionary<string, IWebApp>();
 
         private Thread _browserThread;
@@ -401,16 +402,20 @@ namespace EliteG19s.Screens
             }
 
             // Waits in 10 ms slices so the wait stops once the screen is no longer active.
-            while (!_semaphore.Wait(10) && IsActive) { }
+            bool acquired;
+            while (!(acquired = _semaphore.Wait(10)) && IsActive) { }
 
-            if (IsActive)
+            if (acquired && IsActive)
             {
                 // Converted only while active and while holding the semaphore, so a frame never
                 // draws a half-replaced bitmap.
                 _d2dBitmap = DXManager.ConvertBitmap(_bitmap, Display.RenderTarget, _d2dBitmap);
             }
 
-            _semaphore.Release();
+            if (acquired)
+            {
+                _semaphore.Release();
+            }
         }
 
         /// <summary>
@@ -429,8 +434,8 @@ namespace EliteG19s.Screens
                 _browser.Width = _width;
                 _browser.Height = _height;
                 WebApp = _newWebApp;
-                WebApp.Activate(_browser, _width, _height, _newWebAppOptions);
-                WebApp.NavigateToStart(_browser, _httpServer.Port);
+                WebApp?.Activate(_browser, _width, _height, _newWebAppOptions);
+                WebApp?.NavigateToStart(_browser, _httpServer.Port);
                 _webAppSwitched = false;
             }
         }
@@ -439,8 +444,8 @@ namespace EliteG19s.Screens
         {
             // Acquired here and released in EndDraw, so the bitmap cannot change between drawing
             // and flushing the frame.
-            while (!_semaphore.Wait(10) && IsActive) { }
-            if (IsActive)
+            while (!(_drawAcquired = _semaphore.Wait(10)) && IsActive) { }
+            if (_drawAcquired && IsActive)
             {
                 try
                 {
@@ -477,9 +482,13 @@ namespace EliteG19s.Screens
             }
             finally
             {
-                // Always released, even when EndDraw throws, or the next capture would wait
-                // forever.
-                _semaphore.Release();
+                // Released whenever DrawScreen acquired it, even when EndDraw throws, or the next
+                // capture would wait forever.
+                if (_drawAcquired)
+                {
+                    _drawAcquired = false;
+                    _semaphore.Release();
+                }
             }
         }
 
