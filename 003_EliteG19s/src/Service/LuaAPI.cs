@@ -92,21 +92,29 @@ namespace EliteG19s.Service
                 }
 
                 AutoResetEvent evt = new AutoResetEvent(false);
-                
-                Mp3FileReader reader = new Mp3FileReader(localPath);
-                // Volume is read once, so later changes do not affect a clip already playing.
-                VolumeWaveProvider16 volumeStream = new VolumeWaveProvider16(reader) { Volume = this.ScreenManager.AudioProvider.Volume };
+                Mp3FileReader reader = null;
+                WaveOutEvent outputDevice = null;
+                try
+                {
+                    reader = new Mp3FileReader(localPath);
+                    // Volume is read once, so later changes do not affect a clip already playing.
+                    VolumeWaveProvider16 volumeStream = new VolumeWaveProvider16(reader) { Volume = this.ScreenManager.AudioProvider.Volume };
 
-                // Device -1 is the system's default output.
-                WaveOutEvent outputDevice = new WaveOutEvent { DeviceNumber = -1 };
-                outputDevice.Init(volumeStream);
-                outputDevice.PlaybackStopped += (s, e) => { evt.Set(); };
-                outputDevice.Play();
-                // Waits at most twice the file length, e.g. 20 s for a 10 s clip, so a missed stop
-                // event cannot hold the task forever.
-                evt.WaitOne(reader.TotalTime.Multiply(2));
-                outputDevice.Dispose();
-                evt.Dispose();
+                    // Device -1 is the system's default output.
+                    outputDevice = new WaveOutEvent { DeviceNumber = -1 };
+                    outputDevice.Init(volumeStream);
+                    outputDevice.PlaybackStopped += (s, e) => { evt.Set(); };
+                    outputDevice.Play();
+                    // Waits at most twice the file length, e.g. 20 s for a 10 s clip, so a missed stop
+                    // event cannot hold the task forever.
+                    evt.WaitOne(reader.TotalTime.Multiply(2));
+                }
+                finally
+                {
+                    outputDevice?.Dispose();
+                    reader?.Dispose();
+                    evt.Dispose();
+                }
             });
             t.ConfigureAwait(false);
             if (wait)
