@@ -75,7 +75,8 @@ namespace EliteG19s
                     // gone through the same matrix.
                     using var transformedStream = colorTransformer.Transform(rawInternalStream, ColorMatrix,
                         GetTransformedColor(EliteColors.Background));
-                    _transformedLogo = Image.FromStream(transformedStream);
+                    using var decodedLogo = Image.FromStream(transformedStream);
+                    _transformedLogo = new System.Drawing.Bitmap(decodedLogo);
                 }
                 CreateDefaultTextFormats();
 
@@ -530,10 +531,10 @@ namespace EliteG19s
             }
             else
             {
-                // The copy needs stream.Length, so an untransformed stream must be able to report
-                // its length. The source is disposed and the decoder reads from the in-memory
+                // The untransformed stream is copied into memory, so it need not report its
+                // length. The source is disposed and the decoder reads from the in-memory
                 // copy.
-                var ms = new MemoryStream((int)stream.Length);
+                var ms = new MemoryStream();
                 stream.CopyTo(ms);
                 stream.Dispose();
                 ms.Position = 0;
