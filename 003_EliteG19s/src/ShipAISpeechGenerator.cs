@@ -62,11 +62,11 @@ namespace EliteG19s
                 if (body.IsPlanet)
                 {
                     // Star parents are skipped, so the nearest non-star parent decides the bucket.
-                    // No such parent, or a planet parent, counts the body in planetCounts; any
-                    // other parent type counts it in moonCounts.
+                    // A planet parent counts the body in moonCounts; no such parent, or any
+                    // other parent type, counts it in planetCounts.
                     var parent = body.Parents.FirstOrDefault(p => p.Type != ParentType.Star);
-                    bool isPlanetParent = parent == null || parent.Type == ParentType.Planet;
-                    var counts = isPlanetParent ? planetCounts : moonCounts;
+                    bool isPlanetParent = parent != null && parent.Type == ParentType.Planet;
+                    var counts = isPlanetParent ? moonCounts : planetCounts;
                     var type = body.SubType;
                     if (!counts.ContainsKey(type))
                         counts[type] = 0;
@@ -198,8 +198,8 @@ namespace EliteG19s
             var planetName = Speech.CleanGalacticName(body.Name, _language);
 
             // This rule differs from the counting above: here any planet ancestor makes the word
-            // "planet", otherwise "moon".
-            string wordedType = body.Parents.Any(p => p.Type == ParentType.Planet) ? "planet" : "moon";
+            // "moon", otherwise "planet".
+            string wordedType = body.Parents.Any(p => p.Type == ParentType.Planet) ? "moon" : "planet";
             var planetType = Speech.TranslatePlanetType(body.SubType, 1, wordedType, _language);
             // An empty or whitespace type is passed through unchanged, so it gets no article.
             string articledType = string.IsNullOrWhiteSpace(planetType) ? planetType : (Speech.AorAn(planetType, _language) + " " + planetType).Trim();

@@ -140,6 +140,34 @@ public class JournalTests(ProgramFixture program)
     }
 
     [Fact]
+    public void NavBeaconSummaryCountsABodyOrbitingAPlanetAsAMoon()
+    {
+        Assert.True(ProgramFixture.Eventually(() => program.Sm.JournalWatcherManager?.CurrentCommander?.Name == "Jameson" && Status.IsLive));
+        var spoken = new List<string>();
+        EventHandler<SpaceTrafficControl.SpeechEventArgs> onSpeech = (_, e) => { lock (spoken) spoken.Add(e.Text); };
+        program.Sm.SpaceTrafficManager.OnSpeechStart += onSpeech;
+        try
+        {
+            JObject Planet(int id, string name, JArray parents) => new()
+            {
+                ["event"] = "Scan", ["ScanType"] = "NavBeaconDetail", ["BodyName"] = name, ["BodyID"] = id, ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L,
+                ["DistanceFromArrivalLS"] = 500.0, ["Parents"] = parents, ["PlanetClass"] = "Icy body", ["Landable"] = false,
+            };
+            program.AppendJournal(
+                new JObject { ["event"] = "NavBeaconScan", ["SystemAddress"] = 10477373803L, ["NumBodies"] = 2 },
+                Planet(90, "Sol 90", new JArray(new JObject { ["Star"] = 0 })),
+                Planet(91, "Sol 90 a", new JArray(new JObject { ["Planet"] = 90 }, new JObject { ["Star"] = 0 })));
+
+            string Spoken() { lock (spoken) return string.Join(" | ", spoken); }
+            Assert.True(ProgramFixture.Eventually(() => Spoken().Contains("icy moon"), 30000), Spoken());
+        }
+        finally
+        {
+            program.Sm.SpaceTrafficManager.OnSpeechStart -= onSpeech;
+        }
+    }
+
+    [Fact]
     public void MarketReportSpeaksProfitableCargoAndABuyShortensTheShoppingList()
     {
         Assert.True(ProgramFixture.Eventually(() => program.Sm.JournalWatcherManager?.CurrentCommander?.Name == "Jameson" && Status.IsLive && program.Sm.MemoryManager.Memory.Name == "Jameson"));
