@@ -509,9 +509,9 @@ namespace EliteG19s.Spotify
 
 			mspSpotifyPath = Path.Combine(mspSpotifyPath, "data");
 
-			// This folder holds "@spotify.exe", but RunSpotify looks for "spotify.exe" in whatever
-			// folder is returned.
-			if (File.Exists(Path.Combine(mspSpotifyPath, "@spotify.exe")))
+			// This folder is returned only if it holds the "spotify.exe" that RunSpotify looks for
+			// in whatever folder is returned.
+			if (File.Exists(Path.Combine(mspSpotifyPath, "spotify.exe")))
 			{
 				return mspSpotifyPath;
 			}
