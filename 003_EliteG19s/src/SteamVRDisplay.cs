@@ -1043,7 +1043,7 @@ public class SteamVRDisplay : VRDisplay, ISteamVRToolbarHost
                 case 0x00000001:
                     button = MouseButtons.Left;
                     break;
-                case 0x00000004:
+                case 0x00000002:
                     button = MouseButtons.Right;
                     break;
                 default:
@@ -1764,7 +1764,7 @@ public class SteamVRDisplay : VRDisplay, ISteamVRToolbarHost
 
         float thumbstickX = state.rAxis0.x;
         float thumbstickY = state.rAxis0.y;
-        bool joystickPressed = (state.ulButtonPressed & (1UL << (int)EVRButtonId.k_EButton_A)) != 0UL;
+        bool joystickPressed = (state.ulButtonPressed & (1UL << (int)EVRButtonId.k_EButton_Axis0)) != 0UL;
         bool applicationMenuPressed = (state.ulButtonPressed & (1UL << (int)EVRButtonId.k_EButton_ApplicationMenu)) != 0UL;
 
         // Thumbstick directions become booleans at +/-0.5. A diagonal such as (0.6, 0.6) reports

@@ -22,7 +22,7 @@ public enum ETrackedDeviceClass { Invalid, Controller }
 public enum EVREventType { VREvent_None, VREvent_MouseMove, VREvent_MouseButtonDown, VREvent_MouseButtonUp, VREvent_Quit }
 
 /// <summary>Button ids are bit numbers in VRControllerState_t.ulButtonPressed.</summary>
-public enum EVRButtonId { k_EButton_ApplicationMenu = 1, k_EButton_A = 7, k_EButton_SteamVR_Trigger = 33 }
+public enum EVRButtonId { k_EButton_ApplicationMenu = 1, k_EButton_A = 7, k_EButton_Axis0 = 32, k_EButton_SteamVR_Trigger = 33 }
 
 public enum VROverlayFlags { None, MakeOverlaysInteractiveIfVisible }
 
