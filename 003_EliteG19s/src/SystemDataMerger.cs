@@ -138,9 +138,9 @@ internal class SystemDataMerger
                             body.Signals.SignalsMap = newMap;
                         else
                         {
-                            // SAA counts are added on top of existing counts. After an FSS merge
-                            // on the same body, a type reported by both is counted twice.
-                            foreach (var kv in newMap) body.Signals.SignalsMap[kv.Key] = (body.Signals.SignalsMap.ContainsKey(kv.Key) ? body.Signals.SignalsMap[kv.Key] : 0L) + kv.Value;
+                            // SAA counts replace existing counts for the same signal type, so a
+                            // type reported by both FSS and SAA is counted once.
+                            foreach (var kv in newMap) body.Signals.SignalsMap[kv.Key] = kv.Value;
                         }
 
                         body.Signals.UpdateTime = memTimestamp;
@@ -278,7 +278,7 @@ internal class SystemDataMerger
             }
         }
         // Ensure parent relations exist so children know they are children of barycentres
-        foreach (var baryBody in system.Bodies.Where(b => b.BodyId > 0 && b.Parents == null && (b.Type == "Null" || b.Type == "Barycentre")).ToList())
+        foreach (var baryBody in (system.Bodies ?? Enumerable.Empty<EDDBInfo.Models.Spansh.Body>()).Where(b => b.BodyId > 0 && b.Parents == null && (b.Type == "Null" || b.Type == "Barycentre")).ToList())
         {
             // The first body whose immediate parent is this barycentre lends its parent chain,
             // minus the barycentre itself, to the barycentre. BodyId 0 is excluded.
