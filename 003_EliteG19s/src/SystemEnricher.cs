@@ -436,7 +436,7 @@ internal class SystemEnricher
 	{
 		return signalType switch
 		{
-			"Installation" or "FleetCarrier" or "StationDodec" or "Outpost" or "SquadronCarrier" or "StationMegaShip" or "StationCoriolis" or "Megaship" or "StationONeilCylinder" or "StationONeilOrbis" or "StationBernalSphere" => true,
+			"Installation" or "FleetCarrier" or "StationDodec" or "Outpost" or "SquadronCarrier" or "StationMegaShip" or "StationCoriolis" or "Megaship" or "StationONeilCylinder" or "StationONeilOrbis" or "StationBernalSphere" or "Settlement" => true,
 			_ => false,
 		};
 	}

@@ -98,6 +98,18 @@ public class JournalTests(ProgramFixture program)
     }
 
     [Fact]
+    public void ApproachedSettlementJoinsTheStationsOfTheSystemWithItsMarket()
+    {
+        Assert.True(ProgramFixture.Eventually(() => Status.IsLive && Status.CurrentSystem != null && Status.Location != null));
+        var system = Status.CurrentSystem;
+        program.AppendJournal(new JObject { ["event"] = "ApproachSettlement", ["Name"] = "Hobbs Prospect", ["MarketID"] = 3788000001L, ["SystemAddress"] = system.Id64,
+            ["BodyID"] = 3, ["BodyName"] = system.Name + " 3", ["StationFaction"] = new JObject { ["Name"] = "Hobbs Workers" }, ["Latitude"] = 1.5, ["Longitude"] = -2.5 });
+
+        Assert.True(ProgramFixture.Eventually(() => system.StationTopologySnapshot.Any(s => s.Name == "Hobbs Prospect" && s.Id == 3788000001L && s.ControllingFaction == "Hobbs Workers")),
+            string.Join(", ", system.StationTopologySnapshot.Select(s => s.Name)));
+    }
+
+    [Fact]
     public async Task AlarmAddedThroughThePluginIsStoredAndFires()
     {
         Assert.True(ProgramFixture.Eventually(() => program.Sm.MemoryManager.Memory.Name == "Jameson"));
