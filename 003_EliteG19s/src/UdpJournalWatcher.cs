@@ -319,7 +319,7 @@ public class UdpJournalWatcher : JournalWatcher
         this.udpFallbackCancellation?.Cancel();
 
         // Stop UDP receiver if active
-        if (this.isUdpMode && udpReceiver != null)
+        if ((this.isUdpMode || this.isWaitingForGameStart) && udpReceiver != null)
         {
             try
             {
@@ -359,7 +359,7 @@ public class UdpJournalWatcher : JournalWatcher
         this.udpFallbackCancellation?.Cancel();
 
         // Stop UDP receiver if active
-        if (this.isUdpMode && udpReceiver != null)
+        if ((this.isUdpMode || this.isWaitingForGameStart) && udpReceiver != null)
         {
             try
             {
