@@ -229,6 +229,13 @@ namespace EliteG19s.Webhooks
                 var method = context.Request.HttpMethod?.ToUpperInvariant();
                 var pathSegments = context.Request.Url?.AbsolutePath?.Trim('/') ?? string.Empty;
 
+                if (!IsLocalOrigin(context.Request))
+                {
+                    await WriteErrorAsync(context, HttpStatusCode.Forbidden, "Origin not allowed").ConfigureAwait(false);
+                    responseSent = true;
+                    return;
+                }
+
                 if (string.Equals(method, "OPTIONS", StringComparison.Ordinal))
                 {
                     AddCorsHeaders(context.Response);
@@ -376,6 +383,17 @@ namespace EliteG19s.Webhooks
             response.Headers["Access-Control-Allow-Origin"] = "*";
             response.Headers["Access-Control-Allow-Methods"] = "POST, OPTIONS";
             response.Headers["Access-Control-Allow-Headers"] = "Content-Type";
+        }
+
+        private static bool IsLocalOrigin(HttpListenerRequest request)
+        {
+            var origin = request.Headers["Origin"];
+            if (string.IsNullOrEmpty(origin))
+            {
+                return true;
+            }
+
+            return Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.IsLoopback;
         }
 
         private static async Task WriteResponseAsync(HttpListenerContext context, HttpStatusCode statusCode, object payload)
