@@ -143,7 +143,8 @@ public class EliteScrollPanel : Panel
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
-        if (RuntimeMode && _runtimeSurfaceInitialized && (keyData & Keys.Modifiers) == 0)
+        if (RuntimeMode && _runtimeSurfaceInitialized && (keyData & Keys.Modifiers) == 0
+            && Control.FromChildHandle(msg.HWnd) is not (TextBoxBase or ListControl or ListView or TreeView))
         {
             int lineDelta = GetScrollLineSize();
             switch (keyData & Keys.KeyCode)
@@ -407,6 +408,13 @@ public class EliteScrollPanel : Panel
 
     private void ContentControlMouseWheel(object sender, MouseEventArgs e)
     {
+        // Mono raises plain MouseEventArgs and always passes the wheel on to every parent, where
+        // OnMouseWheel scrolls once; only a handled-state wheel is taken here.
+        if (e is not HandledMouseEventArgs handledArgs || handledArgs.Handled)
+        {
+            return;
+        }
+        handledArgs.Handled = true;
         HandleMouseWheel(e);
     }
 
