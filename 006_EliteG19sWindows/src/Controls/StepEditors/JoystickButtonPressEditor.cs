@@ -275,7 +275,7 @@ public class JoystickButtonPressEditor : UserControl
         foreach (var d in devices)
         {
             // A null selected path matches a device whose path is also null; otherwise a null
-            // selection counts as missing and clears the captured name.
+            // selection means no single device is selected and clears nothing.
             if (d.DeviceInstancePath == selectedDeviceInstancePath)
             {
                 exists = true;
@@ -284,7 +284,7 @@ public class JoystickButtonPressEditor : UserControl
         }
 
         // Only the name, id and label are reset here; capturedBindings keeps its entries.
-        if (!exists)
+        if (!exists && selectedDeviceInstancePath != null)
         {
             selectedDeviceInstancePath = null;
             capturedButtonName = null;
@@ -324,9 +324,10 @@ public class JoystickButtonPressEditor : UserControl
                     {
                         try
                         {
-                            // Handlers are added on every click without removing earlier ones, so
-                            // repeated clicks before a capture ends attach them more than once;
-                            // debouncing absorbs the duplicate calls.
+                            // Earlier handlers are removed before adding, so repeated clicks
+                            // before a capture ends attach them only once.
+                            m.ButtonDown -= Manager_ButtonDown;
+                            m.ButtonUp -= Manager_ButtonUp;
                             m.ButtonDown += Manager_ButtonDown;
                             m.ButtonUp += Manager_ButtonUp;
                         }
