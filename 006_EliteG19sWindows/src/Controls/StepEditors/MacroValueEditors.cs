@@ -28,7 +28,7 @@ namespace EliteG19s.Windows.Controls.StepEditors
             {
                 BackColor = BackColor,
                 ColumnCount = 2,
-                Dock = DockStyle.Fill,
+                Dock = DockStyle.Top,
                 RowCount = 1,
                 AutoSize = true
             };
@@ -114,8 +114,12 @@ namespace EliteG19s.Windows.Controls.StepEditors
             // Hides the text box's parent row so its "Text:" label goes with it. Before the box
             // has a parent, nothing changes.
             if (valueTextBox?.Parent is Control container)
-                container.Visible = typeComboBox.SelectedItem is MacroValueType selected
+            {
+                var show = typeComboBox.SelectedItem is MacroValueType selected
                     && selected != MacroValueType.Null;
+                container.Visible = show;
+                Height = show ? 32 + container.Height : 32;
+            }
         }
 
         private static Label CreateLabel(string text) => new()
