@@ -943,6 +943,7 @@ internal class BassShakerSettingsPageControl : UserControl, ISettingsWizardPageB
         numBassStereoBalance.Increment = new decimal(new int[] { 5, 0, 0, 131072 });
         numBassStereoBalance.Location = new Point(345, 291);
         numBassStereoBalance.Maximum = new decimal(new int[] { 1, 0, 0, 0 });
+        numBassStereoBalance.Minimum = new decimal(new int[] { 1, 0, 0, -2147483648 });
         numBassStereoBalance.Name = "numBassStereoBalance";
         numBassStereoBalance.Size = new Size(222, 26);
         numBassStereoBalance.TabIndex = 17;
