@@ -39,9 +39,9 @@ namespace EliteG19s.Windows.Pages
                     // An unlisted value gives index -1, which leaves nothing selected.
                     // ApplyToOptions then keeps the stored value.
                     DisplayMessagesComboBox.SelectedIndex = DisplayMessagesComboBox.Items.IndexOf(options.DisplayOptions.DisplayMessages ?? "all");
-                    // NumericUpDown throws if the value falls outside 1 to 1000. The catch then
-                    // skips every assignment below, including media controls.
-                    DisplayEveryFrameControl.Value = Convert.ToDecimal(options.DisplayOptions.DisplayEveryFrame);
+                    // NumericUpDown throws if the value falls outside its range, so the stored
+                    // value is clamped to the control's limits first.
+                    DisplayEveryFrameControl.Value = Math.Max(DisplayEveryFrameControl.Minimum, Math.Min(DisplayEveryFrameControl.Maximum, Convert.ToDecimal(options.DisplayOptions.DisplayEveryFrame)));
                     UseUniqueWindowTitleCheckBox.Checked = options.DisplayOptions.UseUniqueWindowTitle;
                     StartWithMenuOpenCheckBox.Checked = options.DisplayOptions.StartWithMenuOpen;
                 }
