@@ -112,7 +112,8 @@ internal partial class MacrosSettingsPageControl : UserControl, ISettingsWizardP
 
             if (form.ShowDialog(FindForm()) == DialogResult.OK)
             {
-                ea.CreatedItem = new Controls.MacroListItem(newMacro);
+                // The raiser has already returned by now, so add the item to the list directly
+                lstMacros.Items.Add(new Controls.MacroListItem(newMacro));
             }
         }
         finally
