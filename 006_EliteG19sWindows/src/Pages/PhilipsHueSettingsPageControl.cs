@@ -394,6 +394,7 @@ namespace EliteG19s.Windows.Pages
             this.btnHueConnect.TabIndex = 1;
             this.btnHueConnect.Text = "Connect to Hue Bridge...";
             this.btnHueConnect.UseVisualStyleBackColor = false;
+            this.btnHueConnect.Click += new EventHandler(this.btnHueConnect_Click);
 
             // PhilipsHueSettingsPageControl
             this.AutoScaleDimensions = new System.Drawing.SizeF(9F, 20F);
