@@ -28,9 +28,9 @@ namespace EliteG19s.Windows.Pages
         {
             try
             {
-                // When the options carry no playlist list, neither the items nor the add and edit
-                // handlers below are set up.
-                if (SpotifyPlaylistsList != null && options.SpotifyPlaylists != null)
+                // When the options carry no playlist list, an empty one is used so the add and edit
+                // handlers below are still set up.
+                if (SpotifyPlaylistsList != null)
                 {
                     SpotifyPlaylistsList.SetItems(
                         options.SpotifyPlaylists,
