@@ -83,7 +83,7 @@ namespace EliteG19s.Windows.Pages
 				new Dictionary<string, string>();
 
 			var assignments = new List<StationVoiceAssignmentListItem>();
-			// Only manual overrides are listed, and every loaded item is marked as manual.
+			// Manual overrides are listed first and marked as manual; pinned voices follow, marked as not manual.
 			foreach (var pair in manualOverrides)
 			{
 				assignments.Add(
@@ -93,6 +93,20 @@ namespace EliteG19s.Windows.Pages
 							Key = pair.Key,
 							VoiceName = pair.Value,
 							IsManualOverride = true,
+						}));
+			}
+
+			var pinnedVoices = options.SpaceTrafficControlOptions.PinnedStationVoices ??
+				new Dictionary<string, string>();
+			foreach (var pair in pinnedVoices)
+			{
+				assignments.Add(
+					new StationVoiceAssignmentListItem(
+						new StationVoiceAssignment
+						{
+							Key = pair.Key,
+							VoiceName = pair.Value,
+							IsManualOverride = false,
 						}));
 			}
 
