@@ -71,6 +71,124 @@ public class SettingsWizardTests
     }
 
     [Fact]
+    public void WizardFinishKeepsStoredSettingsAndEveryAddedVoice()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "eliteg19s-wizard-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "options.json"), new JObject
+        {
+            ["Version"] = "1.0", ["JournalsFolder"] = data,
+            ["DisplayOptions"] = new JObject { ["DisplayEveryFrame"] = 0, ["UseUniqueWindowTitle"] = true },
+            ["BassShaker"] = new JObject { ["StereoBalance"] = -0.5, ["Channels"] = 2 },
+            ["SpaceTrafficControlOptions"] = new JObject { ["PinnedStationVoices"] = new JObject { ["Jameson Memorial"] = "en-GB" } },
+        }.ToString());
+        Exception failure = null;
+        EliteG19sOptions options = null;
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                string[] args = ["--portable", data];
+                options = new EliteG19sOptions(new Version(1, 0), args);
+                var memories = new MemoryManager(options.DataFolder, options);
+                using var wizard = (Form)Activator.CreateInstance(Type.GetType("EliteG19s.Windows.SettingsWizardForm, EliteG19s.Windows", true), options, memories.Memories);
+                wizard.Show();
+                var next = (Button)Field(wizard, "btnNext");
+                var pages = (UserControl[])Field(wizard, "pages");
+                // Next through the pages; on the voices page, Add two voices without renaming them.
+                for (int i = 0; i < pages.Length && wizard.DialogResult != DialogResult.OK; i++)
+                {
+                    Application.DoEvents();
+                    if (pages[i]?.GetType().Name == "VoicesSettingsPageControl")
+                    {
+                        var list = (Control)pages[i].GetType().GetProperty("VoicesList").GetValue(pages[i]);
+                        var add = list.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Add");
+                        add.PerformClick();
+                        add.PerformClick();
+                    }
+                    next.PerformClick();
+                }
+                Assert.Equal(DialogResult.OK, wizard.DialogResult);
+            }
+            catch (Exception ex)
+            {
+                failure = ex;
+            }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(120000), "the wizard did not finish");
+        try
+        {
+            Assert.Null(failure);
+            var saved = JObject.Parse(File.ReadAllText(Path.Combine(data, "options.json")));
+            Assert.True((bool)saved["DisplayOptions"]["UseUniqueWindowTitle"]);
+            Assert.Equal(-0.5, (double)saved["BassShaker"]["StereoBalance"]);
+            Assert.Equal(2, (int)saved["BassShaker"]["Channels"]);
+            Assert.Equal("en-GB", (string)saved["SpaceTrafficControlOptions"]["PinnedStationVoices"]?["Jameson Memorial"]);
+            // New voices keep their default settings, which the file leaves out; the options the program runs on hold them.
+            Assert.Equal(2, options.SpaceTrafficControlOptions.VoiceOptions.Count);
+        }
+        finally
+        {
+            try { Directory.Delete(data, true); } catch (IOException) { }
+        }
+    }
+
+    [Fact]
+    public void OneWheelNotchOverAScrolledPageControlScrollsOneNotch()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "eliteg19s-wizard-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "options.json"), new JObject { ["Version"] = "1.0", ["JournalsFolder"] = data }.ToString());
+        Exception failure = null;
+        int moved = 0, notch = 0;
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                string[] args = ["--portable", data];
+                var options = new EliteG19sOptions(new Version(1, 0), args);
+                var memories = new MemoryManager(options.DataFolder, options);
+                using var wizard = (Form)Activator.CreateInstance(Type.GetType("EliteG19s.Windows.SettingsWizardForm, EliteG19s.Windows", true), options, memories.Memories);
+                wizard.Show();
+                var next = (Button)Field(wizard, "btnNext");
+                var pages = (UserControl[])Field(wizard, "pages");
+                int i = 0;
+                for (; pages[i]?.GetType().Name != "CameraSettingsPageControl"; i++) next.PerformClick();
+                Application.DoEvents();
+                var panel = (EliteScrollPanel)Field(pages[i], "scrollPanelCamera");
+                var box = Descendants(panel).OfType<CheckBox>().First(c => c.Visible);
+                int top = panel.PointToClient(box.PointToScreen(Point.Empty)).Y;
+                // Scroll down one notch (a negative delta) over the check box.
+                var wheel = Message.Create(box.Handle, 0x020A, (IntPtr)(-120 << 16), IntPtr.Zero);
+                typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, [wheel]);
+                Application.DoEvents();
+                moved = top - panel.PointToClient(box.PointToScreen(Point.Empty)).Y;
+                notch = panel.Font.Height * SystemInformation.MouseWheelScrollLines;
+            }
+            catch (Exception ex)
+            {
+                failure = ex;
+            }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(120000), "the wizard did not finish");
+        try
+        {
+            Assert.Null(failure);
+            Assert.Equal(notch, moved);
+        }
+        finally
+        {
+            try { Directory.Delete(data, true); } catch (IOException) { }
+        }
+    }
+
+    private static IEnumerable<Control> Descendants(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+    [Fact]
     public void FirstStartWizardCancelledOpensAgainOnTheNextStart()
     {
         string data = Path.Combine(Path.GetTempPath(), "eliteg19s-first-" + Guid.NewGuid().ToString("N"));

@@ -45,9 +45,11 @@ namespace EliteG19s.Windows.Pages
                     VoicesList.CreatingItem += (s, ea) =>
                     {
                         var v = new VoiceOptions();
-                        // Every new voice starts with the same key. On apply, duplicate keys
+                        // Each new voice starts with a key not yet used in the list. On apply, duplicate keys
                         // collapse to the last one in the list.
-                        ea.CreatedItem = new VoiceOptionsListItem("NewVoice", v);
+                        var name = "NewVoice";
+                        for (var n = 2; VoicesList.Items.Any(i => i?.Key == name); n++) name = "NewVoice" + n;
+                        ea.CreatedItem = new VoiceOptionsListItem(name, v);
                     };
                     VoicesList.EditingItem += (s, ea) =>
                     {
