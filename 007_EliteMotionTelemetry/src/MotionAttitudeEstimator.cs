@@ -98,12 +98,15 @@ public sealed class MotionAttitudeEstimator
         // Each axis adds rate × elapsed, e.g. a rate of 2.0 over 0.05 s adds 0.1 rad.
         current = new MotionAttitude
         {
-            RollRadians = NormalizeAndClampRadians(
-                (current.RollRadians * attitudeRetention) + (sample.Roll * elapsed)),
-            PitchRadians = NormalizeAndClampRadians(
-                (current.PitchRadians * attitudeRetention) + (sample.Pitch * elapsed)),
-            YawRadians = NormalizeAndClampRadians(
-                (current.YawRadians * attitudeRetention) + (sample.Yaw * elapsed)),
+            RollRadians = sample.Roll == 0.0f
+                ? NormalizeAndClampRadians(current.RollRadians * attitudeRetention)
+                : NormalizeRadians((current.RollRadians * attitudeRetention) + (sample.Roll * elapsed)),
+            PitchRadians = sample.Pitch == 0.0f
+                ? NormalizeAndClampRadians(current.PitchRadians * attitudeRetention)
+                : NormalizeRadians((current.PitchRadians * attitudeRetention) + (sample.Pitch * elapsed)),
+            YawRadians = sample.Yaw == 0.0f
+                ? NormalizeAndClampRadians(current.YawRadians * attitudeRetention)
+                : NormalizeRadians((current.YawRadians * attitudeRetention) + (sample.Yaw * elapsed)),
             Timestamp = timestamp
         };
 
