@@ -51,6 +51,8 @@ namespace PictureConverter
             // not converted twice.
             if (EnableRaisingEvents) return;
 
+            Created -= new FileSystemEventHandler(PictureFolderWatcher_Created);
+            Changed -= new FileSystemEventHandler(PictureFolderWatcher_Changed);
             Created += new FileSystemEventHandler(PictureFolderWatcher_Created);
             Changed += new FileSystemEventHandler(PictureFolderWatcher_Changed);
             EnableRaisingEvents = true;
