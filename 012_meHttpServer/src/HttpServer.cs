@@ -55,8 +55,20 @@ namespace meHttpServer
                     IsRunning = true;
 
                     // create and start listener
-                    listener = new TcpListener(ipAddress ?? IPAddress.Loopback, port);
-                    listener.Start();
+                    try
+                    {
+                        listener = new TcpListener(ipAddress ?? IPAddress.Loopback, port);
+                        listener.Start();
+                    }
+                    catch (SocketException ex)
+                    {
+                        Trace.TraceWarning("HttpServer failed to start: " + ex.Message);
+                        IsRunning = false;
+                        listener = null;
+                        serverThread = null;
+                        serverStartedEvent.Set();
+                        return;
+                    }
                     Port = ((IPEndPoint)listener.LocalEndpoint).Port;
                     serverStartedEvent.Set();
 
@@ -86,6 +98,8 @@ namespace meHttpServer
 
                                 // read HTTP Request stream
                                 context = ParseRequest(stream);
+                                if (context.Url == null)
+                                    return; // empty or malformed request line
 
 
                                 // send to handler
@@ -140,6 +154,10 @@ namespace meHttpServer
 
                                 if (context != null)
                                     context.IsCanceled = true;
+                            }
+                            catch (UriFormatException ex)
+                            {
+                                Trace.TraceWarning("HTTP request target not supported: " + ex.Message);
                             }
                             finally
                             {
@@ -267,12 +285,13 @@ namespace meHttpServer
             if (segments != -1)
             {
                 // deal with query string on URL
-                var strs = request.Url.Substring(segments + 1).Split(['&', '='], StringSplitOptions.RemoveEmptyEntries);
+                var strs = request.Url.Substring(segments + 1).Split('&', StringSplitOptions.RemoveEmptyEntries);
 
-                for (int i = 0; i < strs.Length; i += 2)
+                for (int i = 0; i < strs.Length; i++)
                 {
-                    string name = Uri.UnescapeDataString(strs[i]);
-                    string value =  strs.Length > (i + 1) ? Uri.UnescapeDataString(strs[i + 1].Replace('+', ' ')) : null;
+                    var pair = strs[i].Split('=', 2);
+                    string name = Uri.UnescapeDataString(pair[0]);
+                    string value =  pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : null;
                     query[name] = value;
                 }
                 // strip off query string for url
