@@ -269,7 +269,7 @@ public class OrreryBody
             var biggestDistance = Children.Max(b => b.CelestialBody.IsSuspiciousDistance ? 0 : b.CelestialBody.Distance);
             var biggestSuspiciousDistance = Children.Max(b => b.CelestialBody.IsSuspiciousDistance ? b.CelestialBody.Distance : 0);
 
-            if (biggestSuspiciousDistance > 0)
+            if (biggestSuspiciousDistance > 0 && biggestDistance > 0)
             {
                 foreach (var kid in Children.Where(k => k.CelestialBody.IsSuspiciousDistance))
                 {
