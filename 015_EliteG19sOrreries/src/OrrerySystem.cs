@@ -2003,7 +2003,7 @@ public class OrrerySystem
                     .Where(b =>
                         b.b.distanceBetweenThisAndThat < b.b.b.maxDistance
                         && b.mass > bodyMass
-                        && !b.b.b.b.body.Parents.Any(p => p.BodyId == body.BodyId))
+                        && b.b.b.b.body.Parents?.Any(p => p.BodyId == body.BodyId) != true)
                     .Select(b => b.b.b.b.body);
 
                 var maximumForce = 0.0;

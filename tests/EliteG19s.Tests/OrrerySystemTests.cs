@@ -72,6 +72,41 @@ public class OrrerySystemTests
         Assert.Equal(periapsis.Length * Math.Sin(Math.PI / 6), periapsis.Y, 3);
     }
 
+    [Fact]
+    public void ABodyWithAnUnusualNameIsPlacedInASystemWithoutParentData()
+    {
+        var orrery = new OrrerySystem(new StarSystem
+        {
+            Name = "Tau",
+            Bodies =
+            [
+                new Body { BodyId = 0, Name = "Tau", Type = "Star", MainStar = true, SolarMasses = 1, DistanceToArrival = 0 },
+                new Body { BodyId = 1, Name = "Hutton Orbital", Type = "Planet", SubType = "Rocky body", EarthMasses = 1, DistanceToArrival = 500 },
+            ],
+        });
+
+        Assert.Same(orrery.RootBody, orrery.RootBody.Search("Hutton Orbital")?.Parent);
+    }
+
+    [Fact]
+    public void ChildrenWithOnlySuspiciousDistancesKeepTheirDistances()
+    {
+        var orrery = new OrrerySystem(new StarSystem
+        {
+            Name = "Tau",
+            Bodies =
+            [
+                new Body { BodyId = 0, Name = "Tau", Type = "Star", SubType = "T (Brown dwarf) Star", MainStar = true, SolarMasses = 0.05, DistanceToArrival = 0 },
+                new Body { BodyId = 1, Name = "Tau 1", Type = "Planet", SubType = "Rocky body", EarthMasses = 1, DistanceToArrival = 6000 },
+                new Body { BodyId = 2, Name = "Tau 2", Type = "Planet", SubType = "Rocky body", EarthMasses = 1, DistanceToArrival = 9000 },
+            ],
+        });
+
+        var planets = orrery.RootBody.Children.OrderBy(c => c.Name).ToList();
+        Assert.Equal(new[] { "Tau 1", "Tau 2" }, planets.Select(p => p.Name));
+        Assert.All(planets, p => Assert.True(p.CelestialBody.Distance > 0, $"{p.Name} at {p.CelestialBody.Distance}"));
+    }
+
     private static Body Orbiting(int bodyId, string name, double semiMajorAxisAu, double periodDays, double eccentricity = 0,
         int? aroundPlanet = null, double inclination = 0, double periapsis = 0) => new()
     {
