@@ -7,10 +7,10 @@ namespace SpaceTrafficControl.AudioFilters
     public class BassShakerFilter : ISampleProvider
     {
         /// <summary>
-        /// These filters are static, so every instance shares them and their state. They use the
-        /// first instance's sample rate even when later sources run at another rate.
+        /// Each instance keeps its own filters and their state, built at the sample rate of
+        /// its own source.
         /// </summary>
-        private static BiQuadFilter? lowpass, lowpass2, highpass;
+        private BiQuadFilter? lowpass, lowpass2, highpass;
         private readonly ISampleProvider sourceProvider;
 
         public BassShakerFilter(ISampleProvider sourceProvider)
