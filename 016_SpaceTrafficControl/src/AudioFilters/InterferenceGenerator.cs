@@ -12,6 +12,8 @@ namespace SpaceTrafficControl.AudioFilters
 
         private readonly OpenSimplexNoise noise = new OpenSimplexNoise();
 
+        private long position;
+
         public InterferenceGenerator(WaveFormat waveFormat)
         {
             this.waveFormat = waveFormat;
@@ -26,7 +28,7 @@ namespace SpaceTrafficControl.AudioFilters
             for (int i = 0; i < buffer.Length; i++)
             {
                 // Шум дает что-то в диапазоне [-1..1].
-                double x = i / 100.0;
+                double x = position++ / 100.0;
 
                 // Для звучания интерферренции отнимаем от 1, например:
                 double interValue = 1 - Math.Abs(noise.Evaluate(x, 1) / 20);
