@@ -9,7 +9,7 @@ namespace SpaceTrafficControl.AudioFilters
         /// </summary>
         private const int LEVELER_FACTORS = 6;
         // Amplitude limits of the leveler ranges
-        private static readonly float[] gLimit = new float[LEVELER_FACTORS]
+        private readonly float[] gLimit = new float[LEVELER_FACTORS]
         {
             0.0001f,
             0.0f,      	// Placeholder for the silence threshold
@@ -20,10 +20,10 @@ namespace SpaceTrafficControl.AudioFilters
         };
 
         // Adjusted limits of the leveler ranges
-        private static readonly float[] gAdjLimit = new float[LEVELER_FACTORS];
+        private readonly float[] gAdjLimit = new float[LEVELER_FACTORS];
         
         // Offsets added per leveler range
-        private static readonly float[] gAddOnValue = new float[LEVELER_FACTORS];
+        private readonly float[] gAddOnValue = new float[LEVELER_FACTORS];
         
         // Gain factors per leveler range
         private static readonly float[] gAdjFactor = new float[LEVELER_FACTORS]
