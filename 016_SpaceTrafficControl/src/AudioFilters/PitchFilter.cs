@@ -92,7 +92,7 @@ public class PitchFilter: ISampleProvider
     /// </summary>
     readonly int bufloc0;
     readonly int bufloc1;
-    readonly float[] buffer = new float[64000];
+    readonly float[] buffer;
     int buffer0;
     readonly int bufdiff;
     float pitch;
@@ -144,6 +144,7 @@ public class PitchFilter: ISampleProvider
         xfade = 100f;
         bufloc0 = 10000;
         bufloc1 = bufloc0 + bufsize + 1000;
+        buffer = new float[bufloc1 + bufsize + 1000];
 
         buffer0 = bufloc0;
         bufdiff = bufloc1 - bufloc0;
