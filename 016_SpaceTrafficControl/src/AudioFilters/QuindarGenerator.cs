@@ -56,6 +56,7 @@ public class QuindarGenerator : ISampleProvider
         // At 48000 Hz this is 12000 samples.
         length = (int)((sampleRate * DurationMs) / 1000.0f);
         duration = length;
+        ToneType = _toneType;
 
         Reset();
     }
