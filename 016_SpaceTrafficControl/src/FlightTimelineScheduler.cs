@@ -541,6 +541,7 @@ internal sealed class FlightTimelineScheduler
         }
         catch (Exception exception)
         {
+            speechWork = null;
             SubmitFailure(ticks, exception, "timeline-speech-delivery");
             return true;
         }
@@ -553,6 +554,7 @@ internal sealed class FlightTimelineScheduler
 
         if (!completion.Succeeded)
         {
+            speechWork = null;
             SubmitFailure(ticks);
             return true;
         }
@@ -567,6 +569,7 @@ internal sealed class FlightTimelineScheduler
 
         if (completion.TimelineProgress.GetValueOrDefault() != ScriptTimelineProgressResult.Advanced)
         {
+            speechWork = null;
             SubmitFailure(ticks);
             return true;
         }
