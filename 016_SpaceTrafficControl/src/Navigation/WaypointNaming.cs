@@ -326,8 +326,8 @@ public static class WaypointNaming
         // The signed seed is reinterpreted bit for bit, so negative seeds still give valid
         // non-negative indices.
         var value = unchecked((uint)seed);
-        // BigCvcvc is the only profile that gets five characters; every other profile gets three.
-        var characters = new char[profile == WaypointNamingProfile.BigCvcvc ? 5 : 3];
+        // BigCvcvc and the allegiance five-letter profile get five characters; every other profile gets three.
+        var characters = new char[profile == WaypointNamingProfile.BigCvcvc || profile == WaypointNamingProfile.AllegianceFiveLetterCvcvc ? 5 : 3];
         for (var index = 0; index < characters.Length; index++)
         {
             var alphabet = index % 2 == 0 ? consonants : vowels;
