@@ -550,7 +550,7 @@ internal sealed class RouteAuthorityLane : IDisposable
 
             // A boundary is only admitted in the Stopping state that the block above sets from
             // Running; any other state, such as a lane stopped through StopAsync, rejects it.
-            if (lifecycleBoundary && state != RouteAuthorityLaneState.Stopping)
+            if (lifecycleBoundary && (state != RouteAuthorityLaneState.Stopping || stopTask != null))
             {
                 return CreateRejectedSubmission(
                     command,
