@@ -86,9 +86,9 @@ public static class ScriptCanonicalIdentity
         {
             var branch = random.Branches[0];
             var body = SerializeElement(branch.FirstElement, continuation, active);
-            // The format string has no culture, so the decimal separator follows the current
-            // culture, unlike the invariant formatting used below.
-            return $"random:{branch.Probability:0.####}:{body}>{SerializeElement(continuation, stop, active)}";
+            // The weight is formatted with the invariant culture, like the formatting used below.
+            var weight = branch.Probability.ToString("0.####", CultureInfo.InvariantCulture);
+            return $"random:{weight}:{body}>{SerializeElement(continuation, stop, active)}";
         }
 
         var branches = random.Branches
