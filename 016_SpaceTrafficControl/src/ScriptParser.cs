@@ -1133,6 +1133,10 @@ namespace SpaceTrafficControl
                 }
 
                 line = FixUnicodeCorruption(line.Trim());
+                if (line.Length == 0)
+                {
+                    continue;
+                }
 
                 // A bare '|' always closes the group; nested groups therefore cannot start with a
                 // bare '|'.

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Xml.Linq;
 using EDDBInfo.Models.Edsm;
 using EdgeTTS;
@@ -131,6 +132,16 @@ public class TrafficManagerTests
         await npc.WaitAsync(Patience);
 
         Assert.Equal(new[] { "Ship", "Pilot" }, speakers);
+    }
+
+    [Fact]
+    public async Task ABlankLineInsideARandomGroupKeepsTheGroupAndTheScriptsAfterIt()
+    {
+        const string text = "p: Hello.\n|\np: One.\n\np: Two.\n|\n\np: Second script.\n\n";
+
+        var scripts = await new ScriptParser().Parse(new MemoryStream(Encoding.UTF8.GetBytes(text)));
+
+        Assert.Equal(2, scripts.Count);
     }
 
     private static async Task Until(Func<bool> condition)
