@@ -1,25 +1,37 @@
 using System;
+using System.Collections.Generic;
 using EdgeTTS;
+using EDDBInfo.Models.Spansh;
 
 namespace SpaceTrafficControl
 {
-    /// <summary>
-    /// Unlike VolumeEventArgs, this type does not derive from EventArgs, and it stores options
-    /// without a null check.
-    /// </summary>
-    public class SettingsUpdatedEventArgs
+    public class SpeechEventArgs : EventArgs
     {
-        public SettingsUpdatedEventArgs(SpaceTrafficControlOptions options)
-        {
-            Options = options;
-        }
-
-        public SpaceTrafficControlOptions Options { get; }
+        public Actor Actor { get; set; }
+        public Flight Flight { get; set; }
+        public string Text { get; set; }
+        /// <summary>
+        /// DelayBeforeSpeech is a public field, not a property like every other member here.
+        /// </summary>
+        public TimeSpan DelayBeforeSpeech;
+        public TimeSpan Duration { get; set; }
+        public IReadOnlyList<WordBoundary> WordBoundaries { get; set; }
     }
 
-    public class VolumeEventArgs : EventArgs
+    /// <summary>
+    /// This is a record, so two snapshots with equal counts compare equal.
+    /// </summary>
+    public sealed record SpeechQueueDiagnostics(
+        int QueuedRequestCount,
+        int PausedRequestCount,
+        long EnqueuedRequestCount,
+        long CanceledRequestCount,
+        long DroppedRequestCount);
+
+    public class SystemUpdatedEventArgs : EventArgs
     {
-        public VolumeEventArgs(float volume) { Volume = volume; }
-        public float Volume { get; set; }
+        public StarSystem? NewSystem { get; set; }
+        public Actor? TrafficControlActor { get; set; }
+        public bool IsTrafficControlEnabled { get; set; }
     }
 }

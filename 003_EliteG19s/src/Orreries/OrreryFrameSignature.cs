@@ -1,365 +1,133 @@
+using System;
 using System.Collections.Generic;
-using System.Numerics;
-using SharpDX;
-
-using SysVector3 = System.Numerics.Vector3;
-
-#nullable enable
 
 namespace EliteG19s.Orreries
 {
     /// <summary>
-    /// Decides whether an orrery frame needs redrawing. Sampling fills a candidate signature, and
-    /// AcceptPublishedFrame promotes it once the frame is published. A change therefore stays
-    /// reported until publication succeeds.
+    /// Snapshot of one frame's drawn state; two signatures that compare equal under EqualsExact
+    /// mean the frame can be skipped. Values are quantized so sub-tolerance jitter does not count
+    /// as a change.
     /// </summary>
-    internal sealed class OrreryFrameChangeDetector
+    internal sealed class OrreryFrameSignature
     {
-        private readonly OrreryFrameEntry[] entries;
-        private readonly int entryCount;
-        private readonly int activeEntryCount;
+        internal const float PositionTolerancePixels = 0.25f;
+        internal const float RadiusTolerancePixels = 0.25f;
+        internal const float DepthTolerance = 0.005f;
+        /// <summary>
+        /// 2^-12 radians of orbit phase per step.
+        /// </summary>
+        internal const double OrbitPhaseTolerance = 0.000244140625;
+        internal const float WorldStateTolerance = 0.001f;
+        internal const float StyleTolerance = 0.001f;
+
+        private readonly OrreryFrameEntryKey[] keys;
 
         /// <summary>
-        /// Every body is both advanced and included in the signature.
+        /// Negative counts throw; zero is allowed and yields a signature that compares only by
+        /// Header.
         /// </summary>
-        internal OrreryFrameChangeDetector(IReadOnlyList<OrreryDrawBody> activeBodies,
-            long initialNextPotentialVisualChangeTicks = long.MinValue)
-            : this(activeBodies, activeBodies, initialNextPotentialVisualChangeTicks)
+        internal OrreryFrameSignature(int entryCount)
         {
+            if (entryCount < 0) { throw new ArgumentOutOfRangeException(nameof(entryCount)); }
+            keys = new OrreryFrameEntryKey[entryCount];
+            EntryCount = entryCount;
         }
 
+        internal int EntryCount { get; }
+        internal OrreryFrameHeader Header { get; set; }
         /// <summary>
-        /// Advancement bodies come first, and bodies found only in the active list are appended.
-        /// Matching is by reference, and null lists count as empty.
+        /// Exposes the backing array itself, so writes through it change this signature.
         /// </summary>
-        internal OrreryFrameChangeDetector(IReadOnlyList<OrreryDrawBody> activeBodies,
-            IReadOnlyList<OrreryDrawBody> advancementBodies,
-            long initialNextPotentialVisualChangeTicks = long.MinValue)
+        internal OrreryFrameEntryKey[] Keys => keys;
+
+        internal OrreryFrameEntryKey GetKey(int index) => keys[index];
+
+        internal static OrreryFrameEntryKey CreateEntryKey(OrreryDrawBody body, uint stableOrdinal, in OrreryFrameProjection projection)
         {
-            int activeCount = activeBodies?.Count ?? 0;
-            int advancementCount = advancementBodies?.Count ?? 0;
-            activeEntryCount = activeCount;
-            // Sized for two disjoint lists; entryCount records how many slots are used.
-            entries = new OrreryFrameEntry[advancementCount + activeCount];
-            int count = 0;
-            for (int i = 0; i < advancementCount; i++)
+            // A null body still gets a key with the sentinel values, so it keeps its slot and
+            // ordinal instead of shifting later entries.
+            if (body == null)
             {
-                OrreryDrawBody body = advancementBodies![i];
-                // A body absent from the active list gets key index -1: it is advanced on full
-                // samples but never compared. Otherwise its slot is its first active position,
-                // keeping keys in active order.
-                int activeIndex = FindReferenceIndex(activeBodies, body);
-                entries[count++] = new OrreryFrameEntry(
-                    body,
-                    (uint)(activeIndex < 0 ? 0 : activeIndex),
-                    activeIndex);
+                return new OrreryFrameEntryKey(stableOrdinal, int.MinValue, int.MinValue, int.MinValue, int.MinValue, 0U,
+                    int.MinValue, int.MinValue, int.MinValue, int.MinValue, int.MinValue, 0, 0);
             }
 
-            for (int i = 0; i < activeCount; i++)
+            projection.ProjectBody(body, out float x, out float y, out float radius, out float depth);
+            uint flags = 0U;
+            bool finite = EliteG19s.Utilities.FiniteValueHelper.IsFinite(x)
+                && EliteG19s.Utilities.FiniteValueHelper.IsFinite(y)
+                && EliteG19s.Utilities.FiniteValueHelper.IsFinite(radius)
+                && EliteG19s.Utilities.FiniteValueHelper.IsFinite(depth);
+            // Non-finite projections leave flags at 0, so NaN sentinels from the projection never
+            // set any bit.
+            if (finite)
             {
-                OrreryDrawBody body = activeBodies![i];
-                if (FindReferenceIndex(advancementBodies, body) >= 0)
+                if (depth >= 0f && depth <= 1f) { flags |= 1U; }
+                // Bit 2 means the body's bounding circle overlaps the screen rectangle, touching
+                // edges included.
+                if (radius > 0f && x + radius >= 0f && x - radius <= projection.Width && y + radius >= 0f && y - radius <= projection.Height)
                 {
-                    continue;
+                    flags |= 2U;
                 }
-
-                entries[count++] = new OrreryFrameEntry(body, (uint)i, i);
+                // Bit 4 is bits 1 and a positive radius together, i.e. the body is drawable.
+                if (depth >= 0f && depth <= 1f && radius > 0f) { flags |= 4U; }
             }
 
-            entryCount = count;
-            // Both signatures hold one key per active body so they can be swapped on acceptance.
-            acceptedSignature = new OrreryFrameSignature(activeCount);
-            candidateSignature = new OrreryFrameSignature(activeCount);
-            nextPotentialVisualChangeTicks = initialNextPotentialVisualChangeTicks;
+            List<OrreryRingObject> activeRingObjects = body.RingDrawObjects;
+            return new OrreryFrameEntryKey(
+                stableOrdinal,
+                QuantizePixels(x), QuantizePixels(y), QuantizePixels(radius), QuantizeDepth(depth), flags,
+                QuantizeOrbitPhase(body.Theta), QuantizeWorld(body.DistanceVector.X), QuantizeWorld(body.DistanceVector.Z),
+                QuantizeWorld(body.FocalPoint.X), QuantizeWorld(body.FocalPoint.Z), activeRingObjects?.Count ?? 0, body.ActiveOrbitDrawObjectCount);
         }
 
-        internal int ActiveEntryCount => activeEntryCount;
-
-        private OrreryFrameSignature acceptedSignature;
-        private OrreryFrameSignature candidateSignature;
-
-        private bool hasAcceptedSignature;
-        private bool candidateReady;
-        private bool pendingPublication;
-        private bool hasSampledClock;
-        private long lastSampleTicks;
-        private long nextPotentialVisualChangeTicks;
-        /// <summary>
-        /// Starts set so the first sample reports ForcedChanged and must be published before any
-        /// sample can return Equal.
-        /// </summary>
-        private bool forcedInvalidation = true;
-
-        internal bool HasAcceptedSignature => hasAcceptedSignature;
-        internal long NextPotentialVisualChangeTicks => nextPotentialVisualChangeTicks;
-        internal OrreryFrameSignatureCounters Counters => default;
-
-        internal OrreryFrameChangeResult Sample(
-            long nowTicks,
-            in OrreryFrameHeader header,
-            in OrreryFrameProjection projection,
-            long conservativeNextPotentialVisualChangeTicks = long.MinValue)
+        internal bool EqualsExact(OrreryFrameSignature other)
         {
-            return SampleCore(
-                nowTicks,
-                header,
-                projection,
-                advanceBodies: false,
-                conservativeNextPotentialVisualChangeTicks);
+            // Header is compared first; any difference in it forces a redraw even when every key
+            // matches.
+            if (other == null || EntryCount != other.EntryCount || Header != other.Header) { return false; }
+            for (int i = 0; i < EntryCount; i++)
+            {
+                if (keys[i] != other.keys[i]) { return false; }
+            }
+            return true;
         }
 
-        internal OrreryFrameChangeResult SampleAndAdvance(
-            long nowTicks,
-            in OrreryFrameHeader header,
-            in OrreryFrameProjection projection,
-            long conservativeNextPotentialVisualChangeTicks = long.MinValue)
-        {
-            return SampleCore(
-                nowTicks,
-                header,
-                projection,
-                advanceBodies: true,
-                conservativeNextPotentialVisualChangeTicks);
-        }
-
-        private OrreryFrameChangeResult SampleCore(
-            long nowTicks,
-            in OrreryFrameHeader header,
-            in OrreryFrameProjection projection,
-            bool advanceBodies,
-            long conservativeNextPotentialVisualChangeTicks)
-        {
-            // A backwards clock makes the stored deadline meaningless, so the next frame is
-            // forced.
-            bool timestampMovedBackwards = hasSampledClock && nowTicks < lastSampleTicks;
-            lastSampleTicks = nowTicks;
-            hasSampledClock = true;
-            if (timestampMovedBackwards)
-            {
-                forcedInvalidation = true;
-            }
-
-            bool headerChanged = hasAcceptedSignature && acceptedSignature.Header != header;
-            bool forcedChanged = forcedInvalidation || !hasAcceptedSignature || headerChanged;
-            bool previousCandidateWasPending = pendingPublication;
-
-            // Fast gate: before the deadline, with nothing forced or pending, no key is built and
-            // no body is advanced, even from SampleAndAdvance.
-            if (!forcedChanged &&
-                !previousCandidateWasPending &&
-                nowTicks < nextPotentialVisualChangeTicks)
-            {
-                return OrreryFrameChangeResult.Equal;
-            }
-
-            candidateSignature.Header = header;
-            bool candidateMatchesAccepted = hasAcceptedSignature &&
-                !forcedChanged &&
-                !headerChanged;
-
-            // Never stops at the first mismatch, because every key must be written for the
-            // candidate to be complete when accepted.
-            for (int i = 0; i < entryCount; i++)
-            {
-                OrreryFrameEntry entry = entries[i];
-                // Advancing before building the key makes the key describe the sampled time.
-                if (advanceBodies)
-                {
-                    entry.Body?.AdvanceAbsoluteTo(nowTicks);
-                }
-
-                if (!entry.IncludedInSignature)
-                {
-                    continue;
-                }
-
-                OrreryFrameEntryKey key = OrreryFrameSignature.CreateEntryKey(
-                    entry.Body,
-                    entry.StableOrdinal,
-                    in projection);
-                candidateSignature.Keys[entry.KeyIndex] = key;
-                if (candidateMatchesAccepted && key != acceptedSignature.Keys[entry.KeyIndex])
-                {
-                    candidateMatchesAccepted = false;
-                }
-            }
-
-            // A candidate still awaiting publication keeps the result Changed even if it now
-            // matches the accepted frame.
-            if (candidateMatchesAccepted && !forcedChanged && !headerChanged && !previousCandidateWasPending)
-            {
-                pendingPublication = false;
-                // A missing or past deadline yields now, so the next sample runs the full
-                // comparison.
-                nextPotentialVisualChangeTicks = ResolveDeadline(nowTicks, conservativeNextPotentialVisualChangeTicks);
-                return OrreryFrameChangeResult.Equal;
-            }
-
-            pendingPublication = true;
-            candidateReady = true;
-            // A deadline of now keeps the fast gate open until the frame is accepted.
-            nextPotentialVisualChangeTicks = nowTicks;
-            return forcedChanged || headerChanged
-                ? OrreryFrameChangeResult.ForcedChanged
-                : OrreryFrameChangeResult.Changed;
-        }
+        internal static int QuantizePixels(float value, float tolerance = PositionTolerancePixels) => Quantize(value, tolerance);
+        internal static int QuantizeDepth(float value) => Quantize(value, DepthTolerance);
+        internal static int QuantizeWorld(float value) => Quantize(value, WorldStateTolerance);
+        internal static int QuantizeStyle(float value) => Quantize(value, StyleTolerance);
 
         /// <summary>
-        /// Promotes the latest candidate. It does nothing if no sample has produced a candidate
-        /// since the last acceptance.
+        /// Same clamping as Quantize but for double phases: NaN maps to int.MinValue, -infinity to
+        /// int.MinValue + 1, so the two stay distinct.
         /// </summary>
-        internal void AcceptPublishedFrame(
-            long nowTicks,
-            long conservativeNextPotentialVisualChangeTicks = long.MinValue)
+        internal static int QuantizeOrbitPhase(double value)
         {
-            if (!candidateReady)
-            {
-                return;
-            }
-
-            // Swapping reuses the old accepted buffer as the next candidate instead of allocating.
-            // Afterwards GetCandidateKey returns the previously accepted keys.
-            OrreryFrameSignature previous = acceptedSignature;
-            acceptedSignature = candidateSignature;
-            candidateSignature = previous;
-            hasAcceptedSignature = true;
-            candidateReady = false;
-            pendingPublication = false;
-            forcedInvalidation = false;
-            // The clock baseline moves to the publish time, so a later sample earlier than this
-            // counts as the clock moving backwards.
-            lastSampleTicks = nowTicks;
-            hasSampledClock = true;
-            nextPotentialVisualChangeTicks = ResolveDeadline(
-                nowTicks,
-                conservativeNextPotentialVisualChangeTicks);
+            if (double.IsNaN(value)) { return int.MinValue; }
+            if (double.IsPositiveInfinity(value)) { return int.MaxValue; }
+            if (double.IsNegativeInfinity(value)) { return int.MinValue + 1; }
+            // Example: a phase of 0.5 gives 0.5 / 2^-12 = 2048.
+            double quantized = value / OrbitPhaseTolerance;
+            if (quantized >= int.MaxValue) { return int.MaxValue; }
+            if (quantized <= int.MinValue + 1) { return int.MinValue + 1; }
+            return (int)Math.Round(quantized, MidpointRounding.ToEven);
         }
 
-        /// <summary>
-        /// Forces the next sample past the fast gate and makes it report ForcedChanged. The
-        /// accepted signature is kept.
-        /// </summary>
-        internal void Invalidate()
+        private static int Quantize(float value, float tolerance)
         {
-            forcedInvalidation = true;
-            pendingPublication = true;
-            nextPotentialVisualChangeTicks = long.MinValue;
-        }
-
-        internal void MarkPublicationFailed()
-        {
-            Invalidate();
-        }
-
-        internal OrreryFrameEntryKey GetAcceptedKey(int index)
-        {
-            return acceptedSignature.GetKey(index);
-        }
-
-        internal OrreryFrameEntryKey GetCandidateKey(int index)
-        {
-            return candidateSignature.GetKey(index);
-        }
-
-        internal OrreryFrameSignature GetAcceptedSignatureForTesting()
-        {
-            return acceptedSignature;
-        }
-
-        internal OrreryFrameSignature GetCandidateSignatureForTesting()
-        {
-            return candidateSignature;
-        }
-
-        internal void ResetCounters()
-        {
-        }
-
-        /// <summary>
-        /// With now at 100, a request of 250 gives 250, while 50 or long.MinValue gives 100.
-        /// </summary>
-        private static long ResolveDeadline(long nowTicks, long requestedDeadline)
-        {
-            if (requestedDeadline == long.MinValue || requestedDeadline < nowTicks)
-            {
-                return nowTicks;
-            }
-
-            return requestedDeadline;
-        }
-
-        /// <summary>
-        /// Compares by reference; with duplicates, the first index wins.
-        /// </summary>
-        private static int FindReferenceIndex(
-            IReadOnlyList<OrreryDrawBody>? bodies,
-            OrreryDrawBody candidate)
-        {
-            if (bodies == null)
-            {
-                return -1;
-            }
-
-            for (int i = 0; i < bodies.Count; i++)
-            {
-                if (ReferenceEquals(bodies[i], candidate))
-                {
-                    return i;
-                }
-            }
-
-            return -1;
-        }
-
-        private readonly struct OrreryFrameEntry
-        {
-            internal OrreryFrameEntry(OrreryDrawBody body, uint stableOrdinal, int keyIndex)
-            {
-                Body = body;
-                StableOrdinal = stableOrdinal;
-                KeyIndex = keyIndex;
-            }
-
-            internal OrreryDrawBody Body { get; }
-            internal uint StableOrdinal { get; }
-            internal int KeyIndex { get; }
-            internal bool IncludedInSignature => KeyIndex >= 0;
-        }
-    }
-
-    internal readonly struct OrreryFrameSignatureCounters
-    {
-        internal long ActiveSamples => 0;
-        internal long FastGateEarlyOuts => 0;
-        internal long DetailedChecks => 0;
-        internal long EqualSignatures => 0;
-        internal long ChangedSignatures => 0;
-        internal long ForcedInvalidations => 0;
-        internal long ActiveEntries => 0;
-        internal long EntriesVisited => 0;
-        internal long Projections => 0;
-        internal long FastGateTicks => 0;
-        internal long DetailedSignatureTicks => 0;
-        internal long AdvanceTicks => 0;
-        internal long SignatureTicks => 0;
-        internal long DrawTicks => 0;
-        internal long ProjectionPreparationTicks => 0;
-        internal long DrawObjectCollectionAndSortTicks => 0;
-        internal long DrawSubmissionTicks => 0;
-        internal long CopyPublicationTicks => 0;
-        internal long PublishedFrames => 0;
-        internal long DetailedAdvanceAndSignatureTicks => 0;
-        internal double EqualToChangedRatio => 0;
-        internal double EqualSampleRatio => 0;
-
-        internal OrreryFrameSignatureCounters WithRenderMetrics(
-            long drawTicks,
-            long projectionPreparationTicks,
-            long drawObjectCollectionAndSortTicks,
-            long drawSubmissionTicks,
-            long copyPublicationTicks)
-        {
-            return this;
+            // int.MinValue is kept only for NaN; finite values and -infinity clamp to int.MinValue
+            // + 1 at least, so NaN never collides with a real value.
+            if (float.IsNaN(value)) { return int.MinValue; }
+            if (float.IsPositiveInfinity(value)) { return int.MaxValue; }
+            if (float.IsNegativeInfinity(value)) { return int.MinValue + 1; }
+            // Example: 10.3 px at 0.25 px tolerance gives 41.2, rounded to 41.
+            double quantized = value / tolerance;
+            if (quantized >= int.MaxValue) { return int.MaxValue; }
+            if (quantized <= int.MinValue + 1) { return int.MinValue + 1; }
+            // Banker's rounding makes halfway values such as 40.5 round to 40 rather than always
+            // up.
+            return (int)Math.Round(quantized, MidpointRounding.ToEven);
         }
     }
 }

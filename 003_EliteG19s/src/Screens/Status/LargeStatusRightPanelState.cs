@@ -1,314 +1,547 @@
 using System;
-using System.Globalization;
+using System.Collections.Generic;
 using System.Linq;
-using AudioStreamer;
+using EliteG19s.GPS;
+using EliteG19s.JournalHandlers;
 
-namespace EliteG19s.Screens.Status
+namespace EliteG19s.Screens.Status;
+
+internal sealed class LargeStatusRightPanelState : IEquatable<LargeStatusRightPanelState>
 {
-    /// <summary>
-    /// Identifies a news article. When the key is blank it falls back to the URL, so a headline
-    /// with only a link is still valid.
-    /// </summary>
-    internal sealed class ArticleIdentity : IEquatable<ArticleIdentity>
-    {
-        public ArticleIdentity(string key, string url = null)
-        {
-            Url = Normalize(url);
-            Key = Normalize(key);
-            if (string.IsNullOrWhiteSpace(Key))
-            {
-                Key = Url;
-            }
-        }
-
-        public string Key { get; }
-
-        public string Url { get; }
-
-        public bool IsValid => !string.IsNullOrWhiteSpace(Key);
-
-        public static ArticleIdentity FromUrl(string url)
-            => new(url, url);
-
-        /// <summary>
-        /// Prefers the trimmed URL. Without one, the key is "title|date", with a null part giving
-        /// an empty segment. For example, title "A" and no date gives "A|", while both parts
-        /// missing give "|", which still counts as valid.
-        /// </summary>
-        public static ArticleIdentity Create(string url, string title, string date)
-        {
-            var normalizedUrl = Normalize(url);
-            if (!string.IsNullOrWhiteSpace(normalizedUrl))
-            {
-                return new ArticleIdentity(normalizedUrl, normalizedUrl);
-            }
-
-            var normalizedIdentityParts = new[] { Normalize(title), Normalize(date) };
-            var fallbackKey = string.Join(
-                "|",
-                normalizedIdentityParts);
-            return new ArticleIdentity(fallbackKey);
-        }
-
-        /// <summary>
-        /// Both Key and Url take part in equality, so identities with the same key but different
-        /// URLs are unequal.
-        /// </summary>
-        public bool Equals(ArticleIdentity other)
-            => other != null
-               && string.Equals(Key, other.Key, StringComparison.Ordinal)
-               && string.Equals(Url, other.Url, StringComparison.Ordinal);
-
-        public override bool Equals(object obj)
-            => Equals(obj as ArticleIdentity);
-
-        public override int GetHashCode()
-            => HashCode.Combine(Key, Url);
-
-        private static string Normalize(string value)
-            => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-    }
-
-    internal sealed class NewsHeadlineSnapshot : IEquatable<NewsHeadlineSnapshot>
-    {
-        public NewsHeadlineSnapshot(
-            string title,
-            string date,
-            ArticleIdentity article)
-            : this(title, date, article, null, null)
-        {
-        }
-
-        public NewsHeadlineSnapshot(
-            string title,
-            string date,
-            ArticleIdentity article,
-            string articleText,
-            string articleLanguageName)
-        {
-            Title = Normalize(title);
-            Date = Normalize(date);
-            Article = article;
-            ArticleText = articleText;
-            // A blank language name falls back to "en". ToRssItem passes this name to
-            // CultureInfo.GetCultureInfo, which throws on names it does not recognise.
-            ArticleLanguageName = Normalize(articleLanguageName) is { Length: > 0 } normalizedLanguage
-                ? normalizedLanguage
-                : "en";
-        }
-
-        public NewsHeadlineSnapshot(
-            string title,
-            string date,
-            string articleKey,
-            string articleUrl = null)
-            : this(title, date, new ArticleIdentity(articleKey, articleUrl))
-        {
-        }
-
-        public static NewsHeadlineSnapshot FromArticle(string title, string date, string url)
-            => new(title, date, ArticleIdentity.Create(url, title, date));
-
-        public static NewsHeadlineSnapshot FromRssItem(RssReader.RssItem item)
-            => item is null
-                ? new NewsHeadlineSnapshot(null, null, (ArticleIdentity)null)
-                : new NewsHeadlineSnapshot(
-                    item.Title,
-                    item.Date,
-                    ArticleIdentity.Create(item.Link?.AbsoluteUri, item.Title, item.Date),
-                    item.Text,
-                    item.Language?.Name);
-
-        public string Title { get; }
-
-        public string Date { get; }
-
-        public ArticleIdentity Article { get; }
-
-        public string ArticleText { get; }
-
-        public string ArticleLanguageName { get; }
-
-        /// <summary>
-        /// Usable only with a non-blank title and an article identity that has a key.
-        /// </summary>
-        public bool IsUsable =>
-            !string.IsNullOrWhiteSpace(Title)
-            && Article is not null && Article.IsValid;
-
-        /// <summary>
-        /// Returns null unless the snapshot is usable and carries article text. The link is left
-        /// null when the URL is not absolute.
-        /// </summary>
-        internal RssReader.RssItem ToRssItem()
-        {
-            if (!IsUsable || string.IsNullOrWhiteSpace(ArticleText))
-            {
-                return null;
-            }
-
-            Uri link = null;
-            if (Uri.TryCreate(Article.Url, UriKind.Absolute, out var parsedLink))
-            {
-                link = parsedLink;
-            }
-
-            return new RssReader.RssItem
-            {
-                Title = Title,
-                Date = Date,
-                Text = ArticleText,
-                Link = link,
-                Language = CultureInfo.GetCultureInfo(ArticleLanguageName)
-            };
-        }
-
-        public bool Equals(NewsHeadlineSnapshot other)
-            => other != null
-               && string.Equals(Title, other.Title, StringComparison.Ordinal)
-               && string.Equals(Date, other.Date, StringComparison.Ordinal)
-               && Equals(Article, other.Article)
-               && string.Equals(ArticleText, other.ArticleText, StringComparison.Ordinal)
-               && string.Equals(ArticleLanguageName, other.ArticleLanguageName, StringComparison.Ordinal);
-
-        public override bool Equals(object obj)
-            => Equals(obj as NewsHeadlineSnapshot);
-
-        public override int GetHashCode()
-            => HashCode.Combine(Title, Date, Article, ArticleText, ArticleLanguageName);
-
-        private static string Normalize(string value)
-            => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-    }
+    private static readonly IReadOnlyList<NewsHeadlineSnapshot> EmptyHeadlines =
+        new List<NewsHeadlineSnapshot>().AsReadOnly();
 
     /// <summary>
-    /// Media state with strings trimmed and blanks stored as null, so empty and whitespace-only
-    /// values compare equal.
+    /// This state has no content and no GPS flags, so nothing is selected and IsVisible is false.
     /// </summary>
-    internal sealed class MediaSnapshot : IEquatable<MediaSnapshot>
+    public static LargeStatusRightPanelState Empty { get; }
+        = new(MediaSnapshot.Empty, NavigationRouteSnapshot.Empty, null);
+
+    public LargeStatusRightPanelState(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        RightPanelPage? selectedPage = null,
+        bool gpsAvailable = false,
+        bool gpsTrailAvailable = false)
+        : this(media, route, LargeStatusOrrerySnapshot.Empty, headlines,
+               selectedPage, gpsAvailable, gpsTrailAvailable)
     {
-        public MediaSnapshot(
-            bool isPlaying,
-            string title,
-            string artist,
-            string source,
-            TimeSpan? currentTime = null,
-            TimeSpan? duration = null,
-            string album = null,
-            string chapter = null,
-            bool hasArtwork = false,
-            long mediaVersion = 0)
+    }
+
+    public LargeStatusRightPanelState(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        LargeStatusOrrerySnapshot orrery,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        RightPanelPage? selectedPage = null,
+        bool gpsAvailable = false,
+        bool gpsTrailAvailable = false)
+    {
+        // Null snapshots become their Empty values, so members never need null checks.
+        Media = media ?? MediaSnapshot.Empty;
+        Route = route ?? NavigationRouteSnapshot.Empty;
+        Orrery = orrery ?? LargeStatusOrrerySnapshot.Empty;
+        Headlines = NormalizeHeadlines(headlines);
+        // News counts as available only after filtering, so it depends on usable headlines, not on
+        // the raw input count.
+        Availability = new RightPanelPageAvailability(
+            Media.IsAvailable,
+            Route.IsAvailable,
+            Orrery.IsAvailable,
+            Headlines.Count > 0,
+            gpsAvailable,
+            gpsTrailAvailable);
+        // A requested page that is not available is replaced by the default, so SelectedPage is
+        // always null or an available page.
+        SelectedPage = PreserveSelection(selectedPage, Availability);
+    }
+
+    public LargeStatusRightPanelState(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        bool hasLatLong,
+        Position currentPosition,
+        RightPanelPage? selectedPage = null)
+        : this(media, route, LargeStatusOrrerySnapshot.Empty, headlines,
+               selectedPage, GpsAutoShowController.IsGpsPageAvailable(hasLatLong, currentPosition, false, false), false)
+    {
+    }
+
+    public LargeStatusRightPanelState(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        bool hasLatLong,
+        Position currentPosition,
+        bool isInSrv,
+        bool isOnFootOnPlanet,
+        RightPanelPage? selectedPage = null)
+        : this(media, route, LargeStatusOrrerySnapshot.Empty, headlines,
+               selectedPage, GpsAutoShowController.IsGpsPageAvailable(hasLatLong, currentPosition, isInSrv, isOnFootOnPlanet),
+               GpsAutoShowController.IsGpsPageAvailable(hasLatLong, currentPosition, isInSrv, isOnFootOnPlanet))
+    {
+    }
+
+    public LargeStatusRightPanelState(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        LargeStatusOrrerySnapshot orrery,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        bool hasLatLong,
+        Position currentPosition,
+        RightPanelPage? selectedPage = null)
+        : this(media, route, orrery, headlines,
+               selectedPage, GpsAutoShowController.IsGpsPageAvailable(hasLatLong, currentPosition, false, false), false)
+    {
+    }
+
+    public LargeStatusRightPanelState(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        LargeStatusOrrerySnapshot orrery,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        bool hasLatLong,
+        Position currentPosition,
+        bool isInSrv,
+        bool isOnFootOnPlanet,
+        RightPanelPage? selectedPage = null)
+        : this(media, route, orrery, headlines,
+               selectedPage, GpsAutoShowController.IsGpsPageAvailable(hasLatLong, currentPosition, isInSrv, isOnFootOnPlanet),
+               GpsAutoShowController.IsGpsPageAvailable(hasLatLong, currentPosition, isInSrv, isOnFootOnPlanet))
+    {
+    }
+
+    public MediaSnapshot Media { get; }
+    public NavigationRouteSnapshot Route { get; }
+    public LargeStatusOrrerySnapshot Orrery { get; }
+    /// <summary>
+    /// This is the same snapshot as Orrery, under a second name.
+    /// </summary>
+    public LargeStatusOrrerySnapshot OrrerySnapshot => Orrery;
+    public IReadOnlyList<NewsHeadlineSnapshot> Headlines { get; }
+    public RightPanelPageAvailability Availability { get; }
+    public IReadOnlyList<RightPanelPage> AvailablePages => Availability.AvailablePages;
+    public bool IsGpsPageAvailable => Availability.GpsAvailable;
+    public bool IsGpsTrailPageAvailable => Availability.GpsTrail;
+    public RightPanelPage? SelectedPage { get; }
+    public bool IsVisible => Availability.IsVisible;
+    public bool IsEmpty => !IsVisible;
+
+    public bool IsPageAvailable(RightPanelPage page)
+        => Availability.Contains(page);
+
+    /// <summary>
+    /// Priority order is media, orrery, GPS trail, route, news. The plain GPS page is never picked
+    /// by default, so it only shows when passed in as the selection. Null means nothing to show.
+    /// </summary>
+    public static RightPanelPage? SelectDefault(RightPanelPageAvailability availability)
+    {
+        if (availability == null)
         {
-            IsPlaying = isPlaying;
-            Title = Normalize(title);
-            Artist = Normalize(artist);
-            Source = Normalize(source);
-            Album = Normalize(album);
-            Chapter = Normalize(chapter);
-            CurrentTime = currentTime;
-            Duration = duration;
-            HasArtwork = hasArtwork;
-            MediaVersion = mediaVersion;
+            return null;
         }
 
-        public static MediaSnapshot Empty { get; } = new(false, null, null, null);
+        if (availability.Media)
+        {
+            return RightPanelPage.Media;
+        }
 
-        public static MediaSnapshot Capture(AudioProvider provider)
-            => provider is null
-                ? Empty
-                : new MediaSnapshot(
-                    provider.IsPlaying,
-                    provider.Metadata?.Title ?? provider.CurrentSong ?? provider.CurrentTitle,
-                    provider.CurrentArtist,
-                    provider.Source,
-                    provider.CurrentTime,
-                    provider.CurrentDuration,
-                    provider.CurrentAlbum,
-                    provider.CurrentChapter?.Title,
-                    provider.CurrentArt is not null,
-                    provider.MediaVersion);
+        if (availability.Orrery)
+        {
+            return RightPanelPage.Orrery;
+        }
 
-        public bool IsPlaying { get; }
+        if (availability.GpsTrail)
+        {
+            return RightPanelPage.GpsTrail;
+        }
 
-        public string Title { get; }
+        if (availability.Route)
+        {
+            return RightPanelPage.Route;
+        }
 
-        public string Artist { get; }
+        if (availability.News)
+        {
+            return RightPanelPage.News;
+        }
 
-        public string Source { get; }
+        return null;
+    }
 
-        public string Album { get; }
+    public static RightPanelPage? PreserveSelection(RightPanelPage? selectedPage, RightPanelPageAvailability availability)
+    {
+        if (availability == null)
+        {
+            return null;
+        }
 
-        public string Chapter { get; }
+        // The user's choice wins whenever its page is still offered.
+        if (selectedPage.HasValue && availability.Contains(selectedPage.Value))
+        {
+            return selectedPage;
+        }
 
-        public TimeSpan? CurrentTime { get; }
+        return SelectDefault(availability);
+    }
 
-        public TimeSpan? Duration { get; }
+    public static LargeStatusRightPanelState Capture(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        RightPanelPage? selectedPage = null,
+        bool gpsAvailable = false,
+        bool gpsTrailAvailable = false)
+        => new LargeStatusRightPanelState(
+            media,
+            route,
+            LargeStatusOrrerySnapshot.Empty,
+            headlines,
+            selectedPage,
+            gpsAvailable,
+            gpsTrailAvailable);
 
-        public bool HasArtwork { get; }
+    public static LargeStatusRightPanelState Capture(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        LargeStatusOrrerySnapshot orrery,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        RightPanelPage? selectedPage = null,
+        bool gpsAvailable = false,
+        bool gpsTrailAvailable = false)
+        => new LargeStatusRightPanelState(
+            media,
+            route,
+            orrery,
+            headlines,
+            selectedPage,
+            gpsAvailable,
+            gpsTrailAvailable);
 
-        public long MediaVersion { get; }
+    public static LargeStatusRightPanelState Capture(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        LargeStatusOrrerySnapshot orrery,
+        RightPanelPage? selectedPage = null,
+        bool gpsAvailable = false,
+        bool gpsTrailAvailable = false)
+        => Capture(
+            media,
+            route,
+            orrery,
+            headlines,
+            selectedPage,
+            gpsAvailable,
+            gpsTrailAvailable);
 
-        /// <summary>
-        /// A paused track is not available even when its metadata is complete.
-        /// </summary>
-        public bool IsAvailable => IsPlaying && HasUsableMetadata;
+    public static LargeStatusRightPanelState Capture(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        bool hasLatLong,
+        Position currentPosition,
+        RightPanelPage? selectedPage = null)
+        => new LargeStatusRightPanelState(
+            media,
+            route,
+            headlines,
+            hasLatLong,
+            currentPosition,
+            selectedPage);
 
-        public bool HasUsableMetadata =>
-            HasArtwork
-            || !string.IsNullOrWhiteSpace(Title)
-            || !string.IsNullOrWhiteSpace(Chapter)
-            || !string.IsNullOrWhiteSpace(Artist)
-            || !string.IsNullOrWhiteSpace(Source);
+    public static LargeStatusRightPanelState Capture(
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        LargeStatusOrrerySnapshot orrery,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        bool hasLatLong,
+        Position currentPosition,
+        RightPanelPage? selectedPage = null)
+        => new LargeStatusRightPanelState(
+            media,
+            route,
+            orrery,
+            headlines,
+            hasLatLong,
+            currentPosition,
+            selectedPage);
 
-        /// <summary>
-        /// Ignores playback position, duration and media version. This lets progress ticks be told
-        /// apart from changes to what is actually displayed.
-        /// </summary>
-        internal bool DisplayContentEquals(MediaSnapshot other)
-            => other != null
-               && IsPlaying == other.IsPlaying
-               && string.Equals(Title, other.Title, StringComparison.Ordinal)
-               && string.Equals(Artist, other.Artist, StringComparison.Ordinal)
-               && string.Equals(Source, other.Source, StringComparison.Ordinal)
-               && string.Equals(Album, other.Album, StringComparison.Ordinal)
-               && string.Equals(Chapter, other.Chapter, StringComparison.Ordinal)
-               && HasArtwork == other.HasArtwork;
+    public static LargeStatusRightPanelState Update(
+        LargeStatusRightPanelState previous,
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        IEnumerable<NewsHeadlineSnapshot>? headlines)
+        => Update(
+            previous,
+            media,
+            route,
+            (LargeStatusOrrerySnapshot)null!,
+            headlines,
+            default(bool?),
+            default(bool?));
 
-        public bool Equals(MediaSnapshot other)
-            => other != null
-               && IsPlaying == other.IsPlaying
-               && string.Equals(Title, other.Title, StringComparison.Ordinal)
-               && string.Equals(Artist, other.Artist, StringComparison.Ordinal)
-               && string.Equals(Source, other.Source, StringComparison.Ordinal)
-               && string.Equals(Album, other.Album, StringComparison.Ordinal)
-               && string.Equals(Chapter, other.Chapter, StringComparison.Ordinal)
-               && CurrentTime == other.CurrentTime
-               && Duration == other.Duration
-               && HasArtwork == other.HasArtwork
-               && MediaVersion == other.MediaVersion;
+    public static LargeStatusRightPanelState Update(
+        LargeStatusRightPanelState previous,
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        LargeStatusOrrerySnapshot orrery,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        bool? gpsAvailable = null,
+        bool? gpsTrailAvailable = null)
+    {
+        // A null previous state starts from Empty, so the first update behaves as if nothing was
+        // available before.
+        var state = previous ?? Empty;
+        // Any null argument keeps the previous value. A null orrery keeps the old orrery, and a
+        // null GPS flag keeps the old availability.
+        var next = new LargeStatusRightPanelState(
+            media ?? state.Media,
+            route ?? state.Route,
+            orrery ?? state.Orrery,
+            headlines ?? state.Headlines,
+            state.SelectedPage,
+            gpsAvailable ?? state.Availability.GpsAvailable,
+            gpsTrailAvailable ?? state.Availability.GpsTrail);
 
-        public override bool Equals(object obj)
-            => Equals(obj as MediaSnapshot);
+        // The constructor keeps the old page whenever it is still available. Recomputing here lets
+        // newly available content take over the page.
+        return next.WithSelection(SelectUpdatedPage(state, next));
+    }
 
-        /// <summary>
-        /// Nested because HashCode.Combine takes at most eight values, and this type hashes ten
-        /// fields.
-        /// </summary>
-        public override int GetHashCode()
-            => HashCode.Combine(
-                HashCode.Combine(
-                    IsPlaying,
-                    Title,
-                    Artist,
-                    Source,
-                    Album,
-                    Chapter,
-                    CurrentTime,
-                    Duration),
-                HasArtwork,
-                MediaVersion);
+    public static LargeStatusRightPanelState Update(
+        LargeStatusRightPanelState previous,
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        LargeStatusOrrerySnapshot orrery,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        bool hasLatLong,
+        Position currentPosition)
+        => Update(
+            previous,
+            media,
+            route,
+            orrery,
+            headlines,
+            gpsAvailable: GpsAutoShowController.IsGpsPageAvailable(hasLatLong, currentPosition, false, false),
+            gpsTrailAvailable: false);
 
-        private static string Normalize(string value) =>
-            string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+    public static LargeStatusRightPanelState Update(
+        LargeStatusRightPanelState previous,
+        MediaSnapshot media,
+        NavigationRouteSnapshot route,
+        LargeStatusOrrerySnapshot orrery,
+        IEnumerable<NewsHeadlineSnapshot>? headlines,
+        bool hasLatLong,
+        Position currentPosition,
+        bool isInSrv,
+        bool isOnFootOnPlanet)
+        => Update(
+            previous,
+            media,
+            route,
+            orrery,
+            headlines,
+            gpsAvailable: GpsAutoShowController.IsGpsPageAvailable(hasLatLong, currentPosition, isInSrv, isOnFootOnPlanet),
+            gpsTrailAvailable: GpsAutoShowController.IsGpsPageAvailable(hasLatLong, currentPosition, isInSrv, isOnFootOnPlanet));
+
+    internal static RightPanelPage? SelectUpdatedPage(
+        LargeStatusRightPanelState? previous,
+        LargeStatusRightPanelState? next)
+    {
+        if (next == null)
+        {
+            return null;
+        }
+
+        if (previous == null)
+        {
+            return SelectDefault(next.Availability);
+        }
+
+        // A GPS page counts as selected whether the plain or the trail variant was showing.
+        var selectingGpsPage = previous.SelectedPage == RightPanelPage.Gps ||
+                               previous.SelectedPage == RightPanelPage.GpsTrail;
+        // Once GPS drops out, the panel falls back to the default order rather than keeping a page
+        // with no position data behind it.
+        if (selectingGpsPage &&
+            previous.Availability.GpsAvailable &&
+            !next.Availability.GpsAvailable)
+        {
+            return SelectDefault(next.Availability);
+        }
+
+        // This holds only when a GPS page was selected and is still offered; it then blocks the
+        // media, orrery and route auto-switches below.
+        var preserveSelectedPage = selectingGpsPage
+                                   && next.Availability.Contains(previous.SelectedPage!.Value);
+
+        // A trail that has just become available always takes over, even from a GPS page being
+        // preserved.
+        if (!previous.Availability.GpsTrail && next.Availability.GpsTrail)
+        {
+            return RightPanelPage.GpsTrail;
+        }
+
+        if (!preserveSelectedPage)
+        {
+            // Each switch fires only on the transition from unavailable to available, so a user
+            // who moved away from a page is not pulled back while it stays available.
+            if (!previous.Availability.Media && next.Availability.Media)
+            {
+                return RightPanelPage.Media;
+            }
+
+            // The orrery only displaces route or news; a user on media or GPS keeps that page.
+            if (!previous.Availability.Orrery && next.Availability.Orrery &&
+                (previous.SelectedPage == RightPanelPage.Route ||
+                 previous.SelectedPage == RightPanelPage.News))
+            {
+                return RightPanelPage.Orrery;
+            }
+
+            // A new route never takes over from media.
+            if (!previous.Availability.Route && next.Availability.Route &&
+                previous.SelectedPage != RightPanelPage.Media)
+            {
+                return RightPanelPage.Route;
+            }
+        }
+
+        // With no transition to react to, keep the previous page if it is still offered; otherwise
+        // use the default.
+        return PreserveSelection(previous.SelectedPage, next.Availability);
+    }
+
+    /// <summary>
+    /// True when the selected page's visible content is unchanged, so the page need not be redrawn.
+    /// GPS pages always count as unchanged here. A null selection or an unlisted page never does.
+    /// </summary>
+    internal static bool CanPreserveSelectedPageState(
+        LargeStatusRightPanelState previous,
+        LargeStatusRightPanelState next)
+        => previous != null &&
+           next != null &&
+           previous.SelectedPage == next.SelectedPage &&
+           next.SelectedPage is RightPanelPage page &&
+           page switch
+           {
+               RightPanelPage.Media => previous.Media.DisplayContentEquals(next.Media),
+               RightPanelPage.Route => Equals(previous.Route, next.Route),
+               RightPanelPage.Orrery => Equals(previous.Orrery, next.Orrery),
+               RightPanelPage.News => previous.Headlines.SequenceEqual(next.Headlines),
+               RightPanelPage.Gps or RightPanelPage.GpsTrail => true,
+               _ => false
+           };
+
+    /// <summary>
+    /// The orrery can be refreshed without rebuilding the scene when both states show it and the
+    /// model identity matches, even if other orrery data changed.
+    /// </summary>
+    internal static bool CanUpdateSelectedOrreryPageInPlace(
+        LargeStatusRightPanelState previous,
+        LargeStatusRightPanelState next)
+        => previous != null &&
+           previous.SelectedPage == RightPanelPage.Orrery &&
+           next != null &&
+           next.SelectedPage == RightPanelPage.Orrery &&
+           previous.Orrery.HasSameModelIdentity(next.Orrery);
+
+    internal static bool CanPreserveSelectedPageScene(
+        LargeStatusRightPanelState previous,
+        LargeStatusRightPanelState next)
+        => CanPreserveSelectedPageState(previous, next) ||
+           CanUpdateSelectedOrreryPageInPlace(previous, next);
+
+    /// <summary>
+    /// Changes in the order or set of available pages also count, since these alter what the panel
+    /// draws besides the page itself.
+    /// </summary>
+    internal static bool HasSelectedPageContentChanged(
+        LargeStatusRightPanelState previous,
+        LargeStatusRightPanelState next)
+    {
+        if (previous == null ||
+            next == null ||
+            previous.SelectedPage != next.SelectedPage)
+        {
+            return true;
+        }
+
+        if (!previous.AvailablePages.SequenceEqual(next.AvailablePages))
+        {
+            return true;
+        }
+
+        return !CanPreserveSelectedPageState(previous, next);
+    }
+
+    /// <summary>
+    /// Availability is rebuilt from the same flags and content, so an unavailable page is still
+    /// replaced by the default.
+    /// </summary>
+    public LargeStatusRightPanelState WithSelection(RightPanelPage? selectedPage)
+        => new(
+            Media,
+            Route,
+            Orrery,
+            Headlines,
+            selectedPage,
+            Availability.GpsAvailable,
+            Availability.GpsTrail);
+
+    /// <summary>
+    /// Headlines are compared in order. Two states that list the same headlines in a different
+    /// order are not equal.
+    /// </summary>
+    public bool Equals(LargeStatusRightPanelState? other)
+    {
+        return other != null
+               && Equals(Media, other.Media)
+               && Equals(Route, other.Route)
+               && Equals(Orrery, other.Orrery)
+               && Equals(Availability, other.Availability)
+               && SelectedPage == other.SelectedPage
+               && Headlines.SequenceEqual(other.Headlines);
+    }
+
+    public override bool Equals(object? obj) => Equals(obj as LargeStatusRightPanelState);
+
+    /// <summary>
+    /// Hashes the same members as Equals, in headline order, so equal states hash alike.
+    /// </summary>
+    public override int GetHashCode()
+    {
+        var hash = new HashCode();
+        hash.Add(Media);
+        hash.Add(Route);
+        hash.Add(Orrery);
+        hash.Add(Availability);
+        hash.Add(SelectedPage);
+        foreach (var headline in Headlines)
+        {
+            hash.Add(headline);
+        }
+
+        return hash.ToHashCode();
+    }
+
+    private static IReadOnlyList<NewsHeadlineSnapshot> NormalizeHeadlines(IEnumerable<NewsHeadlineSnapshot>? headlines)
+    {
+        if (headlines == null)
+        {
+            // A null input shares one static empty list, so no allocation is made.
+            return EmptyHeadlines;
+        }
+
+        // Null and unusable headlines are dropped and at most the first three are kept, in input
+        // order. If none survive, the News page is unavailable.
+        var normalized = headlines
+            .Where(headline => headline?.IsUsable == true)
+            .Take(3)
+            .ToList();
+        return normalized.AsReadOnly();
     }
 }
