@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EliteG19s.Core.Tests;
 
-// Issue 13: the surface GPS of the running program follows the positions the game writes to Status.json.
+// The surface GPS of the running program follows the positions the game writes to Status.json.
 [Collection(ProgramCollection.Name)]
 public class GpsWaypointTests(ProgramFixture program)
 {

@@ -5,7 +5,7 @@ using Proxy = plugin::EliteG19s.VoiceAttack.RemoteControlProxy;
 
 namespace EliteG19s.Core.Tests;
 
-// Issue 14: a music folder plays through the running program's audio controller onto the output stand-in.
+// A music folder plays through the running program's audio controller onto the output stand-in.
 [Collection(ProgramCollection.Name)]
 public class MusicFolderTests(ProgramFixture program)
 {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EliteG19s.Core.Tests;
 
-// Issue 15: another program posts a command to the webhook listener, which the fixture enables on a loopback port.
+// Another program posts a command to the webhook listener, which the fixture enables on a loopback port.
 [Collection(ProgramCollection.Name)]
 public class WebhookTests(ProgramFixture program)
 {

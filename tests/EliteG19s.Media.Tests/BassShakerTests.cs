@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EliteG19s.Media.Tests;
 
-// Issue 14: a hyperspace jump kicks the bass shaker; what reaches the output is non-silent and within the limiter's ceiling.
+// A hyperspace jump kicks the bass shaker; what reaches the output is non-silent and within the limiter's ceiling.
 [Collection(AudioOutputCollection.Name)]
 public class BassShakerTests
 {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EliteG19s.Media.Tests;
 
-// Issue 14: a music file plays through the program's track player onto the output device, with pause and resume.
+// A music file plays through the program's track player onto the output device, with pause and resume.
 [Collection(AudioOutputCollection.Name)]
 public class MusicTrackTests
 {

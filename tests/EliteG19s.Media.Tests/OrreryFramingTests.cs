@@ -8,7 +8,7 @@ using StarSystem = EDDBInfo.Models.Spansh.StarSystem;
 
 namespace EliteG19s.Media.Tests;
 
-// Issue 13: the orrery render session frames a star, two planets and a moon inside the display.
+// The orrery render session frames a star, two planets and a moon inside the display.
 public class OrreryFramingTests
 {
     private const double LightSecondsPerAu = 499.004;

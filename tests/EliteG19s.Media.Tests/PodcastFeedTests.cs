@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EliteG19s.Media.Tests;
 
-// Issue 14: a podcast's RSS feed, served on this machine, lists its episodes.
+// A podcast's RSS feed, served on this machine, lists its episodes.
 public class PodcastFeedTests
 {
     private static readonly byte[] Cover = Encoding.ASCII.GetBytes("cover-art");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EliteG19s.Media.Tests;
 
-// Issue 13: without a VR runtime both overlay displays take their own "not available" path.
+// Without a VR runtime both overlay displays take their own "not available" path.
 public class VrOverlayTests
 {
     [Fact]

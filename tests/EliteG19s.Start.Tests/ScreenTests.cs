@@ -11,7 +11,7 @@ using Xunit;
 
 namespace EliteG19s.Start.Tests;
 
-/// <summary>Issue 11: screens of the colour LCD fed by the running program's managers.</summary>
+/// <summary>Screens of the colour LCD fed by the running program's managers.</summary>
 public partial class DesktopStartTests
 {
     [Fact]
