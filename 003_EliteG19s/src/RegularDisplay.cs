@@ -687,8 +687,7 @@ namespace EliteG19s
 			var scaled = value * multiplier;
 			// Rounds to the nearest multiple of 8, with midpoints going up. For example, 1020
 			// becomes 1024 and 1012 becomes 1016.
-			var rounded = (int)Math.Round(scaled / 8, MidpointRounding.AwayFromZero) * 8;
-			return rounded;
+			return (int)Math.Round(scaled / 8, MidpointRounding.AwayFromZero) * 8;
 		}
 
 		/// <summary>

@@ -1249,8 +1249,7 @@ public class ScreenManager : IDisposable, ISpaceTrafficControlProvider, IAudioMa
 
     public IEnumerable<TScreenType> FindScreens<TScreenType>()
     {
-        IEnumerable<TScreenType> result = Displays.SelectMany(d => d.Screens.Values.OfType<TScreenType>());
-        return result;
+        return Displays.SelectMany(d => d.Screens.Values.OfType<TScreenType>());
     }
 
     public bool Run()
@@ -2000,8 +1999,7 @@ public class ScreenManager : IDisposable, ISpaceTrafficControlProvider, IAudioMa
 
     public async Task<string?> Ask(Display display, string header, string message, string[] options, double durationSeconds, bool isDropdown = false, Action<string>? onHighlight = null)
     {
-        var result = await (PopupManager?.Ask(display, header, message, options, durationSeconds, isDropdown, onHighlight) ?? Task.FromResult<string?>(null));
-        return result;
+        return await (PopupManager?.Ask(display, header, message, options, durationSeconds, isDropdown, onHighlight) ?? Task.FromResult<string?>(null));
     }
 
 

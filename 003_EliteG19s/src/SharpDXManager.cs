@@ -304,8 +304,7 @@ namespace EliteG19s
         public static Color GetRGBFromHLS(short h, short l, short s)
         {
             int rgb = NativeMethods.ColorHLSToRGB(h, l, s);
-            Color c = new Color(rgb) { A = 255 };
-            return c;
+            return new Color(rgb) { A = 255 };
         }
 
         public static Vector4 ChangeColor(Vector4 rgba, float hueAmount, float satAmount, float briAmount)
@@ -624,8 +623,7 @@ namespace EliteG19s
                 {
                     stream = colorTransformer.Transform(stream, ColorMatrix, GetTransformedColor(EliteColors.Background));
                 }
-                var bitmap = new System.Drawing.Bitmap(System.Drawing.Image.FromStream(stream));
-                return bitmap;
+                return new System.Drawing.Bitmap(System.Drawing.Image.FromStream(stream));
             }
             catch (Exception ex)
             {

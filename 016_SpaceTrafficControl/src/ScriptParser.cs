@@ -1059,8 +1059,7 @@ namespace SpaceTrafficControl
                     // catches and stops on.
                     int min = int.Parse(m.Groups["min"].Value, CultureInfo.InvariantCulture);
                     int max = int.Parse(m.Groups["max"].Value, CultureInfo.InvariantCulture);
-                    ScriptDelay ret = new ScriptDelay(min, max);
-                    return ret;
+                    return new ScriptDelay(min, max);
                 }
             }
             return null;

@@ -353,8 +353,7 @@ namespace EliteG19s.GPS
 
             float epsilon = Math.Max(0, tolerance);
 
-            var simplified = SimplifyRange(points, 0, points.Count - 1, epsilon);
-            return simplified;
+            return SimplifyRange(points, 0, points.Count - 1, epsilon);
         }
 
         /// <summary>

@@ -33,14 +33,12 @@ namespace EliteG19s.Menus
 
         private async Task<List<MenuNode>> CreateTwitchItems()
         {
-            var results = new List<MenuNode>();
-            return results;
+            return new List<MenuNode>();
         }
 
         private Menu CreateCommodityMenu()
         {
-            var result = new Menu() { Name = "Commodity Search…" };
-            return result;
+            return new Menu() { Name = "Commodity Search…" };
         }
 
         private void OpenScreen(string screenName)

@@ -293,8 +293,7 @@ namespace EliteG19s.MonoScreens
             // An input of zero gives negative infinity dB, which clamps to a ratio of 0.
             var dB = 20 * Math.Log10(value);
             // Maps -70..0 dB onto 0..1, e.g. -35 dB gives 0.5.
-            var ratio = MathUtil.Clamp((float)((dB - minDB) / dBRange), 0f, 1f);
-            return ratio;
+            return MathUtil.Clamp((float)((dB - minDB) / dBRange), 0f, 1f);
         }
 
         protected override void DrawScreen(Vector2 startPosition, long ticks)

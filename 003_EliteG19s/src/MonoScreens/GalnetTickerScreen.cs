@@ -57,13 +57,12 @@ namespace EliteG19s.MonoScreens
         }
         private ScrollItemTickerAnimation CreateAnimationCallback(RssItem item)
         {
-            var animation = new GalnetTickerAnimation(Display, item, 8, FontSize.Small, FontSize.ExtraSmall, true)
+            return new GalnetTickerAnimation(Display, item, 8, FontSize.Small, FontSize.ExtraSmall, true)
             {
                 IconBrush = Display.GetBrush(EliteBrush.Black),
                 TitleBrush = Display.GetBrush(EliteBrush.Black),
                 DateBrush = Display.GetBrush(EliteBrush.Black)
             };
-            return animation;
         }
         public override bool OnButton(CalbeliaButtonEventArgs e)
         {

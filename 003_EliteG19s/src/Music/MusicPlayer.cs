@@ -3055,8 +3055,7 @@ namespace EliteG19s.Music
         /// <param name="url">URL provided by the user.</param>
         public async Task<Podcast> GetPodcastFeed(Uri url, CancellationToken cancellationToken)
         {
-            var podcast = await podcastManager.DownloadFeed(url, cancellationToken);
-            return podcast;
+            return await podcastManager.DownloadFeed(url, cancellationToken);
         }
 
         private void Skip(int seconds)

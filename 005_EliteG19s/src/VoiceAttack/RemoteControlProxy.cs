@@ -176,14 +176,12 @@ namespace EliteG19s.VoiceAttack
 
         public AudioMetadataDTO GetWhatsPlaying()
         {
-            var dto = SendResult<AudioMetadataDTO>("GetWhatsPlaying");
-            return dto;
+            return SendResult<AudioMetadataDTO>("GetWhatsPlaying");
         }
 
         public LocationDTO GetStatus()
         {
-            var dto = SendResult<LocationDTO>("GetStatus");
-            return dto;
+            return SendResult<LocationDTO>("GetStatus");
         }
 
         // Orrery

@@ -40,8 +40,7 @@ namespace EliteG19s.RemoteCommands.Handlers
 
             // The result reports whether RemoteControl ran the macro, unlike the other handlers,
             // which always answer true.
-            bool ok = await remoteControl.ExecuteMacroAsync(name, variables).ConfigureAwait(false);
-            return ok;
+            return await remoteControl.ExecuteMacroAsync(name, variables).ConfigureAwait(false);
         }
     }
 }

@@ -106,8 +106,7 @@ public sealed class GalnetFeedSnapshot : IEquatable<GalnetFeedSnapshot>
             return EmptyItems;
         }
 
-        var readOnly = new System.Collections.ObjectModel.ReadOnlyCollection<RssReader.RssItem>(usable);
-        return readOnly;
+        return new System.Collections.ObjectModel.ReadOnlyCollection<RssReader.RssItem>(usable);
     }
 
     private static bool UriEquals(Uri? first, Uri? second)
