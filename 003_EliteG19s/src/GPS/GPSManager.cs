@@ -516,7 +516,7 @@ namespace EliteG19s.GPS
 						// per update. At 20001 points, 1000 are removed and 19001 remain, so the
 						// next prune is about a thousand samples away. Both lists are trimmed by
 						// the same count to stay parallel.
-						if ( path.Count > 20000 )
+						if ( path.Count > MaxPathPoints )
 						{
 							int removeCount = CalculatePathPruneCount( path.Count );
 							path.RemoveRange( 0, removeCount );
@@ -531,7 +531,7 @@ namespace EliteG19s.GPS
 				// Only samples that arrive within 1.5 s of the previous one feed the speed
 				// average. Older or out-of-order samples report the last average and a travelled
 				// distance of zero.
-				if ( hasValidDelta && timeDiffNew > 0 && timeDiffNew <= 1.5 )
+				if ( hasValidDelta && timeDiffNew > 0 && timeDiffNew <= MaxInterpolationGapSeconds )
 				{
 					this.IsReceiving = true;
 					distFromLastVerified = GPSUtil.CalculateDistance( radius, prevPos, pos );
@@ -963,8 +963,7 @@ namespace EliteG19s.GPS
 				return closest;
 			}
 
-			var body = system.Bodies.FirstOrDefault( b => b.Name.Equals( bodyName, StringComparison.OrdinalIgnoreCase ) );
-			return body;
+			return system.Bodies.FirstOrDefault( b => b.Name.Equals( bodyName, StringComparison.OrdinalIgnoreCase ) );
 		}
 
 		public void LoadWaypoints()

@@ -707,8 +707,8 @@ internal sealed class OrreryRenderSession : IDisposable
                 TimeSpan.TicksPerSecond,
                 viewport,
                 cameraPose.Distance,
-                0.25f,
-                499f,
+                OrreryViewportCalculator.MinimumCameraDistance,
+                OrreryViewportCalculator.MaximumCameraDistance,
                 Array.Empty<OrreryAdaptiveProjectedDisk>());
             return false;
         }
@@ -775,8 +775,8 @@ internal sealed class OrreryRenderSession : IDisposable
             TimeSpan.TicksPerSecond,
             viewport,
             currentPose.Distance,
-            0.25f,
-            499f,
+            OrreryViewportCalculator.MinimumCameraDistance,
+            OrreryViewportCalculator.MaximumCameraDistance,
             evaluatedDisks);
         if (decision.Action == OrreryAdaptiveFramingAction.Widen)
         {
@@ -826,8 +826,8 @@ internal sealed class OrreryRenderSession : IDisposable
             destinationPose = OrreryAdaptiveFramingPolicy.ScaleCameraDistance(
                 currentPose,
                 resolvedFactor,
-                0.25f,
-                499f);
+                OrreryViewportCalculator.MinimumCameraDistance,
+                OrreryViewportCalculator.MaximumCameraDistance);
             return destinationPose.IsFinite;
         }
 
@@ -836,8 +836,8 @@ internal sealed class OrreryRenderSession : IDisposable
         OrreryCameraPose tightenedPose = OrreryAdaptiveFramingPolicy.ScaleCameraDistance(
             currentPose,
             decision.DistanceFactor,
-            0.25f,
-            499f);
+            OrreryViewportCalculator.MinimumCameraDistance,
+            OrreryViewportCalculator.MaximumCameraDistance);
         bool clear = tightenedPose.IsFinite &&
                      AreAdaptiveCandidatesClearAt(
                          candidateOrdinals,
@@ -1955,8 +1955,8 @@ internal sealed class OrreryRenderSession : IDisposable
         return OrreryAdaptiveFramingPolicy.ScaleCameraDistance(
             cameraPose,
             distanceFactor,
-            0.25f,
-            499f);
+            OrreryViewportCalculator.MinimumCameraDistance,
+            OrreryViewportCalculator.MaximumCameraDistance);
     }
 
     private bool AreAdaptiveCandidatesClearAt(OrreryCameraPose proposedPose)

@@ -526,12 +526,12 @@ public partial class OrreryScreen
 				: previousWorldPose;
 			if (!pose.IsFinite)
 			{
-				// The last fallback rebuilds a pose from the stored relative offsets, with 0.25f
-				// and 499f passed as the distance limits.
+				// The last fallback rebuilds a pose from the stored relative offsets, with the
+				// minimum and maximum camera distances passed as the distance limits.
 				pose = session.CameraPose.IsFinite
 					? session.CameraPose
 					: OrreryViewportCalculator.SanitizeCameraInput(
-						cameraPosition, cameraTarget, 0.25f, 499f, cameraPosition - cameraTarget);
+						cameraPosition, cameraTarget, OrreryViewportCalculator.MinimumCameraDistance, OrreryViewportCalculator.MaximumCameraDistance, cameraPosition - cameraTarget);
 			}
 
 			SynchronizeInteractivePose(pose, CameraFocus);
@@ -588,7 +588,7 @@ public partial class OrreryScreen
 		cameraPosition = worldPose.Position - focusPosition;
 		cameraTarget = worldPose.Target - focusPosition;
 		OrreryCameraPose sanitized = OrreryViewportCalculator.SanitizeCameraInput(
-			cameraPosition, cameraTarget, 0.25f, 499f,
+			cameraPosition, cameraTarget, OrreryViewportCalculator.MinimumCameraDistance, OrreryViewportCalculator.MaximumCameraDistance,
 			worldPose.Position - worldPose.Target);
 		cameraPosition = sanitized.Position;
 		cameraTarget = sanitized.Target;

@@ -239,7 +239,7 @@ namespace EliteG19s.Screens
                 // speed -4, the same value as the default in OrreryScreenSettings.
                 case Keys.Oemcomma: ChangeSpeed(-1); return true;
                 case Keys.OemPeriod: ChangeSpeed(1); return true;
-                case Keys.Space: SetSpeed(-4); return true;
+                case Keys.Space: SetSpeed(DefaultSpeed); return true;
                 default: return false;
             }
         }
@@ -687,7 +687,7 @@ namespace EliteG19s.Screens
 
     public class OrreryScreenSettings
     {
-        public int Speed { get; set; } = -4;
+        public int Speed { get; set; } = OrreryScreen.DefaultSpeed;
 
         public OrreryFramingPreset? FramingPreset { get; set; }
     }

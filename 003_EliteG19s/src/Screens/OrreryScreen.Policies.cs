@@ -104,12 +104,12 @@ namespace EliteG19s.Screens
         /// </summary>
         internal static bool ShouldRenderRealtimeFlightMarkers(int speed, bool showFlightVisualization = true)
         {
-            return showFlightVisualization && speed == -4;
+            return showFlightVisualization && speed == RealtimeSpeed;
         }
 
         internal static bool ShouldUseAbsoluteRealtimePhase(int speed)
         {
-            return ResolveSpeed(speed).Speed == -4;
+            return ResolveSpeed(speed).Speed == RealtimeSpeed;
         }
 
         internal static bool ShouldClearFlightPresentation(
@@ -417,7 +417,7 @@ namespace EliteG19s.Screens
         {
             return speed switch
             {
-                -4 => new OrrerySpeedSetting(-4, 1.0 / 86400, "realtime"),
+                RealtimeSpeed => new OrrerySpeedSetting(RealtimeSpeed, 1.0 / 86400, "realtime"),
                 -3 => new OrrerySpeedSetting(-3, 1.0 / 1440, "1 second is 1 Earth minute"),
                 -2 => new OrrerySpeedSetting(-2, 1.0 / 24, "1 second is 1 Earth hour"),
                 -1 => new OrrerySpeedSetting(-1, 0.25, "1 second is 6 Earth hours"),
@@ -435,7 +435,7 @@ namespace EliteG19s.Screens
                 11 => new OrrerySpeedSetting(11, 18262, "1 second is 50 Earth years"),
                 12 => new OrrerySpeedSetting(12, 36524, "1 second is 100 Earth years"),
                 13 => new OrrerySpeedSetting(13, 365240, "1 second is 1000 Earth years"),
-                _ => new OrrerySpeedSetting(-4, 1.0 / 86400, "realtime")
+                _ => new OrrerySpeedSetting(RealtimeSpeed, 1.0 / 86400, "realtime")
             };
         }
 
@@ -529,7 +529,7 @@ namespace EliteG19s.Screens
         internal static bool HasExceededCameraDragThreshold(
             System.Drawing.Point start,
             System.Drawing.Point current,
-            int threshold = 4)
+            int threshold = CameraDragThresholdPixels)
         {
             // A negative threshold is treated as zero. Long arithmetic prevents overflow of the
             // squared distance, and comparing squares avoids a square root. For example, the
@@ -650,7 +650,7 @@ namespace EliteG19s.Screens
             Vector3 target,
             float deltaX,
             float deltaY,
-            float radiansPerPixel = 0.01f)
+            float radiansPerPixel = CameraOrbitRadiansPerPixel)
         {
             OrreryCameraPose currentPose =
                 OrreryViewportCalculator.SanitizeCameraInput(
@@ -698,16 +698,16 @@ namespace EliteG19s.Screens
             // Each wheel notch scales the distance by 0.9. For example, delta 2 turns 100 into 81,
             // and delta -1 turns 100 into about 111. A non-finite result snaps to the limit the
             // zoom was heading toward.
-            double nextDistance = currentPose.Distance * Math.Pow(0.9f, delta);
+            double nextDistance = currentPose.Distance * Math.Pow(CameraDollyScale, delta);
             float clampedDistance = !double.IsFinite(nextDistance)
-                ? delta > 0 ? 0.25f : 499f
+                ? delta > 0 ? OrreryViewportCalculator.MinimumCameraDistance : OrreryViewportCalculator.MaximumCameraDistance
                 : (float)nextDistance;
             // The camera distance always stays within 0.25 to 499, however many notches arrive at
             // once.
             clampedDistance = Math.Max(
-                0.25f,
+                OrreryViewportCalculator.MinimumCameraDistance,
                 Math.Min(
-                    499f,
+                    OrreryViewportCalculator.MaximumCameraDistance,
                     clampedDistance));
             Vector3 direction = currentPose.Position - currentPose.Target;
             direction /= currentPose.Distance;

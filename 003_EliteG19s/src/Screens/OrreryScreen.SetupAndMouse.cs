@@ -655,7 +655,7 @@ namespace EliteG19s.Screens
             {
                 var pose = cameraDragMode == CameraDragMode.Pan
                     ? CalculateCameraPanPose(cameraPosition, cameraTarget, deltaX, deltaY, Display.Width, Display.Height)
-                    : CalculateCameraOrbitPose(cameraPosition, cameraTarget, deltaX, deltaY, 0.01f);
+                    : CalculateCameraOrbitPose(cameraPosition, cameraTarget, deltaX, deltaY, CameraOrbitRadiansPerPixel);
                 ApplyInteractiveRelativePose(pose);
             }
             cameraDragLastLocation = location;

@@ -761,7 +761,7 @@ namespace EliteG19s.Screens
             buttonRect.Y += buttonSize + buttonMargin;
 
             // Reset sets speed index -4 directly, while the neighbouring buttons step it by one.
-            AddButton(new InteractiveButton(display, FontAwesome.play, "Reset Speed", fontSize, () => SetSpeed(-4)) { IsVisible = hide }, buttonRect);
+            AddButton(new InteractiveButton(display, FontAwesome.play, "Reset Speed", fontSize, () => SetSpeed(DefaultSpeed)) { IsVisible = hide }, buttonRect);
             buttonRect.Y += buttonSize + buttonMargin;
 
             AddButton(new InteractiveButton(display, FontAwesome.forward, "Faster", fontSize, () => ChangeSpeed(1)) { IsVisible = hide }, buttonRect);

@@ -323,7 +323,7 @@ namespace EliteG19s.Screens
 
             // Speed -4 is the realtime step; positions are recomputed from absolute ticks on the
             // UI thread at once instead of waiting for the next animated step.
-            if (speed == -4)
+            if (speed == RealtimeSpeed)
             {
                 try
                 {

@@ -1987,13 +1987,13 @@ namespace EliteG19s.Screens.AudioVisualizations
 
             float radiusRange = outerRadius - innerRadius;
 
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < RayCount; i++)
             {
                 float rayValue = _raysAdaptiveMagnitudes[i];
 
                 // The 256 rays cover a full turn, about 1.4 degrees apart, offset by the current
                 // rotation angle.
-                float angle = _rotationAngle + (i / 256.0f) * MathUtil.TwoPi;
+                float angle = _rotationAngle + (i / (float)RayCount) * MathUtil.TwoPi;
                 float rayLength = innerRadius + rayValue * radiusRange;
 
                 float cosA = (float)Math.Cos(angle);
