@@ -33,7 +33,7 @@ namespace EliteG19s.Orreries
         public List<OrreryRingObject> RingDrawObjects { get; private set; } = [];
         public List<OrreryOrbitObject> OrbitDrawObjects { get; private set; } = [];
         // Pooled orbit-line segments; the first orbitDrawObjectCount are refilled in place each Render.
-        private readonly OrreryOrbitObject2[] availableOrbitObjects = new OrreryOrbitObject2[MAXORBITLINESEGMENTS];
+        private readonly OrreryOrbitSegmentObject[] availableOrbitObjects = new OrreryOrbitSegmentObject[MAXORBITLINESEGMENTS];
         private int orbitDrawObjectCount;
         private SharpDX.Vector3 totalDistanceVector = new( -1, -1, -1 );
         private float maxRingRadius = -1;

@@ -12,14 +12,14 @@ namespace EliteG19s.Orreries
     /// Draws a single straight segment between StartPoint and EndPoint, clipped against the owner's
     /// sphere.
     /// </summary>
-    public class OrreryOrbitObject2 : IOrreryDrawObject, IDisposable
+    public class OrreryOrbitSegmentObject : IOrreryDrawObject, IDisposable
     {
         private bool disposedValue;
         private readonly IOrreryGraphicsProvider graphicsProvider;
 
         private SharpDX.Direct2D1.Brush brush;
 
-        public OrreryOrbitObject2(OrreryDrawBody orreryDrawBody, IOrreryGraphicsProvider graphicsProvider)
+        public OrreryOrbitSegmentObject(OrreryDrawBody orreryDrawBody, IOrreryGraphicsProvider graphicsProvider)
         {
             this.graphicsProvider = graphicsProvider;
             this.Body = orreryDrawBody.Body;
