@@ -21,10 +21,10 @@ namespace PictureConverter
             var task = await Task.Run(() =>
             {
                 var i = 0;
-                var bSucessful = false;
+                var succeeded = false;
                 string? jpegPath = null;
 
-                while (i < 5 && !bSucessful)
+                while (i < 5 && !succeeded)
                 {
                     try
                     {
@@ -134,7 +134,7 @@ namespace PictureConverter
                         // The bitmap is deleted only after the JPEG has been saved, so a failed
                         // save keeps the source for the next attempt.
                         File.Delete(bmpPath);
-                        bSucessful = true;
+                        succeeded = true;
                     }
                     catch (Exception e)
                     {

@@ -451,9 +451,9 @@ public class OrreryBody
     /// </summary>
     private static double CalculateMass(Body body, int level)
     {
-        var nonTerrestrialDefautl = (float)Math.Pow(10, -(level - 1));
+        var nonTerrestrialDefault = (float)Math.Pow(10, -(level - 1));
 
-        return body.EarthMasses ?? (body.SolarMasses != null ? body.SolarMasses.Value * 332946 : nonTerrestrialDefautl);
+        return body.EarthMasses ?? (body.SolarMasses != null ? body.SolarMasses.Value * 332946 : nonTerrestrialDefault);
     }
 
     private void AddChild(Body kid, List<Body> availableBodies, double maxDistance, bool isParented)
@@ -599,10 +599,10 @@ public class OrreryBody
 
         foreach (var child in Children)
         {
-            var thingee = child.Search(predicate);
-            if (thingee != null)
+            var found = child.Search(predicate);
+            if (found != null)
             {
-                return thingee;
+                return found;
             }
         }
 

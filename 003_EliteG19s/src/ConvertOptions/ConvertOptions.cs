@@ -304,20 +304,20 @@ namespace EliteG19s.ConvertOptions
             if (Options.RadioStations != null)
             {
                 // Every station that matches is updated.
-                foreach (var radioSidewindwerStation in Options.RadioStations.Where(r => r.Url.AbsoluteUri.StartsWith("http://radiosidewinder.com")))
+                foreach (var station in Options.RadioStations.Where(r => r.Url.AbsoluteUri.StartsWith("http://radiosidewinder.com")))
                 {
                     // Replace changes every "http:" in the address, not only the scheme.
-                    radioSidewindwerStation.Url = new Uri(radioSidewindwerStation.Url.AbsoluteUri.Replace("http:", "https:"));
+                    station.Url = new Uri(station.Url.AbsoluteUri.Replace("http:", "https:"));
                 }
                 
                 // Changed Radio Skvortsov url
-                foreach (var radioSidewindwerStation in Options.RadioStations.Where(r => r.Name == "Radio Skvortsov"))
+                foreach (var station in Options.RadioStations.Where(r => r.Name == "Radio Skvortsov"))
                 {
-                     radioSidewindwerStation.Url = new Uri("https://cast1.torontocast.com:3225/stream.m3u");
+                     station.Url = new Uri("https://cast1.torontocast.com:3225/stream.m3u");
                 }
-                foreach (var radioSidewindwerStation in Options.RadioStations.Where(r => r.Name == "Hutton Orbital Radio"))
+                foreach (var station in Options.RadioStations.Where(r => r.Name == "Hutton Orbital Radio"))
                 {
-                    radioSidewindwerStation.Url = new Uri("https://quincy.torontocast.com/hutton");
+                    station.Url = new Uri("https://quincy.torontocast.com/hutton");
                 }
             }
         }

@@ -144,7 +144,7 @@ namespace EliteG19s.GPS
 		private DateTime lastPositionTimeStamp;
 		private bool isCheckpointCrossedThisUpdate = false;
 
-		private Body? cachedbody;
+		private Body? cachedBody;
 		private long _cachedRegionsSystemAddress;
 		private int _cachedRegionsBodyId;
 		private List<(double tangentX, double tangentZ, double normalX, double normalZ)>? _cachedRegions;
@@ -257,7 +257,7 @@ namespace EliteG19s.GPS
 
 				if ( !target.IsUnknown )
 				{
-					distToTarget = GPSUtil.CalculateDistance( this.cachedbody, predictedPosition, target );
+					distToTarget = GPSUtil.CalculateDistance( this.cachedBody, predictedPosition, target );
 					if ( distToTarget < DistanceEpsilonMeters )
 					{
 						eta = TimeSpan.Zero;
@@ -294,8 +294,8 @@ namespace EliteG19s.GPS
 
 		private void RecalculateRadius()
 		{
-			var sizeOfDegreeLongitude = GPSUtil.CalculateDistance( this.cachedbody, 0, 0, 0.0001, 0 );
-			this.MetersPerDegree = GPSUtil.CalculateDistance( this.cachedbody, 0, 0, 1, 0 );
+			var sizeOfDegreeLongitude = GPSUtil.CalculateDistance( this.cachedBody, 0, 0, 0.0001, 0 );
+			this.MetersPerDegree = GPSUtil.CalculateDistance( this.cachedBody, 0, 0, 1, 0 );
 		}
 
 		private void ResetMotionState( Position baselinePos, DateTime baselineTime )
@@ -369,12 +369,12 @@ namespace EliteG19s.GPS
 				}
 
 				// Needed to update RaceGenerator calculations when the body is changed
-				var systemBodyChanged = this.cachedbody?.Name != newBodyName || this.MetersPerDegree == 0;
+				var systemBodyChanged = this.cachedBody?.Name != newBodyName || this.MetersPerDegree == 0;
 				// A new body changes the radius used for distances, so MetersPerDegree is
 				// recalculated. Path and scan points from the old body are dropped.
 				if ( systemBodyChanged )
 				{
-					this.cachedbody = e.Body;
+					this.cachedBody = e.Body;
 					this.RecalculateRadius();
 
 					lock ( this.pathLock )
@@ -421,9 +421,9 @@ namespace EliteG19s.GPS
 		{
 			if ( bodyName is not null )
 			{
-				if ( this.cachedbody == null || this.cachedbody.Name != bodyName )
+				if ( this.cachedBody == null || this.cachedBody.Name != bodyName )
 				{
-					this.cachedbody = this.FindBodyInCurrentSystem( bodyName );
+					this.cachedBody = this.FindBodyInCurrentSystem( bodyName );
 					this.RecalculateRadius();
 				}
 			}
@@ -444,7 +444,7 @@ namespace EliteG19s.GPS
 				double headingRad = GPSUtil.DegreeToRadians( normalizedHeading );
 				// Body radius is in km and is converted to metres. Without body data, the 1000 km
 				// default gives 1,000,000 m.
-				double radius = ( cachedbody?.Radius ?? DefaultBodyRadiusKm ) * 1000.0;
+				double radius = ( cachedBody?.Radius ?? DefaultBodyRadiusKm ) * 1000.0;
 				double timeDiffNew = ( timestamp - lastPositionTimeStamp ).TotalSeconds;
 				bool hasValidDelta = timestamp > lastPositionTimeStamp;
 
@@ -572,7 +572,7 @@ namespace EliteG19s.GPS
 				}
 				else
 				{
-					distToTarget = GPSUtil.CalculateDistance( this.cachedbody, pos, target );
+					distToTarget = GPSUtil.CalculateDistance( this.cachedBody, pos, target );
 					if ( distToTarget < DistanceEpsilonMeters )
 					{
 						eta = TimeSpan.Zero;
@@ -945,7 +945,7 @@ namespace EliteG19s.GPS
 
 		public double CalculateDistance( Position there )
 		{
-			return GPSUtil.CalculateDistance( this.cachedbody, this.CurrentPosition, there );
+			return GPSUtil.CalculateDistance( this.cachedBody, this.CurrentPosition, there );
 		}
 
 		protected virtual Body? FindBodyInCurrentSystem( string bodyName )
@@ -1308,7 +1308,7 @@ namespace EliteG19s.GPS
 					return;
 				}
 
-				var distToTarget = GPSUtil.CalculateDistance( this.cachedbody, this.CurrentPosition, target );
+				var distToTarget = GPSUtil.CalculateDistance( this.cachedBody, this.CurrentPosition, target );
 				TimeSpan eta;
 				if ( distToTarget < DistanceEpsilonMeters )
 				{
@@ -1372,7 +1372,7 @@ namespace EliteG19s.GPS
 				this.NewWaypoint?.Invoke( this, new NewWaypointEventArgs { Waypoint = this.currentTarget!.Value } );
 
 				// Emit initial update so ETA and distance are correct from the start (not until position tick runs)
-				var distToTarget = GPSUtil.CalculateDistance( this.cachedbody, this.CurrentPosition, target );
+				var distToTarget = GPSUtil.CalculateDistance( this.cachedBody, this.CurrentPosition, target );
 				this.LastUpdate = new UpdateReceivedEventArgs
 				{
 					CurrentPosition = this.CurrentPosition,

@@ -427,11 +427,11 @@ namespace EliteG19s.GPS
 
             // Base points computed from Remaing time (with bonus sec taken into consideration)
             double addSec = CalcExtraSeconds();
-            int basePointss = CalculateBasePoints(timeRemaining, addSec);
+            int basePoints = CalculateBasePoints(timeRemaining, addSec);
 
             // Apply altitude multiplier
             LastAltitudeMultiplier = CalculateAltitudeMultiplier(avgAltitude, VehicleType);
-            int finalPoints = (int)(basePointss * LastAltitudeMultiplier);
+            int finalPoints = (int)(basePoints * LastAltitudeMultiplier);
 
             LastCheckpointScore = finalPoints;
             TotalScore += finalPoints;

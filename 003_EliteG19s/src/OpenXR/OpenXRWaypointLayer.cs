@@ -154,18 +154,18 @@ internal sealed class OpenXRWaypointLayer : IDisposable
 		}
 
 		// Relative angle between where the user faces and where the waypoint is.
-		var releativeAngle = smoothedBearing - smoothedHeading;
+		var relativeAngle = smoothedBearing - smoothedHeading;
 		// Both smoothed angles lie in [-π, π), so their difference lies in (-2π, 2π) and one 2π
 		// correction is enough.
-		if (releativeAngle > Math.PI) releativeAngle -= 2 * Math.PI;
-		else if (releativeAngle < -Math.PI) releativeAngle += 2 * Math.PI;
+		if (relativeAngle > Math.PI) relativeAngle -= 2 * Math.PI;
+		else if (relativeAngle < -Math.PI) relativeAngle += 2 * Math.PI;
 
 		// Negative distances become 0, and anything beyond 50 m is drawn at 50 m.
 		var distance = (float)Math.Min(Math.Max(0, update.DistanceToNextWaypoint), MaxVisibleDistanceMeters);
-		var offsetX = (float)Math.Sin(releativeAngle) * distance;
+		var offsetX = (float)Math.Sin(relativeAngle) * distance;
 		// Angle 0 puts the marker straight ahead along -Z, and a positive angle moves it toward
 		// +X. Example: angle π/2 and distance 10 give offset (10, 0).
-		var offsetZ = -(float)Math.Cos(releativeAngle) * distance;
+		var offsetZ = -(float)Math.Cos(relativeAngle) * distance;
 
 		// Only the horizontal offset is applied, so the marker keeps the head's Y.
 		position = new Vector3(headPosition.X + offsetX, headPosition.Y, headPosition.Z + offsetZ);

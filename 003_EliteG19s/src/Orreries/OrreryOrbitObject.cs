@@ -78,7 +78,7 @@ namespace EliteG19s.Orreries
         /// </summary>
         public bool IsAlwaysDrawLastLine { get; protected set; }
 
-        public bool IsHiglightable { get; protected set; } = true;
+        public bool IsHighlightable { get; protected set; } = true;
 
         #region Pooled arrays
 
@@ -603,7 +603,7 @@ namespace EliteG19s.Orreries
         /// </returns>
         private float CalculateOrbitlineOpacity(Camera camera, float worldZ, bool isHighlight)
         {
-            float maxOpacity = IsHiglightable && isHighlight ? 1.0f : Opacity;
+            float maxOpacity = IsHighlightable && isHighlight ? 1.0f : Opacity;
 
             float diff = camera.Position.Z - worldZ;
 

@@ -48,7 +48,7 @@ namespace EliteG19s.Screens
         {
             ScreenManager.StatusManager.OnPositionUpdated += StatusManager_OnPositionUpdated;
             ScreenManager.StatusManager.OnStationPricesUpdated += StatusManager_OnStationPricesUpdated;
-            ScreenManager.StatusManager.OnMarketUpdate += StatusManager_OnMaketUpdate;
+            ScreenManager.StatusManager.OnMarketUpdate += StatusManager_OnMarketUpdate;
             HandleResize();
         }
 
@@ -165,7 +165,7 @@ namespace EliteG19s.Screens
             });
         }
 
-        private void StatusManager_OnMaketUpdate(object sender, MarketUpdateEventArgs e)
+        private void StatusManager_OnMarketUpdate(object sender, MarketUpdateEventArgs e)
         {
             // Cargo-only market events never change the displayed prices, so the screen returns
             // before taking the display or the lock.
@@ -218,7 +218,7 @@ namespace EliteG19s.Screens
         {
             ScreenManager.StatusManager.OnPositionUpdated -= StatusManager_OnPositionUpdated;
             ScreenManager.StatusManager.OnStationPricesUpdated -= StatusManager_OnStationPricesUpdated;
-            ScreenManager.StatusManager.OnMarketUpdate -= StatusManager_OnMaketUpdate;
+            ScreenManager.StatusManager.OnMarketUpdate -= StatusManager_OnMarketUpdate;
             base.StopScreen();
         }
 

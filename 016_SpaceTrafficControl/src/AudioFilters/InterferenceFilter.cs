@@ -20,10 +20,10 @@ namespace SpaceTrafficControl.AudioFilters
                 return 0;
 
             x += 0.1;
-            double intrference = noiseGenerator.Evaluate(x, 1) / 5;
+            double interference = noiseGenerator.Evaluate(x, 1) / 5;
             // The gain is 1 minus a fifth of the noise value at x.
-            float interf = 1f - (float)intrference; // Регулируем слышимость сигнала
-            return inSample * (interf);
+            float gain = 1f - (float)interference; // Регулируем слышимость сигнала
+            return inSample * (gain);
         }
     }
 }
