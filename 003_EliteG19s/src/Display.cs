@@ -1146,8 +1146,8 @@ namespace EliteG19s
 
                         try { FooterTicker?.Dispose(); } catch { }
 
-                        var scrs = this.Screens.Values.ToArray();
-                        foreach (var screen in scrs)
+                        var screens = this.Screens.Values.ToArray();
+                        foreach (var screen in screens)
                         {
                             screen?.Dispose();
                         }

@@ -32,12 +32,12 @@ public partial class DownloadingUpdateForm : Form
 
         try
         {
-            var bmp = ImageAssetLoader.LoadBitmap("EliteG19s.Images.elite-check-false.png");
-            if (bmp != null)
-                imgsCheckboxes.Images.Add(bmp);
-            var bmp2 = ImageAssetLoader.LoadBitmap("EliteG19s.Images.elite-check-true.png");
-            if (bmp2 != null)
-                imgsCheckboxes.Images.Add(bmp2);
+            var uncheckedImage = ImageAssetLoader.LoadBitmap("EliteG19s.Images.elite-check-false.png");
+            if (uncheckedImage != null)
+                imgsCheckboxes.Images.Add(uncheckedImage);
+            var checkedImage = ImageAssetLoader.LoadBitmap("EliteG19s.Images.elite-check-true.png");
+            if (checkedImage != null)
+                imgsCheckboxes.Images.Add(checkedImage);
             imgLogo.Image = ImageAssetLoader.LoadBitmap("EliteG19s.Images.EliteLogo-32-orange.png");
         }
         catch { }

@@ -2252,18 +2252,18 @@ public class OrrerySystem
                     .Select(body => new
                     {
                         body,
-                        obody = RootBody.Search(body.Name)
-                    }).Where(b => b.obody?.Parent != null
-                                  && !ReferenceEquals(b.obody, star.Parent)
-                                  && b.obody.Parent.IsStar
-                                  && CalculateDistanceBetween(b.obody, b.obody.Parent) >
-                                  CalculateDistanceBetween(b.obody, star)
-                                  && b.obody.CelestialBody.EarthMasses < star.CelestialBody.EarthMasses)
+                        orreryBody = RootBody.Search(body.Name)
+                    }).Where(b => b.orreryBody?.Parent != null
+                                  && !ReferenceEquals(b.orreryBody, star.Parent)
+                                  && b.orreryBody.Parent.IsStar
+                                  && CalculateDistanceBetween(b.orreryBody, b.orreryBody.Parent) >
+                                  CalculateDistanceBetween(b.orreryBody, star)
+                                  && b.orreryBody.CelestialBody.EarthMasses < star.CelestialBody.EarthMasses)
                     .Select(
                         b => new
                         {
                             body = b.body,
-                            OrreryBody = b.obody
+                            OrreryBody = b.orreryBody
                         });
                 if (moons.Any())
                 {

@@ -63,7 +63,7 @@ public abstract class MonoAnimation(Display display) : DisplayAnimation(display)
 {
     public class None : MonoAnimation
     {
-        public None(Display display, params object[] a) : base(display)
+        public None(Display display, params object[] args) : base(display)
         {
         }
     }

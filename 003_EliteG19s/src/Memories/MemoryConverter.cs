@@ -612,9 +612,9 @@ namespace EliteG19s.Memories
                             continue;
 
                         // RecentScanEvents -> Value.RecentScanEvents -> SystemName -> [ { "Type":..., "Value": { ... } }, ... ]
-                        if (memObj["RecentScanEvents"] is JObject rse && rse.HasValues)
+                        if (memObj["RecentScanEvents"] is JObject recentScanEvents && recentScanEvents.HasValues)
                         {
-                            foreach (var prop in rse.Properties())
+                            foreach (var prop in recentScanEvents.Properties())
                             {
                                 var arr = prop.Value as JArray;
                                 if (arr == null)
@@ -645,9 +645,9 @@ namespace EliteG19s.Memories
                         }
 
                         // RecentScanBaryCentreEvents -> Value.RecentScanBaryCentreEvents -> SystemName -> [ { "Type":..., "Value": { ... } }, ... ]
-                        if (memObj["RecentScanBaryCentreEvents"] is JObject rsce && rsce.HasValues)
+                        if (memObj["RecentScanBaryCentreEvents"] is JObject recentBaryCentreEvents && recentBaryCentreEvents.HasValues)
                         {
-                            foreach (var prop in rsce.Properties())
+                            foreach (var prop in recentBaryCentreEvents.Properties())
                             {
                                 var arr = prop.Value as JArray;
                                 if (arr == null)

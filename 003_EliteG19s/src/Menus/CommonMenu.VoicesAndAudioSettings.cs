@@ -246,27 +246,27 @@ namespace EliteG19s.Menus
             screenManager.SpaceTrafficManager.Volume = newVal;
         }
 
-        private void SetNPCVolume(double v)
+        private void SetNPCVolume(double value)
         {
-            var newVal = (float)Math.Round(v / 100.0, 2);
+            var newVal = (float)Math.Round(value / 100.0, 2);
             if (Math.Abs(screenManager.Options.SpaceTrafficControlOptions.NPCVolume - newVal) < 0.001f) return;
 
             screenManager.Options.SpaceTrafficControlOptions.NPCVolume = newVal;
             screenManager.SpaceTrafficManager.NPCVolume = newVal;
         }
 
-        private void SetCMDRVolume(double v)
+        private void SetCMDRVolume(double value)
         {
-            var newVal = (float)Math.Round(v / 100.0, 2);
+            var newVal = (float)Math.Round(value / 100.0, 2);
             if (Math.Abs(screenManager.Options.SpaceTrafficControlOptions.CMDRVolume - newVal) < 0.001f) return;
 
             screenManager.Options.SpaceTrafficControlOptions.CMDRVolume = newVal;
             screenManager.SpaceTrafficManager.CMDRVolume = newVal;
         }
 
-        private void SetShipAIVolume(double v)
+        private void SetShipAIVolume(double value)
         {
-            var newVal = (float)Math.Round(v / 100.0, 2);
+            var newVal = (float)Math.Round(value / 100.0, 2);
             if (Math.Abs(screenManager.Options.SpaceTrafficControlOptions.ShipAI.SpeechVolume - newVal) < 0.001f) return;
 
             screenManager.SpaceTrafficManager.SetShipComputerVolume(newVal);
@@ -286,22 +286,22 @@ namespace EliteG19s.Menus
             screenManager.SpaceTrafficManager.Language = isChecked ? screenManager.StatusManager.Language : CultureInfo.GetCultureInfo("en");
         }
 
-        private void ToggleBassShaker(bool b)
+        private void ToggleBassShaker(bool isChecked)
         {
-            screenManager.Options.BassShaker.IsEnabled = b;
-            if (b) screenManager.BassShakerManager.Start();
+            screenManager.Options.BassShaker.IsEnabled = isChecked;
+            if (isChecked) screenManager.BassShakerManager.Start();
             else screenManager.BassShakerManager.Stop();
         }
         
-        private void ToggleBassRemapping(bool b)
+        private void ToggleBassRemapping(bool isChecked)
         {
-            screenManager.Options.BassShaker.IsBassRemappingEnabled = b;
-            screenManager.BassShakerManager?.SetBassRemappingEnabled(b);
+            screenManager.Options.BassShaker.IsBassRemappingEnabled = isChecked;
+            screenManager.BassShakerManager?.SetBassRemappingEnabled(isChecked);
         }
 
-        private void ToggleWeaponFireBuzz(bool b)
+        private void ToggleWeaponFireBuzz(bool isChecked)
         {
-            screenManager.BassShakerManager?.SetWeaponFireBuzzEnabled(b);
+            screenManager.BassShakerManager?.SetWeaponFireBuzzEnabled(isChecked);
         }
 
         private void SetBassShakerMinFrequency(double value)
@@ -336,9 +336,9 @@ namespace EliteG19s.Menus
             return screenManager.Options.BassShaker.SampleRate.ToString();
         }
         
-        private void SetBassShakerSampleRate(string v)
+        private void SetBassShakerSampleRate(string value)
         {
-            if (int.TryParse(v, out var val))
+            if (int.TryParse(value, out var val))
             {
                 screenManager.Options.BassShaker.SampleRate = val;
             }
@@ -349,9 +349,9 @@ namespace EliteG19s.Menus
             return screenManager.Options.BassShaker.Channels.ToString();
         }
 
-        private void SetBassShakerChannels(string v)
+        private void SetBassShakerChannels(string value)
         {
-            if (int.TryParse(v, out var val))
+            if (int.TryParse(value, out var val))
             {
                 if (val == 1 || val == 2)
                 {

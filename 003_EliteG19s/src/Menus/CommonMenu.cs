@@ -158,11 +158,11 @@ namespace EliteG19s.Menus
             });
         }
 
-        private void SetPhilipsHueIntensity(double v)
+        private void SetPhilipsHueIntensity(double value)
         {
             // Slider percent becomes a 0..1 fraction rounded to two decimals, e.g. 57.3 becomes
             // 0.57.
-            var intensity = Math.Round(v / 100.0, 2);
+            var intensity = Math.Round(value / 100.0, 2);
 
             screenManager.Options.PhilipsHue.Intensity = intensity;
             screenManager.SetCalbeliaLedDefaultColors();

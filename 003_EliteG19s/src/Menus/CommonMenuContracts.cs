@@ -518,11 +518,11 @@ namespace EliteG19s.Menus
         {
             SharpDX.Size2F result = base.MeasureCommand(maxWidth, asButton);
 
-            IMenuCommandDisplay mcd = Display.MenuCommandDisplay;
+            IMenuCommandDisplay menuCommandDisplay = Display.MenuCommandDisplay;
             // Reserves room for the checkbox beside the text, and makes the row at least as tall
             // as the checkbox.
-            float x = mcd.CheckboxSize.Width * mcd.CheckboxWidthMultiplier + mcd.CheckboxWidthAddition + result.Width;
-            float y = Math.Max(mcd.CheckboxSize.Height, result.Height);
+            float x = menuCommandDisplay.CheckboxSize.Width * menuCommandDisplay.CheckboxWidthMultiplier + menuCommandDisplay.CheckboxWidthAddition + result.Width;
+            float y = Math.Max(menuCommandDisplay.CheckboxSize.Height, result.Height);
             return new SharpDX.Size2F(x, y);
         }
 

@@ -1122,9 +1122,9 @@ namespace EliteG19s.Mqtt
                                 var normalized0 = (float)Math.Max(0.0, Math.Min(1.0, vol0 / 100.0));
                                 this.ScreenManager.AudioProvider.Volume = normalized0;
                             }
-                            else if (double.TryParse(payload, out var vol1))
+                            else if (double.TryParse(payload, out var parsedVolume))
                             {
-                                var vol = (float)Math.Max(0.0, Math.Min(1.0, vol1));
+                                var vol = (float)Math.Max(0.0, Math.Min(1.0, parsedVolume));
                                 this.ScreenManager.AudioProvider.Volume = vol;
                             }
                     }
@@ -1268,9 +1268,9 @@ namespace EliteG19s.Mqtt
                                     this.ScreenManager.AudioProvider.Volume = normalized;
                                 }
                             }
-                            else if (double.TryParse(payload, out var volp))
+                            else if (double.TryParse(payload, out var parsedVolume))
                             {
-                                var normalized = (float)Math.Max(0.0, Math.Min(1.0, volp));
+                                var normalized = (float)Math.Max(0.0, Math.Min(1.0, parsedVolume));
                                 this.ScreenManager.AudioProvider.Volume = normalized;
                             }
                             break;

@@ -478,7 +478,7 @@ namespace EliteG19s.Screens
             /// <summary>
             /// A tiny forward offset so the sign sorts just in front of its body in draw order.
             /// </summary>
-            private readonly Vector3 LittlerBit = Vector3.ForwardLH * 0.0001f;
+            private readonly Vector3 depthNudge = Vector3.ForwardLH * 0.0001f;
             private readonly float markerScale;
             private bool disposedValue;
 
@@ -495,7 +495,7 @@ namespace EliteG19s.Screens
 
             public OrreryBody Body => drawBody.Body;
 
-            public Vector3 Position => drawBody.Mesh.Position - LittlerBit;
+            public Vector3 Position => drawBody.Mesh.Position - depthNudge;
             private Display Display => screen.Display;
 
             public void Initialize()

@@ -602,7 +602,7 @@ namespace EliteG19s.Screens
             {
                 var options = serializedOptions.ToArray();
                 var appName = options[0];
-                var wso = new WebBrowserScreenOptions
+                var screenOptions = new WebBrowserScreenOptions
                 {
                     WebAppName = appName
                 };
@@ -610,9 +610,9 @@ namespace EliteG19s.Screens
                 // with null options.
                 if (options.Length > 1 && _webApps.TryGetValue(appName, out var webApp))
                 {
-                    wso.WebAppOptions = webApp.DeserializeOptions(options[1]);
+                    screenOptions.WebAppOptions = webApp.DeserializeOptions(options[1]);
                 }
-                return wso;
+                return screenOptions;
             }
             return null;
         }

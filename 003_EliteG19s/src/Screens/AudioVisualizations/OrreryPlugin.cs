@@ -36,7 +36,7 @@ namespace EliteG19s.Screens.AudioVisualizations
             private PathGeometry geometry;
             private bool disposedValue;
             private Vector3 lastCameraPosition;
-            private readonly Vector3 LittlerBit = Vector3.ForwardLH * 0.0001f;
+            private readonly Vector3 depthNudge = Vector3.ForwardLH * 0.0001f;
             private float averageValue = 1;
 
             public OrreryBar(OrreryPlugin plugin, int barIndex, OrreryDrawBody parent)
@@ -57,7 +57,7 @@ namespace EliteG19s.Screens.AudioVisualizations
 
             public OrreryBody Body => Parent?.Body;
 
-            public Vector3 Position => Parent.Mesh.Position - LittlerBit;
+            public Vector3 Position => Parent.Mesh.Position - depthNudge;
 
             public void Initialize()
             {
@@ -1578,32 +1578,32 @@ namespace EliteG19s.Screens.AudioVisualizations
 
             // There is one bucket for each child of the body with the most children, so sibling
             // orbits can each respond to their own band. There is always at least one bucket.
-            int numberofBuckets = Math.Max(1, maxChildCount);
+            int bucketCount = Math.Max(1, maxChildCount);
 
-            buckets = new float[numberofBuckets];
-            bucketIndexes = new int[numberofBuckets];
+            buckets = new float[bucketCount];
+            bucketIndexes = new int[bucketCount];
 
-            for (int n = 0; n < numberofBuckets; n++)
+            for (int n = 0; n < bucketCount; n++)
             {
                 // This fills buckets with minDb, a negative dB value, not a 0–1 level. The FFT
                 // callback overwrites them, but background stars may read this first.
                 buckets[n] = minDb;
             }
 
-            if (numberofBuckets > 1)
+            if (bucketCount > 1)
             {
                 const double minFrequency = 160;
                 const double maxFrequency = 4000;
                 // The buckets are spread linearly from 160 Hz to 4 kHz. For example, 5 buckets
                 // give 160, 1120, 2080, 3040 and 4000 Hz.
-                double frequencyStep = (maxFrequency - minFrequency) / (numberofBuckets - 1);
+                double frequencyStep = (maxFrequency - minFrequency) / (bucketCount - 1);
 
-                for (int n = 0; n < numberofBuckets; n++)
+                for (int n = 0; n < bucketCount; n++)
                 {
                     bucketIndexes[n] = Screen.GetFrequencyIndex(minFrequency + (n * frequencyStep));
                 }
             }
-            else if (numberofBuckets == 1)
+            else if (bucketCount == 1)
             {
                 bucketIndexes[0] = Screen.GetFrequencyIndex(6000);
             }
@@ -1858,12 +1858,12 @@ namespace EliteG19s.Screens.AudioVisualizations
 
                 if (db.CelestialBody.IsBarycenter)
                 {
-                    foreach (OrreryDrawBody cdb in db.Children)
+                    foreach (OrreryDrawBody child in db.Children)
                     {
-                        cdb.Velocity = db.Velocity;
+                        child.Velocity = db.Velocity;
 
-                        UpdateRingAndRadius(cdb, value);
-                        UpdateVelocityOfChildren(cdb, n, !isOdd);
+                        UpdateRingAndRadius(child, value);
+                        UpdateVelocityOfChildren(child, n, !isOdd);
                     }
                 }
                 else

@@ -553,20 +553,20 @@ namespace EliteG19s.Screens.AudioVisualizations
                 }
 
                 // Blend between luminance (factor 0) and the full colour (factor 1).
-                var sharpdX = r / 255f;
-                var shapdY = g / 255f;
-                var shapdZ = b / 255f;
+                var red = r / 255f;
+                var green = g / 255f;
+                var blue = b / 255f;
                 // Rec. 709 luminance weights.
-                var lum = 0.2126f * sharpdX + 0.7152f * shapdY + 0.0722f * shapdZ; // luminance
-                sharpdX = lum + (sharpdX - lum) * washedOutFactor;
-                shapdY = lum + (shapdY - lum) * washedOutFactor;
-                shapdZ = lum + (shapdZ - lum) * washedOutFactor;
+                var lum = 0.2126f * red + 0.7152f * green + 0.0722f * blue; // luminance
+                red = lum + (red - lum) * washedOutFactor;
+                green = lum + (green - lum) * washedOutFactor;
+                blue = lum + (blue - lum) * washedOutFactor;
 
                 // The blend can leave [0, 1] once channel values are pushed outward from
                 // luminance, so it is clamped before converting back to bytes.
-                r = (byte)(MathUtil.Clamp(sharpdX, 0f, 1f) * 255f);
-                g = (byte)(MathUtil.Clamp(shapdY, 0f, 1f) * 255f);
-                b = (byte)(MathUtil.Clamp(shapdZ, 0f, 1f) * 255f);
+                r = (byte)(MathUtil.Clamp(red, 0f, 1f) * 255f);
+                g = (byte)(MathUtil.Clamp(green, 0f, 1f) * 255f);
+                b = (byte)(MathUtil.Clamp(blue, 0f, 1f) * 255f);
 
                 DrawLineIntoMemory(innerX, innerY, outerX, outerY, r, g, b);
             }

@@ -98,12 +98,12 @@ namespace EliteG19s.Screens.AudioVisualizations
             // Compute actual elapsed time since last render and decay beat brightness at 4 units/sec.
             if (_lastRenderTicks > 0)
             {
-                // Ticks are 100 ns units, so dividing by 10,000,000 gives seconds despite the
-                // name; the brightness drops 4 per second, so 1.5 returns to 1.0 in 0.125 s.
-                var elapsedMs = (ticks - _lastRenderTicks) / 10_000_000f;
+                // Ticks are 100 ns units, so dividing by 10,000,000 gives seconds; the
+                // brightness drops 4 per second, so 1.5 returns to 1.0 in 0.125 s.
+                var elapsedSeconds = (ticks - _lastRenderTicks) / 10_000_000f;
                 // Never below 1.0, so decay only removes the pulse and never dims the normal
                 // image.
-                _beatBrightness = Math.Max(1.0f, _beatBrightness - elapsedMs * 4.0f);
+                _beatBrightness = Math.Max(1.0f, _beatBrightness - elapsedSeconds * 4.0f);
             }
             _lastRenderTicks = ticks;
 

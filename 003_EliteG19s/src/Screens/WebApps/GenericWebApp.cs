@@ -76,7 +76,7 @@ namespace EliteG19s.Screens.WebApps
         {
             // Matches only GenericWebAppOptions with the same Url. Null current options never
             // match.
-            return options is GenericWebAppOptions gwap && gwap.Equals(CurrentOptions);
+            return options is GenericWebAppOptions genericOptions && genericOptions.Equals(CurrentOptions);
         }
 
         public override string SerializeOptions(WebBrowser browser)
