@@ -122,7 +122,7 @@ namespace EliteG19s
                 {
                     newAudioProvider = _screenManager.Options.ControlWindowsMedia
                         ? EnsureWindowsMediaProvider()
-                        : (AudioProvider)new ScreenManager.NullAudioProvider(_screenManager);
+                        : new ScreenManager.NullAudioProvider(_screenManager);
                 }
                 // The system media controls are turned off for the Windows media source and for
                 // any provider whose type is named NullAudioProvider. The match is by name only.

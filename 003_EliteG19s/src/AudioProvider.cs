@@ -276,7 +276,7 @@ namespace EliteG19s
         {
             // A null goes through UpdateInfo and ends up as AudioMetadata.EMPTY, with art filled
             // in asynchronously.
-            UpdateInfo((AudioMetadata)null);
+            UpdateInfo(null);
         }
 
         public void UpdateInfo(AudioMetadata metadata)

@@ -228,7 +228,7 @@ namespace EliteG19s
             // may already be null there.
             if (form != null)
             {
-                form.Invoke((Action)(() => form?.Close()));
+                form.Invoke(() => form?.Close());
             }
             else
             {

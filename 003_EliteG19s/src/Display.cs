@@ -155,7 +155,7 @@ namespace EliteG19s
                         {
                             TooltipPresenter.Clear();
                             ActiveScreen?.Deactivate();
-                            ((IScreen)MenuScreen).Activate();
+                            MenuScreen.Activate();
                         }
                         else if (!value && MenuScreen.IsActive)
                         {
@@ -531,7 +531,7 @@ namespace EliteG19s
             {
                 System.Diagnostics.Trace.TraceInformation("Perform switch to menu with secondary " + ((this as RegularDisplay)?.Options?.ActiveScreen ?? "(none)") + ".");
 
-                ((IScreen)MenuScreen).Activate(menuRequest);
+                MenuScreen.Activate(menuRequest);
                 IsShowMenu = true;
                 if (this is LargeDisplay)
                 {

@@ -29,8 +29,7 @@ namespace EliteG19s
         {
             this.screenManager = screenManager ?? throw new ArgumentNullException(nameof(screenManager));
             eddb = new EDDBInfoUpdater(screenManager);
-            // The cast to HttpClient picks a constructor overload for a null argument.
-            inara = new InaraUploader(screenManager, (HttpClient)null);
+            inara = new InaraUploader(screenManager, null);
 
             // A configured journals folder is used only if it exists; otherwise the Saved Games
             // path applies.

@@ -53,7 +53,7 @@ namespace EliteG19s
                 prevGray = cur;
 
                 // normalize: max diff per pixel 255 -> normalized metric
-                double metric = (double)sum / (cur.Length * 255.0);
+                double metric = sum / (cur.Length * 255.0);
                 // Example: 160×120 = 19200 pixels with sum 960000 gives 960000 / (19200 × 255) ≈
                 // 0.196.
                 return (float)metric;

@@ -1234,7 +1234,7 @@ public class ScreenManager : IDisposable, ISpaceTrafficControlProvider, IAudioMa
     internal void Show()
     {
         // Only the first regular window is brought to the front. Without one, nothing happens.
-        RegularDisplay display = (RegularDisplay)Displays.OfType<RegularDisplay>().FirstOrDefault();
+        RegularDisplay display = Displays.OfType<RegularDisplay>().FirstOrDefault();
         display?.Window.BringToFront();
     }
 

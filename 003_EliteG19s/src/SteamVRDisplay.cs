@@ -2266,9 +2266,9 @@ public class SteamVRDisplay : VRDisplay, ISteamVRToolbarHost
 
     TextLayout ISteamVRToolbarHost.CreateTextLayout(EliteFont font, FontSize size, string text, float maxWidth, float maxHeight) => DXManager.CreateTextLayout(font, size, text, TextAlignment.Leading, WordWrapping.Wrap, maxWidth, maxHeight);
 
-    int ISteamVRToolbarHost.TextureWidth => (int?)this.localTexture?.Description.Width ?? this.Width;
+    int ISteamVRToolbarHost.TextureWidth => this.localTexture?.Description.Width ?? this.Width;
 
-    int ISteamVRToolbarHost.TextureHeight => (int?)this.localTexture?.Description.Height ?? this.Height;
+    int ISteamVRToolbarHost.TextureHeight => this.localTexture?.Description.Height ?? this.Height;
 
     float ISteamVRToolbarHost.TextureBoundsVMin => this.textureBounds.vMin;
 

@@ -311,7 +311,7 @@ namespace EliteG19s
                 // floor((400 - 56) / 8) = 43.
                 if (totalBtnWidth > texW)
                 {
-                    btnSize = (int)Math.Floor((texW - (toolbarIconCount - 1) * btnSpacing) / (float)toolbarIconCount);
+                    btnSize = (int)Math.Floor((texW - (toolbarIconCount - 1) * btnSpacing) / toolbarIconCount);
                     if (btnSize < 8) btnSize = 8;
                     totalBtnWidth = toolbarIconCount * btnSize + (toolbarIconCount - 1) * btnSpacing;
                 }

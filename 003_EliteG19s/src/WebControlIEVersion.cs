@@ -54,7 +54,7 @@ namespace EliteG19s
 
                 //set the actual key
 
-                key.SetValue(appName, unchecked((int)ieval), RegistryValueKind.DWord);
+                key.SetValue(appName, ieval, RegistryValueKind.DWord);
 
                 // Reads the value back to confirm the write before reporting that a restart is
                 // needed.

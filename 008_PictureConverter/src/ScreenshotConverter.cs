@@ -175,7 +175,7 @@ namespace PictureConverter
             // example, 12.5 becomes 12500000/1000000.
             Array.Copy(BitConverter.GetBytes((UInt32)Math.Truncate(Math.Abs(value) * 1000000)), 0,
                 prop.Value, 0, 4);
-            Array.Copy(BitConverter.GetBytes((Int32)1000000), 0, prop.Value, 4, 4);
+            Array.Copy(BitConverter.GetBytes(1000000), 0, prop.Value, 4, 4);
             prop.Value[12] = 1;
             prop.Value[20] = 1;
         }

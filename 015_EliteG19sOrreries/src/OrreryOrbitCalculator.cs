@@ -39,7 +39,7 @@ public static class OrreryOrbitCalculator
 
         // Without a given axis the modelled distance from the parent stands in for a circular orbit.
         var semiMajorAxisLs = semiMajorAxisAu * LightSecondsPerAu
-            ?? (celestial.Distance > 0 && double.IsFinite(celestial.Distance) ? celestial.Distance : (double?)null);
+            ?? (celestial.Distance > 0 && double.IsFinite(celestial.Distance) ? celestial.Distance : null);
         var relative = new OrreryPosition(0, 0, 0);
         if (semiMajorAxisLs.HasValue)
         {

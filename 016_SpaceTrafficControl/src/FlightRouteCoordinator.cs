@@ -1923,7 +1923,7 @@ public sealed class FlightRouteCoordinator
         // The product is rounded to even in decimal and clamped to [0, value], so the offset never
         // passes the leg end.
         return (long)Math.Clamp(
-            decimal.Round((decimal)value * (decimal)clamped, 0, MidpointRounding.ToEven),
+            decimal.Round(value * (decimal)clamped, 0, MidpointRounding.ToEven),
             decimal.Zero,
             value);
     }

@@ -140,7 +140,7 @@ namespace SpaceTrafficControl
 			{
 				return new List<SpeechRequest>
 				{
-					CopyFor((SpeechMessage)literalMessage)
+					CopyFor(literalMessage)
 				};
 			}
 			// Any other message, or none, is spoken as this very request.

@@ -108,7 +108,7 @@ public abstract class AnimationScene : IDisposable
             seconds = 86400;
         }
         // 10,000,000 ticks per second, so 10 s gives 100,000,000 ticks.
-        this.Duration = (long)(seconds * (double)10000000);
+        this.Duration = (long)(seconds * 10000000);
     }
 
     public virtual bool HandleMouseMove(System.Drawing.Point location)

@@ -203,7 +203,7 @@ public class DisplayAnimation : IDisposable
         }
     }
 
-    private static readonly double ticksPerSecond = (double)TimeSpan.TicksPerSecond;
+    private static readonly double ticksPerSecond = TimeSpan.TicksPerSecond;
     public static long SecondsToTicks(double seconds)
     {
         return (long)(seconds * ticksPerSecond);
@@ -211,6 +211,6 @@ public class DisplayAnimation : IDisposable
 
     public static double TicksToSeconds(long ticks)
     {
-        return ((double)ticks) / ticksPerSecond;
+        return ticks / ticksPerSecond;
     }
 }

@@ -336,7 +336,7 @@ namespace EliteG19s.Animations
       {
         // Scrolls a third of a screen per notch against the wheel direction; with optionsPerScreen
         // 7 that is 7 / 3 = 2 rows, and under 3 rows per screen the wheel does not move.
-        delta = (int)(Math.Sign(-delta) * optionsPerScreen / 3);
+        delta = Math.Sign(-delta) * optionsPerScreen / 3;
         // Wraps around: with 10 options, top 1 and delta -2 gives -1, corrected to 9.
         var top = (this.topVisibleIndex + delta) % options.Length;
         if (top < 0)

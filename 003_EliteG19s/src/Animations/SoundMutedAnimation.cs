@@ -62,13 +62,13 @@ namespace EliteG19s.Animations
             {
                 // Centres the volume text both horizontally and vertically, e.g. a 60-wide text on
                 // a 320-wide display starts at x = 130.
-                float x = (Display.Width - (float)volText.Metrics.Width) / 2;
-                float y = (Display.Height - (float)volText.Metrics.Height) / 2;
+                float x = (Display.Width - volText.Metrics.Width) / 2;
+                float y = (Display.Height - volText.Metrics.Height) / 2;
                 volText.Draw(new Vector2(x, y), Display.GetBrush(Display.IsColor ? EliteBrush.Yellow : EliteBrush.Black));
                 // Moves up by the caption height less 5 pixels, so the caption sits just above the
                 // value and overlaps it slightly.
-                y -= ((float)label.Metrics.Height - 5);
-                x = (Display.Width - (float)label.Metrics.Width) / 2;
+                y -= (label.Metrics.Height - 5);
+                x = (Display.Width - label.Metrics.Width) / 2;
                 label.Draw(new Vector2(x, y), Display.GetBrush(Display.IsColor ? EliteBrush.Orange : EliteBrush.Black));
                 // Returns the incoming vector unchanged, so this scene takes no layout space from
                 // any later scene.

@@ -69,14 +69,14 @@ namespace EliteG19s.Animations
         protected override Vector2 RenderScene(Vector2 vector, long ticksInScene)
         {
             // Opacity rises from 0 to 1 with a cubic ease-in over the scene duration.
-            brush.Opacity = EasingFunctions.EaseInCubic(ticksInScene, 0f, 1f, (float)Duration);
+            brush.Opacity = EasingFunctions.EaseInCubic(ticksInScene, 0f, 1f, Duration);
             return base.RenderScene(vector, ticksInScene);
         }
         protected override float CalcX(Vector2 vector, long ticksInScene)
         {
             // Slides in from the right screen edge to the resting x, easing out so the motion
             // slows on arrival.
-            return EasingFunctions.EaseOutQuad(ticksInScene, ScreenWidth, vector.X - ScreenWidth, (float)Duration);
+            return EasingFunctions.EaseOutQuad(ticksInScene, ScreenWidth, vector.X - ScreenWidth, Duration);
         }
     }
 
@@ -91,14 +91,14 @@ namespace EliteG19s.Animations
         protected override Vector2 RenderScene(Vector2 vector, long ticksInScene)
         {
             // Opacity falls from 1 to 0 with a cubic ease-out.
-            brush.Opacity = EasingFunctions.EaseOutCubic(ticksInScene, 1f, -1f, (float)Duration);
+            brush.Opacity = EasingFunctions.EaseOutCubic(ticksInScene, 1f, -1f, Duration);
             return base.RenderScene(vector, ticksInScene);
         }
         protected override float CalcX(Vector2 vector, long ticksInScene)
         {
             // Moves from the resting x to minus the text width, so the text leaves entirely off
             // the left edge.
-            return EasingFunctions.EaseInQuad(ticksInScene, vector.X, -vector.X - text.Metrics.Width, (float)Duration);
+            return EasingFunctions.EaseInQuad(ticksInScene, vector.X, -vector.X - text.Metrics.Width, Duration);
         }
     }
 }

@@ -53,12 +53,12 @@ namespace EliteG19s.Animations
 
             protected override Vector2 RenderScene(Vector2 vector, long ticksInScene)
             {
-                float x = (Display.Width - (float)volText.Metrics.Width) / 2;
-                float y = (Display.Height - (float)volText.Metrics.Height) / 2;
+                float x = (Display.Width - volText.Metrics.Width) / 2;
+                float y = (Display.Height - volText.Metrics.Height) / 2;
                 volText.Draw(new Vector2(x, y), Display.GetBrush(Display.IsColor ? EliteBrush.Yellow : EliteBrush.Black));
                 // Places the caption just above the value, overlapping it by 5 pixels.
-                y -= ((float)label.Metrics.Height - 5);
-                x = (Display.Width - (float)label.Metrics.Width) / 2;
+                y -= (label.Metrics.Height - 5);
+                x = (Display.Width - label.Metrics.Width) / 2;
                 label.Draw(new Vector2(x, y), Display.GetBrush(Display.IsColor ? EliteBrush.Orange : EliteBrush.Black));
                 return vector;
             }

@@ -342,7 +342,7 @@ namespace EliteG19s.MonoScreens
 
                 protected override Vector2 RenderScene(Vector2 vector, long ticksInScene)
                 {
-                    var x = EliteG19s.Utilities.EasingFunctions.EaseOutExpo(ticksInScene, this.Display.Width, deltaX, (float)Duration);
+                    var x = EliteG19s.Utilities.EasingFunctions.EaseOutExpo(ticksInScene, this.Display.Width, deltaX, Duration);
 
                     var y = (Display.Height - finishText.Metrics.Height) / 2;
                     finishText.Draw(new Vector2(x, y), Display.GetBrush(EliteBrush.Black));

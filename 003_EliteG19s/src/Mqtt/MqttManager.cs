@@ -664,7 +664,7 @@ namespace EliteG19s.Mqtt
                     unique_id = $"{deviceId}_{sensor.id}",
                     state_topic = $"{topicPrefix}/status/{sensor.id}",
                     icon = sensor.icon,
-                    unit_of_measurement = string.IsNullOrEmpty(sensor.unit) ? (string?)null : sensor.unit,
+                    unit_of_measurement = string.IsNullOrEmpty(sensor.unit) ? null : sensor.unit,
                     availability_topic = $"{topicPrefix}/status/availability",
                     device = new
                     {
@@ -1515,9 +1515,9 @@ namespace EliteG19s.Mqtt
                     currentData["pips_engine"] = statusManager.Pips.Item2;
                     currentData["pips_weapons"] = statusManager.Pips.Item3;
                     // Publish GPS/device_tracker data separately from home/away state
-                    gpsLatitude = statusManager.CurrentPosition.IsUnknown ? null : (double?)statusManager.CurrentPosition.Latitude;
-                    gpsLongitude = statusManager.CurrentPosition.IsUnknown ? null : (double?)statusManager.CurrentPosition.Longitude;
-                    gpsAltitude = statusManager.CurrentPosition.IsUnknown ? null : (double?)statusManager.CurrentPosition.Altitude;
+                    gpsLatitude = statusManager.CurrentPosition.IsUnknown ? null : statusManager.CurrentPosition.Latitude;
+                    gpsLongitude = statusManager.CurrentPosition.IsUnknown ? null : statusManager.CurrentPosition.Longitude;
+                    gpsAltitude = statusManager.CurrentPosition.IsUnknown ? null : statusManager.CurrentPosition.Altitude;
                     currentData["heading"] = statusManager.CurrentPosition.HeadingDegrees;
                     currentData["combat_rank"] = statusManager.CombatRank.ToString();
                     currentData["trade_rank"] = statusManager.TradeRank.ToString();

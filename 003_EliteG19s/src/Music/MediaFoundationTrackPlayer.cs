@@ -345,10 +345,10 @@ public class MediaFoundationTrackPlayer : IDisposable
                             {
                                 Id = chapterFrame.Id,
                                 // Convert uint (unsigned) to long?
-                                StartMilliseconds = (long?)chapterFrame.StartMilliseconds,
-                                EndMilliseconds = (long?)chapterFrame.EndMilliseconds,
-                                StartByteOffset = (long?)chapterFrame.StartByteOffset,
-                                EndByteOffset = (long?)chapterFrame.EndByteOffset,
+                                StartMilliseconds = chapterFrame.StartMilliseconds,
+                                EndMilliseconds = chapterFrame.EndMilliseconds,
+                                StartByteOffset = chapterFrame.StartByteOffset,
+                                EndByteOffset = chapterFrame.EndByteOffset,
                             };
 
                             // Defaults
@@ -381,7 +381,7 @@ public class MediaFoundationTrackPlayer : IDisposable
                                     string savedPath = TagLibHelpers.SaveBitmapToCache(bmp, cacheDir, fileNameToken);
                                     ch.ArtworkCachePath = savedPath;
                                     // remove in-memory reference to Image to avoid holding file-related objects
-                                    try { ((Image)bmp).Dispose(); } catch { }
+                                    try { bmp.Dispose(); } catch { }
                                     ch.Artwork = null;
                                 }
                             }

@@ -2016,7 +2016,7 @@ namespace EliteG19s.Music
             var chapters = player.Metadata?.Chapters;
             if (chapters == null || chapters.Count == 0)
             {
-                UpdateChapterForPlayer(player, (AudioChapter)null);
+                UpdateChapterForPlayer(player, null);
                 return;
             }
 
@@ -2026,7 +2026,7 @@ namespace EliteG19s.Music
                 .ToList();
             if (orderedChapters.Count == 0)
             {
-                UpdateChapterForPlayer(player, (AudioChapter)null);
+                UpdateChapterForPlayer(player, null);
                 return;
             }
 
@@ -2445,7 +2445,7 @@ namespace EliteG19s.Music
                 double bytesPerMs;
                 if (downloader.TotalBytes > 0)
                 {
-                    bytesPerMs = (double)downloader.TotalBytes / episode.Duration.Value.TotalMilliseconds;
+                    bytesPerMs = downloader.TotalBytes / episode.Duration.Value.TotalMilliseconds;
                 }
                 else
                 {

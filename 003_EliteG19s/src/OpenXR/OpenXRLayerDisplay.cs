@@ -853,10 +853,10 @@ namespace EliteG19s.OpenXR
             {
                 SharedHandle = (ulong)((long?)slot?.SharedHandle ?? 0),
                 SharedFenceHandle = (ulong)((long?)slot?.SharedFenceHandle ?? 0),
-                SharedFenceValue = (ulong)(slot?.PublishedFenceValue ?? 0),
+                SharedFenceValue = slot?.PublishedFenceValue ?? 0,
                 ReleaseFenceHandle = (ulong)((long?)slot?.ReleaseFenceHandle ?? 0),
-                ReleaseFenceValue = (ulong)(slot?.ReleaseFenceValue ?? 0),
-                PublishSequence = (ulong)(slot?.LastPublishedSequence ?? 0)
+                ReleaseFenceValue = slot?.ReleaseFenceValue ?? 0,
+                PublishSequence = slot?.LastPublishedSequence ?? 0
             };
         }
 
@@ -1573,7 +1573,7 @@ namespace EliteG19s.OpenXR
                 // The release fence value is later cast to long for the fence API. This guard
                 // stops the next increment from going past long.MaxValue. Once it is reached, the
                 // slot is never published fresh again, and only recovery metadata is written.
-                if (mainPublishSlot.ReleaseFenceValue >= (ulong)long.MaxValue)
+                if (mainPublishSlot.ReleaseFenceValue >= long.MaxValue)
                 {
                     PublishRecoveryMetadataWithTiming(
                         GetTargetTransform()?.IsEnabled ?? false,

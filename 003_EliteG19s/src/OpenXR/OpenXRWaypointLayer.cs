@@ -209,8 +209,8 @@ internal sealed class OpenXRWaypointLayer : IDisposable
 			return;
 		}
 
-		metadata.WaypointWidth = (uint)TextureSize;
-		metadata.WaypointHeight = (uint)TextureSize;
+		metadata.WaypointWidth = TextureSize;
+		metadata.WaypointHeight = TextureSize;
 		metadata.WaypointHandle = (ulong)(long)sharedHandle;
 		metadata.WaypointVisible = 1;
 		metadata.WaypointPosX = position.X;

@@ -67,7 +67,7 @@ namespace EliteG19s.Orreries {
 			// Dispose.
 			if (!hasPosition || brush == null || renderTarget == null) return;
 			int TransparencyPercent = 0;
-			this.brush.Opacity = (float)(100 - TransparencyPercent) / 100f;
+			this.brush.Opacity = (100 - TransparencyPercent) / 100f;
 			// Uses the projected gap between vertex 0 and vertex 1 as the diameter, so the dot
 			// keeps its size relative to the scene as the camera zooms.
 			camera.RenderMesh(mesh, points);

@@ -1133,7 +1133,7 @@ namespace EliteG19s.Orreries
                 // Hold the previous angle while the body is within 2px of the star on screen.
                 if (starDistance >= 2f)
                 {
-                    var rawLightAngle = Math.Atan2((double)starToStarVector.Y, (double)starToStarVector.X);
+                    var rawLightAngle = Math.Atan2(starToStarVector.Y, starToStarVector.X);
                     if (double.IsNaN(smoothedLightAngle))
                     {
                         smoothedLightAngle = rawLightAngle;

@@ -34,11 +34,10 @@ internal sealed class OrreryFlightOverlayPresentation
     }
 
     /// <summary>
-    /// The cast picks the constructor overload; every list is empty, the callout scale is 1 and the
-    /// minimum label Y is 0.
+    /// Every list is empty, the callout scale is 1 and the minimum label Y is 0.
     /// </summary>
     internal static OrreryFlightOverlayPresentation Empty { get; } =
-        new((IReadOnlyList<OrreryFlightMarker>?)null);
+        new(null);
 
     internal IReadOnlyList<OrreryFlightMarker> CurrentMarkers { get; }
     internal IReadOnlyList<OrreryFlightMarker> CallsignMarkers { get; }

@@ -68,7 +68,7 @@ namespace EliteG19s.Orreries
 
         public SharpDX.Color GetColor (SharpDX.Color baseColor, int brightnessDelta)
         {
-            System.Drawing.Color windowsColor = (System.Drawing.Color)baseColor.ToWindowsColor();
+            System.Drawing.Color windowsColor = baseColor.ToWindowsColor();
             var hslColor = (HSLColor) windowsColor;
             var currentLum = hslColor.Luminosity;
             // Brightness shifts HSL luminosity by brightnessDelta while hue and saturation stay

@@ -238,7 +238,7 @@ namespace EliteG19s.Orreries
                 {
                     // Fraction of the display the curve spans, tripled and clamped to 0..1.
                     // Example: a 320 px curve on a 1920 px display gives 0.5.
-                    var segmentsToDrawPercentage = Math.Max(0.0, Math.Min(1.0, (3.0 * length) / (double)graphicsProvider.Width));
+                    var segmentsToDrawPercentage = Math.Max(0.0, Math.Min(1.0, (3.0 * length) / graphicsProvider.Width));
                     var segmentsToDraw = EasingFunctions.LinearTween(segmentsToDrawPercentage,
                         MinLineSegments,
                         MaxLineSegments - MinLineSegments,

@@ -327,7 +327,7 @@ namespace EliteG19s.Screens
             string text = string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim();
             // Keeps the width at least 1 so a zero-width display still yields a finite bound for
             // the search.
-            float availableWidth = Math.Max(1f, (float)_display.Width);
+            float availableWidth = Math.Max(1f, _display.Width);
             var layout = _display.CreateTextNoWrap(EliteFont.Sintony, fontSize, text,
                 float.MaxValue, float.MaxValue, SharpDX.DirectWrite.TextAlignment.Leading);
 

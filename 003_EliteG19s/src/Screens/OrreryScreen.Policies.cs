@@ -946,7 +946,7 @@ namespace EliteG19s.Screens
                 ResolveFramingPreset(framingPreset),
                 framingMode,
                 isNeighborhoodFocus && focusBody.Body.Id64 > 0
-                    ? (long?)focusBody.Body.Id64
+                    ? focusBody.Body.Id64
                     : null,
                 isNeighborhoodFocus ? focusBody.Body.BodyId : null,
                 isNeighborhoodFocus ? focusBody.Body.Name : null,

@@ -500,7 +500,7 @@ namespace EliteG19s.Screens
             float span = Vector3.Distance(
                 routeContext.PointConstraints[0],
                 routeContext.PointConstraints[1]);
-            return float.IsFinite(span) ? span : (float?)null;
+            return float.IsFinite(span) ? span : null;
         }
 
         internal static OrreryFlightRouteFramingKey CreateTalkingFlightFollowOnlyFramingKey(

@@ -515,7 +515,7 @@ namespace EliteG19s.Screens
                     var hostIdentity = station.Body == null
                         ? SpaceTrafficControl.Navigation.NavigationBodyIdentity.Empty
                         : new SpaceTrafficControl.Navigation.NavigationBodyIdentity(
-                            station.Body.Id64 > 0L ? station.Body.Id64 : (long?)null,
+                            station.Body.Id64 > 0L ? station.Body.Id64 : null,
                             station.Body.BodyId,
                             station.Body.Name);
                     if (hostIdentity.IsKnown)

@@ -31,7 +31,7 @@ namespace EliteG19s.Screens
 		/// <summary>
 		/// Grace period after the scroll finishes before the screen returns on its own.
 		/// </summary>
-		private readonly static long FiveSeconds = (long)(TimeSpan.TicksPerSecond * 5);
+		private readonly static long FiveSeconds = TimeSpan.TicksPerSecond * 5;
 
 		private const float ContentMargin = 10f;
 

@@ -62,7 +62,7 @@ namespace EliteG19s.Windows.Pages
             d.EnableControllerInput = SteamVRControllerInputCheckBox.Checked;
             d.VrOnlyTargetFps = (int)SteamVRVrOnlyTargetFpsControl.Value;
             d.PreferredRuntime = GetSelectedVrRuntime(SteamVRRuntimeComboBox.SelectedItem);
-            ((DisplayOptions)d).DisplayEveryFrame = Convert.ToInt32(SteamVRRefreshRateControl.Value);
+            d.DisplayEveryFrame = Convert.ToInt32(SteamVRRefreshRateControl.Value);
 
             // Write opacity into the overlay transform.
             (d.DefaultTransform ??= new()).Opacity = Convert.ToSingle(SteamVROpacityControl.Value) / 100f;
@@ -112,7 +112,7 @@ namespace EliteG19s.Windows.Pages
                 // This control keeps the default 0..100 range, so a saved fraction above 1 or
                 // below 0 (1.5 gives 150) throws and the catch shows 100. For example, 0.75 shows
                 // as 75.
-                SteamVROpacityControl.Value = (decimal)(int)Math.Round(opacity * 100f, 0);
+                SteamVROpacityControl.Value = (int)Math.Round(opacity * 100f, 0);
             }
             catch { SteamVROpacityControl.Value = 100; }
 
@@ -129,7 +129,7 @@ namespace EliteG19s.Windows.Pages
             try
             {
                 // The control only accepts 1..60, so a saved 0 or 61 throws and is shown as 1.
-                SteamVRRefreshRateControl.Value = Convert.ToDecimal(((DisplayOptions)options.DisplayOptions.SteamVRDisplay).DisplayEveryFrame);
+                SteamVRRefreshRateControl.Value = Convert.ToDecimal(options.DisplayOptions.SteamVRDisplay.DisplayEveryFrame);
             }
             catch
             {

@@ -195,7 +195,7 @@ namespace EliteG19s.Screens.AudioVisualizations
             {
                 // Progress is counted in whole turns. At a 2 s period, a 50 ms frame at 2.5x adds
                 // 0.0625 turns. While paused the value is held, so the reels stop where they are.
-                rotationProgress += ((long)deltaTicks * (double)speedScale) / (double)durationOfOneRotation;
+                rotationProgress += (deltaTicks * (double)speedScale) / durationOfOneRotation;
             }
 
             // Keep within [0,1)

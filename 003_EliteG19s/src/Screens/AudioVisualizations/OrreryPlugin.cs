@@ -2157,7 +2157,7 @@ namespace EliteG19s.Screens.AudioVisualizations
                 bodyData = Screen.ScreenManager.StatusManager
                     .GetOrrerySystem(Screen.ScreenManager.StatusManager.CurrentSystem, true)?.MainStar?.CelestialBody;
             }
-            Color? baseColor = bodyData is not null ? OrreryColorResolver.DetermineBaseColor(bodyData) : (Color?)null;
+            Color? baseColor = bodyData is not null ? OrreryColorResolver.DetermineBaseColor(bodyData) : null;
             if (baseColor is not null)
             {
                 Color c = baseColor.Value;

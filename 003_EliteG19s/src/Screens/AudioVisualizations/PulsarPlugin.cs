@@ -137,7 +137,7 @@ namespace EliteG19s.Screens.AudioVisualizations
             _cy = _height / 2f;
             // Ratio of the display to a 320x240 reference, keeping the smaller one so both axes
             // fit.
-            _scalingFactor = Math.Min((float)_height / 240f, (float)_width / 320f);
+            _scalingFactor = Math.Min(_height / 240f, _width / 320f);
 
             // --- Button: toggle dual beam mode ------------------------------------------------
 

@@ -273,7 +273,7 @@ public class VoidParticlesPlugin : CoverArtPlugin
     private void SpawnRing(int band)
     {
         int count    = _rnd.Next(8, 13);
-        float screenMin = (float)Math.Min(_displayWidth, _displayHeight);
+        float screenMin = Math.Min(_displayWidth, _displayHeight);
         // The ring radius is between 25% and 45% of the shorter screen side.
         float ringR  = screenMin * (0.25f + (float)(_rnd.NextDouble() * 0.2f));
         float speed  = 50f + (float)(_rnd.NextDouble() * 30);
@@ -446,14 +446,14 @@ public class VoidParticlesPlugin : CoverArtPlugin
                         _memory[idx+0] = (byte)Math.Min(255, _memory[idx+0] + br);
                         _memory[idx+1] = (byte)Math.Min(255, _memory[idx+1] + bg);
                         _memory[idx+2] = (byte)Math.Min(255, _memory[idx+2] + bb);
-                        _memory[idx+3] = (byte)Math.Max(_memory[idx+3], ba);
+                        _memory[idx+3] = Math.Max(_memory[idx+3], ba);
                     }
                     else
                     {
                         _memory[idx+0] = (byte)Math.Min(255, _memory[idx+0] + bb);
                         _memory[idx+1] = (byte)Math.Min(255, _memory[idx+1] + bg);
                         _memory[idx+2] = (byte)Math.Min(255, _memory[idx+2] + br);
-                        _memory[idx+3] = (byte)Math.Max(_memory[idx+3], ba);
+                        _memory[idx+3] = Math.Max(_memory[idx+3], ba);
                     }
                 }
             }

@@ -65,7 +65,7 @@ namespace EliteG19s.Screens.AudioVisualizations
             private static readonly long LifeTimeStopwatchTicks = 120 * Stopwatch.Frequency; // 120 seconds
             private static readonly long ShrinkDelayStopwatchTicks = 60 * Stopwatch.Frequency; // 60s
             private static readonly long FadeInStopwatchTicks = (long) (0.3 * Stopwatch.Frequency);
-            private static readonly long FadeOutStopwatchTicks = (long) (1 * Stopwatch.Frequency);
+            private static readonly long FadeOutStopwatchTicks = 1 * Stopwatch.Frequency;
             private static readonly long ScaleAnimationStopwatchTicks = (long) (0.25 * Stopwatch.Frequency);
             private static readonly long PositionAnimationStopwatchTicks = (long) (0.3 * Stopwatch.Frequency);
 

@@ -721,7 +721,7 @@ namespace EliteG19s.Screens.Status
                     direction,
                     out MarketPage page)
                 ? page
-                : (MarketPage?)null;
+                : null;
         }
 
         /// <summary>
@@ -752,7 +752,7 @@ namespace EliteG19s.Screens.Status
         {
             return Adapter.TryHit(panelBounds, availablePages, x, y, out MarketPage page)
                 ? page
-                : (MarketPage?)null;
+                : null;
         }
     }
 }

@@ -782,7 +782,7 @@ namespace EliteG19s.Screens.Status
                 !double.IsNaN(distance.Value) &&
                 !double.IsInfinity(distance.Value)
                     ? distance
-                    : (double?)null;
+                    : null;
         }
 
         private sealed class MarketCommodityCandidate

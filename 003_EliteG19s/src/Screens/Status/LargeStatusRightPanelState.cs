@@ -278,7 +278,7 @@ internal sealed class LargeStatusRightPanelState : IEquatable<LargeStatusRightPa
             previous,
             media,
             route,
-            (LargeStatusOrrerySnapshot)null!,
+            null!,
             headlines,
             default(bool?),
             default(bool?));

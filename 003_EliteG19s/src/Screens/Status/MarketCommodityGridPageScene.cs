@@ -371,7 +371,7 @@ namespace EliteG19s.Screens.Status
             }
 
             // Published as an array copy so readers never see the list while it is being filled.
-            System.Threading.Volatile.Write(ref tooltipTargets, (IReadOnlyList<TooltipTarget>)targets.ToArray());
+            System.Threading.Volatile.Write(ref tooltipTargets, targets.ToArray());
         }
 
         private void DisposeResources()

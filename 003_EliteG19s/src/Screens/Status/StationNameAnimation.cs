@@ -306,7 +306,7 @@ namespace EliteG19s.Screens.Status
 				for (int index = 0; index < targets.Count; index++)
 				{
 					var target = targets[index];
-					if (target.HitBounds.Contains((float)location.X, (float)location.Y))
+					if (target.HitBounds.Contains(location.X, location.Y))
 					{
 						Display.TooltipPresenter.SetTarget(target);
 						return true;

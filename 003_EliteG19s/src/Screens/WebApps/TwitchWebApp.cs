@@ -191,7 +191,7 @@ namespace EliteG19s.Screens.WebApps
                 _showVolume = false;
                 // The overlay lasts three seconds of Stopwatch ticks. Text is rebuilt only when
                 // the volume changed; for example, 0.456 shows "Volume: 46".
-                _volumeAnimEnd = ticks + 3 * (long)Stopwatch.Frequency;
+                _volumeAnimEnd = ticks + 3 * Stopwatch.Frequency;
                 int volumePerc = (int)Math.Round(Volume * 100.0f);
                 _volumeText?.Dispose();
                 _volumeText = Screen.Display.CreateText(EliteFont.EuroCaps, FontSize.Large, String.Format("Volume: {0}", volumePerc), float.MaxValue, float.MaxValue);
