@@ -24,4 +24,26 @@ public class HttpServerTests
         Assert.Equal("hello GET", await ok.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
     }
+
+    [Fact]
+    public async Task AnEmptyConnectionReachesNoHandlerAndAFlagParameterKeepsTheOthers()
+    {
+        using var server = new HttpServer();
+        var urls = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        server.Request = request =>
+        {
+            urls.Enqueue(request.Url);
+            return request.Query["name"] == "cmdr" ? new HttpResponse { ContentType = "text/plain", Text = "hello" } : null;
+        };
+        var port = server.Start(IPAddress.Loopback);
+
+        using (var empty = new System.Net.Sockets.TcpClient())
+            await empty.ConnectAsync(IPAddress.Loopback, port);
+        await Task.Delay(500);
+        using var client = new HttpClient();
+        var ok = await client.GetAsync($"http://127.0.0.1:{port}/hello?flag&name=cmdr");
+
+        Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+        Assert.Equal(new[] { "/hello" }, urls);
+    }
 }
