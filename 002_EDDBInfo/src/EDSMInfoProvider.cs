@@ -58,8 +58,8 @@ namespace EDDBInfo
         /// </summary>
         private static readonly SemaphoreSlim mutex = new(initialCount: 1, maxCount: 1);
         /// <summary>
-        /// Once any sphere query fails, nearby-system lookups are skipped for the rest of the
-        /// process. The flag is never cleared.
+        /// Once any sphere query fails other than by cancellation or a timeout, nearby-system
+        /// lookups are skipped for the rest of the process. The flag is never cleared.
         /// </summary>
         private static volatile bool disableNearbySystemQueries = false;
 
@@ -226,9 +226,9 @@ namespace EDDBInfo
                     {
                         (systems, _) = await Query<NearbySystem[]>(SPHERE_URL, DEFAULT_TIMEOUT, token, x, y, z, radius);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        if (!disableNearbySystemQueries)
+                        if (!disableNearbySystemQueries && ex is not TimeoutException && !token.IsCancellationRequested)
                         {
                             disableNearbySystemQueries = true;
                             Trace.TraceInformation("EDSM nearby-system queries disabled for this session due to EDSM errors.");
@@ -256,7 +256,7 @@ namespace EDDBInfo
                         }
                     }
                 }
-                catch (WebException ex)
+                catch (Exception ex) when (ex is WebException or TimeoutException)
                 {
                     Trace.TraceInformation(ex.ToString());
                     systemName = null;
@@ -303,8 +303,8 @@ namespace EDDBInfo
 
         /// <summary>
         /// Fills in bodies for any found system. Stations and factions are only fetched for
-        /// populated systems. A WebException part-way through returns the system with whatever was
-        /// filled in so far.
+        /// populated systems. A WebException or timeout part-way through returns the system with
+        /// whatever was filled in so far.
         /// </summary>
         private async Task<StarSystem?> RetrieveStarSystemAsync(string url, object lookupValue, CancellationToken token)
         {
@@ -396,7 +396,7 @@ namespace EDDBInfo
                         }
                     }
                 }
-                catch (WebException)
+                catch (Exception ex) when (ex is WebException or TimeoutException)
                 {
                 }
             }
@@ -440,9 +440,9 @@ namespace EDDBInfo
                         {
                             (nearby, _) = await Query<NearbySystem[]>(SPHERE_URL, DEFAULT_TIMEOUT, token, system.Coords.X, system.Coords.Y, system.Coords.Z, distanceLy);
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            if (!disableNearbySystemQueries)
+                            if (!disableNearbySystemQueries && ex is not TimeoutException && !token.IsCancellationRequested)
                             {
                                 disableNearbySystemQueries = true;
                                 Trace.TraceInformation("EDSM nearby-system queries disabled for this session due to EDSM errors.");
@@ -522,7 +522,7 @@ namespace EDDBInfo
                     }
                 }
             }
-            catch (WebException ex)
+            catch (Exception ex) when (ex is WebException or TimeoutException)
             {
                 Trace.TraceInformation(ex.ToString());
                 stations = Array.Empty<Station>();
@@ -558,7 +558,7 @@ namespace EDDBInfo
                         bodies = bodyLookup.Bodies;
                     }
                 }
-                catch (WebException ex)
+                catch (Exception ex) when (ex is WebException or TimeoutException)
                 {
                     Trace.TraceInformation(ex.ToString());
                     bodies = Array.Empty<Body>();
@@ -996,9 +996,9 @@ namespace EDDBInfo
                 {
                     (systems, _) = await Query<NearbySystem[]>(SPHERE_ID_URL, DEFAULT_TIMEOUT, token, coords.X, coords.Y, coords.Z, distanceLy);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    if (!disableNearbySystemQueries)
+                    if (!disableNearbySystemQueries && ex is not TimeoutException && !token.IsCancellationRequested)
                     {
                         disableNearbySystemQueries = true;
                         Trace.TraceInformation("EDSM nearby-system queries disabled for this session due to EDSM errors.");

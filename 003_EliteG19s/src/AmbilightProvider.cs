@@ -90,8 +90,10 @@ namespace EliteG19s
                 ambiCancellation = new CancellationTokenSource();
                 token = ambiCancellation.Token;
 
-                // LongRunning gives the loop its own thread, since it blocks between ticks.
-                ambiTask = Task.Factory.StartNew(() => AmbiLoop(token), token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                // LongRunning gives the loop its own thread, since it blocks between ticks. A loop
+                // that outlived KillTask's wait shares the sample bitmap and IsRunning, so the new
+                // loop starts only once it has ended.
+                ambiTask = (ambiTask ?? Task.CompletedTask).ContinueWith(_ => AmbiLoop(token), token, TaskContinuationOptions.LongRunning | TaskContinuationOptions.LazyCancellation, TaskScheduler.Default);
             }
         }
 
@@ -234,10 +236,12 @@ namespace EliteG19s
                 try { ambiTask.Wait(1000); } catch { }
             }
 
-            // Clean up cancellation source
+            // Clean up cancellation source. A loop still running after the wait is kept, so
+            // Request starts the next loop after it.
             try { ambiCancellation?.Dispose(); } catch { }
             ambiCancellation = null;
-            ambiTask = null;
+            if (ambiTask?.IsCompleted == true)
+                ambiTask = null;
         }
 
         public static Bitmap CaptureScreen()

@@ -432,9 +432,10 @@ namespace EliteG19s
         /// <summary>
         /// Stops and disposes a display once, even when called from several threads. Stop and
         /// Dispose failures are logged and do not stop the list and guard cleanup. Only the caller
-        /// whose Remove succeeded may stop the ScreenManager once no persistent displays remain.
+        /// whose Remove succeeded may stop the ScreenManager once no persistent displays remain,
+        /// and not when the display is being recreated.
         /// </summary>
-        internal async Task RemoveDisplay(Display display)
+        internal async Task RemoveDisplay(Display display, bool isRecreating = false)
         {
             if(display == null) return;
 
@@ -488,7 +489,7 @@ namespace EliteG19s
 
             // Only the caller that actually removed the display triggers the
             // "no displays left -> stop ScreenManager" check.
-            if(wasInCollection && !display.IsTransient && screenManager.IsRunning && !HasNonTransientDisplays())
+            if(wasInCollection && !isRecreating && !display.IsTransient && screenManager.IsRunning && !HasNonTransientDisplays())
             {
                 await screenManager.Stop();
             }
@@ -570,7 +571,7 @@ namespace EliteG19s
                     }
 
                     // Use RemoveDisplay so the single-flight protection applies.
-                    await RemoveDisplay(oldDisplay);
+                    await RemoveDisplay(oldDisplay, true);
 
                     // Create the new display
                     var present = OpenNewWindow(options, false);
@@ -637,8 +638,8 @@ namespace EliteG19s
                             // Save the current menu screen options
                             menuScreen = currentMenuScreen;
                             menuOptions = menuScreen.Options;
-                            menuOptions.CurrentScreen = oldDisplay.CurrentScreen?.Name;
-                            menuOptions.CurrentScreenOptions = oldDisplay.CurrentScreen?.Stop();
+                            menuOptions.CurrentScreen = oldDisplay.ActiveScreen?.Name;
+                            menuOptions.CurrentScreenOptions = oldDisplay.ActiveScreen?.Stop();
                         }
                     }
 
@@ -646,7 +647,7 @@ namespace EliteG19s
                     var options = oldDisplay.Options;
 
                     // Use RemoveDisplay so the single-flight protection applies.
-                    await RemoveDisplay(oldDisplay);
+                    await RemoveDisplay(oldDisplay, true);
 
                     // Create the new display
                     CalbeliaDisplay newDisplay;
@@ -702,7 +703,7 @@ namespace EliteG19s
 
                     // Use RemoveDisplay so all paths go through the same
                     // single-flight teardown logic.
-                    await RemoveDisplay(oldDisplay);
+                    await RemoveDisplay(oldDisplay, true);
 
                     screenManager.VrOverlay.Refresh(VRTransformResetMode.PreserveBaseTransform);
                     screenManager.VrOverlay.Enable();

@@ -564,6 +564,9 @@ namespace EliteG19s
 				{
 					if (Window == null) return;
 
+					// The program closes the window here, so FormClosing does not take this for a
+					// user's close and queue the display for removal.
+					IsClosing = true;
 					try
 					{
 						Window.Close();

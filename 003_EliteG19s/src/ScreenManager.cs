@@ -859,9 +859,11 @@ public class ScreenManager : IDisposable, ISpaceTrafficControlProvider, IAudioMa
         string? frontierId,
         string? platform)
     {
-        // Only a non-null commander and an ordinal platform match are checked. Name and frontierId
-        // do not take part, so a different commander on the same platform counts as already set.
+        // A non-null commander matches only with the same name, frontierId and platform (ordinal),
+        // so a different commander on the same platform counts as a new one.
         return commander != null
+            && string.Equals(commander.Name, name, StringComparison.Ordinal)
+            && string.Equals(commander.FrontierId, frontierId, StringComparison.Ordinal)
             && string.Equals(commander.Platform, platform, StringComparison.Ordinal);
     }
 

@@ -40,6 +40,7 @@ namespace EliteG19s
         private readonly ConcurrentDictionary<Vector4, Vector4> transformedColors = new();
         private readonly Dictionary<int, byte[]> bufferCache = new();
         private readonly object bufferLock = new object();
+        private readonly List<GCHandle> fontDataHandles = new();
 
         public SharpDXManager(float[] colorMatrix)
         {
@@ -188,8 +189,8 @@ namespace EliteG19s
                 using var fontStream = typeof(SharpDXManager).Assembly.GetManifestResourceStream(fontFileName);
                 var fontData = new byte[fontStream.Length];
                 fontStream.Read(fontData, 0, fontData.Length);
-                // The array stays pinned while AddMemoryFont reads from its address and is
-                // released right after that call.
+                // GDI+ reads a memory font from this address for as long as the collection uses it,
+                // so the array stays pinned until Dispose has released the collection.
                 var ptr = System.Runtime.InteropServices.GCHandle.Alloc(fontData, System.Runtime.InteropServices.GCHandleType.Pinned);
                 try
                 {
@@ -198,7 +199,7 @@ namespace EliteG19s
                 }
                 finally
                 {
-                    ptr.Free();
+                    fontDataHandles.Add(ptr);
                 }
             }
         }
@@ -421,6 +422,11 @@ namespace EliteG19s
                 Fonts = null;
                 Pfc.Dispose();
                 Pfc = null;
+                foreach (var handle in fontDataHandles)
+                {
+                    handle.Free();
+                }
+                fontDataHandles.Clear();
                 _transformedLogo?.Dispose();
             }
         }

@@ -1136,8 +1136,8 @@ namespace CompanionService
 
         /// <summary>
         /// Fetches one day's journal, repeating while the server answers 206 Partial Content or
-        /// gives no response. A day that keeps failing therefore loops until cancellation raises an
-        /// exception.
+        /// gives no response, for at most MAX_FAILED_ATTEMPTS requests. A day that keeps failing
+        /// therefore returns false.
         /// </summary>
         private async Task<bool> AppendToJournal( DateTime date, StringBuilder journal, AuthorizationInfo auth, CancellationToken token )
         {

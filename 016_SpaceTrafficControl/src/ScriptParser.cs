@@ -73,6 +73,7 @@ namespace SpaceTrafficControl
                 {
                     Trace.TraceError("Error parsing script: " + e.Message);
                     Trace.TraceInformation(e.StackTrace);
+                    throw new FormatException("Error parsing script: " + e.Message, e);
                 }
                 finally
                 {
@@ -844,9 +845,9 @@ namespace SpaceTrafficControl
                     break;
                 case '$':
                 case '.':
-                    // Parse catches this and stops reading the whole stream, keeping only scripts
-                    // parsed so far; ParseWithDiagnostics avoids reaching it because DiagnoseBlock
-                    // reports these lines and the block is skipped.
+                    // Parse stops reading the whole stream and reports this as a FormatException;
+                    // ParseWithDiagnostics avoids reaching it because DiagnoseBlock reports these
+                    // lines and the block is skipped.
                     throw new FormatException("Legacy interactive script syntax is no longer supported.");
                 case '!':
                     ret = ParseDelay(line);
@@ -1056,7 +1057,7 @@ namespace SpaceTrafficControl
                 if (m.Success)
                 {
                     // Digit strings too large for int throw OverflowException here, which Parse
-                    // catches and stops on.
+                    // reports as a FormatException.
                     int min = int.Parse(m.Groups["min"].Value, CultureInfo.InvariantCulture);
                     int max = int.Parse(m.Groups["max"].Value, CultureInfo.InvariantCulture);
                     return new ScriptDelay(min, max);
@@ -1291,8 +1292,8 @@ namespace SpaceTrafficControl
         {
             if (!ScriptTokenCatalog.TryGetPlaceholder(placeholder, out ScriptLinePlaceholders placeholderType))
             {
-                // Thrown during parsing, this is caught by Parse and stops processing of the rest
-                // of the stream.
+                // Thrown during parsing, this stops the stream and Parse reports it as a
+                // FormatException.
                 throw new Exception("Unknown placeholder: " + placeholder);
             }
 

@@ -41,6 +41,23 @@ public class ApiTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task EmptyConfiguredKeyRefusesRequestsWithoutAKey()
+    {
+        var api = program.Sm.Options.Api;
+        string key = api.ApiKey;
+        api.ApiKey = "";
+        try
+        {
+            using var client = Client(null);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/status")).StatusCode);
+        }
+        finally
+        {
+            api.ApiKey = key;
+        }
+    }
+
+    [Fact]
     public async Task KeyMayBeGivenInTheQuery()
     {
         using var client = Client(null);

@@ -71,4 +71,29 @@ public class GpsRaceTests(ProgramFixture program)
             gps.ClearTrip();
         }
     }
+
+    // The program started without displays: a window it recreates (as after a lost render target) is its only display.
+    [Fact]
+    public void TheOnlyWindowRecreatedLeavesTheProgramRunning()
+    {
+        var window = program.Sm.OpenNewWindow(new EliteG19s.Options.RegularDisplayOptions { Width = 320, Height = 240, ActiveScreen = "Status" }, false);
+        Display recreated = null;
+        try
+        {
+            Assert.True(ProgramFixture.Eventually(() => window.ActiveScreen?.Name == "Status", 20000), "the window shows " + window.ActiveScreen?.Name);
+            program.Sm.RecreateDisplay(window);
+            Assert.True(ProgramFixture.Eventually(() => (recreated = program.Sm.DisplayManager.FindDisplaysOfType<RegularDisplay>().FirstOrDefault()) != null && recreated != window, 30000), "no new window");
+            Assert.True(program.Sm.IsRunning, "recreating the only window stopped the program");
+            Assert.False(ProgramFixture.Eventually(() => !program.LoopRunning, 3000), "recreating the only window ended the program's message loop");
+        }
+        finally
+        {
+            // Taken out of the list first, so the program does not stop as its last display goes.
+            foreach (var display in new[] { window, recreated }.Where(d => d != null && program.Sm.DisplayManager.RemoveDisplayFromCollection(d)))
+            {
+                display.Stop();
+                display.Dispose();
+            }
+        }
+    }
 }

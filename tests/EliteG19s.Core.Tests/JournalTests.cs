@@ -68,6 +68,14 @@ public class JournalTests(ProgramFixture program)
     }
 
     [Fact]
+    public void AnotherCommanderOnTheSamePlatformIsNotTakenForTheCurrentOne()
+    {
+        var jameson = new EliteG19s.Utilities.Commander("Jameson", "F4242", "pc");
+        Assert.True(ScreenManager.HasCommanderIdentity(jameson, "Jameson", "F4242", "pc"));
+        Assert.False(ScreenManager.HasCommanderIdentity(jameson, "Lara", "F4343", "pc"));
+    }
+
+    [Fact]
     public void MarketJsonOfALiveMarketLineGivesTheDockedStationItsPrices()
     {
         Assert.True(ProgramFixture.Eventually(() => Status.IsLive));
@@ -107,6 +115,28 @@ public class JournalTests(ProgramFixture program)
 
         Assert.True(ProgramFixture.Eventually(() => system.StationTopologySnapshot.Any(s => s.Name == "Hobbs Prospect" && s.Id == 3788000001L && s.ControllingFaction == "Hobbs Workers")),
             string.Join(", ", system.StationTopologySnapshot.Select(s => s.Name)));
+    }
+
+    [Fact]
+    public void EngineerCraftOnTheFrameShiftDriveGivesTheShipItsOptimalMassAndFuelPerJump()
+    {
+        Assert.True(ProgramFixture.Eventually(() => Status.IsLive && Status.ShipInfo != null));
+        var ship = Status.ShipInfo;
+        double optimalMass = ship.FsdOptimalMass, maxFuelPerJump = ship.MaxFuelPerJump;
+        try
+        {
+            program.AppendJournal(new JObject { ["event"] = "EngineerCraft", ["Slot"] = "FrameShiftDrive", ["Module"] = "int_hyperdrive_size2_class2",
+                ["Modifiers"] = new JArray(new JObject { ["Label"] = "FSDOptimalMass", ["Value"] = 91.25, ["OriginalValue"] = 54.0, ["LessIsGood"] = 0 },
+                    new JObject { ["Label"] = "MaximumRange", ["Value"] = 3000.0, ["OriginalValue"] = 2500.0, ["LessIsGood"] = 0 },
+                    new JObject { ["Label"] = "MaxFuelPerJump", ["Value"] = 0.95, ["OriginalValue"] = 0.9, ["LessIsGood"] = 0 }) });
+
+            Assert.True(ProgramFixture.Eventually(() => ship.FsdOptimalMass == 91.25 && ship.MaxFuelPerJump == 0.95), $"{ship.FsdOptimalMass} {ship.MaxFuelPerJump}");
+        }
+        finally
+        {
+            ship.FsdOptimalMass = optimalMass;
+            ship.MaxFuelPerJump = maxFuelPerJump;
+        }
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using MQTTnet;
 using MQTTnet.Protocol;
 using Newtonsoft.Json.Linq;
@@ -47,6 +49,59 @@ public class MqttTests(ProgramFixture program)
 
             Assert.NotNull(result);
             Assert.Equal("Jameson", (string)JObject.Parse(result.ConvertPayloadToString())["CommanderName"]);
+        }
+    }
+
+    [Fact]
+    public async Task CommandIsHeardAgainAfterTheConnectionIsRestarted()
+    {
+        Assert.True(ProgramFixture.Eventually(() => program.Sm.MqttManager.IsEnabled && program.Sm.StatusManager.Commander.Name == "Jameson"));
+        await program.Sm.MqttManager.OnCommanderChanged(); // the commander's entities are set up on this connection
+        await program.Sm.MqttManager.Restart(); // a new clean session: the broker has forgotten the program's subscriptions
+        var (client, received) = await Connect();
+        using (client)
+        {
+            MqttApplicationMessage result = null;
+            for (int i = 0; i < 20 && result == null; i++)
+            {
+                await client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(Prefix + "/command/GetStatus").WithPayload("{}").Build());
+                result = WaitFor(received, Prefix + "/command/GetStatus/result", 500);
+            }
+
+            Assert.NotNull(result);
+        }
+    }
+
+    [Fact]
+    public async Task StopEndsTheReconnectLoopSoTheNextStartConnectsOnce()
+    {
+        // A second manager of the program whose broker first refuses (a reconnect loop waits 5 s to retry), then takes
+        // connections and never answers, so the next start waits 10 s for its answer.
+        var options = program.Sm.Options.Mqtt;
+        int realPort = options.Port, port = ProgramFixture.FreeTcpPort(), accepted = 0;
+        var broker = new TcpListener(IPAddress.Loopback, port);
+        var connections = new ConcurrentBag<TcpClient>();
+        var manager = new EliteG19s.Mqtt.MqttManager(program.Sm, program.Sm._remoteControl);
+        Task start = null;
+        try
+        {
+            options.Port = port;
+            await manager.Start();
+            await manager.Stop();
+            broker.Start();
+            _ = Task.Run(async () => { while (true) { connections.Add(await broker.AcceptTcpClientAsync()); Interlocked.Increment(ref accepted); } });
+            start = manager.Start();
+            await Task.Delay(7000);
+            Assert.Equal(1, Volatile.Read(ref accepted)); // the stopped loop did not connect a second client
+        }
+        finally
+        {
+            options.Port = realPort;
+            await manager.Stop();
+            if (start != null) await start;
+            manager.Dispose();
+            broker.Stop();
+            foreach (var connection in connections) connection.Close();
         }
     }
 

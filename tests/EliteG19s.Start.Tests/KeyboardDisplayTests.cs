@@ -84,6 +84,8 @@ public partial class DesktopStartTests
     {
         var jump = RunningProgram.Location(null, 0);
         foreach (var key in new[] { "Docked", "StationName", "StationType", "MarketID" }) jump.Remove(key);
+        bool pauseOnJump = program.Sm.Options.Music.PauseOnJump;
+        program.Sm.Options.Music.PauseOnJump = true;
         try
         {
             program.AppendJournal(new JObject { ["event"] = "StartJump", ["JumpType"] = "Hyperspace", ["StarSystem"] = "Sol", ["SystemAddress"] = 10477373803L, ["StarClass"] = "G" });
@@ -94,9 +96,13 @@ public partial class DesktopStartTests
             // Its LED fade ends by giving the keyboard's LEDs back to the LED timer.
             var timerEnabled = typeof(CalbeliaManager).GetField("timerEnabled", BindingFlags.Instance | BindingFlags.NonPublic);
             Assert.True(RunningProgram.Eventually(() => (bool)timerEnabled.GetValue(program.Sm.CalbeliaManager), Wait), "the LED timer stayed off after the jump");
+            // Ending by itself, it releases the music pause the jump took.
+            var pauses = (Dictionary<AudioPauseReason, int>)typeof(AudioProvider).GetField("activePauseReasons", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Assert.True(RunningProgram.Eventually(() => !pauses.ContainsKey(AudioPauseReason.FSDJump), Wait), "the jump's music pause was never released");
         }
         finally
         {
+            program.Sm.Options.Music.PauseOnJump = pauseOnJump;
             program.Sm.HideMessage(true);
             // Back at the station the other tests start from.
             program.AppendJournal(RunningProgram.Location("Abraham Lincoln", 128016640L));
@@ -280,6 +286,34 @@ public partial class DesktopStartTests
     }
 
     [Fact]
+    public void MonoLcdRecreatedWithItsMenuShownComesBackOnTheScreenBehindTheMenu()
+    {
+        var mono = program.Display<CalbeliaMonoDisplay>();
+        var lcds = new List<CalbeliaDisplay>();
+        program.Sm.WithDisplays<CalbeliaDisplay>(lcds.Add);
+        CalbeliaMonoDisplay recreated = null;
+        HideMessages();
+        try
+        {
+            program.Sm.SwitchScreen("GPS", "calbelia", lcds.IndexOf(mono));
+            Assert.True(RunningProgram.Eventually(() => mono.ActiveScreen?.Name == "GPS", Wait), "GPS is not active: " + mono.ActiveScreen?.Name);
+            mono.IsShowMenu = true;
+            Assert.True(RunningProgram.Eventually(() => mono.MenuScreen.IsActive, Wait), "the menu did not open");
+            program.Sm.RecreateDisplay(mono);
+            Assert.True(RunningProgram.Eventually(() => (recreated = program.Display<CalbeliaMonoDisplay>()) != mono && recreated?.ActiveScreen?.Name == "GPS", Wait),
+                "the recreated mono LCD shows " + recreated?.ActiveScreen?.Name);
+        }
+        finally
+        {
+            var shown = program.Display<CalbeliaMonoDisplay>();
+            lcds.Clear();
+            program.Sm.WithDisplays<CalbeliaDisplay>(lcds.Add);
+            program.Sm.SwitchScreen("Status", "calbelia", lcds.IndexOf(shown));
+            RunningProgram.Eventually(() => !shown.IsShowMenu && shown.ActiveScreen?.Name == "Status", Wait);
+        }
+    }
+
+    [Fact]
     public void WhatsNewShowsTheNotesOnTheLcdsAndTheHeaderTourOnTheWindow()
     {
         var lcds = new List<CalbeliaDisplay>();
@@ -393,6 +427,25 @@ public partial class DesktopStartTests
             program.Sm.CheckAmbilight();
             program.Sm.WithDisplays<CalbeliaDisplay>(d => d.IsShowMenu = false);
         }
+    }
+
+    [Fact]
+    public void AmbilightRequestedAgainDuringASlowUpdateKeepsSampling()
+    {
+        using var provider = new AmbilightProvider(50);
+        using var entered = new ManualResetEventSlim();
+        int updates = 0;
+        // The first update outlasts the one second that Release waits for the loop.
+        provider.Update += (_, _) => { if (Interlocked.Increment(ref updates) == 1) { entered.Set(); Thread.Sleep(1500); } };
+        provider.Request();
+        Assert.True(entered.Wait(Wait), "no first update");
+        provider.Release();
+        provider.Request();
+        Thread.Sleep(2000);
+        int seen = Volatile.Read(ref updates);
+        Assert.True(RunningProgram.Eventually(() => Volatile.Read(ref updates) > seen + 2, Wait), $"the restarted loop stopped after {seen} updates");
+        Assert.True(provider.IsRunning);
+        provider.Release();
     }
 
     /// <summary>

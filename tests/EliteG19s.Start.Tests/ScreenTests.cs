@@ -174,6 +174,16 @@ public partial class DesktopStartTests
     }
 
     [Fact]
+    public void MarketCardGridFollowsNewLayoutBounds()
+    {
+        var geometry = new MarketGridGeometry(new SharpDX.RectangleF(0, 0, 800, 200), new SharpDX.RectangleF(10, 40, 780, 130));
+        using var scene = new MarketCommodityGridPageScene(null, new MarketPage(MarketPageKind.TopBuy), new MarketCommoditySnapshot[4], geometry);
+        ((ILayoutBoundsAware)scene).SetLayoutBounds(new SharpDX.RectangleF(0, 0, 400, 200));
+        Assert.NotEmpty(scene.CardBounds);
+        Assert.All(scene.CardBounds, b => Assert.True(b.Left >= 10 && b.Right <= 390, b.ToString()));
+    }
+
+    [Fact]
     public void OrreryScreenShowsTheScannedStarAndPlanetOfTheCurrentSystem()
     {
         var lcd = program.Display<CalbeliaColorDisplay>();

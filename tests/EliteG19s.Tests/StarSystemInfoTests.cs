@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using EDDBInfo;
 using EDDBInfo.Models.Edsm;
 using EDDBInfo.Models.Spansh;
@@ -97,6 +99,36 @@ public class StarSystemInfoTests
         Assert.Empty(cache.Systems);
     }
 
+    private const string EdsmSphere = """[{"distance":1,"id":9002,"id64":300,"name":"Beta","coords":{"x":1,"y":0,"z":0},"information":{}}]""";
+
+    [Fact]
+    public async Task CancelledNearbyLookupsDoNotDisableTheLaterOnes()
+    {
+        // A refused sphere query (as in the test above) disables nearby lookups for the process: start enabled.
+        typeof(EDSMInfoProvider).GetField("disableNearbySystemQueries", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        CancellationTokenSource cancel = null;
+        var edsm = new EDSMInfoProvider("tests", new HttpClient(new Answer(_ => { cancel?.Cancel(); return cancel == null ? EdsmSphere : null; })));
+        var here = new StarPosition(0, 0, 0);
+
+        cancel = new CancellationTokenSource();
+        await edsm.RetrieveNearbyStarSystems(new EDDBInfo.Models.Edsm.StarSystem { Id64 = 1, Coords = here }, 15, cancel.Token);
+        cancel = new CancellationTokenSource();
+        await edsm.RetrieveNearbyStarSystemIds(1, here, 15, cancel.Token);
+        cancel = null;
+
+        Assert.Equal("Beta", (await edsm.RetrieveNearbyStarSystemIds(1, here, 15, CancellationToken.None)).Single().Name);
+    }
+
+    [Fact]
+    public async Task ATimedOutBodyLookupMakesTheRandomPickTryAnotherSphere()
+    {
+        var bodyLookups = 0;
+        var edsm = new EDSMInfoProvider("tests", new HttpClient(new Answer(r => !r.RequestUri.AbsolutePath.EndsWith("/bodies") ? EdsmSphere
+            : ++bodyLookups == 1 ? null : """{"id":9002,"name":"Beta","bodies":[{"id":1,"name":"Beta","type":"Star"}]}""")));
+
+        Assert.Equal("Beta", await edsm.SelectRandomStarSystemAsync(CancellationToken.None));
+    }
+
     [Fact]
     public async Task JournalScansJoinTheBodiesOfTheSystemTheServiceGave()
     {
@@ -182,6 +214,15 @@ public class StarSystemInfoTests
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return "http://127.0.0.1:" + port;
+    }
+
+    /// <summary>Answers with the JSON the function gives; for null the request ends as the client ends a cancelled or timed-out one.</summary>
+    private sealed class Answer(Func<HttpRequestMessage, string> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) =>
+            answer(request) is { } json
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) })
+                : Task.FromCanceled<HttpResponseMessage>(new CancellationToken(true));
     }
 
     private sealed class MemoryCache : ICacheProvider

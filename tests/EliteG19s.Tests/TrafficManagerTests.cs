@@ -144,6 +144,14 @@ public class TrafficManagerTests
         Assert.Equal(2, scripts.Count);
     }
 
+    [Fact]
+    public async Task AnUnknownPlaceholderFailsTheParseInsteadOfDroppingTheScriptsAfterIt()
+    {
+        const string text = "p: First.\n\np: Hello {nosuch}.\n\np: Third.\n\n";
+
+        await Assert.ThrowsAsync<FormatException>(() => new ScriptParser().Parse(new MemoryStream(Encoding.UTF8.GetBytes(text))));
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         for (var waited = TimeSpan.Zero; !condition(); waited += TimeSpan.FromMilliseconds(20))

@@ -418,13 +418,23 @@ namespace EliteG19s.Animations
                                 }
                                 else
                                 {
-                                    // Finishing is detected only when the last live star is
-                                    // removed. That happens once IsCreateNewStars is false.
+                                    // The star at the last live index is dropped. Finishing is
+                                    // detected only when no live star is left, which happens
+                                    // once IsCreateNewStars is false. Finishing here bypasses
+                                    // the duration check, so OnFinished is run as Stop does.
+                                    stars[i] = null;
+                                    if (starCount > 0)
+                                        break;
                                     IsFinished = true; // All stars are at zoom point at the end of the animation.
+                                    OnFinished();
                                     return vector;
                                 }
                             }
                         }
+
+                        // The last live star was dropped above, so none is left to draw.
+                        if (i == starCount)
+                            break;
 
                         stars[i].Update();
                         Vector2 position = camera.Render(stars[i].Location);                        
@@ -970,11 +980,12 @@ namespace EliteG19s.Animations
 
                     try
                     {
-                        // Disposing cancels any completion fade still pending, including one from
-                        // an earlier jump, because the source is shared.
+                        // Disposing replaces this scene's own source with a fresh one, so the
+                        // completion restarted below still stops when a newer jump resets it.
+                        // A newer jump's source is left alone, because that jump owns the LEDs.
                         lock (_ctsLock)
                         {
-                            if (_ledCleanupCts != null)
+                            if (_ledCleanupCts != null && _ledCleanupCts.Token == ledCleanupToken)
                             {
                                 try
                                 {
@@ -985,7 +996,8 @@ namespace EliteG19s.Animations
                                     // Ignore cancellation failures during cleanup.
                                 }
                                 _ledCleanupCts.Dispose();
-                                _ledCleanupCts = null;
+                                _ledCleanupCts = new CancellationTokenSource();
+                                ledCleanupToken = _ledCleanupCts.Token;
                             }
                         }
                     }
@@ -999,10 +1011,8 @@ namespace EliteG19s.Animations
                     // so the LEDs are reset to their defaults and the timer is enabled again.
                     if (playLedAnimation == true)
                     {
-                        // The source was cancelled above, so the new completion task gets a default
-                        // token and is not cancelled. It finishes unless a later reset cancels the
-                        // next source, which this task does not watch.
-                        ledCleanupToken = CancellationToken.None;
+                        // The completion task watches this scene's token. When a newer jump has
+                        // reset the source it returns at once and leaves the LEDs to that jump.
                         LedAnimationComplete();
                     }
                 }

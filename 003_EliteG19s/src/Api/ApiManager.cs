@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -67,6 +68,13 @@ public class ApiManager : IDisposable
         _cts?.Dispose();
         _cts = null;
         _serverTask = null;
+
+        if (string.IsNullOrWhiteSpace(apiOptions.ApiKey))
+        {
+            var keyBytes = new byte[16];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(keyBytes);
+            apiOptions.ApiKey = BitConverter.ToString(keyBytes).Replace("-", "");
+        }
 
         try
         {
@@ -290,10 +298,6 @@ public class ApiManager : IDisposable
     private Task AuthenticateApiKey(HttpContext context, RequestDelegate next)
     {
         var configuredKey = _options.Api?.ApiKey;
-        if (string.IsNullOrWhiteSpace(configuredKey))
-        {
-            return next(context);
-        }
 
         var providedKey = context.Request.Headers["X-API-Key"].ToString();
         if (string.IsNullOrEmpty(providedKey))
@@ -301,7 +305,7 @@ public class ApiManager : IDisposable
             providedKey = context.Request.Query["apikey"].ToString();
         }
 
-        if (string.Equals(providedKey, configuredKey, StringComparison.Ordinal))
+        if (!string.IsNullOrWhiteSpace(configuredKey) && string.Equals(providedKey, configuredKey, StringComparison.Ordinal))
         {
             return next(context);
         }

@@ -1447,10 +1447,10 @@ internal sealed class SystemCoreHandler : JournalHandlerBase
             // unchanged.
             switch (mod.Label)
             {
-                case EliteJournalReader.ModuleAttribute.MaximumFuelPerJump:
+                case EliteJournalReader.ModuleAttribute.MaxFuelPerJump:
                     ship.MaxFuelPerJump = mod.Value;
                     break;
-                case EliteJournalReader.ModuleAttribute.MaximumRange:
+                case EliteJournalReader.ModuleAttribute.FsdOptimalMassModifier:
                     ship.FsdOptimalMass = mod.Value;
                     break;
                 case EliteJournalReader.ModuleAttribute.FuelCapacity:

@@ -325,11 +325,13 @@ namespace EliteG19s.Menus
         }
 
         /// <summary>
-        /// The key is checked on every request, so no restart is needed.
+        /// The key is checked on every request. An empty key is replaced by a new one when the
+        /// API starts, so the API is restarted.
         /// </summary>
         private void SetLanApiKey(string value)
         {
             screenManager.Options.Api.ApiKey = value ?? "";
+            RestartLanApiIfEnabled();
         }
 
         /// <summary>

@@ -280,9 +280,9 @@ namespace EliteG19s.Mqtt
                 var connected = await ConnectAsync();
                 if (connected)
                 {
-                    // Start also runs discovery and a forced publish here after the connected
-                    // handler has done the same. The per-commander flag prevents a second
-                    // discovery, but the status is force-published twice.
+                    // Start also runs discovery and a forced publish here beside the connected
+                    // handler, which does the same. The per-commander flag skips a discovery the
+                    // other has finished, but the status is force-published twice.
                     await SetupHomeAssistantEntities();
                     StartRepublishTimer();
                     Trace.TraceInformation("MQTT Manager started and connected successfully");
@@ -339,6 +339,8 @@ namespace EliteG19s.Mqtt
 
                 // Cancel any ongoing operations
                 CancelCancellationToken();
+                // A running reconnect loop ends on the cancelled token, so Start may begin a new one.
+                lock (_reconnectLock) _isReconnecting = false;
 
                 StopRepublishTimer();
 
@@ -372,7 +374,9 @@ namespace EliteG19s.Mqtt
 
             var factory = new MqttClientFactory();
             // A new client is created on every connect and the handlers are attached to it. The
-            // previous client is neither disposed nor detached here, so its events can still fire.
+            // previous client is not disposed, but its late disconnect (such as the one Stop
+            // caused) is detached so it cannot disable the new connection or start a loop.
+            if (_client != null) _client.DisconnectedAsync -= OnDisconnectedAsync;
             _client = factory.CreateMqttClient();
 
             _client.ConnectedAsync += OnConnectedAsync;
@@ -388,6 +392,8 @@ namespace EliteG19s.Mqtt
                 
                 if (connectResult.ResultCode == MqttClientConnectResultCode.Success)
                 {
+                    // A clean session starts without subscriptions, so the entities are set up again.
+                    _entitiesSetupForCommander = false;
                     _isEnabled = true;
                     Trace.TraceInformation("Successfully connected to MQTT broker");
                 }
@@ -1868,12 +1874,13 @@ namespace EliteG19s.Mqtt
         /// </summary>
         private void StartReconnectLoop()
         {
+            var token = CancellationToken;
             lock (_reconnectLock)
             {
                 // The _isReconnecting flag is set and cleared under the lock, so at most one loop
-                // runs at a time. Stop and Dispose block new loops, but a running loop checks only
-                // _disposed.
-                if (_isStopping || _isReconnecting || _disposed)
+                // runs at a time. Stop and Dispose block new loops, and a running loop ends when
+                // the token it started with is cancelled.
+                if (_isStopping || _isReconnecting || _disposed || token.IsCancellationRequested)
                     return;
                 _isReconnecting = true;
             }
@@ -1885,7 +1892,7 @@ namespace EliteG19s.Mqtt
                     // ConnectAsync builds a fresh client on every attempt, so the condition always
                     // inspects the newest one. Attempts are spaced 5 seconds apart after each
                     // failure.
-                    while (!_disposed && (_client == null || !_client.IsConnected))
+                    while (!_disposed && !token.IsCancellationRequested && (_client == null || !_client.IsConnected))
                     {
                         try
                         {
@@ -1894,6 +1901,8 @@ namespace EliteG19s.Mqtt
                             if (_client != null && _client.IsConnected)
                             {
                                 Trace.TraceInformation("MQTT reconnect successful.");
+                                // The new clean session has no subscriptions, so they are set up again as Start does.
+                                await SetupHomeAssistantEntities();
                                 break;
                             }
                         }
@@ -1909,7 +1918,9 @@ namespace EliteG19s.Mqtt
                 {
                     lock (_reconnectLock)
                     {
-                        _isReconnecting = false;
+                        // Stop already cleared the flag of a loop it cancelled; a newer loop may hold it now.
+                        if (!token.IsCancellationRequested)
+                            _isReconnecting = false;
                     }
                 }
             });

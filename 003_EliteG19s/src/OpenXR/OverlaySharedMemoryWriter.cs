@@ -313,8 +313,8 @@ namespace EliteG19s.OpenXR
                     return false;
                 }
 
-                // All fields not listed here are zeroed. That includes the consumer fields, whose
-                // LUID was saved above before this write.
+                // All host fields not listed here are zeroed. A full write zeroes the consumer
+                // fields too, whose LUID was saved above before this write.
                 var replacement = new OverlayMetadata
                 {
                     Magic = 1162627412u,
@@ -325,9 +325,11 @@ namespace EliteG19s.OpenXR
                     HostConnected = 0,
                     HostHeartbeatTickCount = currentTick
                 };
-                // The full 568 bytes are written, which resets the input and consumer regions too.
-                // WriteMetadata, by contrast, writes only 280 bytes.
-                WriteFullMetadata(in replacement);
+                // A new, malformed or abandoned block gets the full 568 bytes, which resets the
+                // input and consumer regions too. A valid block that another writer of this
+                // process hands over may have its consumer connected, so only the 280 host bytes
+                // are written there, as WriteMetadata does.
+                WriteFullMetadata(in replacement, ownsBlock && !malformedHeader ? 280 : 568);
 
                 return true;
             }
@@ -392,7 +394,7 @@ namespace EliteG19s.OpenXR
             }
         }
         
-        private unsafe void WriteFullMetadata(in OverlayMetadata data)
+        private unsafe void WriteFullMetadata(in OverlayMetadata data, int length)
         {
             byte* ptr = null;
             controlBlock.Accessor.SafeMemoryMappedViewHandle.AcquirePointer(ref ptr);
@@ -404,8 +406,8 @@ namespace EliteG19s.OpenXR
                     Buffer.MemoryCopy(
                         source,
                         ptr,
-                        568,
-                        568);
+                        length,
+                        length);
                 }
             }
             finally

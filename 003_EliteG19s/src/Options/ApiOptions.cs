@@ -17,7 +17,8 @@ namespace EliteG19s.Options
         public string BindAddress { get; set; } = "";
 
         /// <summary>
-        /// Optional shared secret for API requests. Empty by default.
+        /// Shared secret for API requests. Empty by default; the API makes one up when it starts
+        /// without one.
         /// </summary>
         public string ApiKey { get; set; } = "";
     }

@@ -111,6 +111,12 @@ namespace EliteG19s.Screens.Status
 
         internal void SetPanelBounds(RectangleF bounds)
         {
+            // The card area keeps its insets from the panel's edges.
+            geometry = new MarketGridGeometry(bounds, new RectangleF(
+                bounds.Left + geometry.CardArea.Left - geometry.PanelBounds.Left,
+                bounds.Top + geometry.CardArea.Top - geometry.PanelBounds.Top,
+                Math.Max(0f, bounds.Width - (geometry.PanelBounds.Width - geometry.CardArea.Width)),
+                Math.Max(0f, bounds.Height - (geometry.PanelBounds.Height - geometry.CardArea.Height))));
             panelBounds = bounds;
             // Text was fitted to the old card widths, so every card is rebuilt, not just moved.
             RebuildResources();

@@ -20,6 +20,7 @@ namespace EliteG19s.Windows.Controls.StepEditors
         private Label lblFunction;
         private Dictionary<string, RemoteCommandHandler> _handlers;
         private bool _isSettingStep;
+        private JObject _parameters;
 
         public CommandEditor()
         {
@@ -143,8 +144,8 @@ namespace EliteG19s.Windows.Controls.StepEditors
         /// </summary>
         public override ActionStep GetStep()
         {
-            // Empty text or text that is not a JSON object leaves the parameters null, so invalid
-            // input is dropped without an error.
+            // Empty text leaves the parameters null. Text that is not a JSON object is refused with
+            // a message, and the step keeps the parameters it was shown with.
             JObject parameters = null;
             if (!string.IsNullOrWhiteSpace(txtParameters.Text))
             {
@@ -152,8 +153,10 @@ namespace EliteG19s.Windows.Controls.StepEditors
                 {
                     parameters = JObject.Parse(txtParameters.Text);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    parameters = _parameters;
+                    MessageBox.Show(this, $"Params (JSON) must be a JSON object; the step keeps its previous parameters.\n{ex.Message}", "Command", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
             return new CommandActionStep
@@ -176,6 +179,7 @@ namespace EliteG19s.Windows.Controls.StepEditors
                 try
                 {
                     cmbFunction.Text = cas.Function;
+                    _parameters = cas.Parameters;
                     // A step with no parameters shows an empty box, and GetStep turns that back
                     // into null.
                     txtParameters.Text = cas.Parameters?.ToString() ?? "";
