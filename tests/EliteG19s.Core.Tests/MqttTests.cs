@@ -32,10 +32,9 @@ public class MqttTests(ProgramFixture program)
         return null;
     }
 
-    [Fact]
-    public async Task CommandPublishedToTheBrokerRunsAndItsResultComesBack()
+    /// <summary>Publishes the GetStatus command until its result comes back (null if it never does).</summary>
+    private async Task<MqttApplicationMessage> AskForStatus()
     {
-        Assert.True(ProgramFixture.Eventually(() => program.Sm.MqttManager.IsEnabled && program.Sm.StatusManager.Commander.Name == "Jameson"));
         var (client, received) = await Connect();
         using (client)
         {
@@ -46,10 +45,18 @@ public class MqttTests(ProgramFixture program)
                 await client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(Prefix + "/command/GetStatus").WithPayload("{}").Build());
                 result = WaitFor(received, Prefix + "/command/GetStatus/result", 500);
             }
-
-            Assert.NotNull(result);
-            Assert.Equal("Jameson", (string)JObject.Parse(result.ConvertPayloadToString())["CommanderName"]);
+            return result;
         }
+    }
+
+    [Fact]
+    public async Task CommandPublishedToTheBrokerRunsAndItsResultComesBack()
+    {
+        Assert.True(ProgramFixture.Eventually(() => program.Sm.MqttManager.IsEnabled && program.Sm.StatusManager.Commander.Name == "Jameson"));
+        var result = await AskForStatus();
+
+        Assert.NotNull(result);
+        Assert.Equal("Jameson", (string)JObject.Parse(result.ConvertPayloadToString())["CommanderName"]);
     }
 
     [Fact]
@@ -58,18 +65,7 @@ public class MqttTests(ProgramFixture program)
         Assert.True(ProgramFixture.Eventually(() => program.Sm.MqttManager.IsEnabled && program.Sm.StatusManager.Commander.Name == "Jameson"));
         await program.Sm.MqttManager.OnCommanderChanged(); // the commander's entities are set up on this connection
         await program.Sm.MqttManager.Restart(); // a new clean session: the broker has forgotten the program's subscriptions
-        var (client, received) = await Connect();
-        using (client)
-        {
-            MqttApplicationMessage result = null;
-            for (int i = 0; i < 20 && result == null; i++)
-            {
-                await client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(Prefix + "/command/GetStatus").WithPayload("{}").Build());
-                result = WaitFor(received, Prefix + "/command/GetStatus/result", 500);
-            }
-
-            Assert.NotNull(result);
-        }
+        Assert.NotNull(await AskForStatus());
     }
 
     [Fact]
