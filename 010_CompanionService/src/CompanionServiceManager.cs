@@ -77,8 +77,7 @@ namespace CompanionService
         private const string SHIPYARD_URL = "/shipyard";
 
         /// <summary>
-        /// This is static, so all instances share a single login at a time. The instance Dispose
-        /// releases it for every instance.
+        /// This is static, so all instances share a single login at a time.
         /// </summary>
         private static readonly SemaphoreSlim loginLock = new SemaphoreSlim( 1, 1 );
 
@@ -1089,10 +1088,9 @@ namespace CompanionService
                         continue;
                     }
 
-                    // Timestamps are parsed as UTC, while start comes from local time. The
-                    // comparison therefore shifts by the local UTC offset.
+                    // Timestamps are parsed as UTC, so start is compared in UTC as well.
                     var timestamp = DateTime.Parse( json.Value<string>( "timestamp" ), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal );
-                    if ( timestamp > start )
+                    if ( timestamp > start.ToUniversalTime() )
                     {
                         verifiedJournal.AppendLine( line );
                     }
@@ -1178,19 +1176,12 @@ namespace CompanionService
         private bool disposedValue;
 
         /// <summary>
-        /// The semaphores are static. Disposing any one instance disposes them for every other
-        /// instance as well.
+        /// The semaphores are static and shared by every instance, so no instance disposes them.
         /// </summary>
         protected virtual void Dispose( bool disposing )
         {
             if ( !this.disposedValue )
             {
-                if ( disposing )
-                {
-                    loginLock.Dispose();
-                    profileLock.Dispose();
-                }
-
                 this.disposedValue = true;
             }
         }

@@ -21,9 +21,9 @@ namespace SpaceTrafficControl
 
         public async override Task Execute(Flight flight, TrafficManager trafficManager, FlightStatus status)
         {
-            // "You" maps to this flight's pilot; every other actor comes from the traffic
+            // The pilot actor maps to this flight's pilot; every other actor comes from the traffic
             // manager's table.
-            var actor = ScriptActor == ScriptActors.You ? flight.Pilot : trafficManager.Actors[ScriptActor];
+            var actor = ScriptActor == ScriptActors.Pilot ? flight.Pilot : trafficManager.Actors[ScriptActor];
             // A null Message falls back to "(unintelligible)"; only the second tuple element is
             // shown.
             var (_, message) = Message?.GenerateText(flight, trafficManager) ?? (" ... ", "(unintelligible)");

@@ -5,6 +5,7 @@ using EliteG19s.GPS;
 using EliteG19s.Orreries;
 using EliteG19s.Screens;
 using EliteG19s.Screens.AudioVisualizations;
+using EliteG19s.Screens.Buttons;
 using EliteG19s.Screens.Status;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -21,6 +22,7 @@ public partial class DesktopStartTests
         var gps = program.Sm.GPSManager;
         var updates = new ConcurrentQueue<UpdateReceivedEventArgs>();
         EventHandler<UpdateReceivedEventArgs> onUpdate = (_, e) => updates.Enqueue(e);
+        Display window = null;
         program.Sm.SwitchScreen("GPS", "calbelia");
         try
         {
@@ -41,9 +43,33 @@ public partial class DesktopStartTests
             string expected = GPSUtil.CreateDistanceText(update.DistanceToNextWaypoint), distance = null, bearing = null;
             Assert.True(RunningProgram.Eventually(() => (distance = ShownText(lcd.ActiveScreen, "distanceText")) == expected && (bearing = ShownText(lcd.ActiveScreen, "bearingText")) == "090", Wait),
                 $"GPS shows distance {distance} (expected {expected}), bearing {bearing}");
+
+            // Landed, the map toggle's choice on a window 300 to 400 px high lasts past the next update.
+            window = program.Sm.OpenNewWindow(new EliteG19s.Options.RegularDisplayOptions { Width = 400, Height = 360, ActiveScreen = "GPS" }, false);
+            Assert.True(RunningProgram.Eventually(() => window.ActiveScreen is GPSScreen { IsActive: true }, Wait), "the new window shows " + window.ActiveScreen?.Name);
+            var screen = window.ActiveScreen;
+            gps.UpdateReceived -= onUpdate; // heard again after the new screen, so an update seen here has reached it
+            gps.UpdateReceived += onUpdate;
+            var toggle = (InteractiveButton)screen.GetType().GetField("mapToggleButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(screen);
+            void Move(double latitude, EliteJournalReader.Events.StatusFlags flags, Func<bool> until)
+            {
+                (status["Flags"], status["Latitude"], status["timestamp"]) = ((long)flags, latitude, DateTime.UtcNow.AddSeconds(1 + latitude * 1000).ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                File.WriteAllText(Path.Combine(program.JournalFolder, "Status.json"), status.ToString(Newtonsoft.Json.Formatting.None));
+                Assert.True(RunningProgram.Eventually(() => updates.Any(u => u.CurrentPosition.Latitude == latitude) && until(), Wait), $"no update at {latitude}");
+            }
+            Move(0.0002, EliteJournalReader.Events.StatusFlags.HasLatLong | EliteJournalReader.Events.StatusFlags.InMainShip, () => !toggle.IsVisible);
+            Move(0.0005, EliteJournalReader.Events.StatusFlags.HasLatLong | EliteJournalReader.Events.StatusFlags.Landed, () => toggle.IsVisible);
+            toggle.HandleClick();
+            Move(0.001, EliteJournalReader.Events.StatusFlags.HasLatLong | EliteJournalReader.Events.StatusFlags.Landed, () => true);
+            Assert.True((bool)screen.GetType().GetField("showMap", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(screen), "the map toggle was undone by the next update");
         }
         finally
         {
+            if (window != null && program.Sm.DisplayManager.RemoveDisplayFromCollection(window))
+            {
+                window.Stop();
+                window.Dispose();
+            }
             gps.UpdateReceived -= onUpdate;
             gps.ClearTrip();
             program.Sm.SwitchScreen("Status", "calbelia");

@@ -16,6 +16,8 @@ public class CompanionServiceTests
         CompanionServiceManager.AUTH_URL = CompanionServiceManager.BASE_URL = StarSystemInfoTests.ClosedLoopbackAddress();
         var auth = SignedIn();
         var capi = new CompanionServiceManager(new Configurator(auth));
+        // Another instance that is disposed leaves the shared locks usable.
+        new CompanionServiceManager(new Configurator(SignedIn())).Dispose();
 
         Assert.False(await capi.TestProfile(CancellationToken.None).WaitAsync(Patience));
         Assert.Null(await capi.GetProfile(CancellationToken.None, true).WaitAsync(Patience));
@@ -34,7 +36,9 @@ public class CompanionServiceTests
                 if (!r.Url.StartsWith("/journal/"))
                     return r.Url == "/me" ? Json("""{"platform":"steam"}""") : r.Url == "/profile" ? Json("""{"commander":{"name":"Jameson","docked":false}}""") : null;
                 Interlocked.Increment(ref journalCalls);
-                return new HttpResponse { ResultCode = "206 Partial Content", ContentType = "text/plain", Text = """{"timestamp":"2999-01-01T00:00:00Z","event":"Music","MusicTrack":"NoTrack"}""" + "\n" };
+                // Entries are kept from the local start time on, whatever the machine's UTC offset.
+                return new HttpResponse { ResultCode = "206 Partial Content", ContentType = "text/plain", Text = """{"timestamp":"2999-01-01T00:00:00Z","event":"Music","MusicTrack":"NoTrack"}""" + "\n"
+                    + Music(DateTime.UtcNow.AddMinutes(-10), "Before") + Music(DateTime.UtcNow, "After") };
             },
         };
         CompanionServiceManager.AUTH_URL = CompanionServiceManager.BASE_URL = "http://127.0.0.1:" + server.Start(IPAddress.Loopback);
@@ -46,7 +50,11 @@ public class CompanionServiceTests
         Assert.Equal(CompanionServiceManager.State.READY, capi.CurrentState);
         Assert.InRange(journalCalls, 2, 10);
         Assert.Contains("\"MusicTrack\":\"NoTrack\"", journal);
+        Assert.Contains("\"MusicTrack\":\"After\"", journal);
+        Assert.DoesNotContain("\"MusicTrack\":\"Before\"", journal);
     }
+
+    private static string Music(DateTime utc, string track) => $$"""{"timestamp":"{{utc:yyyy-MM-ddTHH:mm:ssZ}}","event":"Music","MusicTrack":"{{track}}"}""" + "\n";
 
     private static HttpResponse Json(string json) => new() { ContentType = "application/json", Text = json };
 

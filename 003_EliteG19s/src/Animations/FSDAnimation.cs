@@ -653,9 +653,9 @@ namespace EliteG19s.Animations
                     }
 
                     string scoopText = isScoopable ? "SCOOPABLE" : "NOT SCOOPABLE";
-                    // This label is created fresh every frame and never disposed. The
+                    // This label is created fresh every frame and disposed once it is drawn. The
                     // bannerScoopText field is left unused.
-                    var scoopLabel = Display.CreateText(MonoFontPolicy.Select(Display.IsMono, MonoFontRole.Compact, EliteFont.EuroCaps), FontSize.Medium, scoopText, float.MaxValue, float.MaxValue);
+                    using var scoopLabel = Display.CreateText(MonoFontPolicy.Select(Display.IsMono, MonoFontRole.Compact, EliteFont.EuroCaps), FontSize.Medium, scoopText, float.MaxValue, float.MaxValue);
                     var scoopBrush = isScoopable ? bannerScoopableBrush : bannerNonScoopableBrush;
 
                     float scoopX = centerX - (scoopLabel.Metrics.Width / 2);

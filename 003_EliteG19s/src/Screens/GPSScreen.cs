@@ -36,7 +36,7 @@ namespace EliteG19s.Screens
         private Brush bearingRectBrush;
         private readonly float compassRadius, angleRadius;
         private readonly Vector2[] compassLines = new Vector2[72];
-        private bool showMap;
+        private bool showMap, wasEligibleForMap;
         private readonly object textLock = new object();
         private int lastTime = -1;
         private InteractiveButton mapToggleButton;
@@ -1035,10 +1035,11 @@ namespace EliteG19s.Screens
             if (zoomOutButton != null)
                 zoomOutButton.IsVisible = showMap && isEligibleForMap;
 
-            // Map mode is forced on each update: on when the status allows a map and the display
-            // is taller than 400 px, off otherwise. The toggle button's choice lasts only until
-            // the next update.
-            showMap = (isEligibleForMap && Display.Height > 400);
+            // Map mode is set when the status starts or stops allowing a map: on when the display
+            // is taller than 400 px, off otherwise. In between, the toggle button's choice stays.
+            if (isEligibleForMap != wasEligibleForMap)
+                showMap = (isEligibleForMap && Display.Height > 400);
+            wasEligibleForMap = isEligibleForMap;
         }
 
         /// <summary>
